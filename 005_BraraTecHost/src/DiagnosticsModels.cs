@@ -1,0 +1,37 @@
+namespace BraraTec.Host;
+
+/// <summary>
+/// Members run from Ok up to Fail; reordering changes their underlying values.
+/// </summary>
+public enum DoctorStatus
+{
+    Ok,
+    Info,
+    Warn,
+    Fail
+}
+
+public enum EmulationHealthState
+{
+    Idle,
+    Good,
+    Warning,
+    Critical
+}
+
+public enum FrameSkipMode
+{
+    Off,
+    Auto,
+    OneInTwo,
+    OneInThree,
+    OneInFour,
+    OneInFive
+}
+
+public enum NativeRuntimePlatform
+{
+    Windows,
+    Linux,
+    MacOS
+}

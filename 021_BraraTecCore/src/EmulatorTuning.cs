@@ -1,0 +1,45 @@
+namespace BraraTec.Core;
+
+/// <summary>
+/// Selects independently controllable high-level timing/effect models.
+/// The organized defaults are conservative where a stable correction is known and
+/// hardware-faithful where the Verilog model is the faster or more complete path.
+/// </summary>
+public sealed record EmulatorTuning
+{
+    /// <summary>
+    /// Shared instance with every property at its initializer; records are immutable, so derive
+    /// variants with a with expression instead of mutating it.
+    /// </summary>
+    public static EmulatorTuning Default { get; } = new();
+
+    /// <summary>Diagnostic ARM core clock in Hz. Production profiles keep the PDF's 12.5 MHz.</summary>
+    public int ArmClock { get; init; } = 12_500_000;
+
+    public VideoRegion Region { get; init; } = VideoRegion.Auto;
+    /// <summary>Deliberately disabled in every profile; state carries and validates the detection mask.</summary>
+    public ArmTimingMode ArmTiming { get; init; } = ArmTimingMode.DetectionOnly;
+    public ClioTimerMode ClioTimers { get; init; } = ClioTimerMode.IntegerHardwareTick;
+    public CelTimingMode CelTiming { get; init; } = CelTimingMode.ProductionRate;
+    public CdromTimingMode CdromTiming { get; init; } = CdromTimingMode.HardwareByteRate;
+    public CdSpeed CdSpeed { get; init; } = CdSpeed.X2;
+    public MemoryConfiguration MemoryConfiguration { get; init; } = MemoryConfiguration.Dram2MbVram1Mb;
+    /// <summary>
+    /// Null means no seed was chosen; nothing in this record supplies one.
+    /// </summary>
+    public uint? RandomSeed { get; init; }
+    public FixMode FixMode { get; init; } = FixMode.None;
+    public CpuBackendKind CpuBackend { get; init; } = CpuBackendKind.Interpreter;
+
+    public bool HighResolution { get; init; }
+    public bool TrueHighResolution { get; init; }
+    public bool OperaDipir { get; init; }
+    public bool OperaSoftReset { get; init; }
+    public bool SwiHle { get; init; }
+
+    /// <summary>
+    /// Checks are delegated to the option registry, so a new property needs a matching registry
+    /// entry to be validated.
+    /// </summary>
+    public void Validate() => MachineOptionRegistry.Validate(this);
+}

@@ -1,0 +1,76 @@
+using System.Text.Json;
+using System.Text.Json.Serialization;
+
+namespace BraraTec.Cli;
+
+// Source-generated context: serializing a type not listed here through this context fails at
+// runtime instead of falling back to reflection, so each new result record needs its own
+// JsonSerializable entry. Collections returned at top level also need separate entries, which is
+// why IReadOnlyList forms of several records appear alongside the records themselves. These
+// options apply to every listed type: output is indented, property names become camelCase, and
+// enums are written as their names, so renaming an enum member or property changes the JSON that
+// scripts consuming this tool read. The partial class is completed by the generator, and
+// CliJsonContext.Default gives the typed metadata the serializer calls use.
+[JsonSourceGenerationOptions(WriteIndented = true, PropertyNamingPolicy = JsonKnownNamingPolicy.CamelCase, UseStringEnumConverter = true)]
+[JsonSerializable(typeof(CliErrorResult))]
+[JsonSerializable(typeof(CliRunResult))]
+[JsonSerializable(typeof(CliFiqResult))]
+[JsonSerializable(typeof(CliDspResult))]
+[JsonSerializable(typeof(CliCheckpointResult))]
+[JsonSerializable(typeof(IReadOnlyList<CliCheckpointResult>))]
+[JsonSerializable(typeof(CliCycleClassResult))]
+[JsonSerializable(typeof(IReadOnlyList<CliCycleClassResult>))]
+[JsonSerializable(typeof(CliTimerStatResult))]
+[JsonSerializable(typeof(IReadOnlyList<CliTimerStatResult>))]
+[JsonSerializable(typeof(CliInfoResult))]
+[JsonSerializable(typeof(CliGameDbResult))]
+[JsonSerializable(typeof(CliDiscTracksResult))]
+[JsonSerializable(typeof(CliDiscAudioResult))]
+[JsonSerializable(typeof(CliDiscPlaylistResult))]
+[JsonSerializable(typeof(CliDiscVerifyResult))]
+[JsonSerializable(typeof(CliDiscConvertResult))]
+[JsonSerializable(typeof(CliLibraryVerifyResult))]
+[JsonSerializable(typeof(CliDiscDatResult))]
+[JsonSerializable(typeof(CliDatTrackResult))]
+[JsonSerializable(typeof(CliSettingsValidationResult))]
+[JsonSerializable(typeof(CliSettingsMigrationResult))]
+[JsonSerializable(typeof(CliSettingsProfilesResult))]
+[JsonSerializable(typeof(IReadOnlyList<CliSettingsProfile>))]
+[JsonSerializable(typeof(CliMachineOptionsResult))]
+[JsonSerializable(typeof(IReadOnlyList<string>))]
+[JsonSerializable(typeof(CliBiosInfoResult))]
+[JsonSerializable(typeof(CliBiosProfileResult))]
+[JsonSerializable(typeof(CliBiosScanResult))]
+[JsonSerializable(typeof(CliBiosDiscoveryResult))]
+[JsonSerializable(typeof(CliBiosSelectionResult))]
+[JsonSerializable(typeof(CliDoctorResult))]
+[JsonSerializable(typeof(CliAudioResult))]
+[JsonSerializable(typeof(CliDiagnosticsBundleResult))]
+[JsonSerializable(typeof(CliAudioDevicesResult))]
+[JsonSerializable(typeof(CliBenchResult))]
+[JsonSerializable(typeof(CliNetplayResult))]
+[JsonSerializable(typeof(CliSelfTestResult))]
+[JsonSerializable(typeof(CliFsListResult))]
+[JsonSerializable(typeof(CliFsExtractResult))]
+[JsonSerializable(typeof(CliNvramPathResult))]
+[JsonSerializable(typeof(CliNvramListResult))]
+[JsonSerializable(typeof(CliNvramActionResult))]
+[JsonSerializable(typeof(CliCheatListResult))]
+[JsonSerializable(typeof(CliCheatActionResult))]
+[JsonSerializable(typeof(CliMovieInfoResult))]
+[JsonSerializable(typeof(CliMovieActionResult))]
+[JsonSerializable(typeof(CliFourDoStateResult))]
+[JsonSerializable(typeof(CliUpdateResult))]
+[JsonSerializable(typeof(CliFfmpegResult))]
+[JsonSerializable(typeof(CliCoverUpdateResult))]
+[JsonSerializable(typeof(CliCoverMatchResult))]
+[JsonSerializable(typeof(CliCoverMatchEntry))]
+[JsonSerializable(typeof(CliCoverDownloadResult))]
+[JsonSerializable(typeof(CliCoverDownloadFailure))]
+[JsonSerializable(typeof(CliCoverVerifyResult))]
+[JsonSerializable(typeof(CliCoverVerifyFailure))]
+[JsonSerializable(typeof(CliCoverCacheResult))]
+[JsonSerializable(typeof(CliMetadataLookupResult))]
+[JsonSerializable(typeof(CliMetadataRecord))]
+[JsonSerializable(typeof(CliMetadataMediaResult))]
+internal sealed partial class CliJsonContext : JsonSerializerContext;

@@ -1,0 +1,79 @@
+using System.Collections.Generic;
+using System.Text.Json;
+using System.Text.Json.Serialization;
+
+namespace BraraTec.Cli;
+
+// Source-generated serialization context: only the types listed here are covered, so each new
+// result type, and each list shape written at the top level, needs its own attribute or
+// serializing it through this context fails. The options set the shared output form for every
+// command: indented JSON, camelCase property names and enums written as their names rather than
+// numbers, so renaming an enum member changes the output that scripts read. IReadOnlyList<T> is
+// registered separately for the result lists that are written on their own; a list nested inside a
+// result type should be reached through that type. Being internal and sealed, the context is only
+// used inside the CLI assembly.
+[JsonSourceGenerationOptions(WriteIndented = true, PropertyNamingPolicy = JsonKnownNamingPolicy.CamelCase, UseStringEnumConverter = true)]
+[JsonSerializable(typeof(CliErrorResult))]
+[JsonSerializable(typeof(CliRunResult))]
+[JsonSerializable(typeof(CliFiqResult))]
+[JsonSerializable(typeof(CliDspResult))]
+[JsonSerializable(typeof(CliCheckpointResult))]
+[JsonSerializable(typeof(IReadOnlyList<CliCheckpointResult>))]
+[JsonSerializable(typeof(CliCycleClassResult))]
+[JsonSerializable(typeof(IReadOnlyList<CliCycleClassResult>))]
+[JsonSerializable(typeof(CliTimerStatResult))]
+[JsonSerializable(typeof(IReadOnlyList<CliTimerStatResult>))]
+[JsonSerializable(typeof(CliInfoResult))]
+[JsonSerializable(typeof(CliGameDbResult))]
+[JsonSerializable(typeof(CliDiscTracksResult))]
+[JsonSerializable(typeof(CliDiscAudioResult))]
+[JsonSerializable(typeof(CliDiscPlaylistResult))]
+[JsonSerializable(typeof(CliDiscVerifyResult))]
+[JsonSerializable(typeof(CliDiscConvertResult))]
+[JsonSerializable(typeof(CliLibraryVerifyResult))]
+[JsonSerializable(typeof(CliDiscDatResult))]
+[JsonSerializable(typeof(CliDatTrackResult))]
+[JsonSerializable(typeof(CliSettingsValidationResult))]
+[JsonSerializable(typeof(CliSettingsMigrationResult))]
+[JsonSerializable(typeof(CliSettingsProfilesResult))]
+[JsonSerializable(typeof(IReadOnlyList<CliSettingsProfile>))]
+[JsonSerializable(typeof(CliMachineOptionsResult))]
+[JsonSerializable(typeof(IReadOnlyList<string>))]
+[JsonSerializable(typeof(CliBiosInfoResult))]
+[JsonSerializable(typeof(CliBiosProfileResult))]
+[JsonSerializable(typeof(CliBiosScanResult))]
+[JsonSerializable(typeof(CliBiosDiscoveryResult))]
+[JsonSerializable(typeof(CliBiosSelectionResult))]
+[JsonSerializable(typeof(CliDoctorResult))]
+[JsonSerializable(typeof(CliAudioResult))]
+[JsonSerializable(typeof(CliDiagnosticsBundleResult))]
+[JsonSerializable(typeof(CliAudioDevicesResult))]
+[JsonSerializable(typeof(CliBenchResult))]
+[JsonSerializable(typeof(CliNetplayResult))]
+[JsonSerializable(typeof(CliSelfTestResult))]
+[JsonSerializable(typeof(CliFsListResult))]
+[JsonSerializable(typeof(CliFsExtractResult))]
+[JsonSerializable(typeof(CliNvramPathResult))]
+[JsonSerializable(typeof(CliNvramListResult))]
+[JsonSerializable(typeof(CliNvramActionResult))]
+[JsonSerializable(typeof(CliCheatListResult))]
+[JsonSerializable(typeof(CliCheatActionResult))]
+[JsonSerializable(typeof(CliMovieInfoResult))]
+[JsonSerializable(typeof(CliMovieActionResult))]
+[JsonSerializable(typeof(CliFourDoStateResult))]
+[JsonSerializable(typeof(CliUpdateResult))]
+[JsonSerializable(typeof(CliFfmpegResult))]
+[JsonSerializable(typeof(CliCoverUpdateResult))]
+[JsonSerializable(typeof(CliCoverMatchResult))]
+[JsonSerializable(typeof(CliCoverMatchEntry))]
+[JsonSerializable(typeof(CliCoverDownloadResult))]
+[JsonSerializable(typeof(CliCoverDownloadFailure))]
+[JsonSerializable(typeof(CliCoverVerifyResult))]
+[JsonSerializable(typeof(CliCoverVerifyFailure))]
+[JsonSerializable(typeof(CliCoverCacheResult))]
+[JsonSerializable(typeof(CliMetadataLookupResult))]
+[JsonSerializable(typeof(CliMetadataRecord))]
+[JsonSerializable(typeof(CliMetadataMediaResult))]
+internal sealed partial class CliJsonContext : JsonSerializerContext
+{
+}
