@@ -16,12 +16,12 @@ public sealed record EmulatorTuning
     /// <summary>Diagnostic ARM core clock in Hz. Production profiles keep the PDF's 12.5 MHz.</summary>
     public int ArmClock { get; init; } = 12_500_000;
 
-    public VideoRegion Region { get; init; } = VideoRegion.Auto;
+    public VideoRegion Region { get; init; } = VideoRegion.Ntsc;
     /// <summary>Deliberately disabled in every profile; state carries and validates the detection mask.</summary>
-    public ArmTimingMode ArmTiming { get; init; } = ArmTimingMode.DetectionOnly;
-    public ClioTimerMode ClioTimers { get; init; } = ClioTimerMode.IntegerHardwareTick;
-    public CelTimingMode CelTiming { get; init; } = CelTimingMode.ProductionRate;
-    public CdromTimingMode CdromTiming { get; init; } = CdromTimingMode.HardwareByteRate;
+    public ArmTimingMode ArmTiming { get; init; } = ArmTimingMode.FreeDoCompatible;
+    public ClioTimerMode ClioTimers { get; init; } = ClioTimerMode.FreeDoCompatible;
+    public CelTimingMode CelTiming { get; init; } = CelTimingMode.FreeDoCompatible;
+    public CdromTimingMode CdromTiming { get; init; } = CdromTimingMode.FreeDoCompatible;
     public CdSpeed CdSpeed { get; init; } = CdSpeed.X2;
     public MemoryConfiguration MemoryConfiguration { get; init; } = MemoryConfiguration.Dram2MbVram1Mb;
     /// <summary>

@@ -69,7 +69,7 @@ public sealed class InstanceLock : IDisposable
                 // this holder's body apart from any later one.
                 owner = string.Create(
                     CultureInfo.InvariantCulture,
-                    $"{Environment.ProcessId}|{DateTimeOffset.UtcNow:O}|{EmulatorVersion.Informational}");
+                    $"{Environment.ProcessId}|{DateTimeOffset.UtcNow:O}|{BraraTecVersion.Version}");
                 byte[] bytes = Encoding.UTF8.GetBytes(owner);
                 stream.Write(bytes);
                 // Flush to disk so a competing process reading the body sees the current owner

@@ -1,4 +1,4 @@
-namespace BraraTec.Core.Cdrom;
+namespace BraraTec.Core;
 
 /// <summary>
 /// One CD-ROM track.

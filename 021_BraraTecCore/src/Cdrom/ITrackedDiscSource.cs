@@ -1,4 +1,4 @@
-namespace BraraTec.Core.Cdrom;
+namespace BraraTec.Core;
 
 /// <summary>
 /// The multi-track capability, separated from <see cref="IDiscSource"/> so that every

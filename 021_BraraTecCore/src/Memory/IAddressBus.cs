@@ -1,4 +1,4 @@
-namespace BraraTec.Core.Memory;
+namespace BraraTec.Core;
 
 /// <summary>Unified ARM32 virtual address space, before DRAM/VRAM/SRAM/ROM/MMIO routing.</summary>
 public interface IAddressBus

@@ -1,4 +1,4 @@
-namespace BraraTec.Core.Memory;
+namespace BraraTec.Core;
 
 public interface IAudioSink
 {

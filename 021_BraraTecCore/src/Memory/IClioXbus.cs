@@ -1,4 +1,4 @@
-namespace BraraTec.Core.Memory;
+namespace BraraTec.Core;
 
 /// <summary>
 /// CLIO XBUS transaction surface. Writes latch the selected peripheral command; reads return

@@ -1,6 +1,4 @@
-using BraraTec.Core.Video;
-
-namespace BraraTec.Core.Memory;
+namespace BraraTec.Core;
 
 public interface IFrameSink
 {

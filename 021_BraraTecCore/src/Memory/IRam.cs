@@ -1,6 +1,4 @@
-using BraraTec.Core.Cpu;
-
-namespace BraraTec.Core.Memory;
+namespace BraraTec.Core;
 
 public interface IRam
 {

@@ -1,4 +1,4 @@
-namespace BraraTec.Core.Xbus;
+namespace BraraTec.Core;
 
 public interface IXbusDevice
 {
