@@ -1,14 +1,5 @@
 namespace BraraTec.Input;
 
-public enum InputScriptPointerKind
-{
-    None,
-    Mouse,
-    Lightgun,
-    ArcadeLightgun,
-    Trackball
-}
-
 /// <summary>
 /// Only the field matching Kind carries data; the factories leave every other field at default.
 /// </summary>

@@ -86,7 +86,7 @@ public sealed partial class BraraTecMachine
         Xbus = new()
         {
             Interrupts = Clio,
-            OperaSemantics = Tuning.ClioTimers == ClioTimerMode.Opera21,
+            OperaSemantics = Tuning.ClioTimers == ClioTimerMode.OperaScheduler,
             MediaAccess = Tuning.OperaDipir ? Clio.XbusMediaAccess : null
         };
         Xbus.FiqTrace = source => Clio.TraceXbusFiq(Xbus.SelectedDevice, Xbus.GetPoll(), source);
@@ -320,7 +320,8 @@ public sealed partial class BraraTecMachine
         AudioSink?.Reset();
         // The selected fix mode and the detected BIOS survive a reset.
         var selectedFix = Compatibility.FixMode;
-        var anvil = Compatibility.IsAnvil;
+        // The first step after start-up turns 30 into 1, so any non-zero value is re-armed.
+        var anvil = Compatibility.IsAnvil == 0 ? 0 : AnvilBios;
         Compatibility.Reset();
         Compatibility.FixMode = selectedFix;
         Compatibility.IsAnvil = anvil;
@@ -392,7 +393,6 @@ public sealed partial class BraraTecMachine
     }
     public void LoadState(ReadOnlyMemory<byte> data, string? expectedDiscHash = null)
     {
-        StateSectionReader section = default!;
         var r = new StateReader(data);
         _stateWarnings.Clear(); _stateNotes.Clear();
         // A loaded machine has no in-progress FIQ.
@@ -458,7 +458,7 @@ public sealed partial class BraraTecMachine
         FixMode savedFix = Compatibility.FixMode;
         MemoryConfiguration savedMemory = Memory.Layout.Configuration;
         var seen = new HashSet<uint>();
-        while (r.TryReadSection(ref section))
+        while (r.TryReadSection(out var section))
         {
             seen.Add(section.Id);
             if (declaredSections is not null)
@@ -526,7 +526,7 @@ public sealed partial class BraraTecMachine
                     _presentedFrame = _frame;
                     break;
                 default:
-                    if (UnknownSectionPolicy == StateUnknownSectionPolicy.Fail) throw new InvalidStateException($"Unknown state section 0x{section.Id:X8}.");
+                    if (UnknownSectionPolicy == StateUnknownSectionPolicy.Reject) throw new InvalidStateException($"Unknown state section 0x{section.Id:X8}.");
                     _stateWarnings.Add($"Ignored unknown state section {section.Id}.");
                     break;
             }
@@ -541,8 +541,7 @@ public sealed partial class BraraTecMachine
             // The copy carries the fix mode as it was before the load and the memory layout as it
             // is now, so the comparison reports real option differences and not ones this load has
             // just set.
-            var effectiveSaved = Tuning with { };
-            effectiveSaved.FixMode = savedFix; effectiveSaved.MemoryConfiguration = Memory.Layout.Configuration;
+            var effectiveSaved = Tuning with { FixMode = savedFix, MemoryConfiguration = Memory.Layout.Configuration };
             // Region, memory and clock are handled above or exempt from matching.
             foreach (var mismatch in MachineOptionRegistry.Compare(effectiveSaved, savedOptions))
                 if (!string.Equals(mismatch.Key, "region", StringComparison.Ordinal)
@@ -592,9 +591,9 @@ public sealed partial class BraraTecMachine
         int startFieldIndex = Quartz.VdlFieldIndex;
         // Safety limit: the frame ends after two frame budgets even if no field completes.
         int maxCycles = frameCycles * 2;
-        bool accurateCel = Tuning.CelTiming == CelTimingMode.Accurate;
+        bool accurateCel = Tuning.CelTiming == CelTimingMode.OperaBusy;
         // The JIT runs unless an instruction observer or accurate cel timing needs the interpreter.
-        bool jitLoop = Tuning.CpuBackend == CpuBackendKind.Native && instructionObserver is null && !accurateCel;
+        bool jitLoop = Tuning.CpuBackend == CpuBackendKind.Jit && instructionObserver is null && !accurateCel;
         uint celCycles = 0;
         while (Quartz.VdlFieldIndex == startFieldIndex && executed < maxCycles)
         {
@@ -603,10 +602,9 @@ public sealed partial class BraraTecMachine
                 Madam.TickCel(celCycles);
                 celCycles = 0;
             }
-            else if (Madam.Fsm == CelFsmState.RequestWait)
+            else if (Madam.Fsm == CelFsmState.InProcess)
             {
                 Madam.HandleCel();
-                Madam.Fsm = CelFsmState.Running;
                 // Without accurate timing a pending cel request runs all at once, and the loop
                 // goes round again without running the CPU.
                 continue;
@@ -638,7 +636,7 @@ public sealed partial class BraraTecMachine
     /// </summary>
     public void RenderFrameMultitask()
     {
-        for (int line = 0; line < RegionProfile.Height; line++) Vdlp.DoLine(line, _frame);
+        for (int line = 0; line < RegionProfile.StartScanline + RegionProfile.Height; line++) Vdlp.DoLine(line, _frame);
     }
 
     private static AudioSample MixCdAudio(AudioSample dsp, AudioSample cd, double volume)

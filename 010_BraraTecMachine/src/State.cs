@@ -78,7 +78,7 @@ internal sealed class MachineOptionsSection : IStateSection
             ? section.Version
             : Version;
         var timing = (ArmTimingMode)reader.ReadUInt32();
-        if (timing != ArmTimingMode.FixedLatency && timing != ArmTimingMode.FullPipeline)
+        if (timing != ArmTimingMode.FreeDoCompatible && timing != ArmTimingMode.Arm60Datasheet)
         {
             throw new InvalidStateException(
                 $"Unknown ARM timing mode {(uint)timing} in the save state.");
@@ -92,7 +92,7 @@ internal sealed class MachineOptionsSection : IStateSection
         }
 
         var timers = (ClioTimerMode)reader.ReadUInt32();
-        if (timers != ClioTimerMode.DosEmulation && timers != ClioTimerMode.AbsoluteTime)
+        if (timers != ClioTimerMode.FreeDoCompatible && timers != ClioTimerMode.OperaScheduler)
         {
             throw new InvalidStateException(
                 $"Unknown CLIO timer mode {(uint)timers} in the save state.");
@@ -104,7 +104,7 @@ internal sealed class MachineOptionsSection : IStateSection
         }
 
         var celTiming = (CelTimingMode)reader.ReadUInt32();
-        if (celTiming != CelTimingMode.FixedTime && celTiming != CelTimingMode.Cycles)
+        if (celTiming != CelTimingMode.FreeDoCompatible && celTiming != CelTimingMode.OperaBusy)
         {
             throw new InvalidStateException(
                 $"Unknown CEL timing mode {(uint)celTiming} in the save state.");
@@ -121,7 +121,7 @@ internal sealed class MachineOptionsSection : IStateSection
         }
 
         var cdromTiming = (CdromTimingMode)reader.ReadUInt32();
-        if (cdromTiming != CdromTimingMode.FixedTime && cdromTiming != CdromTimingMode.Accurate)
+        if (cdromTiming != CdromTimingMode.FreeDoCompatible && cdromTiming != CdromTimingMode.OperaCycleBased)
         {
             throw new InvalidStateException(
                 $"Unknown CD-ROM timing mode {(uint)cdromTiming} in the save state.");
@@ -140,8 +140,8 @@ internal sealed class MachineOptionsSection : IStateSection
 
         var cdSpeed = (CdSpeed)reader.ReadUInt32();
         if (cdSpeed is not (
-            CdSpeed.Default or CdSpeed.Single or CdSpeed.Double or CdSpeed.Quad
-            or CdSpeed.Octal or CdSpeed.Sixteen or CdSpeed.TwentyFour or CdSpeed.ThirtyTwo))
+            CdSpeed.Unbounded or CdSpeed.X1 or CdSpeed.X2 or CdSpeed.X4
+            or CdSpeed.X8 or CdSpeed.X16 or CdSpeed.X24 or CdSpeed.X32))
         {
             throw new InvalidStateException(
                 $"Unknown CD-ROM speed {(uint)cdSpeed} in the save state.");
@@ -160,7 +160,7 @@ internal sealed class MachineOptionsSection : IStateSection
         }
 
         var region = (VideoRegion)reader.ReadUInt32();
-        if (region != VideoRegion.NtscM && region != VideoRegion.Pal && region != VideoRegion.Secam)
+        if (region != VideoRegion.Ntsc && region != VideoRegion.Pal1 && region != VideoRegion.Pal2)
         {
             throw new InvalidStateException(
                 $"Unknown video region {(uint)region} in the save state.");
@@ -367,7 +367,7 @@ public sealed class Quartz : IStateSection
     /// Opera's 25 MHz software timer: the raw count in slotted mode, the
     /// integer part of the 16.16 accumulator in absolute mode.
     /// </summary>
-    public uint TimerAccumulator => _timerMode == ClioTimerMode.AbsoluteTime
+    public uint TimerAccumulator => _timerMode == ClioTimerMode.OperaScheduler
         ? unchecked((uint)(_timerAccumulator1616 >> 16))
         : _tCount;
     public ClioTimerMode TimerMode => _timerMode;
@@ -414,7 +414,7 @@ public sealed class Quartz : IStateSection
         /* Maintain this prescaled product, rather than a modulo-remainder,
          * so the line ratio remains regionally exact. */
         _vdlAccumulator += (ulong)cycles * (uint)_region.FieldLines * (uint)_region.FieldRateNumerator;
-        if (_timerMode == ClioTimerMode.AbsoluteTime)
+        if (_timerMode == ClioTimerMode.OperaScheduler)
         {
             unchecked { _timerAccumulator1616 += (ulong)cycles << 16; }
         }
@@ -447,7 +447,7 @@ public sealed class Quartz : IStateSection
     /// <summary>Signals a Quartz tick and reports its 16-slot index.</summary>
     public bool QueueTimer(out int timer)
     {
-        if (_timerMode == ClioTimerMode.AbsoluteTime) return QueueOperaTimer(out timer);
+        if (_timerMode == ClioTimerMode.OperaScheduler) return QueueOperaTimer(out timer);
 
         timer = 0;
         // One timer tick equals 1 << 24 units of _tCount.

@@ -22,7 +22,7 @@ internal sealed class CelEngine
   /// Indexed by the low three bits of Pre0. Index 7 is treated as no valid depth, and that CEL is
   /// neither drawn nor given a PLUT.
   /// </summary>
-  private static readonly int[] BppTable =
+  internal static readonly int[] BppTable =
     [ 1, 1, 2, 4, 6, 8, 16, 1 ];
 
   private readonly Madam _madam;

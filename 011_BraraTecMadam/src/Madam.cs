@@ -111,7 +111,7 @@ public sealed class Madam : IMadamBus, IStateSection
         get => _celTiming;
         set
         {
-            if (value != CelTimingMode.Immediate && value != CelTimingMode.CycleApproximate)
+            if (value != CelTimingMode.FreeDoCompatible && value != CelTimingMode.OperaBusy)
             {
                 throw new ArgumentOutOfRangeException(nameof(value), value, "Unknown CEL timing mode.");
             }
@@ -322,7 +322,7 @@ public sealed class Madam : IMadamBus, IStateSection
                 {
                     _fsm = CelFsmState.InProcess;
                 }
-                if (_celTiming == CelTimingMode.CycleApproximate)
+                if (_celTiming == CelTimingMode.OperaBusy)
                 {
                     _celDrawPending = true;
                 }
@@ -430,14 +430,14 @@ public sealed class Madam : IMadamBus, IStateSection
         _cel.TraceWriter = CelTraceWriter;
         // Work is counted only in cycle-approximate mode, where StartCelBusy turns it into busy
         // time.
-        _cel.TrackWork = _celTiming == CelTimingMode.CycleApproximate;
+        _cel.TrackWork = _celTiming == CelTimingMode.OperaBusy;
         int pixels = _cel.HandleCel();
         // The counters are copied from the engine, which holds running totals, so they accumulate
         // across passes and are not per-pass values.
         _celPixelsDrawn = _cel.PixelsDrawn;
         _celTexelsWalked = _cel.TexelsWalked;
         _celCelsProcessed = _cel.CelsProcessed;
-        if (_celTiming == CelTimingMode.Immediate)
+        if (_celTiming == CelTimingMode.FreeDoCompatible)
         {
             _fsm = CelFsmState.Idle;
             _celDrawPending = false;
@@ -459,7 +459,7 @@ public sealed class Madam : IMadamBus, IStateSection
     {
         // Returns true only on the tick that decoded the deferred list, so the caller can tell
         // that drawing happened.
-        if (_celTiming != CelTimingMode.CycleApproximate || _fsm != CelFsmState.InProcess)
+        if (_celTiming != CelTimingMode.OperaBusy || _fsm != CelFsmState.InProcess)
         {
             return false;
         }

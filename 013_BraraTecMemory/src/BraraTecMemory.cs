@@ -45,10 +45,10 @@ public sealed class BraraTecMemory : IAddressBus, IRam, IPcAdjustSource, IRomSel
     public IRam Ram => this;
     public ReadOnlySpan<uint> Words => _ram;
     public IAddressBus Bus => this;
-    public required IMadamBus Madam { get; set; }
-    public required IClioBus Clio { get; set; }
-    public required ISportBus Sport { get; set; }
-    public required IDiagPort DiagPort { get; set; }
+    public IMadamBus? Madam { get; set; }
+    public IClioBus? Clio { get; set; }
+    public ISportBus? Sport { get; set; }
+    public IDiagPort? DiagPort { get; set; }
     // Fires before a notifying RAM store, with its offset, value and width.
     public Action<uint, uint, int>? RamWriteObserver { get; set; }
 

@@ -54,7 +54,7 @@ public sealed class CdromDevice : IXbusDevice, IStateSection
     private MeiError _meiStatus;
     private int _currentSector;
     private int _totalSectorCount;
-    private CdSpeed _configuredSpeed = CdSpeed.TwoX;
+    private CdSpeed _configuredSpeed = CdSpeed.X2;
     private byte _driveSpeedByte = MeiDoubleSpeed;
     private CdromTimingMode _timingMode;
     private int _armClock = 12_500_000;
@@ -95,7 +95,7 @@ public sealed class CdromDevice : IXbusDevice, IStateSection
         get => _timingMode;
         set
         {
-            if (value is not (CdromTimingMode.ImmediateTransfer or CdromTimingMode.RealisticTiming))
+            if (value is not (CdromTimingMode.FreeDoCompatible or CdromTimingMode.OperaCycleBased))
                 throw new ArgumentOutOfRangeException(nameof(value), value, "Unknown CD-ROM timing mode.");
 
             _timingMode = value;
@@ -107,7 +107,7 @@ public sealed class CdromDevice : IXbusDevice, IStateSection
         get => _configuredSpeed;
         set
         {
-            if (value is not (CdSpeed.Auto or CdSpeed.Single or CdSpeed.TwoX or CdSpeed.FourX or CdSpeed.EightX or CdSpeed.SixteenX or CdSpeed.TwentyFourX or CdSpeed.ThirtyTwoX))
+            if (value is not (CdSpeed.Unbounded or CdSpeed.X1 or CdSpeed.X2 or CdSpeed.X4 or CdSpeed.X8 or CdSpeed.X16 or CdSpeed.X24 or CdSpeed.X32))
                 throw new ArgumentOutOfRangeException(nameof(value), value, "Unknown CD-ROM speed.");
 
             _configuredSpeed = value;
@@ -209,7 +209,7 @@ public sealed class CdromDevice : IXbusDevice, IStateSection
         }
     }
 
-    private bool UseOperaPollSemantics => _timingMode == CdromTimingMode.RealisticTiming;
+    private bool UseOperaPollSemantics => _timingMode == CdromTimingMode.OperaCycleBased;
 
     /// <summary>
     /// The overhead is in tenths of microseconds, so 1670 is 167 µs; unlisted speeds such as 24x
@@ -376,7 +376,7 @@ public sealed class CdromDevice : IXbusDevice, IStateSection
             _audioPlaying = false;
         // Tick only polls for the next sector when the buffer is drained and no data pulse is
         // outstanding, so an unread sector is never overwritten.
-        if (_timingMode == CdromTimingMode.RealisticTiming && _dataLength == 0 && _requested > 0 && (_poll & PollData) == 0)
+        if (_timingMode == CdromTimingMode.OperaCycleBased && _dataLength == 0 && _requested > 0 && (_poll & PollData) == 0)
             TryLoadSector();
     }
 
@@ -796,10 +796,6 @@ public sealed class CdromDevice : IXbusDevice, IStateSection
             LocalReset();
     }
 
-    public void SaveState(IStateWriter writer) => Save(writer);
-
-    public void LoadState(IStateReader reader) => Load(reader);
-
     private void ExecuteCommand()
     {
         _statusLength = 0;
@@ -1209,7 +1205,7 @@ public sealed class CdromDevice : IXbusDevice, IStateSection
         // Any sector still buffered from an earlier read is discarded so the guest cannot drain
         // stale data for the new address.
         AbortReadAhead();
-        if (_timingMode == CdromTimingMode.RealisticTiming)
+        if (_timingMode == CdromTimingMode.OperaCycleBased)
         {
             _poll &= unchecked((byte)~PollData);
             _poll &= unchecked((byte)~PollStatus);
@@ -1635,7 +1631,7 @@ public sealed class CdromDevice : IXbusDevice, IStateSection
         }
         // In realistic mode a sector becomes available only once the emulator clock reaches the
         // scheduled cycle; until then the data bit stays clear and Tick retries.
-        if (_timingMode == CdromTimingMode.RealisticTiming && _cycles < _nextReadyCycle)
+        if (_timingMode == CdromTimingMode.OperaCycleBased && _cycles < _nextReadyCycle)
         {
             _poll &= unchecked((byte)~PollData);
             return;
@@ -1651,7 +1647,7 @@ public sealed class CdromDevice : IXbusDevice, IStateSection
         // sees status and data become ready together.
         PublishReadStatusIfReady();
 
-        if (_timingMode == CdromTimingMode.RealisticTiming)
+        if (_timingMode == CdromTimingMode.OperaCycleBased)
         {
             ScheduleNextDataSector();
             if (FiqPending)

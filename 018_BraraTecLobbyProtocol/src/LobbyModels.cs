@@ -10,8 +10,8 @@ public sealed record CreateRoomRequest
     /// These defaults send this emulator's id and protocol version on every request unless a caller
     /// overrides them.
     /// </summary>
-    public string Emulator { get; init; } = LobbyProtocol.EmulatorId;
-    public int ProtocolVersion { get; init; } = BraraTecNetwork.ProtocolVersion;
+    public string Emulator { get; init; } = LobbyProtocol.Emulator5Do;
+    public int ProtocolVersion { get; init; } = LobbyProtocol.Version;
     public string ContentId { get; init; } = string.Empty;
     public string? ContentHash { get; init; }
     public string? DisplayName { get; init; }
@@ -23,8 +23,8 @@ public sealed record CreateRoomRequest
 
 public sealed record JoinRoomRequest
 {
-    public string Emulator { get; init; } = LobbyProtocol.EmulatorId;
-    public int ProtocolVersion { get; init; } = BraraTecNetwork.ProtocolVersion;
+    public string Emulator { get; init; } = LobbyProtocol.Emulator5Do;
+    public int ProtocolVersion { get; init; } = LobbyProtocol.Version;
     public string ContentId { get; init; } = string.Empty;
     public string? ContentHash { get; init; }
     public string? DisplayName { get; init; }

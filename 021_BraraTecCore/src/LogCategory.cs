@@ -20,8 +20,24 @@ public enum LogCategory
     Host = 1 << 13,
     State = 1 << 14,
     Diagnostics = 1 << 15,
+    Renderer = 1 << 16,
+    Fs = 1 << 17,
+    Frontend = 1 << 18,
+    Save = 1 << 19,
+    Process = 1 << 20,
+    ConfigurationStorage = 1 << 21,
+    LifecycleNoScreenshot = 1 << 22,
+    Ui = 1 << 23,
+    System = 1 << 24,
+    HostPresentation = 1 << 25,
+    Emulation = 1 << 26,
+    Donations = 1 << 27,
+    Session = 1 << 28,
+    Perf = 1 << 29,
+    HostEmulation = 1 << 30,
+    EmulatorCore = 1 << 31,
     /// <summary>
-    /// All covers bits 0 to 15. A new category above bit 15 must also widen this mask.
+    /// All covers bits 0 to 31, every bit of the enum's int.
     /// </summary>
-    All = (1 << 16) - 1,
+    All = ~0,
 }

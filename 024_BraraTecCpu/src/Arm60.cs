@@ -48,7 +48,7 @@ public sealed class Arm60 : ICpuBackend, IStateSection
         _tuning = tuning ?? EmulatorTuning.Default;
         _tuning.Validate();
         // NCycle is 2 in BraraTec timing and 4 otherwise. It feeds every memory and refill cost.
-        _nCycle = _tuning.ArmTiming == ArmTimingMode.BraraTec ? 2 : 4;
+        _nCycle = _tuning.ArmTiming == ArmTimingMode.Arm60Datasheet ? 2 : 4;
         _compatibility = compatibility ?? new CompatibilityState { FixMode = _tuning.FixMode };
         SwiHleEnabled = _tuning.SwiHle;
         Reset();
@@ -1001,7 +1001,7 @@ public sealed class Arm60 : ICpuBackend, IStateSection
         // The interpreter is used when dynamic code is unavailable, another backend is selected,
         // per-class telemetry needs the decoded instruction, a pending compatibility step must be
         // applied in Step, or any earlier compile threw.
-        if (!RuntimeFeature.IsDynamicCodeSupported || _tuning.CpuBackend != CpuBackendKind.JitBlock
+        if (!RuntimeFeature.IsDynamicCodeSupported || _tuning.CpuBackend != CpuBackendKind.Jit
             || CycleClassTelemetryEnabled || _compatibility.BiosAnvil || _jitCompileFailed)
             return Step();
 

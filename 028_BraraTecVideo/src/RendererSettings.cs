@@ -28,13 +28,13 @@ public sealed record RendererSettings {
     public float Bloom { get; init; } = 0.35f;
     public float BloomThreshold { get; init; } = 0.60f;
     public float FsrSharpness { get; init; } = 0.80f;
-    public OutputResolution OutputResolution { get; init; } = OutputResolution.Auto;
+    public OutputResolution OutputResolution { get; init; } = OutputResolution.Window;
     /// <summary>
     /// Packed as 0xAARRGGBB; VoidAreaColorRgb reads only the low three bytes, so the top byte never
     /// reaches the RGB tuple, e.g. 0x10 becomes 16/255, about 0.063.
     /// </summary>
     public uint VoidAreaColor { get; init; } = DefaultVoidAreaColor;
-    public VoidPattern VoidPattern { get; init; } = VoidPattern.Black;
+    public VoidPattern VoidPattern { get; init; } = VoidPattern.Solid;
 
     /// <summary>
     /// Rejects values the renderer would misuse; the object is not changed. Both init-only

@@ -301,7 +301,7 @@ public sealed class Clio : IClioBus, IInterruptSink, IClioFifo, IDspHost, IState
         // In Cycle mode, counters and reload values read back as 16 bits, matching what
         // StoreTimerRegister keeps.
         if (address is >= 0x100 and <= 0x17c && (address & 3) == 0 &&
-            _tuning.ClioTimers == ClioTimerMode.Cycle)
+            _tuning.ClioTimers == ClioTimerMode.OperaScheduler)
             return _registers[address] & 0xffffu;
         return _registers[address];
     }
@@ -473,7 +473,7 @@ public sealed class Clio : IClioBus, IInterruptSink, IClioFifo, IDspHost, IState
                     $"{TimerTracePrefix()} event=slack write={value:x8} value={_registers[address]:x}");
                 return false;
             case 0x120:
-                if (_tuning.ClioTimers == ClioTimerMode.Cycle)
+                if (_tuning.ClioTimers == ClioTimerMode.OperaScheduler)
                 {
                     StoreTimerRegister(address, value);
                     return false;
@@ -488,7 +488,7 @@ public sealed class Clio : IClioBus, IInterruptSink, IClioFifo, IDspHost, IState
 
         if (address is >= 0x100 and <= 0x17c && (address & 3) == 0)
         {
-            if (_tuning.ClioTimers == ClioTimerMode.Cycle)
+            if (_tuning.ClioTimers == ClioTimerMode.OperaScheduler)
                 StoreTimerRegister(address, value);
             else
             {

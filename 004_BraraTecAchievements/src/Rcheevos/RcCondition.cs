@@ -103,7 +103,7 @@ internal sealed class RcCondition
                     condition.Type = RcConditionType.Measured;
                     break;
                 default:
-                    throw new RcParseException(RcError.InvalidConditionType, message: null);
+                    throw new RcParseException(RcError.InvalidConditionType, detail: null);
             }
 
             cursor.Skip(2);
@@ -123,7 +123,7 @@ internal sealed class RcCondition
             if (!isModifier && condition.Type != RcConditionType.Measured &&
                 !parse.IgnoreNonParseErrors)
             {
-                throw new RcParseException(RcError.InvalidOperator, message: null);
+                throw new RcParseException(RcError.InvalidOperator, detail: null);
             }
 
             condition.Operand2 = RcOperand.Const(1);
@@ -147,7 +147,7 @@ internal sealed class RcCondition
                     default:
                         if (!parse.IgnoreNonParseErrors)
                         {
-                            throw new RcParseException(RcError.InvalidOperator, message: null);
+                            throw new RcParseException(RcError.InvalidOperator, detail: null);
                         }
 
                         break;
@@ -171,7 +171,7 @@ internal sealed class RcCondition
                 if (!RcText.TryParseUInt32(cursor, 10, out uint hits, out int consumed) ||
                     cursor.Text.Length <= consumed || cursor.Text[consumed] != ')')
                 {
-                    throw new RcParseException(RcError.InvalidRequiredHits, message: null);
+                    throw new RcParseException(RcError.InvalidRequiredHits, detail: null);
                 }
 
                 // A condition whose operator was dropped never keeps a hit target, and it does not
@@ -193,7 +193,7 @@ internal sealed class RcCondition
                 if (!RcText.TryParseUInt32(cursor, 10, out uint hits, out int consumed) ||
                     cursor.Text.Length <= consumed || cursor.Text[consumed] != '.')
                 {
-                    throw new RcParseException(RcError.InvalidRequiredHits, message: null);
+                    throw new RcParseException(RcError.InvalidRequiredHits, detail: null);
                 }
 
                 condition.RequiredHits = (condition.Oper == RcOperator.None) ? 0 : hits;
@@ -425,7 +425,7 @@ internal sealed class RcCondition
                     return RcOperator.Ne;
                 }
 
-                throw new RcParseException(RcError.InvalidOperator, message: null);
+                throw new RcParseException(RcError.InvalidOperator, detail: null);
             case '<':
                 if (cursor.CharAt(1) == '=')
                 {
@@ -473,7 +473,7 @@ internal sealed class RcCondition
             case '_': // alt
                 return RcOperator.None;
             default:
-                throw new RcParseException(RcError.InvalidOperator, message: null);
+                throw new RcParseException(RcError.InvalidOperator, detail: null);
         }
     }
 }

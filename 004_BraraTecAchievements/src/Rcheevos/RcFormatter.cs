@@ -15,9 +15,9 @@ internal static class RcFormatter
         // Only FLOAT1 to FLOAT6 and FIXED1 to FIXED3 map to numbered formats; any other suffix
         // falls through to the lookup table below.
         if (format.StartsWith("FLOAT", StringComparison.Ordinal) && format.Length == 6 && format[5] is >= '1' and <= '6')
-            return (RcFormat)(RcFormat.Float1 + (format[5] - '1'));
+            return (RcFormat)((int)RcFormat.Float1 + (format[5] - '1'));
         if (format.StartsWith("FIXED", StringComparison.Ordinal) && format.Length == 6 && format[5] is >= '1' and <= '3')
-            return (RcFormat)(RcFormat.Fixed1 + (format[5] - '1'));
+            return (RcFormat)((int)RcFormat.Fixed1 + (format[5] - '1'));
 
         // Unknown names fall back to Value and never throw.
         return format switch
@@ -108,8 +108,8 @@ internal static class RcFormatter
                 return temp.U32.ToString(CultureInfo.InvariantCulture);
             default:
                 RcTypedValue.Convert(ref temp, RcValueType.Signed);
-                var value = temp.I32.ToString(CultureInfo.InvariantCulture);
-                return InsertCommas(value);
+                var text = temp.I32.ToString(CultureInfo.InvariantCulture);
+                return InsertCommas(text);
         }
     }
 

@@ -1,5 +1,4 @@
 using System.Diagnostics.CodeAnalysis;
-using static BraraTec.Achievements.Rcheevos.RcConstants;
 using static BraraTec.Achievements.Rcheevos.RcTrigger;
 
 namespace BraraTec.Achievements.Rcheevos

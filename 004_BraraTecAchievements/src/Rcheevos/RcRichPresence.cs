@@ -524,7 +524,7 @@ internal sealed class RcRichPresence
 				{
 					"Number" => RcFormat.Value,
 					"Score" => RcFormat.Score,
-					"Centiseconds" => RcFormat.SecondsAsCentiseconds,
+					"Centiseconds" => RcFormat.Centisecs,
 					"Seconds" => RcFormat.Seconds,
 					"Minutes" => RcFormat.Minutes,
 					"SecondsAsMinutes" => RcFormat.SecondsAsMinutes,
@@ -539,7 +539,7 @@ internal sealed class RcRichPresence
 					"Fixed1" => RcFormat.Fixed1,
 					"Fixed2" => RcFormat.Fixed2,
 					"Fixed3" => RcFormat.Fixed3,
-					"Unsigned" => RcFormat.Unsigned,
+					"Unsigned" => RcFormat.UnsignedValue,
 					"Unformatted" => RcFormat.Unformatted,
 					_ => (RcFormat?)null,
 				};

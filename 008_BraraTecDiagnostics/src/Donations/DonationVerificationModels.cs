@@ -32,3 +32,12 @@ public sealed class DonationVerificationResponse
     [JsonPropertyName("lastDonationAtUtc")]
     public DateTime? LastDonationAtUtc { get; set; }
 }
+
+[JsonSourceGenerationOptions(
+    PropertyNameCaseInsensitive = true,
+    PropertyNamingPolicy = JsonKnownNamingPolicy.CamelCase)]
+[JsonSerializable(typeof(DonationVerificationRequest))]
+[JsonSerializable(typeof(DonationVerificationResponse))]
+internal sealed partial class DonationVerificationJsonContext : JsonSerializerContext
+{
+}

@@ -259,7 +259,7 @@ public partial class MainWindow
             var result = await DonationVerificationClient.VerifyAsync(email).ConfigureAwait(true);
             switch (result.Status)
             {
-                case DonationVerificationStatus.Verified:
+                case DonationVerificationStatus.Donated:
                     _settings.HasDonated = true;
                     _settings.DonationLastCheckedUtc = DateTime.UtcNow;
                     AppSettingsStore.Save(_settings);
@@ -271,7 +271,7 @@ public partial class MainWindow
                         StatusText.Text = "Thank you for supporting 5DO!";
                     }
                     break;
-                case DonationVerificationStatus.NotFound:
+                case DonationVerificationStatus.NotDonated:
                     _settings.HasDonated = false;
                     _settings.DonationLastCheckedUtc = DateTime.UtcNow;
                     AppSettingsStore.Save(_settings);
