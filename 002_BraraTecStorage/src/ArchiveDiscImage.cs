@@ -166,11 +166,11 @@ public static partial class ArchiveDiscImage
             {
                 // Tracks with no frames or no file are dropped and do not advance discSectorCount.
                 if (track.Frames <= 0 || string.IsNullOrEmpty(track.FileName)) continue;
-                int sectorSize = track.TrackType == CdRomTrackType.Audio ? 2352 : track.DataSize;
+                int sectorSize = track.TrackType == (int)CdRom.TRACK_TYPE.AUDIO ? 2352 : track.DataSize;
                 if (sectorSize <= 0) continue;
                 int payloadOffset = CueDiscImage.GetPayloadOffset(track);
                 var sourceTrack = new DiscTrack(track.Number,
-                    track.TrackType == CdRomTrackType.Audio ? DiscTrackKind.Audio : DiscTrackKind.Data,
+                    track.TrackType == (int)CdRom.TRACK_TYPE.AUDIO ? DiscTrackKind.Audio : DiscTrackKind.Data,
                     discSectorCount, track.Frames, sectorSize, payloadOffset);
                 disc.Add((sourceTrack, track));
                 discSectorCount += track.Frames;

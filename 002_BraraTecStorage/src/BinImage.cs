@@ -7,6 +7,8 @@ using BraraTec.Core;
 /// </summary>
 public sealed class BinImage : ITrackedDiscSource, IDisposable
 {
+    private const int RawSectorBytes = 2352;
+
     private readonly Stream _stream;
     private readonly long _startOffset;
     private readonly int _payloadOffset;

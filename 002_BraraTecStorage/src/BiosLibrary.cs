@@ -267,8 +267,8 @@ public sealed class BiosLibrary
             var preferredByTitle = FindPrimary(preferredMd5);
             if (preferredByTitle is not null)
             {
-                var secondary = ChooseSecondary(preferredByTitle, desired, options);
-                return new BiosSelection(preferredByTitle, secondary, $"Using the known BIOS requirement for {game?.Name ?? Path.GetFileNameWithoutExtension(options.DiscName)}: {preferredByTitle.Name}. {preferredByTitle.Notes}");
+                var titleSecondary = ChooseSecondary(preferredByTitle, desired, options);
+                return new BiosSelection(preferredByTitle, titleSecondary, $"Using the known BIOS requirement for {game?.Name ?? Path.GetFileNameWithoutExtension(options.DiscName)}: {preferredByTitle.Name}. {preferredByTitle.Notes}");
             }
         }
 

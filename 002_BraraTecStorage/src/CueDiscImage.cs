@@ -12,6 +12,9 @@ public sealed class CueDiscImage : ITrackedDiscSource, IDisposable
 {
     private sealed record CueTrack(DiscTrack Track, CdTrack Info);
 
+    private const int RawSectorSize = 2352;
+    private const int Mode1PayloadOffset = 16;
+    private const int Mode2PayloadOffset = 24;
     private const int TrackTypeMode1Raw = 1;
     private const int TrackTypeMode2 = 2;
     private const int TrackTypeMode2FormMix = 5;

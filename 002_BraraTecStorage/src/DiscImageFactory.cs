@@ -59,7 +59,7 @@ public static class DiscImageFactory
         // extension is trusted, apart from the checks inside OpenIso and OpenBin.
         IDiscSource source = Path.GetExtension(path).ToLowerInvariant() switch
         {
-            ".cue" => CueSheet.Open(path),
+            ".cue" => CueDiscImage.Open(path),
             ".chd" => Chd.ChdDiscImage.Open(path, chdParentPath, chdReadAheadHunks),
             ".iso" => OpenIso(path),
             ".bin" => OpenBin(path),

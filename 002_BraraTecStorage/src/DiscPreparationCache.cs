@@ -42,8 +42,9 @@ internal static class DiscPreparationCache
         string hash = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(key.ToString())))
             .ToLowerInvariant()[..16];
         string directory = Path.Combine(Root, format, hash);
-        Directory.CreateDirectory(directory);
+        // Old entries are pruned before the directory is made, so the one handed out is never pruned.
         CleanupOnce();
+        Directory.CreateDirectory(directory);
         return directory;
     }
 

@@ -335,9 +335,9 @@ public static class GameDatabaseNameParser
 
     private static bool IsEditionTag(string text)
     {
-        // Only leading "!" is removed, so "Proto!" is not matched.
+        // Only leading "!" is removed, so "Proto!" is not matched; a lone "!" is matched as is.
         string normalized = text.Trim().TrimStart('!').Trim();
-        return EditionTags.Contains(normalized)
+        return EditionTags.Contains(normalized) || EditionTags.Contains(text.Trim())
                || normalized.StartsWith("tr ", StringComparison.OrdinalIgnoreCase)
                || normalized.StartsWith("translation", StringComparison.OrdinalIgnoreCase);
     }

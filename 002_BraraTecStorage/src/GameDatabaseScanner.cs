@@ -29,11 +29,32 @@ public static class GameDatabaseScanner
             MatchCasing = MatchCasing.CaseInsensitive
         };
         // Sorted case-insensitively so the disc order is the same on every platform.
-        return Directory.EnumerateFiles(folder, "*", options)
+        var found = Directory.EnumerateFiles(folder, "*", options)
             .Where(path => Extensions.Contains(Path.GetExtension(path),
                 StringComparer.OrdinalIgnoreCase))
             .OrderBy(path => path, StringComparer.OrdinalIgnoreCase)
             .ToList();
+        // A track file named by a CUE sheet belongs to that sheet's disc, not to a disc of its own.
+        var referenced = new HashSet<string>(found
+            .Where(path => Path.GetExtension(path).Equals(".cue", StringComparison.OrdinalIgnoreCase))
+            .SelectMany(CueFiles), PathComparer);
+        return found.Where(path => !referenced.Contains(Path.GetFullPath(path))).ToList();
+    }
+
+    private static IEnumerable<string> CueFiles(string cuePath)
+    {
+        var folder = Path.GetDirectoryName(Path.GetFullPath(cuePath)) ?? ".";
+        string[] lines;
+        try { lines = File.ReadAllLines(cuePath); }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { return []; }
+        return lines
+            .Select(line => line.Trim())
+            .Where(line => line.StartsWith("FILE ", StringComparison.OrdinalIgnoreCase))
+            .Select(line => line[5..].Trim())
+            .Select(rest => rest.StartsWith('"') && rest.IndexOf('"', 1) > 0
+                ? rest[1..rest.IndexOf('"', 1)]
+                : rest.Split(' ', StringSplitOptions.RemoveEmptyEntries)[0])
+            .Select(name => Path.GetFullPath(Path.Combine(folder, name)));
     }
 
     public static GameDatabaseScanResult ScanFolder(string folder,

@@ -39,10 +39,10 @@ public static class PhysicalDiscToc
             return Array.Empty<DiscTrack>();
         }
 
-        // The first two header bytes are read as a little-endian length that is used directly as
-        // the end offset. A value below 4 is treated as unusable and the whole buffer is scanned.
-        // A value above the buffer length is clamped to it.
-        var declared = buffer[0] | (buffer[1] << 8);
+        // The first two header bytes are a big-endian length that counts the bytes after it, so
+        // the end offset is that length plus 2. A value below 4 is treated as unusable and the
+        // whole buffer is scanned. A value above the buffer length is clamped to it.
+        var declared = ((buffer[0] << 8) | buffer[1]) + 2;
         int end = declared >= HeaderBytes ? Math.Min(declared, buffer.Length) : buffer.Length;
         byte firstTrack = buffer[2];
         byte lastTrack = buffer[3];
@@ -136,7 +136,7 @@ public static class PhysicalDiscToc
                 start,
                 next - start,
                 entry.IsAudio ? AudioSectorBytes : DataSectorBytes,
-                SubSize: 0));
+                PayloadOffset: 0));
         }
         return tracks;
     }

@@ -21,8 +21,6 @@ public sealed class ScriptedPbusSource : IPbusSource
     /// <summary>The source the script writes into; its devices and format apply as usual.</summary>
     public PbusSource Source { get; } = new();
 
-    public long Frame => _frame;
-
     public void AdvanceTo(long frame)
     {
         ArgumentOutOfRangeException.ThrowIfNegative(frame);

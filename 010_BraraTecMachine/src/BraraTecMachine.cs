@@ -445,6 +445,7 @@ public sealed partial class BraraTecMachine
             _stateWarnings.Add($"Legacy state header has non-zero flags 0x{headerFlags:X4}.");
         if (!string.Equals(machineVersion, StateModelVersion, StringComparison.Ordinal)) _stateNotes.Add($"State was written by version {machineVersion}.");
         if (armClock != Tuning.ArmClock) _stateWarnings.Add($"State ARM clock {armClock} differs from the machine clock {Tuning.ArmClock}.");
+        FixMode savedFix = Compatibility.FixMode;
         Compatibility.FixMode = (FixMode)fixMode;
         string currentBios = ComputeBiosHash();
         if (!string.Equals(biosHash, currentBios, StringComparison.OrdinalIgnoreCase)) _stateWarnings.Add("State BIOS hash differs from the loaded BIOS.");
@@ -455,9 +456,11 @@ public sealed partial class BraraTecMachine
         // load; every other hardware section and the frame section must be present.
         var missing = new HashSet<uint> { SectionCpu, SectionMemory, SectionMadam, SectionClio, SectionDsp, SectionSport, SectionVdlp, SectionXbus, SectionCdrom, SectionQuartz, SectionFrame };
         MachineOptionSnapshot? savedOptions = null;
-        FixMode savedFix = Compatibility.FixMode;
         MemoryConfiguration savedMemory = Memory.Layout.Configuration;
         var seen = new HashSet<uint>();
+        // Quartz is range-checked against the current region, so it is loaded after the options
+        // section has switched to the state's region.
+        StateSectionReader? quartzSection = null;
         while (r.TryReadSection(out var section))
         {
             seen.Add(section.Id);
@@ -490,14 +493,12 @@ public sealed partial class BraraTecMachine
                 case SectionVdlp: Vdlp.Load(section); break;
                 case SectionXbus: Xbus.Load(section); break;
                 case SectionCdrom: Cdrom.Load(section); break;
-                case SectionQuartz: Quartz.Load(section); break;
+                case SectionQuartz: quartzSection = section; break;
                 case SectionMachine:
                     {
                         var optionsState = new MachineOptionsSection(Tuning, null, null, null);
                         optionsState.Load(section); savedOptions = optionsState.Snapshot;
-                        // Switching the region here keeps the quartz phase, because the Quartz
-                        // section may already have been restored and a plain SetRegion would drop
-                        // its phase.
+                        // The Quartz section is restored after this switch and sets the phase.
                         if (savedOptions?.Region is { } savedRegion && savedRegion != RegionProfile.Region)
                         {
                             // Adopt the state's region so the restored machine matches it.
@@ -532,6 +533,7 @@ public sealed partial class BraraTecMachine
             }
             missing.Remove(section.Id);
         }
+        if (quartzSection is not null) Quartz.Load(quartzSection);
         if (missing.Count > 0) throw new InvalidStateException("The save state is missing sections: " + string.Join(", ", missing) + ".");
         // A table entry with no matching payload only warns; a required section that is missing
         // has already failed the load above.

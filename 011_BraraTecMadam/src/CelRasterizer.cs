@@ -76,7 +76,7 @@ internal sealed class CelRasterizer
   }
 
   /// <summary>
-  /// Draws an unpacked CEL whose rows are (WOFFSET + 2) words apart: WOFFSET is Pre1 bits 16-23
+  /// Draws an unpacked CEL whose rows are (WOFFSET + 2) words apart: WOFFSET is Pre1 bits 24-31
   /// below 8 bpp and bits 16-25 from 8 bpp up. The width is Pre1 bits 0-10 plus one.
   /// </summary>
   internal void DrawLiteralCel()
@@ -131,7 +131,7 @@ internal sealed class CelRasterizer
 
   private uint RowStride()
   {
-    uint offset = _bpp < 8 ? (_engine.Pre1 >> 16) & 0xff : (_engine.Pre1 >> 16) & 0x3ff;
+    uint offset = _bpp < 8 ? _engine.Pre1 >> 24 : (_engine.Pre1 >> 16) & 0x3ff;
     return (offset + 2) << 2;
   }
 

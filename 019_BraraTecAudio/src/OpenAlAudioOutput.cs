@@ -541,7 +541,7 @@ public sealed partial class OpenAlAudioOutput : IAudioSink, IDisposable
 
                         // The tap only receives audio that was queued successfully, along with the
                         // queue state at that moment.
-                        _tap?.Write(_samples.AsSpan(0, frames * 2), frames, _ring.FramesAvailable, queued, queuedFrames, underran, framePeak);
+                        _tap?.Write(_samples.AsSpan(0, frames * 2), frames, _ring.FramesAvailable, queued, queuedFrames, underran, framePeak, _lastAlError ?? "");
                     }
                 }
 

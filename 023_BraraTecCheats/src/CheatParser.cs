@@ -511,13 +511,13 @@ internal static class CheatParser
 
             string name = Current.Text;
             _index++;
-            // Button names ignore case. START, PAUSE and P all mean Start.
+            // Button names ignore case. START, PAUSE and P all mean P, the pause button.
             return name.ToUpperInvariant() switch
             {
                 "A" => ControllerButton.A,
                 "B" => ControllerButton.B,
                 "C" => ControllerButton.C,
-                "START" or "PAUSE" or "P" => ControllerButton.Start,
+                "START" or "PAUSE" or "P" => ControllerButton.P,
                 "X" => ControllerButton.X,
                 "L" => ControllerButton.L,
                 "R" => ControllerButton.R,

@@ -47,7 +47,7 @@ public sealed class Arm60 : ICpuBackend, IStateSection
         _pcAdjustSource = bus as IPcAdjustSource;
         _tuning = tuning ?? EmulatorTuning.Default;
         _tuning.Validate();
-        // NCycle is 2 in BraraTec timing and 4 otherwise. It feeds every memory and refill cost.
+        // NCycle is 2 in Arm60Datasheet timing and 4 otherwise. It feeds every memory and refill cost.
         _nCycle = _tuning.ArmTiming == ArmTimingMode.Arm60Datasheet ? 2 : 4;
         _compatibility = compatibility ?? new CompatibilityState { FixMode = _tuning.FixMode };
         SwiHleEnabled = _tuning.SwiHle;

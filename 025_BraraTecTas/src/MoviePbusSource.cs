@@ -94,7 +94,8 @@ public sealed class MoviePbusSource : IPbusSource
     private int _packetLength, _position;
     private readonly ControllerState[] _controllers = new ControllerState[8];
     /// <summary>
-    /// Packets are copied here without a length check, so any frame over 256 bytes throws.
+    /// Packets are copied here without a length check; Movie refuses frames over
+    /// MovieFormat.MaxPacketLength (256 bytes), so every copy fits.
     /// </summary>
     private readonly byte[] _packet = new byte[256];
 }

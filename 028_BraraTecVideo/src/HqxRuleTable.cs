@@ -18,8 +18,9 @@ public static class HqxRuleTable
     private const int Centre = 4;
     private const uint Unconditional = 7;
 
-    // Pixels of the 2x, 3x and 4x blocks, one after the other.
-    private const int PixelRows = 4 + 9 + 16;
+    // Pixels of the 2x, 3x and 4x blocks, one after the other (4 + 9 + 16), padded with zero rows
+    // to the 256 x 32 two-word texture the OpenGL renderer uploads whole.
+    private const int PixelRows = 32;
 
     private static readonly uint[] _rules = Build();
 

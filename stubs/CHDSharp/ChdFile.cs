@@ -68,7 +68,7 @@ public sealed class ChdFile : IDisposable
             if (error != ChdError.None) stream.Dispose();
             return error;
         }
-        catch (Exception ex) when (ex is IOException or EndOfStreamException or ArgumentException)
+        catch (Exception ex) when (ex is IOException or ArgumentException or OverflowException)
         {
             stream.Dispose();
             return ChdError.InvalidFile;
@@ -116,7 +116,7 @@ public sealed class ChdFile : IDisposable
         {
             uint compressor = BinaryPrimitives.ReadUInt32BigEndian(header.AsSpan(16));
             if (compressor != 0) return ChdError.UnsupportedCompression;
-            if (!header.AsSpan(104, 20).ContainsAnyExcept((byte)0) is false) return ChdError.RequiresParent;
+            if (header.AsSpan(104, 20).ContainsAnyExcept((byte)0)) return ChdError.RequiresParent;
             ulong logical = BinaryPrimitives.ReadUInt64BigEndian(header.AsSpan(32));
             ulong mapOffset = BinaryPrimitives.ReadUInt64BigEndian(header.AsSpan(40));
             ulong metaOffset = BinaryPrimitives.ReadUInt64BigEndian(header.AsSpan(48));

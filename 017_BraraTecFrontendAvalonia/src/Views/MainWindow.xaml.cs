@@ -252,7 +252,7 @@ public partial class MainWindow : Window, IDisposable
         var suggested = (string.IsNullOrWhiteSpace(_gameName) ? "5do" : SanitizeFileName(_gameName)) + MovieFile.Extension;
         var path = await StorageServices.SaveFileAsync(StorageTopLevel, "Record input movie",
             string.IsNullOrWhiteSpace(directory) ? null : directory, suggested,
-            new[] { new global::Avalonia.Platform.Storage.FilePickerFileType("5DO input movies") { Patterns = new[] { "*.5dov" } } });
+            new[] { new global::Avalonia.Platform.Storage.FilePickerFileType("5DO input movies") { Patterns = new[] { "*" + MovieFile.Extension } } });
         if (path is null)
         {
             return;
@@ -325,7 +325,7 @@ public partial class MainWindow : Window, IDisposable
             : _settings.SaveDirectory;
         var path = await StorageServices.PickFileAsync(StorageTopLevel, "Play input movie",
             string.IsNullOrWhiteSpace(directory) ? null : directory,
-            new[] { new global::Avalonia.Platform.Storage.FilePickerFileType("5DO input movies") { Patterns = new[] { "*.5dov" } } });
+            new[] { new global::Avalonia.Platform.Storage.FilePickerFileType("5DO input movies") { Patterns = new[] { "*" + MovieFile.Extension } } });
         if (path is null)
         {
             return;
@@ -350,9 +350,9 @@ public partial class MainWindow : Window, IDisposable
         // error throws before the source swap, so the playback fields stay unset.
         _runner.Invoke(() =>
         {
-            if (movie.StartState is not null)
+            if (movie.State is not null)
             {
-                using var stream = new System.IO.MemoryStream(movie.StartState, writable: false);
+                using var stream = new System.IO.MemoryStream(movie.State, writable: false);
                 var loadErrors = _machine.LoadState(stream, _gameId, allowStale: false);
                 if (loadErrors.Count > 0)
                 {

@@ -1,0 +1,10 @@
+using BraraTec.Core;
+using NRGSharp;
+
+namespace BraraTec.Storage;
+
+public sealed partial class NrgDiscImage
+{
+	private readonly NrgImage _image;
+	private readonly DiscTrack[] _tracks;
+}
