@@ -39,7 +39,7 @@ public static class CheatStore
             : new string([.. trimmed.Select(character => char.IsAsciiLetterOrDigit(character) || character is '-' or '_' ? character : '_')]);
     }
 
-    /// <summary>A missing file gives an empty document for the game.</summary>
+    /// <summary>A missing file gives an empty document for the game; a damaged one throws an IOException.</summary>
     public static CheatDocument Load(string path, string gameId)
     {
         if (!File.Exists(path))
@@ -51,9 +51,8 @@ public static class CheatStore
         {
             using FileStream stream = File.OpenRead(path);
             CheatDocument document = JsonSerializer.Deserialize(stream, CheatJsonContext.Default.CheatDocument)
-                ?? throw new InvalidDataException($"The cheat file '{path}' is empty.");
+                ?? throw new IOException($"The cheat file '{path}' is empty.");
             document.Cheats ??= [];
-            document.Cheats.RemoveAll(entry => entry is null);
             if (string.IsNullOrWhiteSpace(document.GameId))
             {
                 document.GameId = gameId;
@@ -63,7 +62,8 @@ public static class CheatStore
         }
         catch (JsonException exception)
         {
-            throw new InvalidDataException($"The cheat file '{path}' is not valid: {exception.Message}", exception);
+            // An IOException, like a file that cannot be read, so callers treat a damaged file the same way.
+            throw new IOException($"The cheat file '{path}' is not valid: {exception.Message}", exception);
         }
     }
 

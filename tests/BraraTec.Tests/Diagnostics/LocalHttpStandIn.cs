@@ -1,0 +1,64 @@
+using System.Collections.Concurrent;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+
+namespace BraraTec.Tests.Diagnostics;
+
+/// <summary>
+/// A stand-in service on 127.0.0.1 for the tests: records each request's body and API-key header
+/// and answers every request with one fixed status and body.
+/// </summary>
+internal sealed class LocalHttpStandIn : IDisposable
+{
+    private readonly HttpListener _listener = new();
+    private readonly HttpStatusCode _status;
+    private readonly string _reply;
+
+    public LocalHttpStandIn(HttpStatusCode status = HttpStatusCode.OK, string reply = "{}")
+    {
+        _status = status;
+        _reply = reply;
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        Uri = new Uri($"http://127.0.0.1:{port}/");
+        _listener.Prefixes.Add(Uri.ToString());
+        _listener.Start();
+        _ = ServeAsync();
+    }
+
+    public Uri Uri { get; }
+
+    public ConcurrentQueue<(string Body, string? ApiKey)> Requests { get; } = new();
+
+    private async Task ServeAsync()
+    {
+        while (_listener.IsListening)
+        {
+            HttpListenerContext context;
+            try
+            {
+                context = await _listener.GetContextAsync();
+            }
+            catch (Exception exception) when (exception is HttpListenerException or ObjectDisposedException)
+            {
+                return;
+            }
+
+            using (var reader = new StreamReader(context.Request.InputStream, Encoding.UTF8))
+            {
+                Requests.Enqueue((await reader.ReadToEndAsync(), context.Request.Headers["X-API-KEY"]));
+            }
+
+            byte[] reply = Encoding.UTF8.GetBytes(_reply);
+            context.Response.StatusCode = (int)_status;
+            context.Response.ContentType = "application/json";
+            await context.Response.OutputStream.WriteAsync(reply);
+            context.Response.Close();
+        }
+    }
+
+    public void Dispose() => _listener.Close();
+}
