@@ -61,7 +61,7 @@ public sealed class BiosImage
         var bios1 = File.ReadAllBytes(path);
         if (bios1.Length != Length)
             throw new InvalidDataException($"BIOS file '{Path.GetFileName(path)}' is {bios1.Length} bytes; a primary BIOS is {Length} bytes.");
-        if (requirePrimary && bios1.AsSpan(0, 7).SequenceEqual((byte[])[0x01, 0x5A, 0x5A, 0x5A, 0x5A, 0x5A, 0x01]))
+        if (requirePrimary && BiosLibrary.IsKanjiFontImage(bios1))
             throw new InvalidDataException($"BIOS file '{Path.GetFileName(path)}' is a Kanji font ROM; load it as BIOS2.");
 
         byte[] bios2 = [];

@@ -555,7 +555,7 @@ public sealed class BiosLibrary
     /// The first seven bytes are compared against a fixed pattern. Files shorter than seven bytes
     /// never match.
     /// </summary>
-    private static bool IsKanjiFontImage(ReadOnlySpan<byte> bytes)
+    internal static bool IsKanjiFontImage(ReadOnlySpan<byte> bytes)
         => bytes.Length >= 7
             && bytes[0] == 0x01
             && bytes[1] == (byte)'Z'

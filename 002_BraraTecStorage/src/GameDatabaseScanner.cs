@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using BraraTec.Core;
+using CHDSharp.Encoder;
 
 namespace BraraTec.Storage;
 
@@ -43,18 +44,8 @@ public static class GameDatabaseScanner
 
     private static IEnumerable<string> CueFiles(string cuePath)
     {
-        var folder = Path.GetDirectoryName(Path.GetFullPath(cuePath)) ?? ".";
-        string[] lines;
-        try { lines = File.ReadAllLines(cuePath); }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { return []; }
-        return lines
-            .Select(line => line.Trim())
-            .Where(line => line.StartsWith("FILE ", StringComparison.OrdinalIgnoreCase))
-            .Select(line => line[5..].Trim())
-            .Select(rest => rest.StartsWith('"') && rest.IndexOf('"', 1) > 0
-                ? rest[1..rest.IndexOf('"', 1)]
-                : rest.Split(' ', StringSplitOptions.RemoveEmptyEntries)[0])
-            .Select(name => Path.GetFullPath(Path.Combine(folder, name)));
+        try { return CueParser.Parse(cuePath).Tracks.Select(track => Path.GetFullPath(track.FileName!)); }
+        catch (Exception ex) when (ex is IOException or InvalidDataException or UnauthorizedAccessException) { return []; }
     }
 
     public static GameDatabaseScanResult ScanFolder(string folder,

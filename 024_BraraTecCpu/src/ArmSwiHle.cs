@@ -3,7 +3,7 @@ using BraraTec.Core;
 namespace BraraTec.Cpu;
 
 /// <summary>
-/// Host side of the Portfolio OS fixed-point math SWIs (comment 0x50000 + n). Arguments arrive in
+/// Host side of the guest OS's fixed-point math SWIs (comment 0x50000 + n). Arguments arrive in
 /// R0-R3 as the procedure call standard passes them, and a scalar result goes back in R0. Values
 /// are signed 16.16 words in RAM; a 3x3 or 4x4 matrix is stored row by row, and every vector
 /// product is dest = vec x mat, so dest[j] = sum over i of vec[i] * mat[i][j]. The object-list and
@@ -20,19 +20,19 @@ internal static class ArmSwiHle
         uint r0 = user[0], r1 = user[1], r2 = user[2], r3 = user[3];
         switch (function)
         {
-            case 0: return MulVecMat(ram, r0, r1, r2, 3, 1);           // MulVec3Mat33_F16(dest, vec, mat)
-            case 1: return MulVecMat(ram, r0, r1, r2, 3, 3);           // MulMat33Mat33_F16(dest, src1, src2)
-            case 2: return MulVecMat(ram, r0, r1, r2, 3, (int)r3);     // MulManyVec3Mat33_F16(dest, src, mat, count)
-            case 5: return MulMany(ram, r0, r1, r2, (int)r3, false);   // MulManyF16(dest, src1, src2, count)
-            case 6: return MulMany(ram, r0, r1, r2, (int)r3, true);    // MulScalarF16(dest, src, scalar, count)
-            case 7: return MulVecMat(ram, r0, r1, r2, 4, 1);           // MulVec4Mat44_F16(dest, vec, mat)
-            case 8: return MulVecMat(ram, r0, r1, r2, 4, 4);           // MulMat44Mat44_F16(dest, src1, src2)
-            case 9: return MulVecMat(ram, r0, r1, r2, 4, (int)r3);     // MulManyVec4Mat44_F16(dest, src, mat, count)
-            case 12: return Dot(ram, user, r0, r1, 3);                 // Dot3_F16(v1, v2)
-            case 13: return Dot(ram, user, r0, r1, 4);                 // Dot4_F16(v1, v2)
-            case 14: return Cross(ram, r0, r1, r2);                    // Cross3_F16(dest, v1, v2)
-            case 15: return Abs(ram, user, r0, 3);                     // AbsVec3_F16(vec)
-            case 16: return Abs(ram, user, r0, 4);                     // AbsVec4_F16(vec)
+            case 0: return MulVecMat(ram, r0, r1, r2, 3, 1);           // 3-vector x 3x3 matrix (dest, vec, mat)
+            case 1: return MulVecMat(ram, r0, r1, r2, 3, 3);           // 3x3 x 3x3 matrix (dest, src1, src2)
+            case 2: return MulVecMat(ram, r0, r1, r2, 3, (int)r3);     // count 3-vectors x 3x3 matrix (dest, src, mat, count)
+            case 5: return MulMany(ram, r0, r1, r2, (int)r3, false);   // element-wise products (dest, src1, src2, count)
+            case 6: return MulMany(ram, r0, r1, r2, (int)r3, true);    // products with one scalar (dest, src, scalar, count)
+            case 7: return MulVecMat(ram, r0, r1, r2, 4, 1);           // 4-vector x 4x4 matrix (dest, vec, mat)
+            case 8: return MulVecMat(ram, r0, r1, r2, 4, 4);           // 4x4 x 4x4 matrix (dest, src1, src2)
+            case 9: return MulVecMat(ram, r0, r1, r2, 4, (int)r3);     // count 4-vectors x 4x4 matrix (dest, src, mat, count)
+            case 12: return Dot(ram, user, r0, r1, 3);                 // 3-vector dot product (v1, v2)
+            case 13: return Dot(ram, user, r0, r1, 4);                 // 4-vector dot product (v1, v2)
+            case 14: return Cross(ram, r0, r1, r2);                    // 3-vector cross product (dest, v1, v2)
+            case 15: return Abs(ram, user, r0, 3);                     // 3-vector length (vec)
+            case 16: return Abs(ram, user, r0, 4);                     // 4-vector length (vec)
             default: return false;
         }
     }

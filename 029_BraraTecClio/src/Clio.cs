@@ -298,7 +298,7 @@ public sealed class Clio : IClioBus, IInterruptSink, IClioFifo, IDspHost, IState
             return Dsp?.ReadInstructionMemory(_dspAddress) ?? 0;
         }
 
-        // In Cycle mode, counters and reload values read back as 16 bits, matching what
+        // In OperaScheduler mode, counters and reload values read back as 16 bits, matching what
         // StoreTimerRegister keeps.
         if (address is >= 0x100 and <= 0x17c && (address & 3) == 0 &&
             _tuning.ClioTimers == ClioTimerMode.OperaScheduler)
@@ -478,7 +478,7 @@ public sealed class Clio : IClioBus, IInterruptSink, IClioFifo, IDspHost, IState
                     StoreTimerRegister(address, value);
                     return false;
                 }
-                // Outside Cycle mode, while the copy count is above 800, the stored value becomes
+                // Outside OperaScheduler mode, while the copy count is above 800, the stored value becomes
                 // that count plus value / 48. For example, count 1020 with a write of 4800 stores
                 // 1120.
                 _registers[address] = _timerValue > 800 ?

@@ -51,7 +51,7 @@ public sealed class ChdFile : IDisposable
 
     public bool IsCd => Tracks is not null;
     public IReadOnlyList<ChdTrackInfo>? Tracks { get; }
-    public uint HunkBytes { get; }
+    private uint HunkBytes { get; }
     public uint UnitBytes { get; }
     public ulong TotalBytes { get; }
 

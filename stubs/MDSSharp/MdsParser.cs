@@ -6,10 +6,7 @@ using System.Text;
 namespace MDSSharp;
 
 /// <summary>One track: its mode byte, stored sector size, pregap and start offset in the data file.</summary>
-public sealed record MdsTrack(int Number, byte Mode, int SectorSize, int SubchannelBytes, int PregapSectors, long StartOffset)
-{
-    public bool IsAudio => Mode == 0xA9;
-}
+public sealed record MdsTrack(int Number, byte Mode, int SectorSize, int SubchannelBytes, int PregapSectors, long StartOffset);
 
 public sealed class MdsDisc
 {

@@ -115,7 +115,7 @@ public class Arm60Tests
             0xEAFFFFFE, // 0x00
             0xEAFFFFFE, // 0x04
             0xEAFFFFFE, // 0x08: SWI vector
-            0xEF050000, // 0x0C: SWI 0x50000 MulVec3Mat33_F16(dest=r0, vec=r1, mat=r2)
+            0xEF050000, // 0x0C: SWI 0x50000, 3-vector x 3x3 matrix (dest=r0, vec=r1, mat=r2)
             0xEF050003); // 0x10: SWI 0x50003 (object form, not handled on the host)
         // vec = (1, 2, 0.5); mat rows (1,0,2), (0,3,0), (4,0,-1); dest = vec x mat.
         uint[] vec = [One, 2 * One, One / 2];

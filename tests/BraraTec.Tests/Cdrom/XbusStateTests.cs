@@ -2,7 +2,7 @@ using BraraTec.Cdrom;
 using BraraTec.Core;
 using Xunit;
 
-namespace BraraTec.Tests.Cpu;
+namespace BraraTec.Tests.Cdrom;
 
 public class XbusStateTests
 {
