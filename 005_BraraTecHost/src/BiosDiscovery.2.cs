@@ -9,7 +9,7 @@ namespace BraraTec.Host;
 /// </summary>
 /// <param name="Path">The directory path, normally absolute.</param>
 /// <param name="Source">Where the directory came from.</param>
-public readonly record struct BiosDiscoveryLocation(string? Path, string Source);
+public sealed record BiosDiscoveryLocation(string Path, string Source);
 
 /// <summary>
 /// The result of looking for BIOS images in a folder.

@@ -11,6 +11,7 @@ public enum DoctorStatus
     Fail
 }
 
+#if false // rival of EmulationHealthState in EmulationHealth.cs, which is built
 public enum EmulationHealthState
 {
     Idle,
@@ -18,6 +19,7 @@ public enum EmulationHealthState
     Warning,
     Critical
 }
+#endif
 
 public enum FrameSkipMode
 {

@@ -391,7 +391,26 @@ public sealed record DiscInfo(
     string? Regions,
     string? Publisher,
     string? ReleaseYear,
-    FixMode Fixes);
+    FixMode Fixes)
+{
+    /// <summary>Header details of a disc that was listed but not opened: its volume label and catalog fields.</summary>
+    public DiscInfo(string Label, string? Version = null, string? ExtraVersion = null, string Format = "", string? ReleaseYear = null,
+        string? Publisher = null, string? CdRegions = null, string? DeveloperId = null, string? Genre = null, string? Description = null)
+        : this(string.Empty, Format, Label, string.Empty, string.Empty, 0, 0, 0, 0, null, CdRegions, Publisher, ReleaseYear, FixMode.None)
+    {
+        this.Version = Version;
+        this.ExtraVersion = ExtraVersion;
+        this.DeveloperId = DeveloperId;
+        this.Genre = Genre;
+        this.Description = Description;
+    }
+
+    public string? Version { get; init; }
+    public string? ExtraVersion { get; init; }
+    public string? DeveloperId { get; init; }
+    public string? Genre { get; init; }
+    public string? Description { get; init; }
+}
 
 /// <summary>Result of a directory or disc extraction.</summary>
 public sealed record DiscExtractionResult(

@@ -6,6 +6,7 @@ using Serilog;
 
 namespace BraraTec.Host;
 
+#if false // rival of DiscHealthRecord in DiscHealthRecord.cs, which is built
 /// <summary>
 /// A persistent snapshot of the last disc verification for a library entry.
 /// The file signature must match the cached one before the result is reused.
@@ -58,6 +59,7 @@ public sealed record DiscHealthRecord
         return file.Length == Length && file.LastWriteTimeUtc.Ticks == LastWriteTicksUtc;
     }
 }
+#endif
 
 /// <summary>
 /// A versioned map from canonical file path to the latest disc verification result.

@@ -1,5 +1,6 @@
 namespace BraraTec.Host;
 
+#if false // rival of DoctorStatus in DiagnosticsModels.cs, which is built
 /// <summary>Outcome of a `--doctor` posture check.</summary>
 public enum DoctorStatus
 {
@@ -12,6 +13,7 @@ public enum DoctorStatus
     /// <summary>A fatal posture problem was found.</summary>
     Fail
 }
+#endif
 
 /// <summary>One `--doctor` posture-check result.</summary>
 public sealed record DoctorCheck(string Name, DoctorStatus Status, string Detail);

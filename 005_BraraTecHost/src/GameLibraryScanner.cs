@@ -264,7 +264,7 @@ public static class GameLibraryScanner
         {
             // The fast probe is tried first; the disc is opened only when probing fails. A disc
             // with fewer than two sectors gets an empty game ID.
-            if (DiscImageFactory.TryProbe(path, ref probe))
+            if (DiscImageFactory.TryProbe(path, out probe))
             {
                 sectors = probe.SectorCount;
                 gameId = probe.GameId;

@@ -1,5 +1,6 @@
 using System.IO;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 
 namespace BraraTec.Host;
 
@@ -103,3 +104,10 @@ internal static class LibraryCacheStore
         }
     }
 }
+
+/// <summary>AOT-safe serializer context for the cache file — same
+/// reasons as <see cref="SavedState.JsonContext"/>: PublishAot has no
+/// reflection-based fallback.</summary>
+[JsonSourceGenerationOptions(WriteIndented = true, PropertyNameCaseInsensitive = true)]
+[JsonSerializable(typeof(LibraryCache))]
+internal sealed partial class LibraryCacheJsonContext : JsonSerializerContext;

@@ -38,9 +38,9 @@ internal static partial class Program
         int traceFrames = options.GetInt("--trace-frames", 1);
         int count = options.GetInt("--count", 0);
         int ringSize = options.GetInt("--ring", 4096);
-        var stopPc = options.GetUInt32("--stop-pc");
+        var stopPc = options.GetUInt32("--stop-pc", null);
         var stopKprint = options.Get("--stop-kprint");
-        var stopCdCommand = options.GetUInt32("--stop-cd");
+        var stopCdCommand = options.GetUInt32("--stop-cd", null);
         var stopInvalid = HasFlag(args, "--stop-invalid");
 
         var outPath = options.Get("--out");
@@ -54,7 +54,7 @@ internal static partial class Program
         var nvramVersion = options.Get("--nvram-version");
         var nvramDir = options.Get("--nvram-dir");
         var ramDumpPath = options.Get("--dump-ram");
-        uint ramDumpOffset = options.GetUInt32("--dump-ram-offset") ?? 0;
+        uint ramDumpOffset = options.GetUInt32("--dump-ram-offset", null) ?? 0;
         int ramDumpLength = options.GetInt("--dump-ram-length", 4096);
         var pokeSpec = options.Get("--poke");
 

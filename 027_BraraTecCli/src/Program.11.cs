@@ -1,10 +1,8 @@
 using System.Buffers.Binary;
 using System.Reflection;
 using BraraTec.Core;
-using BraraTec.Debugger;
 using BraraTec.Dsp;
 using BraraTec.Host;
-using BraraTec.Lobby.Core;
 using BraraTec.Lobby.Protocol;
 using BraraTec.Machine;
 using BraraTec.Scripting;

@@ -69,7 +69,7 @@ internal static partial class Program
         };
     }
 
-    private sealed record BiosLoadResult(BiosImage Image, string PrimaryPath, string? SecondaryPath, BiosSelection Selection, string Source);
+    private sealed record BiosLoadResult(BiosImage? Image, string? PrimaryPath, string? SecondaryPath, BiosSelection? Selection, string Source);
 
     /// <summary>
     /// Pushes one device type per port into whichever input source is in use, then sets how many

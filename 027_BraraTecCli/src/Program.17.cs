@@ -24,12 +24,15 @@ namespace BraraTec.Cli;
 
 internal static partial class Program
 {
+    // Repeat of the BiosLoadResult in Program.16.cs, which is built.
+#if CLI_FOREIGN_RECORDS
     private sealed record BiosLoadResult(
         BiosImage Image,
         string PrimaryPath,
         string SecondaryPath,
         BiosSelection Selection,
         string Source);
+#endif
 
     private sealed class TraceStopException : Exception
     {
@@ -227,14 +230,12 @@ internal static partial class Program
         internal uint? GetUInt32(string name, uint? fallback)
         {
             var value = Get(name);
-            // Unlike GetInt, the value is always read as hex, even without a 0x prefix, so "10"
-            // yields 16.
+            // Like GetInt, a 0x prefix is read as hex; without it, decimal is used.
             return value is null
                 ? fallback
-                : uint.Parse(
-                    value.StartsWith("0x", StringComparison.OrdinalIgnoreCase) ? value[2..] : value,
-                    NumberStyles.HexNumber,
-                    CultureInfo.InvariantCulture);
+                : value.StartsWith("0x", StringComparison.OrdinalIgnoreCase)
+                    ? uint.Parse(value[2..], NumberStyles.HexNumber, CultureInfo.InvariantCulture)
+                    : uint.Parse(value, CultureInfo.InvariantCulture);
         }
     }
 }

@@ -34,9 +34,9 @@ internal static partial class Program
         var result = new CliGameDbResult(
             Ok: true,
             Command: "stats",
-            Folder: folder ?? string.Empty,
-            Output: string.Empty,
-            Records: database.Count,
+            Path: folder ?? string.Empty,
+            OutPath: string.Empty,
+            DatabaseRecords: database.Count,
             Found: 0,
             FoundUnique: 0,
             Scanned: 0,
@@ -47,8 +47,8 @@ internal static partial class Program
             Missing: 0,
             Coverage: 0,
             Added: 0,
-            Skipped: 0,
-            ResultCount: 0,
+            Updated: 0,
+            Written: 0,
             Duplicates: null,
             Errors: null);
 
@@ -57,7 +57,7 @@ internal static partial class Program
             var recursive = !HasFlag(args, "--no-recursive");
             // The default of 0 is passed straight to the scanner, which decides what 0 means for
             // parallelism.
-            var maxParallel = options.GetInt("--max-parallel", defaultValue: 0);
+            var maxParallel = options.GetInt("--max-parallel", fallback: 0);
             var discs = GameDatabaseScanner.FindDiscs(folder, recursive);
             var scan = GameDatabaseScanner.Scan(discs, database, maxParallel);
             // This counts paths that are distinct ignoring case, so "A.iso" and "a.iso" count once
@@ -92,7 +92,7 @@ internal static partial class Program
         // The output file is written, and overwritten if present, in the current directory unless
         // --out is given.
         var output = options.Get("--out") ?? "gamedb-scan.xml";
-        var maxParallel = options.GetInt("--max-parallel", defaultValue: 0);
+        var maxParallel = options.GetInt("--max-parallel", fallback: 0);
         var includeKnown = HasFlag(args, "--include-known");
         var database = GameDatabase.Default;
         var recursive = !HasFlag(args, "--no-recursive");
@@ -108,9 +108,9 @@ internal static partial class Program
         WriteGameDbResult(new CliGameDbResult(
             Ok: true,
             Command: "scan",
-            Folder: folder,
-            Output: Path.GetFullPath(output),
-            Records: database.Count,
+            Path: folder,
+            OutPath: Path.GetFullPath(output),
+            DatabaseRecords: database.Count,
             Found: discs.Count,
             FoundUnique: discs.Distinct(StringComparer.OrdinalIgnoreCase).Count(),
             Scanned: scan.DiscCount,
@@ -121,8 +121,8 @@ internal static partial class Program
             Missing: scan.MissingCount,
             Coverage: scan.DiscCount == 0 ? 0 : (double)scan.KnownImageCount / scan.DiscCount,
             Added: 0,
-            Skipped: 0,
-            ResultCount: merged.Count,
+            Updated: 0,
+            Written: merged.Count,
             Duplicates: null,
             Errors: scan.Failures), options.Json);
         return 0;
@@ -137,9 +137,9 @@ internal static partial class Program
         WriteGameDbResult(new CliGameDbResult(
             Ok: true,
             Command: "export",
-            Folder: string.Empty,
-            Output: Path.GetFullPath(output),
-            Records: GameDatabase.Default.Count,
+            Path: string.Empty,
+            OutPath: Path.GetFullPath(output),
+            DatabaseRecords: GameDatabase.Default.Count,
             Found: 0,
             FoundUnique: 0,
             Scanned: 0,
@@ -150,8 +150,8 @@ internal static partial class Program
             Missing: 0,
             Coverage: 0,
             Added: 0,
-            Skipped: 0,
-            ResultCount: GameDatabase.Default.Count,
+            Updated: 0,
+            Written: GameDatabase.Default.Count,
             Duplicates: null,
             Errors: null), options.Json);
         return 0;
@@ -184,9 +184,9 @@ internal static partial class Program
         WriteGameDbResult(new CliGameDbResult(
             Ok: true,
             Command: command,
-            Folder: Path.GetFullPath(input),
-            Output: Path.GetFullPath(output),
-            Records: database.Count,
+            Path: Path.GetFullPath(input),
+            OutPath: Path.GetFullPath(output),
+            DatabaseRecords: database.Count,
             Found: 0,
             FoundUnique: 0,
             Scanned: 0,
@@ -197,8 +197,8 @@ internal static partial class Program
             Missing: 0,
             Coverage: 0,
             Added: added,
-            Skipped: skipped,
-            ResultCount: merged.Count,
+            Updated: skipped,
+            Written: merged.Count,
             Duplicates: null,
             Errors: null), options.Json);
         return 0;

@@ -7,6 +7,10 @@ using System.Text.Json.Serialization;
 
 namespace BraraTec.Cli;
 
+// Records in shapes no CLI code builds or reads stay out of the build; the built ones are in
+// CliJsonRecords.cs (CliDoctorResult), WavInspect.cs (audio), CliMachineObservability.cs (diagnostics),
+// Program.6.cs (CliNetplayResult) and SelfTest.cs (CliSelfTestResult).
+#if CLI_FOREIGN_RECORDS
 /// <summary>
 /// Environment report. Paths and Writable are parallel dictionaries keyed by the same path names,
 /// one giving the location and the other whether it can be written.
@@ -19,6 +23,7 @@ internal sealed record CliDoctorResult(
     IReadOnlyList<CliBiosProfileResult> Bios,
     IReadOnlyDictionary<string, string> Paths,
     IReadOnlyDictionary<string, bool> Writable);
+#endif
 
 /// <summary>
 /// One searched firmware folder. The counts sit beside the Primaries list, and folder-level
@@ -33,6 +38,7 @@ internal sealed record CliBiosDiscoveryFolder(
     IReadOnlyList<CliBiosProfileResult> Primaries,
     IReadOnlyList<string> Errors);
 
+#if CLI_FOREIGN_RECORDS
 /// <summary>
 /// Audio probe report. DeviceId is the only optional member, so it must stay last in the positional
 /// list.
@@ -55,6 +61,7 @@ internal sealed record CliDiagnosticsBundleResult(
 internal sealed record CliAudioDevicesResult(
     string Backend,
     IReadOnlyList<CliAudioDevice> Devices);
+#endif
 
 /// <summary>
 /// Benchmark report. The trailing parameters carry defaults, so existing callers that pass only the
@@ -81,6 +88,7 @@ internal sealed record CliBenchResult(
     double? SnapshotRestoreMilliseconds = null,
     int? SnapshotBytes = null);
 
+#if CLI_FOREIGN_RECORDS
 internal sealed record CliNetplayResult(
     bool Ok,
     string Encoding,
@@ -105,3 +113,4 @@ internal sealed record CliSelfTestResult(
     string? GradientPlanes = null,
     string? Shaded = null,
     string? Textured = null);
+#endif

@@ -4,6 +4,7 @@ using BraraTec.Input;
 
 namespace BraraTec.Host.Netplay;
 
+#if false // rivals of NetplayRole/NetplayByeReason in NetplaySession.cs, which are built
 /// <summary>Role assigned during the netplay handshake.</summary>
 public enum NetplayRole : byte
 {
@@ -35,6 +36,7 @@ public enum NetplayByeReason : byte
     /// <summary>The peer encountered a protocol or protection error.</summary>
     ProtocolError = 5,
 }
+#endif
 
 /// <summary>Immutable compatibility contract exchanged during the handshake.</summary>
 [StructLayout(LayoutKind.Auto)]

@@ -30,12 +30,7 @@ public sealed class LibraryQueryTests
         Assert.True(LibraryQuery.Matches(entry, " kindersley ", new LibraryFilter()));
         Assert.True(LibraryQuery.Matches(entry, "glf2048s", new LibraryFilter()));
         Assert.True(LibraryQuery.Matches(entry, "uk", new LibraryFilter()));
-        // A genre match appears to need the genre filter set to All, so the test sets it
-        // explicitly.
-        Assert.True(LibraryQuery.Matches(
-            entry,
-            "education",
-            new LibraryFilter { Genre = LibraryMetadataFilter.All }));
+        Assert.True(LibraryQuery.Matches(entry, "education", LibraryFilter.All));
         Assert.False(LibraryQuery.Matches(entry, "not-present", new LibraryFilter()));
     }
 
@@ -61,7 +56,7 @@ public sealed class LibraryQueryTests
         var matches = LibraryQuery.Apply(
             source,
             string.Empty,
-            new LibraryFilter { Favorite = LibraryFavoriteFilter.Favorite },
+            LibraryFilter.Favorites,
             LibrarySort.Publisher);
 
         var single = Assert.Single(matches);
