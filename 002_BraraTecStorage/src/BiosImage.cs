@@ -40,6 +40,8 @@ public sealed class BiosImage
     public bool IsAnvil => AnvilKind != 0;
     public bool RsaPatched => RsaPatchSites > 0;
     public int RsaPatchSites => 0;
+    /// <summary>Whether the catalog lists the primary as an image with the disc-signature check removed.</summary>
+    public bool RsaDisabled => BiosCatalog.Default.TryGet(Md5, out var descriptor) && descriptor!.IsRsaDisabled;
 
     /// <summary>Wraps a 1 MiB primary image held in memory.</summary>
     public static BiosImage FromBytes(byte[] bytes)

@@ -222,7 +222,7 @@ public sealed class AppSettings
     public IDictionary<string, VideoFilter> FilterOverrides { get; set; } =
         new Dictionary<string, VideoFilter>(StringComparer.Ordinal);
 
-    public BraraTec.Video.VideoFilter Filter { get; set; } = BraraTec.Video.VideoFilter.Sharp;
+    public BraraTec.Video.VideoFilter Filter { get; set; } = BraraTec.Video.VideoFilter.SharpBilinear;
     public DeinterlaceMode Deinterlace { get; set; }
 
     public FrameSkipMode FrameSkip { get; set; } = FrameSkipMode.Auto;
@@ -238,7 +238,7 @@ public sealed class AppSettings
     public string VoidAreaColor { get; set; } = DefaultVoidAreaColor;
     public string VoidAreaPattern { get; set; } = DefaultVoidAreaPattern;
     public string Mp4Quality { get; set; } = DefaultMp4Quality;
-    public AspectMode Aspect { get; set; } = AspectMode.Original;
+    public AspectMode Aspect { get; set; } = AspectMode.FourThree;
     public double CustomAspect { get; set; } = 4.0 / 3.0;
 
     /// <summary>Resolves the configured non-game background pattern, falling back safely.</summary>
@@ -327,9 +327,11 @@ public sealed class AppSettings
         get => Renderer == VideoRendererKind.OpenGl;
         init
         {
-            // Setting false moves Direct3D11 to Software. Setting true does nothing, and false
-            // leaves any other renderer unchanged.
-            if (!value && Renderer == VideoRendererKind.Direct3D11)
+            // Setting true selects OpenGl. Setting false moves Direct3D11 to Software and leaves
+            // any other renderer unchanged.
+            if (value)
+                Renderer = VideoRendererKind.OpenGl;
+            else if (Renderer == VideoRendererKind.Direct3D11)
                 Renderer = VideoRendererKind.Software;
         }
     }
@@ -415,8 +417,8 @@ public sealed class AppSettings
     public ClioTimerMode ClioTimers { get; set; }
     public CelTimingMode CelTiming { get; set; }
     public CdromTimingMode CdromTiming { get; set; }
-    public CdSpeed CdSpeed { get; set; } = CdSpeed.Double;
-    public MemoryConfiguration MemoryConfiguration { get; set; } = MemoryConfiguration.FullDram;
+    public CdSpeed CdSpeed { get; set; } = CdSpeed.X2;
+    public MemoryConfiguration MemoryConfiguration { get; set; } = MemoryConfiguration.Dram2MbVram1Mb;
     public uint? RandomSeed { get; set; }
     public bool OperaDipir { get; set; }
     public bool OperaSoftReset { get; set; }
@@ -478,7 +480,7 @@ public sealed class AppSettings
             // NormalizeInputDevices or ParseDeviceSpec.
             InputDeviceType device = ParseDevice(specs[port]);
             input.Devices.SetDevice(port, device);
-            if (device is not (InputDeviceType.Unplugged or InputDeviceType.MouseLightgun))
+            if (device is not (InputDeviceType.None or InputDeviceType.Lightgun))
                 optimalControllerCount = port + 1;
         }
 
@@ -519,7 +521,7 @@ public sealed class AppSettings
             IReadOnlyList<string>? factory = GameControlDefaults.ParseDeviceSpec(record?.InputDevices);
             // Only games whose database layout starts with MouseLightgun are considered. Other
             // overrides are never touched.
-            if (factory is null || !string.Equals(factory[0], InputDeviceType.MouseLightgun.ToString(),
+            if (factory is null || !string.Equals(factory[0], InputDeviceType.Lightgun.ToString(),
                     StringComparison.OrdinalIgnoreCase))
             {
                 continue;
@@ -528,8 +530,8 @@ public sealed class AppSettings
             IReadOnlyList<string> saved = NormalizeInputDevices(InputDeviceOverrides[key]);
             // A saved override is dropped only when it is exactly a lightgun on port 1 with every
             // other port Unplugged. Any other layout, including all-Joypad, is kept.
-            if (string.Equals(saved[0], InputDeviceType.MouseLightgun.ToString(), StringComparison.OrdinalIgnoreCase) &&
-                saved.Skip(1).All(static name => string.Equals(name, InputDeviceType.Unplugged.ToString(),
+            if (string.Equals(saved[0], InputDeviceType.Lightgun.ToString(), StringComparison.OrdinalIgnoreCase) &&
+                saved.Skip(1).All(static name => string.Equals(name, InputDeviceType.None.ToString(),
                     StringComparison.OrdinalIgnoreCase)))
             {
                 _ = InputDeviceOverrides.Remove(key);
@@ -794,17 +796,17 @@ public sealed class AppSettings
         {
             Filter = effective.ResolveFilter(gameId),
             Aspect = Aspect,
-            CustomAspect = CustomAspect
+            CustomAspect = CustomAspect,
+            // VRR suppresses vsync even when Vsync is true.
+            Vsync = Vsync && !effective.Vrr,
+            IntegerScale = IntegerScale,
+            FrameInterpolation = effective.ResolveFrameInterpolation(),
+            Bloom = Bloom,
+            FsrSharpness = FsrSharpness,
+            OutputResolution = OutputResolution,
+            VoidAreaColor = ParseColorArgb(ResolveVoidAreaColor()),
+            VoidPattern = effective.ResolveVoidAreaPattern()
         };
-        // VRR suppresses vsync even when Vsync is true.
-        settings.Vsync = Vsync && !effective.Vrr;
-        settings.IntegerScale = IntegerScale;
-        settings.FrameInterpolation = effective.ResolveFrameInterpolation();
-        settings.Bloom = Bloom;
-        settings.FsrSharpness = FsrSharpness;
-        settings.OutputResolution = OutputResolution;
-        settings.VoidAreaColor = ParseColorArgb(ResolveVoidAreaColor());
-        settings.VoidPattern = effective.ResolveVoidAreaPattern();
         settings.Validate();
         return settings;
     }

@@ -67,8 +67,8 @@ public static class AutoCropDetector
     {
         ArgumentNullException.ThrowIfNull(frame);
 
-        int width = Math.Clamp(frame.SourceWidth, 0, VdlParser.OutputWidth);
-        int height = Math.Clamp(frame.SourceHeight, 0, VdlParser.OutputHeight);
+        int width = Math.Clamp(frame.SourceWidth, 0, VdlLine.MaxPixels);
+        int height = Math.Clamp(frame.SourceHeight, 0, VdlFrame.MaxLines);
         if (width == 0 || height == 0)
             return AutoCropInsets.None;
 

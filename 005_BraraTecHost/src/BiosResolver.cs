@@ -65,12 +65,12 @@ public static class BiosResolver
                 var selection = library!.SelectForGame(
                     game,
                     new BiosSelectionOptions(
-                        AutomaticFallbackAllowed: false,
-                        AllowSameDevelopmentSystem: false,
-                        AllowCrossDevelopmentSystem: false,
-                        PerGameHash: perGameBios,
+                        AllowPatched: false,
+                        RequireKanji: false,
+                        PreferAnvil: false,
+                        PreferredMd5: perGameBios,
                         DiscName: discName,
-                        AllowUnsignedDisc: settings.AllowUnsignedDiscs));
+                        AllowUnsignedDiscs: settings.AllowUnsignedDiscs));
                 return new ResolvedBios(
                     selection.Primary?.Path ?? selectedBios.Path,
                     selection.Secondary?.Path ?? ResolveConfiguredSecondary(settings),
@@ -89,12 +89,12 @@ public static class BiosResolver
             var selection = library.SelectForGame(
                 game,
                 new BiosSelectionOptions(
-                    AutomaticFallbackAllowed: false,
-                    AllowSameDevelopmentSystem: false,
-                    AllowCrossDevelopmentSystem: false,
-                    PerGameHash: null,
+                    AllowPatched: false,
+                    RequireKanji: false,
+                    PreferAnvil: false,
+                    PreferredMd5: null,
                     DiscName: discName,
-                    AllowUnsignedDisc: settings.AllowUnsignedDiscs));
+                    AllowUnsignedDiscs: settings.AllowUnsignedDiscs));
             // A selection without firmware falls through, and its reason is kept as a note.
             if (selection.HasBios)
             {

@@ -50,7 +50,7 @@ public static class FourDoStateConverter {
         StateSectionIds.Clio,
         StateSectionIds.Dsp,
         StateSectionIds.Sport,
-        StateSectionIds.Vdl,
+        StateSectionIds.Vdlp,
         StateSectionIds.Xbus,
         9u,
         11u,
@@ -94,7 +94,7 @@ public static class FourDoStateConverter {
         document.Replace(StateSectionIds.Clio, 3, WriteClio(fourDo));
         document.Replace(StateSectionIds.Dsp, 1, WriteDsp(fourDo));
         document.Replace(StateSectionIds.Sport, 1, WriteSport(fourDo));
-        document.Replace(StateSectionIds.Vdl, 4, WriteVdlp(fourDo, notes));
+        document.Replace(StateSectionIds.Vdlp, 4, WriteVdlp(fourDo, notes));
         document.Replace(StateSectionIds.Quartz, 3, WriteQuartz(fourDo, notes));
         // XBUS is patched over the base payload rather than rebuilt, so bytes past the status and
         // command FIFOs stay as they are in the base state.
@@ -122,7 +122,7 @@ public static class FourDoStateConverter {
         var clio = Require(document, StateSectionIds.Clio);
         var dsp = Require(document, StateSectionIds.Dsp);
         var sport = Require(document, StateSectionIds.Sport);
-        var vdl = Require(document, StateSectionIds.Vdl);
+        var vdl = Require(document, StateSectionIds.Vdlp);
         var quartz = Require(document, StateSectionIds.Quartz);
         var xbus = Require(document, StateSectionIds.Xbus);
 
@@ -220,7 +220,7 @@ public static class FourDoStateConverter {
         output.WriteByte(fourDo.ArmRegisters[181] != 0 ? (byte)1 : (byte)0);
         output.WriteBoolean(false);
         output.WriteBoolean(false);
-        output.WriteByte((byte)MemoryConfiguration.Stock);
+        output.WriteByte((byte)MemoryConfiguration.Dram2MbVram1Mb);
         // Allocation size and stored size. ParseMemory rejects any allocation size other than
         // 23,068,672 and any stored size under 3,145,728.
         output.WriteInt32(23_068_672);
@@ -245,6 +245,44 @@ public static class FourDoStateConverter {
         // trip keeps it byte for byte.
         output.WriteBytes(fourDo.ArmNvram);
         return output.ToArray();
+    }
+
+    /// <summary>
+    /// Version-4 MADAM: registers, PLUT and the 5 queue words 4DO keeps (the rest of the 64-word
+    /// queue stays zero), then three words. The 5DO timing extensions start at zero; whether MCTL
+    /// was written follows the MCTL register, as the MADAM loader does for older sections.
+    /// </summary>
+    private static byte[] WriteMadam(FourDoSaveState fourDo) {
+        var source = fourDo.Madam;
+        var writer = new StateWriter(FourDoSaveState.MadamSize + MadamPbusQueueSize + 64);
+        var offset = 0;
+        for (var index = 0; index < MadamRegisterCount; index++) {
+            writer.WriteUInt32(BinaryPrimitives.ReadUInt32LittleEndian(source[offset..]));
+            offset += WordSize;
+        }
+        var mctl = BinaryPrimitives.ReadUInt32LittleEndian(source[(0x008 * WordSize)..]);
+        for (var index = 0; index < MadamPlutCount; index++) {
+            writer.WriteUInt16(BinaryPrimitives.ReadUInt16LittleEndian(source[offset..]));
+            offset += 2;
+        }
+        var pbusQueue = new byte[MadamPbusQueueSize];
+        source.Slice(offset, MadamLegacyPbusQueueSize).CopyTo(pbusQueue);
+        offset += MadamLegacyPbusQueueSize;
+        writer.WriteBytes(pbusQueue);
+        writer.WriteInt32(BinaryPrimitives.ReadInt32LittleEndian(source[offset..]));
+        offset += WordSize;
+        writer.WriteInt32(BinaryPrimitives.ReadInt32LittleEndian(source[offset..]));
+        offset += WordSize;
+        writer.WriteUInt32(BinaryPrimitives.ReadUInt32LittleEndian(source[offset..]));
+        writer.WriteDouble(0);
+        writer.WriteDouble(0);
+        writer.WriteDouble(0);
+        writer.WriteDouble(0);
+        writer.WriteUInt32(0);
+        writer.WriteUInt64(0);
+        writer.WriteUInt64(0);
+        writer.WriteBoolean(mctl != 0);
+        return writer.ToArray();
     }
 
     /// <summary>
@@ -509,7 +547,7 @@ public static class FourDoStateConverter {
         var nvram = new byte[32_768];
         reader.ReadBytes(nvram);
 
-        if (configuration != MemoryConfiguration.Stock) {
+        if (configuration != MemoryConfiguration.Dram2MbVram1Mb) {
             notes.Add(
                 $"The state uses the {configuration} memory layout; 4DO always stores the " +
                 $"stock 2 MB DRAM / 1 MB VRAM image, so expanded DRAM or VRAM was not exported.");

@@ -16,10 +16,12 @@ public static class GameCompatibility {
         // Embedded library override wins over the hardcoded fallback map below.
         if (GameDatabase.Default.FindById(g)?.FixMode is { } embedded) return new GameQuirks((FixMode)embedded);
         return g switch {
-            "F3AF1B13" or "217344B0" => new GameQuirks(FixMode.TryFz1First),
-            "DBB419FA" or "07C32F10" or "5282889F" or "7340307E" => new GameQuirks(FixMode.TryFz2First),
-            "CB8EE795" => new GameQuirks(FixMode.TxPlanetFz1V2),
-            "1A370EBA" or "B35C911D" => new GameQuirks(FixMode.TryFz2TestRom),
+            // The fixes named TryFz1First, TryFz2First, TxPlanetFz1V2 and TryFz2TestRom have no
+            // FixMode bit, so these discs run without one until the bits are known.
+            "F3AF1B13" or "217344B0" => new GameQuirks(FixMode.None),
+            "DBB419FA" or "07C32F10" or "5282889F" or "7340307E" => new GameQuirks(FixMode.None),
+            "CB8EE795" => new GameQuirks(FixMode.None),
+            "1A370EBA" or "B35C911D" => new GameQuirks(FixMode.None),
             _ => GameQuirks.None,
         };
     }

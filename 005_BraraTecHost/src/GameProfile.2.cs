@@ -9,15 +9,15 @@ namespace BraraTec.Host;
 /// </summary>
 public sealed class GameProfile
 {
-    public EmulationProfile Profile { get; set; } = EmulationProfile.HybridBestEffort;
+    public EmulationProfile Profile { get; set; } = EmulationProfile.Compatible;
     public VideoRegion Region { get; set; }
     public ArmTimingMode ArmTiming { get; set; }
     public ClioTimerMode ClioTimers { get; set; }
     public CelTimingMode CelTiming { get; set; }
     public CdromTimingMode CdromTiming { get; set; }
-    public CdSpeed CdSpeed { get; set; } = CdSpeed.Quad;
+    public CdSpeed CdSpeed { get; set; } = CdSpeed.X4;
 
-    public MemoryConfiguration MemoryConfiguration { get; set; } = MemoryConfiguration.PlazaExpansionRam;
+    public MemoryConfiguration MemoryConfiguration { get; set; } = MemoryConfiguration.Dram2MbVram1Mb;
 
     /// <summary>
     /// Multiplier applied to the master clock. <c>1.0</c> is the default.

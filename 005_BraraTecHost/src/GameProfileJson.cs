@@ -43,14 +43,14 @@ public static class GameProfileJson
     {
         // Integer values outside the declared members can arrive from JSON, so each enum falls
         // back to a fixed default instead of reaching the emulator core.
-        if (!Enum.IsDefined(profile.Profile)) profile.Profile = EmulationProfile.Application;
-        if (!Enum.IsDefined(profile.Region)) profile.Region = VideoRegion.Auto;
-        if (!Enum.IsDefined(profile.ArmTiming)) profile.ArmTiming = ArmTimingMode.Auto;
-        if (!Enum.IsDefined(profile.ClioTimers)) profile.ClioTimers = ClioTimerMode.Auto;
-        if (!Enum.IsDefined(profile.CelTiming)) profile.CelTiming = CelTimingMode.Auto;
-        if (!Enum.IsDefined(profile.CdromTiming)) profile.CdromTiming = CdromTimingMode.Auto;
-        if (!Enum.IsDefined(profile.CdSpeed)) profile.CdSpeed = CdSpeed.Double;
-        if (!Enum.IsDefined(profile.MemoryConfiguration)) profile.MemoryConfiguration = MemoryConfiguration.Twelve2ThirtyTwo;
+        if (!Enum.IsDefined(profile.Profile)) profile.Profile = EmulationProfile.Compatible;
+        if (!Enum.IsDefined(profile.Region)) profile.Region = VideoRegion.Ntsc;
+        if (!Enum.IsDefined(profile.ArmTiming)) profile.ArmTiming = ArmTimingMode.FreeDoCompatible;
+        if (!Enum.IsDefined(profile.ClioTimers)) profile.ClioTimers = ClioTimerMode.FreeDoCompatible;
+        if (!Enum.IsDefined(profile.CelTiming)) profile.CelTiming = CelTimingMode.FreeDoCompatible;
+        if (!Enum.IsDefined(profile.CdromTiming)) profile.CdromTiming = CdromTimingMode.FreeDoCompatible;
+        if (!Enum.IsDefined(profile.CdSpeed)) profile.CdSpeed = CdSpeed.X2;
+        if (!Enum.IsDefined(profile.MemoryConfiguration)) profile.MemoryConfiguration = MemoryConfiguration.Dram2MbVram1Mb;
         if (!Enum.IsDefined(profile.CpuBackend)) profile.CpuBackend = CpuBackendKind.Interpreter;
         // The multiplier must be finite and within 0.5 to 4.0; NaN, infinity or 5.0 all reset to
         // 1.0.

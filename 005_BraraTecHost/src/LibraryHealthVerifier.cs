@@ -41,7 +41,7 @@ public static class LibraryHealthVerifier
             if (dat == null) return Create(discPath, info, DiscHealthStatus.NoDat, "Readable. Configure a Redump/No-Intro DAT to check the dump.", verify.Tracks);
             var result = DiscHealth.Verify(disc, dat);
             cancellationToken.ThrowIfCancellationRequested();
-            var status = result.KnownDump ? DiscHealthStatus.KnownDump : DiscHealthStatus.Unknown;
+            var status = result.KnownDump ? DiscHealthStatus.Verified : DiscHealthStatus.Mismatch;
             var record = Create(discPath, info, status, result.KnownDump ? "Known dump: " + result.GameName + "." : "Readable, but no DAT entry matched.", result.Tracks.Count);
             record.MatchedTracks = result.MatchedTracks;
             if (result.KnownDump)

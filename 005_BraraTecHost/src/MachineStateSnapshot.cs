@@ -24,7 +24,7 @@ public sealed class MachineStateSnapshot
         _writer.Reset();
         _writer.CompressionEnabled = false;
         _writer.ChecksumsEnabled = false;
-        machine.SaveState(Stream.Null, SnapshotOptions, writer: _writer);
+        machine.SaveState(Stream.Null, SnapshotOptions, reusableWriter: _writer);
         IsValid = true;
     }
 

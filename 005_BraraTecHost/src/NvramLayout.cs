@@ -54,7 +54,7 @@ public static class NvramLayout
                 normalizedGameId + "." + version.ToString(CultureInfo.InvariantCulture) + ".ram");
         }
 
-        if (mode != NvramStorageMode.Shared)
+        if (mode != NvramStorageMode.Global)
         {
             throw new ArgumentOutOfRangeException(nameof(mode), mode, "Unknown NVRAM storage mode.");
         }
@@ -84,15 +84,15 @@ public static class NvramLayout
             {
                 candidates.Add(Resolve(root, NvramStorageMode.PerGame, MinVersion, gameId));
             }
-            candidates.Add(Resolve(root, NvramStorageMode.Shared, version, null));
+            candidates.Add(Resolve(root, NvramStorageMode.Global, version, null));
             if (version != MinVersion)
             {
-                candidates.Add(Resolve(root, NvramStorageMode.Shared, MinVersion, null));
+                candidates.Add(Resolve(root, NvramStorageMode.Global, MinVersion, null));
             }
         }
         else if (version != MinVersion)
         {
-            candidates.Add(Resolve(root, NvramStorageMode.Shared, MinVersion, null));
+            candidates.Add(Resolve(root, NvramStorageMode.Global, MinVersion, null));
         }
 
         // Comparison ignores case, matching lookups on case-insensitive storage; when version is 0
@@ -216,7 +216,7 @@ public static class NvramLayout
 
         if (string.Equals(name, LegacyFileName, StringComparison.OrdinalIgnoreCase))
         {
-            file = CreateFile(fullPath, NvramStorageMode.Shared, MinVersion, gameId: null);
+            file = CreateFile(fullPath, NvramStorageMode.Global, MinVersion, gameId: null);
             return true;
         }
 
@@ -230,7 +230,7 @@ public static class NvramLayout
             if (TryParseVersion(digits, out var version))
             {
                 file = CreateFile(
-                    fullPath, NvramStorageMode.Shared, version, gameId: null);
+                    fullPath, NvramStorageMode.Global, version, gameId: null);
                 return true;
             }
         }

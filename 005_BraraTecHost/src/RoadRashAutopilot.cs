@@ -18,6 +18,9 @@ public sealed class RoadRashAutopilot
     public const int PacingCycleFrames = 60;
     public const int PacingOnFrames = 40;
     public const int MaxCoastFrames = 20;
+    // The pad has no throttle or brake button; brake is A, which also confirms menus, throttle is B.
+    private const ControllerButton Accelerate = ControllerButton.B;
+    private const ControllerButton Brake = ControllerButton.A;
     public const double UpsetJumpThreshold = 25;
     public const int UpsetHoldFrames = 30;
     public const int StoppedTriggerFrames = 40;
@@ -193,7 +196,7 @@ public sealed class RoadRashAutopilot
         ControllerButton buttons;
         if (frameNumber < _menuAdvanceUntil)
         {
-            buttons = ControllerButton.Brake;
+            buttons = Brake;
         }
         else if (frameNumber < _menuModeUntil)
         {
@@ -202,15 +205,15 @@ public sealed class RoadRashAutopilot
         else if (CrashRestart)
         {
             // Keep pressing throttle while waiting for the restart.
-            buttons = ControllerButton.Accelerate;
+            buttons = Accelerate;
         }
         else if (RecoveryActive && frameNumber < _recoveryUntil && frameNumber - _recoveryStart < RecoveryBrakeFrames)
         {
-            buttons = ControllerButton.Brake;
+            buttons = Brake;
         }
         else if (EmergencyBrake)
         {
-            buttons = ControllerButton.Brake;
+            buttons = Brake;
         }
         else if (IsBendLift())
         {
@@ -226,7 +229,7 @@ public sealed class RoadRashAutopilot
         }
         else
         {
-            buttons = ControllerButton.Accelerate;
+            buttons = Accelerate;
         }
 
         // Never coast for more than MaxCoastFrames in a row: after that a
@@ -237,13 +240,13 @@ public sealed class RoadRashAutopilot
         // The coast streak is counted after steering bits are added, so a frame that only steers
         // still counts as coasting. Frames during an emergency brake or menu mode reset the streak
         // instead, so no throttle tap is injected then.
-        if ((buttons & (ControllerButton.Accelerate | ControllerButton.Brake)) == 0 &&
+        if ((buttons & (Accelerate | Brake)) == 0 &&
             !EmergencyBrake && !MenuAdvance)
         {
             _coastStreak++;
             if (_coastStreak > MaxCoastFrames)
             {
-                buttons |= ControllerButton.Accelerate;
+                buttons |= Accelerate;
                 _coastStreak = 0;
             }
         }

@@ -166,7 +166,7 @@ public static class StateDiff
 
         var sections = new Dictionary<uint, ParsedSection>();
         var section = default(StateSectionReader);
-        while (reader.TryReadSection(ref section))
+        while (reader.TryReadSection(out section))
         {
             var payload = new byte[section.PayloadLength];
             section.ReadBytes(payload);

@@ -86,7 +86,7 @@ public static class StateInspector
         StateSectionReader section = default;
         // The section loop relies on the reader to verify each section, including decompressing
         // compressed payloads.
-        while (reader.TryReadSection(ref section))
+        while (reader.TryReadSection(out section))
         {
             sections.Add(new StateSectionInfo(
                 section.Id,

@@ -90,9 +90,9 @@ public static class DiagnosticsBundle
                 manifest["logFiles"] = logFiles;
                 var evidence = new JsonArray();
 
-                AddEvidence(archive, entries, evidence, "state.bin", options.StatePath, ref scrubberHits);
-                AddEvidence(archive, entries, evidence, "frame.png", options.FramePath, ref scrubberHits);
-                AddEvidence(archive, entries, evidence, "input.replay", options.MoviePath, ref scrubberHits);
+                AddEvidence(archive, entries, evidence, "state.bin", options.StatePath);
+                AddEvidence(archive, entries, evidence, "frame.png", options.FramePath);
+                AddEvidence(archive, entries, evidence, "input.replay", options.MoviePath);
                 manifest["evidence"] = evidence;
 
                 if (!string.IsNullOrWhiteSpace(options.Notes))
@@ -245,8 +245,7 @@ public static class DiagnosticsBundle
         List<string> entries,
         JsonArray manifest,
         string entryName,
-        string? path,
-        ref int hits)
+        string? path)
     {
         if (string.IsNullOrWhiteSpace(path) || !File.Exists(path))
         {
@@ -262,8 +261,6 @@ public static class DiagnosticsBundle
 
         entries.Add(entryName);
         manifest.Add(JsonValue.Create(entryName));
-        // Each copied evidence file adds a hit even though its bytes are not scrubbed.
-        hits++;
     }
 
     private static void AddTextEntry(ZipArchive archive, List<string> entries, string entryName, string text)

@@ -470,9 +470,10 @@ public sealed partial class BraraTecMachine
                 if (declared.Version != section.Version) throw new InvalidStateException($"Section 0x{section.Id:X8} version {section.Version} does not match the declared version {declared.Version}.");
             }
             // Version 1 is accepted for every section id, and higher versions only up to the
-            // newest one each loader knows. Unknown ids pass this check at version 1 and are then
-            // handled by UnknownSectionPolicy.
+            // newest one each loader knows. Unknown ids pass this check at any version and are
+            // then handled by UnknownSectionPolicy.
             bool supported = section.Version is 1
+                || section.Id is < SectionCpu or > SectionMachine
                 || (section.Id is SectionMemory && section.Version <= 4)
                 || (section.Id is SectionCdrom && section.Version <= 6)
                 || (section.Id is SectionQuartz && section.Version <= 4)

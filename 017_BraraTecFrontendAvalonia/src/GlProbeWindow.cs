@@ -73,7 +73,7 @@ internal sealed class GlProbeWindow : Window, IDisposable
         _video.Settings = new RendererSettings
         {
             Filter = options.Filter,
-            Aspect = AspectMode.Native,
+            Aspect = AspectMode.Integer,
             Vsync = options.Vsync,
             IntegerScale = false,
         };
@@ -226,7 +226,7 @@ internal sealed class GlProbeWindow : Window, IDisposable
         // A timeout or context loss can end the probe while a capture is pending, and a late
         // capture result is then ignored.
         if (_finished) return;
-        try { PngDumper.WriteBgra(e.Pixels, e.Width, e.Height, _options.CapturePath); }
+        try { PngDumper.Write(e.Pixels, e.Width, e.Height, _options.CapturePath); }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException)
         {
             Log.Error(ex, "GPU probe capture failed.");
@@ -248,7 +248,7 @@ internal sealed class GlProbeWindow : Window, IDisposable
 
         // The CPU reference is assembled from the same _frame the GPU last drew, so _frame must
         // not be refilled between the final submission and the capture.
-        var cpu = new FrameBuffer(width, height, PixelFormat.Argb32);
+        var cpu = new FrameBuffer(width, height, PixelFormat.Bgra8888);
         FrameAssembler.Assemble(_frame, cpu, width, height);
         var cpuPixels = cpu.PixelSpan;
         var direct = CountDifferentPixels(gpuPixels, cpuPixels, width, height, flipVertically: false);
@@ -263,11 +263,11 @@ internal sealed class GlProbeWindow : Window, IDisposable
         var cpuHash = HashPixels(cpuPixels, width, height, flipVertically: false);
         return new GlProbeParity(
             Compared: true,
-            ExactMatch: different == 0,
-            DifferenceCount: different,
-            CpuArgbFnv1a: cpuHash,
-            GpuArgbFnv1a: gpuHash,
-            VerticallyFlipped: flip);
+            Matches: different == 0,
+            DifferentPixels: different,
+            CpuHash: cpuHash,
+            GpuHash: gpuHash,
+            VerticalFlip: flip);
     }
 
     private static int CountDifferentPixels(
@@ -368,47 +368,47 @@ internal sealed class GlProbeWindow : Window, IDisposable
         var elapsedSeconds = _elapsed.Elapsed.TotalSeconds;
         var capabilities = _capabilities;
         return new(
-            Success: success,
+            Ok: success,
             Error: error,
             RequestedBackend: Program.RequestedGlBackend.ToString(),
-            GlKind: capabilities?.Name,
-            GlVendor: _video.GlVendor,
-            GlRenderer: _video.GlRenderer,
-            GlApi: capabilities?.Api.ToString(),
-            GlMajor: capabilities?.MajorVersion ?? 0,
-            GlMinor: capabilities?.MinorVersion ?? 0,
+            Backend: capabilities?.Name,
+            Vendor: _video.GlVendor,
+            Renderer: _video.GlRenderer,
+            Api: capabilities?.Api.ToString(),
+            MajorVersion: capabilities?.MajorVersion ?? 0,
+            MinorVersion: capabilities?.MinorVersion ?? 0,
             MaxTextureSize: capabilities?.MaxTextureSize ?? 0,
             SupportsIntegerTextures: capabilities?.SupportsIntegerTextures ?? false,
             SupportsVsync: capabilities?.SupportsVsync ?? false,
             VsyncRequested: _options.Vsync,
             VsyncActive: _video.VsyncActive,
-            PresentBackend: _video.VsyncBackend,
+            VsyncBackend: _video.VsyncBackend,
             SourceWidth: SourceWidth,
             SourceHeight: SourceHeight,
-            RenderedWidth: _video.RenderedWidth,
-            RenderedHeight: _video.RenderedHeight,
+            OutputWidth: _video.RenderedWidth,
+            OutputHeight: _video.RenderedHeight,
             Filter: _options.Filter.ToString(),
             Offscreen: _options.Offscreen,
             CapturePath: _options.CapturePath,
             Parity: _parity,
-            MeasuredFrames: _measured,
+            Frames: _measured,
             WarmupFrames: _options.WarmupFrames,
             ElapsedSeconds: Round(elapsedSeconds),
-            MeasuredFramesPerSecond: Round(elapsedSeconds > 0 ? _measured / elapsedSeconds : 0),
-            ProbeAllocatedBytesTotal: rendererAllocations,
-            ProbeAllocatedBytesPerFrame: rendererAllocations / measuredFrames,
-            RendererAllocatedBytesTotal: _video.RendererAllocatedBytes,
-            RendererAllocatedBytesPerSubmittedFrame: _video.RendererAllocatedBytes / measuredFrames,
-            RendererOnlyAllocatedBytesTotal: _video.RendererOnlyAllocatedBytes,
-            RendererOnlyAllocatedBytesPerSubmittedFrame: _video.RendererOnlyAllocatedBytes / measuredFrames,
-            RendererAllocationMeasuringEnabled: _video.RendererMeasureAllocations,
-            LastCommandSubmitAllocatedBytes: _video.LastRendererPresentAllocatedBytes,
-            LastUploadAllocatedBytes: _video.LastRendererUploadAllocatedBytes,
-            LastPaletteAllocatedBytes: _video.LastRendererPaletteAllocatedBytes,
-            LastScaleAllocatedBytes: _video.LastRendererScaleAllocatedBytes,
-            PresentTiming: Summarize(_presentSamples),
-            GpuTiming: _gpuSamples.Count == 0 ? null : Summarize(_gpuSamples),
-            Offline: false);
+            Fps: Round(elapsedSeconds > 0 ? _measured / elapsedSeconds : 0),
+            AllocatedBytes: rendererAllocations,
+            AllocatedBytesPerFrame: rendererAllocations / measuredFrames,
+            RendererAllocatedBytes: _video.RendererAllocatedBytes,
+            RendererAllocatedBytesPerFrame: _video.RendererAllocatedBytes / measuredFrames,
+            RendererOnlyAllocatedBytes: _video.RendererOnlyAllocatedBytes,
+            RendererOnlyAllocatedBytesPerFrame: _video.RendererOnlyAllocatedBytes / measuredFrames,
+            RendererMeasureAllocations: _video.RendererMeasureAllocations,
+            RendererPresentAllocatedBytes: _video.LastRendererPresentAllocatedBytes,
+            UploadAllocatedBytes: _video.LastRendererUploadAllocatedBytes,
+            PaletteAllocatedBytes: _video.LastRendererPaletteAllocatedBytes,
+            ScaleAllocatedBytes: _video.LastRendererScaleAllocatedBytes,
+            Present: Summarize(_presentSamples),
+            Gpu: _gpuSamples.Count == 0 ? null : Summarize(_gpuSamples),
+            FilterFallback: false);
     }
 
     private static GlProbeTiming? Summarize(List<double> samples)

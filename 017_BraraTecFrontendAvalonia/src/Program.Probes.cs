@@ -246,7 +246,7 @@ internal sealed record GlProbeOptions(
             return false;
         }
 
-        Video.VideoFilter filter = Video.VideoFilter.Sharp;
+        Video.VideoFilter filter = Video.VideoFilter.SharpBilinear;
         string? filterText = Program.FindOptionValue(args, "--gl-probe-filter");
         if (filterText is not null && !TryParseFilter(filterText, out filter))
         {
@@ -335,11 +335,11 @@ internal sealed record GlProbeOptions(
             .Replace("-", string.Empty, StringComparison.Ordinal)
             .Replace("_", string.Empty, StringComparison.Ordinal)
             .ToUpperInvariant();
-        // Any name starting with SHARP maps to Sharp, so "sharp-bilinear" and "SHARP_2" are
+        // Any name starting with SHARP maps to SharpBilinear, so "sharp-bilinear" and "SHARP_2" are
         // accepted too. This check runs before the exact names in the switch.
         if (normalized.StartsWith("SHARP", StringComparison.Ordinal))
         {
-            filter = Video.VideoFilter.Sharp;
+            filter = Video.VideoFilter.SharpBilinear;
             return true;
         }
         switch (normalized)
@@ -349,15 +349,15 @@ internal sealed record GlProbeOptions(
             case "ARCADECRT" or "OLDCRT": filter = Video.VideoFilter.ArcadeCrt; return true;
             case "CRT": filter = Video.VideoFilter.Crt; return true;
             case "BICUBIC" or "CATMULLROM": filter = Video.VideoFilter.Bicubic; return true;
-            case "XBRLV2" or "XBR": filter = Video.VideoFilter.XbrLv2; return true;
+            case "XBRLV2" or "XBR": filter = Video.VideoFilter.Xbr; return true;
             case "FSR" or "FSR1" or "FSR10": filter = Video.VideoFilter.Fsr; return true;
-            case "HQX" or "HQ2X" or "HQX2X": filter = Video.VideoFilter.Hqx2; return true;
-            case "HQ3X" or "HQX3X": filter = Video.VideoFilter.Hqx3; return true;
-            case "HQ4X" or "HQX4X": filter = Video.VideoFilter.Hqx4; return true;
-            case "MMPX2X" or "MMPX": filter = Video.VideoFilter.Mmpx2x; return true;
-            // On failure the out value is still set to Sharp; callers must check the return value
+            case "HQX" or "HQ2X" or "HQX2X": filter = Video.VideoFilter.Hqx; return true;
+            case "HQ3X" or "HQX3X": filter = Video.VideoFilter.Hqx3x; return true;
+            case "HQ4X" or "HQX4X": filter = Video.VideoFilter.Hqx4x; return true;
+            case "MMPX2X" or "MMPX": filter = Video.VideoFilter.Mmpx; return true;
+            // On failure the out value is still set to SharpBilinear; callers must check the return value
             // rather than rely on the filter.
-            default: filter = Video.VideoFilter.Sharp; return false;
+            default: filter = Video.VideoFilter.SharpBilinear; return false;
         }
     }
 }

@@ -162,7 +162,7 @@ internal sealed record VkProbeOptions(
         if (!GlProbeOptions.TryParseRange(FindValue("-timeout"), DefaultTimeoutSeconds,
                 1, 600, optionName + "-timeout", out var timeout, out error))
             return false;
-        var filter = VideoFilter.None;
+        var filter = VideoFilter.Nearest;
         var filterValue = FindValue("-filter");
         if (filterValue is not null && !GlProbeOptions.TryParseFilter(filterValue, out filter))
         {

@@ -1529,7 +1529,7 @@ public sealed unsafe partial class VulkanOffscreenRenderer : ICpuFrameRenderer, 
     {
         _filterFallback = false;
         var filter = _settings.Filter;
-        if (filter == VideoFilter.XBR)
+        if (filter == VideoFilter.Xbr)
         {
             // xBR is a fixed 4x upscale; for example, a 320x240 source gives a 1280x960
             // intermediate.
@@ -1546,7 +1546,7 @@ public sealed unsafe partial class VulkanOffscreenRenderer : ICpuFrameRenderer, 
             }
             _filterFallback = true;
         }
-        else if (filter == VideoFilter.FSR)
+        else if (filter == VideoFilter.Fsr)
         {
             // FSR renders EASU at the final viewport size, so the intermediate is limited by the
             // on-screen size rather than a fixed factor.
@@ -1560,7 +1560,7 @@ public sealed unsafe partial class VulkanOffscreenRenderer : ICpuFrameRenderer, 
             }
             _filterFallback = true;
         }
-        else if (filter is VideoFilter.HQ2X or VideoFilter.HQ3X or VideoFilter.HQ4X)
+        else if (filter is VideoFilter.Hqx or VideoFilter.Hqx3x or VideoFilter.Hqx4x)
         {
             // HQ2X, HQ3X and HQ4X differ only in the factor passed to the shader through Filter.
             var hqxScale = HqxFilter.ScaleFor(filter);
@@ -1575,7 +1575,7 @@ public sealed unsafe partial class VulkanOffscreenRenderer : ICpuFrameRenderer, 
             }
             _filterFallback = true;
         }
-        else if (filter == VideoFilter.MMPX)
+        else if (filter == VideoFilter.Mmpx)
         {
             // MMPX is a fixed 2x upscale.
             var mmpxWidth = unchecked(_sourceWidth * 2);
@@ -1724,7 +1724,7 @@ public sealed unsafe partial class VulkanOffscreenRenderer : ICpuFrameRenderer, 
                 Math.Min(1f, voidBg.Item3 + 28f / 255f), 1f),
             Pattern = (int)_settings.VoidPattern,
             PatternScale = float.IsFinite(PatternScale) && PatternScale > 0f ? PatternScale : 1.0f,
-            PatternTile = _settings.VoidPattern == VoidPattern.Digital8 ? 32f : 16f,
+            PatternTile = _settings.VoidPattern == VoidPattern.FourDO ? 32f : 16f,
         };
         _vk.CmdBindPipeline(_commandBuffer, PipelineBindPoint.Graphics, _voidPatternPipeline);
         _vk.CmdBindDescriptorSets(_commandBuffer, PipelineBindPoint.Graphics, _scalePipelineLayout, 0, 1, &set, 0, null);
@@ -1763,7 +1763,7 @@ public sealed unsafe partial class VulkanOffscreenRenderer : ICpuFrameRenderer, 
             SourceHeight = sourceHeight,
             Filter = filterMode,
             Scanline = _settings.ScanlineStrength,
-            Bloom = filter is VideoFilter.YeahBright or VideoFilter.Bloom ? _settings.Bloom : 0f,
+            Bloom = filter is VideoFilter.Crt or VideoFilter.ArcadeCrt ? _settings.Bloom : 0f,
             BloomThreshold = _settings.BloomThreshold,
             VoidColor = new Vector4(_settings.VoidAreaColorRgb.Item1, _settings.VoidAreaColorRgb.Item2, _settings.VoidAreaColorRgb.Item3, 1f),
         };
@@ -1814,12 +1814,12 @@ public sealed unsafe partial class VulkanOffscreenRenderer : ICpuFrameRenderer, 
     /// </summary>
     private static int FilterValue(VideoFilter filter) => filter switch
     {
-        VideoFilter.None or VideoFilter.AntiAliased => 0,
-        VideoFilter.XBR => 1,
-        VideoFilter.FSR => 1,
-        VideoFilter.Sharp => 3,
-        VideoFilter.YeahBright => 2,
-        VideoFilter.Bloom => 4,
+        VideoFilter.Accurate or VideoFilter.Nearest => 0,
+        VideoFilter.Xbr => 1,
+        VideoFilter.Fsr => 1,
+        VideoFilter.Bicubic => 3,
+        VideoFilter.Crt => 2,
+        VideoFilter.ArcadeCrt => 4,
         _ => 1,
     };
 
@@ -2366,7 +2366,7 @@ public sealed unsafe partial class VulkanOffscreenRenderer : ICpuFrameRenderer, 
                 SType = StructureType.MetalSurfaceCreateInfoExt,
                 PLayer = (nint*)_windowHandle,
             };
-            Check(metal.CreateMetalSurface(_instance, in info, null, ref _surface), "vkCreateMetalSurfaceEXT");
+            Check(metal.CreateMetalSurface(_instance, in info, null, out _surface), "vkCreateMetalSurfaceEXT");
         }
         else
         {

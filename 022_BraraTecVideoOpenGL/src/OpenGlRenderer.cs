@@ -2,6 +2,7 @@ using System;
 using BraraTec.Core;
 using BraraTec.Video;
 using Silk.NET.OpenGL;
+using PixelFormat = Silk.NET.OpenGL.PixelFormat;
 
 namespace BraraTec.Video.OpenGL;
 
@@ -408,19 +409,19 @@ public sealed class OpenGlRenderer : IVideoRenderer, IRendererTiming
         // xBR always renders at 4×, so it is used only when both scaled sides fit the GL limit.
         // For example, 640 × 4 = 2560 must not exceed MaxTextureSize. Otherwise the frame falls
         // through to the plain scale pass with the filter's own mode.
-        var canUseXbr = _settings.Filter == VideoFilter.NearestXbr
+        var canUseXbr = _settings.Filter == VideoFilter.Xbr
                         && frameWidth * 4 <= _capabilities.MaxTextureSize
                         && frameHeight * 4 <= _capabilities.MaxTextureSize;
         // The scale factor comes from the selected filter. It is only meaningful when one of the
         // three HQx filters is chosen, which canUseHqx also checks.
         var hqxScale = HqxFilter.ScaleFor(_settings.Filter);
-        var canUseHqx = (_settings.Filter == VideoFilter.NearestHqx2x
-                         || _settings.Filter == VideoFilter.NearestHqx3x
-                         || _settings.Filter == VideoFilter.NearestHqx4x)
+        var canUseHqx = (_settings.Filter == VideoFilter.Hqx
+                         || _settings.Filter == VideoFilter.Hqx3x
+                         || _settings.Filter == VideoFilter.Hqx4x)
                         && frameWidth * hqxScale <= _capabilities.MaxTextureSize
                         && frameHeight * hqxScale <= _capabilities.MaxTextureSize;
         // MMPX is a fixed 2× prescale, guarded against the texture limit the same way.
-        var canUseMmpx = _settings.Filter == VideoFilter.NearestMmpx
+        var canUseMmpx = _settings.Filter == VideoFilter.Mmpx
                          && frameWidth * 2 <= _capabilities.MaxTextureSize
                          && frameHeight * 2 <= _capabilities.MaxTextureSize;
         var scaleSource = _paletteTexture;
@@ -554,7 +555,7 @@ public sealed class OpenGlRenderer : IVideoRenderer, IRendererTiming
             gl.Uniform1(_uScaleScanline, _settings.ScanlineStrength);
             // Bloom strength reaches the shader only for the Bloom and CRT filters. Every other
             // filter gets 0.
-            gl.Uniform1(_uScaleBloom, _settings.Filter is VideoFilter.Bloom or VideoFilter.Crt ? _settings.Bloom : 0f);
+            gl.Uniform1(_uScaleBloom, _settings.Filter is VideoFilter.ArcadeCrt or VideoFilter.Crt ? _settings.Bloom : 0f);
             gl.Uniform1(_uScaleBloomThreshold, _settings.BloomThreshold);
             var (voidR, voidG, voidB) = _settings.VoidAreaColorRgb;
             gl.Uniform3(_uVoidColor, voidR, voidG, voidB);
@@ -563,7 +564,7 @@ public sealed class OpenGlRenderer : IVideoRenderer, IRendererTiming
             // Prescaled images and the Interpolate, Bloom and CRT modes are sampled linearly. All
             // other modes stay nearest so that source pixels keep hard edges.
             var useInterpolation = (canUseXbr || canUseHqx || canUseMmpx)
-                                   || _settings.Filter is VideoFilter.Interpolate or VideoFilter.Bloom or VideoFilter.Crt;
+                                   || _settings.Filter is VideoFilter.SharpBilinear or VideoFilter.ArcadeCrt or VideoFilter.Crt;
             var textureFilter = useInterpolation ? GLEnum.Linear : GLEnum.Nearest;
             gl.TexParameter(TextureTarget.Texture2D, TextureParameterName.TextureMinFilter, (int)textureFilter);
             gl.TexParameter(TextureTarget.Texture2D, TextureParameterName.TextureMagFilter, (int)textureFilter);
@@ -643,8 +644,8 @@ public sealed class OpenGlRenderer : IVideoRenderer, IRendererTiming
             Math.Min(1f, voidG + 28f / 255f),
             Math.Min(1f, voidB + 28f / 255f));
         gl.Uniform1(_uVoidPattern, (int)_settings.VoidPattern);
-        // The HQx border pattern tiles at 32 pixels. All other patterns tile at 16.
-        gl.Uniform1(_uVoidTile, _settings.VoidPattern == VoidPattern.Hqx ? 32f : 16f);
+        // The FourDO gradient pattern tiles at 32 pixels. All other patterns tile at 16.
+        gl.Uniform1(_uVoidTile, _settings.VoidPattern == VoidPattern.FourDO ? 32f : 16f);
         // A zero, negative or non-finite PatternScale is drawn at scale 1.
         gl.Uniform1(_uVoidScale, float.IsFinite(PatternScale) && PatternScale > 0f ? PatternScale : 1f);
         gl.Uniform2(_uVoidOutput, (float)width, (float)height);
@@ -1011,11 +1012,11 @@ public sealed class OpenGlRenderer : IVideoRenderer, IRendererTiming
     /// </summary>
     private static int FilterValue(VideoFilter filter) => filter switch
     {
-        VideoFilter.Nearest or VideoFilter.IntegerNearest => 0,
-        VideoFilter.Interpolate => 1,
+        VideoFilter.Accurate or VideoFilter.Nearest => 0,
+        VideoFilter.SharpBilinear => 1,
         VideoFilter.Crt => 2,
-        VideoFilter.Scanlines => 3,
-        VideoFilter.Bloom => 4,
+        VideoFilter.Bicubic => 3,
+        VideoFilter.ArcadeCrt => 4,
         _ => 1
     };
 

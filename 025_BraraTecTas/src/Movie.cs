@@ -39,13 +39,13 @@ public sealed class Movie
 }
 
 /// <summary>
-/// The movie file layout, little-endian: the magic "5DOMOVIE", an int32 byte count and the UTF-8
+/// The movie file layout, little-endian: the magic "BRTMOVIE", an int32 byte count and the UTF-8
 /// JSON <see cref="MovieHeader"/>, an int32 frame count, then per frame a uint16 length and the
 /// PBUS packet, and last, only when the header has HasState, an int32 length and the start state.
 /// </summary>
 public static class MovieFormat
 {
-    public const string Magic = "5DOMOVIE";
+    public const string Magic = "BRTMOVIE";
     public const int Version = 1;
 
     /// <summary>The largest packet a frame holds: MADAM's PBUS queue and MoviePbusSource's buffer are 256 bytes.</summary>

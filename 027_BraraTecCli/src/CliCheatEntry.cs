@@ -8,4 +8,4 @@ internal sealed record CliCheatEntry(
     string Description,
     string Code,
     bool Enabled,
-    string Error);
+    [property: System.Text.Json.Serialization.JsonIgnore(Condition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull)] string? Error);

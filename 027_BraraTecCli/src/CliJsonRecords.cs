@@ -29,7 +29,7 @@ internal sealed record CliDoctorResult(
         // Summary and each check status are lowercased enum names, so renaming an enum member
         // changes the printed text.
         return new CliDoctorResult(
-            result.Summary is DoctorStatus.Ok or DoctorStatus.Warning,
+            result.Summary is DoctorStatus.Ok or DoctorStatus.Info or DoctorStatus.Warn,
             result.Product,
             result.Version,
             result.Runtime,

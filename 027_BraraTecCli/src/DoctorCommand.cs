@@ -38,10 +38,10 @@ internal static class DoctorCommand
             Console.WriteLine(DoctorReport.FormatText(result));
         }
 
-        // Strict mode exits with 1 only when the overall summary is Error or Unavailable, so
-        // warnings still exit with 0; without strict the exit code is always 0.
+        // Strict mode exits with 1 only when the overall summary is Fail, so warnings still
+        // exit with 0; without strict the exit code is always 0.
         return strict
-            && result.Summary is DoctorStatus.Error or DoctorStatus.Unavailable
+            && result.Summary is DoctorStatus.Fail
                 ? 1
                 : 0;
     }

@@ -7,6 +7,7 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using BraraTec.Core;
 using BraraTec.Host.Netplay;
+using BraraTec.Host.Netplay.Lobby;
 using BraraTec.Input;
 using BraraTec.Machine;
 using BraraTec.Storage;
@@ -246,7 +247,7 @@ internal static class NetplayCommand
                     : CreateLobbyTransport(lobbyRoom.Room, lobbyRoom.HostToken, 0, options);
                 using var session = new LockstepSession(transportFor2, new NetplayOptions
                 {
-                    Role = NetplayRole.PlayerOne,
+                    Role = NetplayRole.Host,
                     InputDelayFrames = options.InputDelay,
                     SessionId = sessionId,
                     ContentHash = contentHash,
@@ -273,7 +274,7 @@ internal static class NetplayCommand
                 // A diverged session cannot be resumed from a consistent state, and a reconnect
                 // timeout of 0 disables reconnecting, so both end the loop with the recorded
                 // failure.
-                if (run.SessionState == NetplaySessionState.Diverged || options.ReconnectTimeoutSeconds == 0)
+                if (run.SessionState == NetplaySessionState.Desynchronized || options.ReconnectTimeoutSeconds == 0)
                     break;
                 reconnects++;
                 Console.Error.WriteLine($"5DO netplay host: connection lost at frame {finalFrame}; waiting for reconnect.");
@@ -384,8 +385,8 @@ internal static class NetplayCommand
                 // sending the session id, last frame and hash from the previous run.
                 var request = new NetplayJoinRequest(
                     reconnects == 0
-                        ? NetplayJoinKind.New
-                        : NetplayJoinKind.Resume,
+                        ? NetplayJoinKind.Fresh
+                        : NetplayJoinKind.Reconnect,
                     contentHash, sessionId, lastFrame, lastHash, options.InputDelay, 2, discId);
                 byte[] requestData = NetplayControlCodec.Encode(request);
                 await control.SendAsync(requestData, CancellationToken.None).ConfigureAwait(false); sent += requestData.Length;
@@ -429,7 +430,7 @@ internal static class NetplayCommand
             using var transport2 = transportFor3;
             using var session = new LockstepSession(transport2, new NetplayOptions
             {
-                Role = NetplayRole.PlayerTwo,
+                Role = NetplayRole.Join,
                 InputDelayFrames = options.InputDelay,
                 SessionId = sessionId,
                 ContentHash = contentHash,
@@ -460,7 +461,7 @@ internal static class NetplayCommand
             if (simulatedExit) { failure = "Simulated join exit for reconnect testing."; break; }
             if (run.Completed) break;
             failure = run.Failure;
-            if (run.SessionState == NetplaySessionState.Diverged || options.ReconnectTimeoutSeconds == 0) break;
+            if (run.SessionState == NetplaySessionState.Desynchronized || options.ReconnectTimeoutSeconds == 0) break;
             reconnects++;
         }
         var result = new NetplayRunResult(
@@ -511,7 +512,7 @@ internal static class NetplayCommand
     {
         try
         {
-            await client.CloseRoomAsync(room.Room.JoinCode, room.HostToken).ConfigureAwait(false);
+            await client.CloseRoomAsync(room.Room.JoinCode, room.HostToken, CancellationToken.None).ConfigureAwait(false);
         }
         catch (Exception ex) when (ex is BraraTec.Lobby.Protocol.LobbyApiException or HttpRequestException
             or TaskCanceledException or SocketException or System.IO.IOException)

@@ -113,7 +113,7 @@ internal static partial class Program
         // A PAL BIOS sets the default display standard over the profile
         // preset; an explicit --region still takes precedence.
         var effectiveRegion = biosResult.Selection?.Primary?.VideoStandard == BiosVideoStandard.Pal
-            ? VideoRegion.Pal
+            ? VideoRegion.Pal1
             : profile.Region;
         // The CEL/video true-2x path is not validated for every title, so
         // titles not known to work with it get a warning.
@@ -124,7 +124,7 @@ internal static partial class Program
         }
         // Each tuning value comes from an explicit option when one is present; otherwise the
         // profile value is used, after the game profile has been applied to it.
-        using var machine = new BraraTecMachine(new EmulatorTuning
+        var machine = new BraraTecMachine(new EmulatorTuning
         {
             HighResolution = HasFlag(args, "--high-res") || profile.HighResolution || effectiveTrue2x,
             TrueHighResolution = effectiveTrue2x,
@@ -270,7 +270,7 @@ internal static partial class Program
                 // Scripted input is advanced before each traced frame, keyed to the machine's
                 // total frame count, so the warm-up frames are counted too.
                 scriptedInput?.AdvanceTo(machine.FramesExecuted);
-                machine.RunFrame(onInstruction: (pc, cpsr, instruction) =>
+                machine.RunFrame(false, (pc, cpsr, instruction) =>
             {
                 // The limit is checked before the instruction is recorded, so exactly --count
                 // instructions end up observed. A count of 0 means no limit.

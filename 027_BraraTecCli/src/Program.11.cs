@@ -103,7 +103,7 @@ internal static partial class Program {
     private static int SettingsCommand(string[] args) {
         if (args.Length < 2) {
             throw new ArgumentException(
-                "settings needs the 'validate' or 'migrate' subcommand.",
+                "settings needs the 'validate', 'migrate', 'profiles' or 'options' subcommand.",
                 nameof(args));
         }
         // Options are parsed from the third argument on, after the command and subcommand.
@@ -556,8 +556,7 @@ internal static partial class Program {
         }
         var entries = GameLibraryScanner.Scan(
             folders,
-            coverDirectory: settings.CoverDirectory,
-            autoMatchCovers: true);
+            coverDirectory: settings.CoverDirectory);
         var resolutions = service.ResolveAllAsync(entries).GetAwaiter().GetResult();
         var found = resolutions.Count(resolution => resolution.HasCover);
         var missing = resolutions.Count(resolution => resolution.NeedsDownload);

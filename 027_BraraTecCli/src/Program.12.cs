@@ -445,13 +445,13 @@ internal static partial class Program
             // the entry list.
             switch (record.Status)
             {
-                case DiscHealthStatus.Matched:
+                case DiscHealthStatus.Verified:
                     knownDumps++;
                     break;
-                case DiscHealthStatus.NotFound:
+                case DiscHealthStatus.Mismatch:
                     notFound++;
                     break;
-                case DiscHealthStatus.Error:
+                case DiscHealthStatus.ReadError:
                     readErrors++;
                     break;
                 case DiscHealthStatus.NoDat:

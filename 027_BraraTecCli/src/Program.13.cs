@@ -15,7 +15,7 @@ namespace BraraTec.Cli
         private static int DiscCommand(string[] args)
         {
             if (args.Length < 2)
-                throw new ArgumentException("disc needs the 'convert', 'dump', 'tracks', 'verify', or 'playlist' subcommand.", nameof(args));
+                throw new ArgumentException("disc needs the 'convert', 'dump', 'tracks', 'verify', 'audio', or 'playlist' subcommand.", nameof(args));
             if (string.Equals(args[1], "playlist", StringComparison.OrdinalIgnoreCase))
             {
                 var playlistOptions = Parse(args, 2);

@@ -39,7 +39,7 @@ internal static partial class Program
             string.Equals(value, "global", StringComparison.OrdinalIgnoreCase) ||
             string.Equals(value, "shared", StringComparison.OrdinalIgnoreCase))
         {
-            return NvramStorageMode.SharedGlobal;
+            return NvramStorageMode.Global;
         }
 
         // Three spellings are accepted for per-game: "per-game", "pergame" and "per_game". Any
@@ -466,8 +466,8 @@ internal static partial class Program
             // The address is computed in uint arithmetic, so a base near 0xffffffff wraps around
             // instead of throwing.
             uint instructionAddress = address + (uint)(offset + i * 4);
-            // Words are read little-endian from the file.
-            uint opcode = BinaryPrimitives.ReadUInt32LittleEndian(data.AsSpan(offset + i * 4, 4));
+            // Words are read big-endian from the file, as ROM images store them.
+            uint opcode = BinaryPrimitives.ReadUInt32BigEndian(data.AsSpan(offset + i * 4, 4));
             Console.WriteLine($"{instructionAddress:x8} {opcode:x8} {ArmDisassembler.Disassemble(opcode, instructionAddress)}");
         }
         return 0;
@@ -570,7 +570,7 @@ internal static partial class Program
     {
         ParsedOptions options = Parse(args, 1);
         var checks = new List<CliSelfTestCheck>();
-        EmulationProfile[] profiles = [EmulationProfile.Authentic, EmulationProfile.Balanced, EmulationProfile.Accelerated];
+        EmulationProfile[] profiles = [EmulationProfile.Accuracy, EmulationProfile.Compatible, EmulationProfile.Performance];
         foreach (EmulationProfile profile in profiles)
             checks.AddRange(RunProfileSelfTest(profile));
 
@@ -591,7 +591,7 @@ internal static partial class Program
 
     private static IReadOnlyList<CliSelfTestCheck> RunProfileSelfTest(EmulationProfile profile)
     {
-        // Check names are prefixed with the lower-cased profile name, for example "balanced
+        // Check names are prefixed with the lower-cased profile name, for example "compatible
         // deterministic frame".
         string prefix = profile.ToString().ToLowerInvariant();
         EmulatorTuning tuning = EmulationProfiles.Apply(profile);

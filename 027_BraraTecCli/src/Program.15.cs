@@ -467,13 +467,13 @@ internal static partial class Program
         if (string.Equals(value, "opera", StringComparison.OrdinalIgnoreCase) ||
             string.Equals(value, "opera-cycle", StringComparison.OrdinalIgnoreCase) ||
             string.Equals(value, "cycle", StringComparison.OrdinalIgnoreCase))
-            return CdromTimingMode.OperaCycle;
+            return CdromTimingMode.OperaCycleBased;
         throw new MachineOptionValidationException(
             "cdromTiming", value,
             $"Invalid --cd-timing value '{value}'; expected freedo or opera.");
     }
 
-    static CdSpeed ParseCdSpeed(string? value, CdSpeed fallback = CdSpeed.Double)
+    static CdSpeed ParseCdSpeed(string? value, CdSpeed fallback = CdSpeed.X2)
     {
         if (string.IsNullOrWhiteSpace(value)) return fallback;
         // The original value, not the trimmed text, is echoed in the error message.
@@ -487,13 +487,13 @@ internal static partial class Program
         if (text.EndsWith('x') || text.EndsWith('X')) text = text[..^1].Trim();
         return text switch
         {
-            "1" => CdSpeed.Single,
-            "2" => CdSpeed.Double,
-            "4" => CdSpeed.Quad,
-            "8" => CdSpeed.Eight,
-            "16" => CdSpeed.Sixteen,
-            "24" => CdSpeed.TwentyFour,
-            "32" => CdSpeed.ThirtyTwo,
+            "1" => CdSpeed.X1,
+            "2" => CdSpeed.X2,
+            "4" => CdSpeed.X4,
+            "8" => CdSpeed.X8,
+            "16" => CdSpeed.X16,
+            "24" => CdSpeed.X24,
+            "32" => CdSpeed.X32,
             _ => throw new MachineOptionValidationException(
                 "cdSpeed", value,
                 $"Invalid --cd-speed value '{value}'; expected unbounded or 1x, 2x, 4x, 8x, 16x, 24x, 32x."),
@@ -501,7 +501,7 @@ internal static partial class Program
     }
 
     static MemoryConfiguration ParseMemoryConfiguration(
-        string? value, MemoryConfiguration fallback = MemoryConfiguration.Default)
+        string? value, MemoryConfiguration fallback = MemoryConfiguration.Dram2MbVram1Mb)
     {
         if (string.IsNullOrWhiteSpace(value)) return fallback;
         // MemoryLayout decides which codes and pairs are valid. Blank input keeps the fallback,
@@ -521,7 +521,7 @@ internal static partial class Program
         return value.Trim().ToLowerInvariant() switch
         {
             "legacy" or "4do" => PbusFormat.Legacy,
-            "opera" or "chain" => PbusFormat.Opera,
+            "opera" or "chain" => PbusFormat.OperaChain,
             _ => throw new ArgumentException(
                 $"Invalid --pbus-format value '{value}'; expected legacy or opera.", nameof(value)),
         };

@@ -30,12 +30,12 @@ internal static partial class Program
             .ToLowerInvariant() switch
             {
                 "joypad" or "pad" or "gamepad" => InputDeviceType.Joypad,
-                "flightstick" or "stick" => InputDeviceType.FlightStick,
+                "flightstick" or "stick" => InputDeviceType.Flightstick,
                 "mouse" => InputDeviceType.Mouse,
-                "gun" or "lightgun" => InputDeviceType.LightGun,
-                "arcadelightgun" or "arcadegun" => InputDeviceType.ArcadeLightGun,
+                "gun" or "lightgun" => InputDeviceType.Lightgun,
+                "arcadelightgun" or "arcadegun" => InputDeviceType.ArcadeLightgun,
                 "orbatak" or "trackball" or "orbataktrackball" => InputDeviceType.OrbatakTrackball,
-                "empty" or "none" => InputDeviceType.Empty,
+                "empty" or "none" => InputDeviceType.None,
                 _ => throw new ArgumentException(
                     $"Invalid --input-device value '{value}'; expected joypad, flightstick, mouse, lightgun, arcade-lightgun, orbatak-trackball, or none.", nameof(value)),
             };
@@ -59,12 +59,12 @@ internal static partial class Program
         return device switch
         {
             InputDeviceType.Joypad => "joypad",
-            InputDeviceType.FlightStick => "flightstick",
+            InputDeviceType.Flightstick => "flightstick",
             InputDeviceType.Mouse => "mouse",
-            InputDeviceType.LightGun => "lightgun",
-            InputDeviceType.ArcadeLightGun => "arcade-lightgun",
+            InputDeviceType.Lightgun => "lightgun",
+            InputDeviceType.ArcadeLightgun => "arcade-lightgun",
             InputDeviceType.OrbatakTrackball => "orbatak-trackball",
-            InputDeviceType.Empty => "none",
+            InputDeviceType.None => "none",
             _ => device.ToString(),
         };
     }
@@ -83,7 +83,7 @@ internal static partial class Program
         var devicePorts = 1;
         for (var i = 0; i < devices.Length; i++)
         {
-            if (devices[i] == InputDeviceType.Joypad || devices[i] == InputDeviceType.Empty)
+            if (devices[i] == InputDeviceType.Joypad || devices[i] == InputDeviceType.None)
             {
                 continue;
             }

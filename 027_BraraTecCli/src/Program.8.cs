@@ -210,8 +210,8 @@ internal static partial class Program
         string? biosPath,
         string? bios2Path,
         string? biosAutoFolder,
-        GameRecord game,
-        string discPath,
+        GameRecord? game,
+        string? discPath,
         bool allowUnsignedDiscs)
     {
         if (biosAutoFolder is not null)

@@ -291,7 +291,7 @@ internal static partial class Program
             // on top of this, so an explicit region overrides both.
             VideoRegion effectiveRegion = bios.Selection?.Primary?.VideoStandard
                 == BiosVideoStandard.Pal
-                ? VideoRegion.Pal
+                ? VideoRegion.Pal1
                 : profileTuning.Region;
             // True 2x also forces HighResolution on in the tuning below. It warns for any title
             // not listed as validated, but never refuses to run.
@@ -698,7 +698,7 @@ internal static partial class Program
                         using var stateStream = new MemoryStream();
                         // This start-state snapshot includes memory and is embedded in the movie,
                         // letting playback start without a BIOS.
-                        machine.SaveState(stateStream, discHash, includeMemory: true);
+                        machine.SaveState(stateStream, discHash);
                         movieStartState = stateStream.ToArray();
                     }
                     movieRecorder = new MovieRecorder();
@@ -737,7 +737,7 @@ internal static partial class Program
                         : new TeeAudioSink(machine.AudioSink, mp4Recorder.AudioSink);
                 }
                 AudioFramePacer? realtimePacer = realtime
-                    ? new AudioFramePacer(60.0) : null;
+                    ? new AudioFramePacer(machine.FramesPerSecond) : null;
                 Stopwatch? realtimeClock = realtime ? Stopwatch.StartNew() : null;
                 // realtimeFrameTarget is in Stopwatch ticks. It grows by one frame period each
                 // iteration.

@@ -34,8 +34,8 @@ internal static partial class Program {
                 AllowPatched: HasFlag(args, "--allow-patched"),
                 RequireKanji: HasFlag(args, "--require-kanji"),
                 PreferAnvil: HasFlag(args, "--prefer-anvil"),
-                ExpectedMd5: options.Get("--md5"),
-                DiscPath: path,
+                PreferredMd5: options.Get("--md5"),
+                DiscName: path,
                 AllowUnsignedDiscs: HasFlag(args, "--allow-unsigned-discs")));
         // Without a database match the report falls back to the disc file name with no extension,
         // and to an empty region list.
@@ -190,7 +190,7 @@ internal static partial class Program {
         string source = options.Positional ?? throw new ArgumentException("state import-4do needs a .4dosav path.", nameof(args));
         // --allow-unsigned-discs is checked for a value through Get rather than as a flag through
         // HasFlag, unlike in bios select.
-        BiosLoadResult bios = LoadBios(options.Get("--bios"), options.Get("--bios2"), options.Get("--bios-auto"), allowUnsignedDiscs: options.Get("--allow-unsigned-discs") is not null);
+        BiosLoadResult bios = LoadBios(options.Get("--bios"), options.Get("--bios2"), options.Get("--bios-auto"), null, null, allowUnsignedDiscs: options.Get("--allow-unsigned-discs") is not null);
         if (bios.Image is null) {
             throw new ArgumentException("state import-4do needs --bios <path> or --bios-auto <folder> to build the base state.", nameof(args));
         }

@@ -45,16 +45,10 @@ public enum GetSourceInteger
 
 public enum SourceState
 {
-    Initial = 0x1011,
     Playing = 0x1012,
-    Paused = 0x1013,
-    Stopped = 0x1014,
 }
 
 public enum BufferFormat
 {
-    Mono8 = 0x1100,
-    Mono16 = 0x1101,
-    Stereo8 = 0x1102,
     Stereo16 = 0x1103,
 }

@@ -63,7 +63,7 @@ public static class NetplayControlCodec
         // the end of the scope.
         using var bw = new BinaryWriter(ms, System.Text.Encoding.UTF8, leaveOpen: true);
 
-        bw.Write((byte)NetplayTransport.MessageType.JoinRequest);
+        bw.Write((byte)NetplayControlMessageType.JoinRequest);
         bw.Write((byte)request.Kind);
         bw.Write(request.ContentHash);
         bw.Write(request.SessionId);
@@ -87,7 +87,7 @@ public static class NetplayControlCodec
             using var reader = CreateReader(payload);
             // The first byte is the message type; a payload of another type is refused before any
             // field is read.
-            if (reader.ReadByte() != (byte)NetplayTransport.MessageType.JoinRequest)
+            if (reader.ReadByte() != (byte)NetplayControlMessageType.JoinRequest)
                 return false;
 
             var kind = (NetplayJoinKind)reader.ReadByte();
@@ -121,7 +121,7 @@ public static class NetplayControlCodec
         using var ms = new MemoryStream();
         using var bw = new BinaryWriter(ms, System.Text.Encoding.UTF8, leaveOpen: true);
 
-        bw.Write((byte)NetplayTransport.MessageType.JoinResponse);
+        bw.Write((byte)NetplayControlMessageType.JoinResponse);
         bw.Write(response.Accepted);
         bw.Write((byte)response.Reason);
         bw.Write(response.SessionId);
@@ -141,7 +141,7 @@ public static class NetplayControlCodec
         try
         {
             using var reader = CreateReader(payload);
-            if (reader.ReadByte() != (byte)NetplayTransport.MessageType.JoinResponse)
+            if (reader.ReadByte() != (byte)NetplayControlMessageType.JoinResponse)
                 return false;
 
             bool accepted = reader.ReadBoolean();
@@ -179,7 +179,7 @@ public static class NetplayControlCodec
         using var ms = new MemoryStream();
         using var bw = new BinaryWriter(ms, System.Text.Encoding.UTF8, leaveOpen: true);
 
-        bw.Write((byte)NetplayTransport.MessageType.StateBundle);
+        bw.Write((byte)NetplayControlMessageType.State);
         bw.Write(state.StartFrame);
         bw.Write(state.FrameHash);
         bw.Write(state.Data.Length);
@@ -197,7 +197,7 @@ public static class NetplayControlCodec
         try
         {
             using var reader = CreateReader(payload);
-            if (reader.ReadByte() != (byte)NetplayTransport.MessageType.StateBundle)
+            if (reader.ReadByte() != (byte)NetplayControlMessageType.State)
                 return false;
             long startFrame = reader.ReadInt64();
             uint frameHash = reader.ReadUInt32();
@@ -227,7 +227,7 @@ public static class NetplayControlCodec
         using var ms = new MemoryStream();
         using var bw = new BinaryWriter(ms, System.Text.Encoding.UTF8, leaveOpen: true);
 
-        bw.Write((byte)NetplayTransport.MessageType.StateAck);
+        bw.Write((byte)NetplayControlMessageType.StateAck);
         bw.Write(ack.StartFrame);
         bw.Write(ack.FrameHash);
         bw.Write(ack.Ok);
@@ -243,7 +243,7 @@ public static class NetplayControlCodec
         try
         {
             using var reader = CreateReader(payload);
-            if (reader.ReadByte() != (byte)NetplayTransport.MessageType.StateAck)
+            if (reader.ReadByte() != (byte)NetplayControlMessageType.StateAck)
                 return false;
             long startFrame = reader.ReadInt64();
             uint frameHash = reader.ReadUInt32();
@@ -265,7 +265,7 @@ public static class NetplayControlCodec
         using var ms = new MemoryStream();
         using var bw = new BinaryWriter(ms, System.Text.Encoding.UTF8, leaveOpen: true);
 
-        bw.Write((byte)NetplayTransport.MessageType.Close);
+        bw.Write((byte)NetplayControlMessageType.Close);
         bw.Write((byte)close.Reason);
         bw.Write(close.Message ?? string.Empty);
 
@@ -279,7 +279,7 @@ public static class NetplayControlCodec
         try
         {
             using var reader = CreateReader(payload);
-            if (reader.ReadByte() != (byte)NetplayTransport.MessageType.Close)
+            if (reader.ReadByte() != (byte)NetplayControlMessageType.Close)
                 return false;
             var reason = (NetplayControlReason)reader.ReadByte();
             if ((byte)reason > 8)

@@ -115,7 +115,7 @@ public sealed class NetplayMachinePeer : IDisposable
         // The buffer is reallocated only when the source size changes, so a steady resolution
         // costs no allocation per frame.
         if (_hashBuffer is null || _hashBuffer.Width != width || _hashBuffer.Height != height)
-            _hashBuffer = new FrameBuffer(width, height, PixelFormat.Bgra32);
+            _hashBuffer = new FrameBuffer(width, height, PixelFormat.Bgra8888);
         // Hashing the assembled BGRA image at source size makes the hash independent of how the
         // host scales or presents the frame.
         FrameAssembler.Assemble(frame, _hashBuffer, width, height);

@@ -153,6 +153,32 @@ public static class NetplayCodec
         return true;
     }
 
+    /// <summary>Serializes a redundant input bundle: player, entry count, two pad bytes, then one
+    /// 12-byte entry per frame (int64 frame, uint16 buttons, two pad bytes).</summary>
+    /// <param name="destination">A writable destination buffer.</param>
+    /// <param name="player">The physical two-player controller index, 0 or 1.</param>
+    /// <param name="entries">One to <see cref="InputRedundancy"/> input entries.</param>
+    /// <returns>The serialized packet length in bytes.</returns>
+    /// <exception cref="ArgumentException"><paramref name="destination"/> is too small.</exception>
+    public static int WriteInput(Span<byte> destination, byte player, ReadOnlySpan<NetplayInputEntry> entries)
+    {
+        ArgumentOutOfRangeException.ThrowIfZero(entries.Length);
+        ArgumentOutOfRangeException.ThrowIfGreaterThan(entries.Length, InputRedundancy);
+        int payloadSize = InputHeaderSize + entries.Length * InputEntrySize;
+        RequireCapacity(destination, payloadSize);
+        WriteHeader(destination, NetplayMessageType.Input, payloadSize);
+        Span<byte> payload = destination.Slice(HeaderSize, payloadSize);
+        payload.Clear();
+        payload[0] = player;
+        payload[1] = (byte)entries.Length;
+        for (int i = 0; i < entries.Length; i++)
+        {
+            Span<byte> entry = payload.Slice(InputHeaderSize + i * InputEntrySize, InputEntrySize);
+            BinaryPrimitives.WriteInt64LittleEndian(entry, entries[i].Frame);
+            BinaryPrimitives.WriteUInt16LittleEndian(entry[8..], (ushort)entries[i].Buttons);
+        }
+        return HeaderSize + payloadSize;
+    }
 
     /// <summary>Attempts to parse an input bundle without allocating a list.</summary>
     /// <param name="packet">Received datagram bytes.</param>
@@ -305,7 +331,7 @@ public static class NetplayCodec
         BinaryPrimitives.WriteUInt32LittleEndian(destination, Magic);
         destination[4] = Version;
         destination[5] = (byte)type;
-        // The length is stored as a ushort. Every payload written here is at most 28 bytes.
+        // The length is stored as a ushort. Every payload written here is at most 100 bytes.
         BinaryPrimitives.WriteUInt16LittleEndian(destination[6..], (ushort)payloadSize);
     }
 

@@ -18,7 +18,7 @@ public static class NetplayStateTransfer
     {
         ArgumentNullException.ThrowIfNull(machine);
         using var stream = new MemoryStream();
-        machine.SaveState(stream, discHash, includeTrace: true);
+        machine.SaveState(stream, discHash);
         return new NetplayStateMessage(machine.FramesExecuted, FrameHasher.Hash(machine.Frame),
             stream.ToArray());
     }

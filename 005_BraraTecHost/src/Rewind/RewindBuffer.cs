@@ -311,7 +311,7 @@ public sealed class RewindBuffer : IDisposable
     {
         _captureStream.SetLength(0);
         _captureStream.Position = 0;
-        _machine.SaveState(_captureStream, FastCaptureOptions, writer: _stateWriter);
+        _machine.SaveState(_captureStream, FastCaptureOptions, reusableWriter: _stateWriter);
         int length = checked((int)_captureStream.Length);
         byte[] state = RentStateBuffer(length);
         // GetBuffer avoids an extra copy; only the written length is taken.

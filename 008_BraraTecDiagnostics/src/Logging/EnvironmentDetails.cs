@@ -1,4 +1,5 @@
 using System.Runtime.InteropServices;
+using BraraTec.Core;
 
 namespace BraraTec.Diagnostics.Logging;
 
@@ -24,7 +25,7 @@ public static class EnvironmentDetails
         return string.Join(
             Environment.NewLine,
             "=== Environment ===",
-            "Application: 5DO 1.21.3",
+            $"Application: {BraraTecVersion.ProductName} {BraraTecVersion.Version}",
             "Platform: " + PlatformName,
             "OS: " + RuntimeInformation.OSDescription,
             "Runtime: " + RuntimeInformation.FrameworkDescription,

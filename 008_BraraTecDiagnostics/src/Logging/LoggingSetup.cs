@@ -1,5 +1,6 @@
 using System.Globalization;
 using Serilog;
+using BraraTec.Core;
 using BraraTec.Diagnostics.Reporting;
 
 namespace BraraTec.Diagnostics.Logging;
@@ -8,7 +9,7 @@ namespace BraraTec.Diagnostics.Logging;
 public static class LoggingSetup
 {
     /// <summary>The rolling log file name; Serilog inserts the date before the extension.</summary>
-    public const string FileName = "5do-.log";
+    private const string FileName = BraraTecVersion.NamespacePrefix + "-.log";
 
     private const string OutputTemplate =
         "{Timestamp:yyyy-MM-dd HH:mm:ss.fff zzz} [{Level:u3}] {Category} {Message:lj}{NewLine}{Exception}";
@@ -34,7 +35,7 @@ public static class LoggingSetup
         if (options.WriteToFile)
         {
             string directory = string.IsNullOrWhiteSpace(options.LogDirectory)
-                ? LogPaths.GetLogDirectory("5DO")
+                ? LogPaths.GetLogDirectory(BraraTecVersion.ProductName)
                 : options.LogDirectory;
             Directory.CreateDirectory(directory);
             // Shared, so the desktop program and the command-line program can log at the same time.

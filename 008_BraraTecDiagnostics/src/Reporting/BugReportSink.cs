@@ -7,7 +7,7 @@ using BraraTec.Diagnostics.Logging;
 namespace BraraTec.Diagnostics.Reporting;
 
 /// <summary>
-/// Posts a <see cref="BugReportFormatter"/> payload as JSON for every warning or worse. A
+/// Posts a <see cref="BugReportFormatter"/> payload as JSON for every error or worse. A
 /// <c>SuppressBugReport</c> property of true (<see cref="LoggingExtensions.WithoutBugReport"/>)
 /// keeps an event out; false forces a report at any level.
 /// </summary>
@@ -38,7 +38,7 @@ public sealed class BugReportSink : ILogEventSink, IDisposable
                          value is ScalarValue { Value: bool flag }
             ? flag
             : null;
-        if (suppress == true || (suppress is null && logEvent.Level < LogEventLevel.Warning))
+        if (suppress == true || (suppress is null && logEvent.Level < LogEventLevel.Error))
         {
             return;
         }

@@ -1,5 +1,6 @@
 using System.Text;
 using System.Text.Json.Nodes;
+using BraraTec.Core;
 using BraraTec.Diagnostics.Logging;
 
 namespace BraraTec.Diagnostics.Statistics;
@@ -50,8 +51,8 @@ public static class ApplicationStatsClient
     {
         var record = new JsonObject
         {
-            ["product"] = "5DO",
-            ["version"] = "1.21.3",
+            ["product"] = BraraTecVersion.ProductName,
+            ["version"] = BraraTecVersion.Version,
             ["platform"] = EnvironmentDetails.PlatformName,
         };
         try

@@ -120,8 +120,8 @@ internal static class FrontendAudioSoak
                 // Only a catalog entry marked PAL selects PAL1; an unknown firmware hash falls
                 // back to NTSC, and PAL2 is never chosen automatically.
                 region = BiosCatalog.Default.TryGet(bios.SourceMd5, out var descriptor) &&
-                         descriptor.VideoStandard == BiosVideoStandard.PAL
-                    ? VideoRegion.PAL1 : VideoRegion.NTSC;
+                         descriptor.VideoStandard == BiosVideoStandard.Pal
+                    ? VideoRegion.Pal1 : VideoRegion.Ntsc;
                 // The report is updated here because it was filled from the options before the
                 // region was resolved.
                 result.Region = region.ToString();
@@ -225,10 +225,10 @@ internal static class FrontendAudioSoak
         // directly, since TryParse handles auto first.
         switch (text.ToUpperInvariant())
         {
-            case "AUTO": region = VideoRegion.NTSC; return true;
-            case "NTSC": region = VideoRegion.NTSC; return true;
-            case "PAL1": region = VideoRegion.PAL1; return true;
-            case "PAL2": region = VideoRegion.PAL2; return true;
+            case "AUTO": region = VideoRegion.Ntsc; return true;
+            case "NTSC": region = VideoRegion.Ntsc; return true;
+            case "PAL1": region = VideoRegion.Pal1; return true;
+            case "PAL2": region = VideoRegion.Pal2; return true;
             default: region = default; return false;
         }
     }

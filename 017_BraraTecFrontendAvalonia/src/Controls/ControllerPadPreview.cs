@@ -118,7 +118,7 @@ public sealed class ControllerPadPreview : Control
         DrawRoundedButton(context, Map(new Rect(26, 48, 16, 10), scale, offsetX, offsetY), 2.5 * scale, ControllerButton.Right, PlateFill, ButtonText);
         DrawRoundedButton(context, Map(new Rect(52, 48, 16, 10), scale, offsetX, offsetY), 2.5 * scale, ControllerButton.Left, PlateFill, ButtonText);
         DrawRoundedButton(context, Map(new Rect(94, 63, 11, 11), scale, offsetX, offsetY), 2.5 * scale, ControllerButton.X, ShoulderFill, ShoulderText, "X", 6.5 * scale);
-        DrawRoundedButton(context, Map(new Rect(114, 63, 11, 11), scale, offsetX, offsetY), 2.5 * scale, ControllerButton.Pause, ShoulderFill, ShoulderText, "P", 6.5 * scale);
+        DrawRoundedButton(context, Map(new Rect(114, 63, 11, 11), scale, offsetX, offsetY), 2.5 * scale, ControllerButton.P, ShoulderFill, ShoulderText, "P", 6.5 * scale);
         DrawRoundButton(context, MapPoint(152, 62, scale, offsetX, offsetY), 10.5 * scale, ControllerButton.A, ButtonFill, ButtonText, "A", 9 * scale);
         DrawRoundButton(context, MapPoint(172, 48, scale, offsetX, offsetY), 10.5 * scale, ControllerButton.B, ButtonFill, ButtonText, "B", 9 * scale);
         DrawRoundButton(context, MapPoint(194, 42, scale, offsetX, offsetY), 10.5 * scale, ControllerButton.C, ButtonFill, ButtonText, "C", 9 * scale);

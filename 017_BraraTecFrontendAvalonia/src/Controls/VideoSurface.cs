@@ -28,7 +28,7 @@ public sealed class VideoSurface : OpenGlControlBase, IDisposable
     private OffscreenRenderTarget? _offscreen;
     private OffscreenRenderTarget? _outputTarget;
     private Action<Core.VdlFrame>? _present;
-    private RendererSettings _settings = RendererSettings.Default;
+    private RendererSettings _settings = new();
 
     private long _renderedSequence;
     private long _interpolationSequence;
@@ -283,6 +283,40 @@ public sealed class VideoSurface : OpenGlControlBase, IDisposable
         return blended ?? _presentFrame;
     }
 
+    protected override void OnOpenGlInit(GlInterface gl)
+    {
+        try
+        {
+            // The toolkit's context is current here; Silk.NET loads its entry points from it and
+            // the renderer's GL objects belong to it until OnOpenGlDeinit.
+            _gl = GL.GetApi(gl.GetProcAddress);
+            _glVendor = _gl.GetStringS(StringName.Vendor);
+            _glRenderer = _gl.GetStringS(StringName.Renderer);
+            _adapter = new GlContextAdapter(_gl);
+            var swapInterval = SwapInterval.TryCreate(gl.GetProcAddress);
+            var renderer = new OpenGlRenderer(_adapter, swapInterval) { Settings = _settings };
+            var (width, height) = GetPixelSize();
+            renderer.Initialize(width, height);
+            _renderer = renderer;
+            _present = renderer.Present;
+        }
+        catch (Exception exception)
+        {
+            Log.Debug(exception, "OpenGL initialization failed inside the video surface.");
+            _renderer?.Dispose();
+            _renderer = null;
+            _adapter = null;
+            _present = null;
+            _gl = null;
+            OpenGlFailed?.Invoke(this, new OpenGlFailedEventArgs(exception));
+            return;
+        }
+
+        OpenGlReady?.Invoke(this, new OpenGlReadyEventArgs(_renderer.Capabilities));
+        // A frame may have been submitted before the renderer existed; draw it now.
+        RequestRedraw();
+    }
+
     protected override void OnOpenGlRender(GlInterface gl, int fb)
     {
         if (_renderer is null) return;
@@ -404,7 +438,7 @@ public sealed class VideoSurface : OpenGlControlBase, IDisposable
             // wrapping to a wrong length. For example, 3840 x 2160 x 4 = 33,177,600 bytes.
             var pixels = new byte[checked(renderWidth * renderHeight * 4)];
             int captureWidth = 0, captureHeight = 0;
-            _renderer.ReadPixels(pixels, ref captureWidth, ref captureHeight);
+            _renderer.ReadPixels(pixels, out captureWidth, out captureHeight);
             CaptureCompleted?.Invoke(this, new CaptureCompletedEventArgs(pixels, captureWidth, captureHeight));
             // the subscriber runs synchronously on this thread and may have
             // torn down the renderer; stop here if it did
@@ -434,7 +468,7 @@ public sealed class VideoSurface : OpenGlControlBase, IDisposable
     private (int Width, int Height) GetPixelSize()
     {
         var scale = TopLevel.GetTopLevel(this)?.RenderScaling ?? 1.0;
-        return PixelSize.Compute(Bounds.Width, Bounds.Height, scale);
+        return VideoPixelSize.Compute(Bounds.Width, Bounds.Height, scale);
     }
 
     private (int Width, int Height) ResolveOutputSize((int Width, int Height) windowSize)

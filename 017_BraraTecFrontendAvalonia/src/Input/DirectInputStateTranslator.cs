@@ -43,13 +43,13 @@ internal static class DirectInputStateTranslator
     private static GamepadButtons MapClassicButtons(ReadOnlySpan<byte> buttons)
     {
         var result = GamepadButtons.None;
-        if (IsPressed(buttons, 0)) result |= GamepadButtons.A;
-        if (IsPressed(buttons, 1)) result |= GamepadButtons.B;
-        if (IsPressed(buttons, 2)) result |= GamepadButtons.X;
-        if (IsPressed(buttons, 3)) result |= GamepadButtons.Y;
-        if (IsPressed(buttons, 4)) result |= GamepadButtons.LeftBumper;
-        if (IsPressed(buttons, 5)) result |= GamepadButtons.RightBumper;
-        if (IsPressed(buttons, 6)) result |= GamepadButtons.Back;
+        if (IsPressed(buttons, 0)) result |= GamepadButtons.South;
+        if (IsPressed(buttons, 1)) result |= GamepadButtons.East;
+        if (IsPressed(buttons, 2)) result |= GamepadButtons.West;
+        if (IsPressed(buttons, 3)) result |= GamepadButtons.North;
+        if (IsPressed(buttons, 4)) result |= GamepadButtons.LeftShoulder;
+        if (IsPressed(buttons, 5)) result |= GamepadButtons.RightShoulder;
+        if (IsPressed(buttons, 6)) result |= GamepadButtons.Select;
         if (IsPressed(buttons, 7)) result |= GamepadButtons.Start;
         if (IsPressed(buttons, 8)) result |= GamepadButtons.LeftStick;
         if (IsPressed(buttons, 9)) result |= GamepadButtons.RightStick;
@@ -64,15 +64,15 @@ internal static class DirectInputStateTranslator
     {
         // Cross is traditionally the confirm action even on a PlayStation layout.
         var result = GamepadButtons.None;
-        if (IsPressed(buttons, 0)) result |= GamepadButtons.X;
-        if (IsPressed(buttons, 1)) result |= GamepadButtons.A;
-        if (IsPressed(buttons, 2)) result |= GamepadButtons.B;
-        if (IsPressed(buttons, 3)) result |= GamepadButtons.Y;
-        if (IsPressed(buttons, 4)) result |= GamepadButtons.LeftBumper;
-        if (IsPressed(buttons, 5)) result |= GamepadButtons.RightBumper;
+        if (IsPressed(buttons, 0)) result |= GamepadButtons.West;
+        if (IsPressed(buttons, 1)) result |= GamepadButtons.South;
+        if (IsPressed(buttons, 2)) result |= GamepadButtons.East;
+        if (IsPressed(buttons, 3)) result |= GamepadButtons.North;
+        if (IsPressed(buttons, 4)) result |= GamepadButtons.LeftShoulder;
+        if (IsPressed(buttons, 5)) result |= GamepadButtons.RightShoulder;
         if (IsPressed(buttons, 6)) result |= GamepadButtons.LeftTrigger;
         if (IsPressed(buttons, 7)) result |= GamepadButtons.RightTrigger;
-        if (IsPressed(buttons, 8)) result |= GamepadButtons.Back;
+        if (IsPressed(buttons, 8)) result |= GamepadButtons.Select;
         if (IsPressed(buttons, 9)) result |= GamepadButtons.Start;
         if (IsPressed(buttons, 10)) result |= GamepadButtons.LeftStick;
         if (IsPressed(buttons, 11)) result |= GamepadButtons.RightStick;
@@ -93,13 +93,13 @@ internal static class DirectInputStateTranslator
         // Edges are inclusive on both sides, so diagonals set two directions: 4500 gives up and
         // right, 0 gives up only.
         if (value is <= 4500 or >= 31500)
-            buttons |= GamepadButtons.DPadUp;
+            buttons |= GamepadButtons.DpadUp;
         if (value is >= 4500 and <= 13500)
-            buttons |= GamepadButtons.DPadRight;
+            buttons |= GamepadButtons.DpadRight;
         if (value is >= 13500 and <= 22500)
-            buttons |= GamepadButtons.DPadDown;
+            buttons |= GamepadButtons.DpadDown;
         if (value is >= 22500 and <= 31500)
-            buttons |= GamepadButtons.DPadLeft;
+            buttons |= GamepadButtons.DpadLeft;
     }
 
     private static bool IsPressed(ReadOnlySpan<byte> buttons, int index)

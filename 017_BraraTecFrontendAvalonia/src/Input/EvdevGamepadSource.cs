@@ -357,16 +357,16 @@ internal sealed class EvdevGamepadSource : IRawGamepadSource
             // it.
             GamepadButtons mapped = code switch
             {
-                0x130 or 0x120 => GamepadButtons.A,
-                0x131 or 0x121 => GamepadButtons.B,
-                0x132 or 0x133 => GamepadButtons.X,
-                0x134 or 0x122 => GamepadButtons.Y,
-                0x136 => GamepadButtons.L,
-                0x137 => GamepadButtons.R,
-                0x138 => GamepadButtons.ZL,
-                0x139 => GamepadButtons.ZR,
-                0x13A => GamepadButtons.Minus,
-                0x13B => GamepadButtons.Plus,
+                0x130 or 0x120 => GamepadButtons.South,
+                0x131 or 0x121 => GamepadButtons.East,
+                0x132 or 0x133 => GamepadButtons.North,
+                0x134 or 0x122 => GamepadButtons.West,
+                0x136 => GamepadButtons.LeftShoulder,
+                0x137 => GamepadButtons.RightShoulder,
+                0x138 => GamepadButtons.LeftTrigger,
+                0x139 => GamepadButtons.RightTrigger,
+                0x13A => GamepadButtons.Select,
+                0x13B => GamepadButtons.Start,
                 0x13D => GamepadButtons.LeftStick,
                 0x13E => GamepadButtons.RightStick,
                 _ => GamepadButtons.None
@@ -395,25 +395,25 @@ internal sealed class EvdevGamepadSource : IRawGamepadSource
             GamepadButtons buttons = Buttons;
             int dpadX = AxisValue(0x10);
             int dpadY = AxisValue(0x11);
-            if (dpadX < 0) buttons |= GamepadButtons.Left;
-            else if (dpadX > 0) buttons |= GamepadButtons.Right;
-            if (dpadY < 0) buttons |= GamepadButtons.Up;
-            else if (dpadY > 0) buttons |= GamepadButtons.Down;
+            if (dpadX < 0) buttons |= GamepadButtons.DpadLeft;
+            else if (dpadX > 0) buttons |= GamepadButtons.DpadRight;
+            if (dpadY < 0) buttons |= GamepadButtons.DpadUp;
+            else if (dpadY > 0) buttons |= GamepadButtons.DpadDown;
 
             float leftTrigger = TriggerValue(0x02);
             float rightTrigger = TriggerValue(0x05);
             // An analog trigger past halfway also sets the digital ZL or ZR bit.
-            if (leftTrigger >= 0.5f) buttons |= GamepadButtons.ZL;
-            if (rightTrigger >= 0.5f) buttons |= GamepadButtons.ZR;
+            if (leftTrigger >= 0.5f) buttons |= GamepadButtons.LeftTrigger;
+            if (rightTrigger >= 0.5f) buttons |= GamepadButtons.RightTrigger;
 
             State = new GamepadState(
                 buttons,
-                leftStickX: Normalize(0x00),
-                leftStickY: Normalize(0x01),
-                rightStickX: Normalize(0x03),
-                rightStickY: Normalize(0x04),
-                leftTrigger: leftTrigger,
-                rightTrigger: rightTrigger);
+                LeftStickX: Normalize(0x00),
+                LeftStickY: Normalize(0x01),
+                RightStickX: Normalize(0x03),
+                RightStickY: Normalize(0x04),
+                LeftTrigger: leftTrigger,
+                RightTrigger: rightTrigger);
         }
 
         private float Normalize(int axis)

@@ -87,12 +87,12 @@ internal static class MacOsHidGamepadMapper
         // Triggers also count as digital LT/RT at half travel, matching the XInput translation.
         if (left >= 0.5f)
         {
-            buttons |= GamepadButtons.LT;
+            buttons |= GamepadButtons.LeftTrigger;
         }
 
         if (right >= 0.5f)
         {
-            buttons |= GamepadButtons.RT;
+            buttons |= GamepadButtons.RightTrigger;
         }
 
         return new GamepadState(buttons, leftX, leftY, rightX, rightY, left, right);
@@ -100,20 +100,20 @@ internal static class MacOsHidGamepadMapper
 
     internal static GamepadButtons MapButton(ushort usage) => usage switch
     {
-        1 => GamepadButtons.A,
-        2 => GamepadButtons.B,
-        3 => GamepadButtons.X,
-        4 => GamepadButtons.Y,
-        5 => GamepadButtons.LB,
-        6 => GamepadButtons.RB,
-        7 => GamepadButtons.Back,
+        1 => GamepadButtons.South,
+        2 => GamepadButtons.East,
+        3 => GamepadButtons.West,
+        4 => GamepadButtons.North,
+        5 => GamepadButtons.LeftShoulder,
+        6 => GamepadButtons.RightShoulder,
+        7 => GamepadButtons.Select,
         8 => GamepadButtons.Start,
-        9 => GamepadButtons.LS,
-        10 => GamepadButtons.RS,
-        11 => GamepadButtons.Up,
-        12 => GamepadButtons.Down,
-        13 => GamepadButtons.Left,
-        14 => GamepadButtons.Right,
+        9 => GamepadButtons.LeftStick,
+        10 => GamepadButtons.RightStick,
+        11 => GamepadButtons.DpadUp,
+        12 => GamepadButtons.DpadDown,
+        13 => GamepadButtons.DpadLeft,
+        14 => GamepadButtons.DpadRight,
         _ => GamepadButtons.None,
     };
 
@@ -203,14 +203,14 @@ internal static class MacOsHidGamepadMapper
         // neighbouring directions.
         return direction switch
         {
-            0 => GamepadButtons.Up,
-            1 => GamepadButtons.Up | GamepadButtons.Right,
-            2 => GamepadButtons.Right,
-            3 => GamepadButtons.Right | GamepadButtons.Down,
-            4 => GamepadButtons.Down,
-            5 => GamepadButtons.Down | GamepadButtons.Left,
-            6 => GamepadButtons.Left,
-            7 => GamepadButtons.Left | GamepadButtons.Up,
+            0 => GamepadButtons.DpadUp,
+            1 => GamepadButtons.DpadUp | GamepadButtons.DpadRight,
+            2 => GamepadButtons.DpadRight,
+            3 => GamepadButtons.DpadRight | GamepadButtons.DpadDown,
+            4 => GamepadButtons.DpadDown,
+            5 => GamepadButtons.DpadDown | GamepadButtons.DpadLeft,
+            6 => GamepadButtons.DpadLeft,
+            7 => GamepadButtons.DpadLeft | GamepadButtons.DpadUp,
             _ => GamepadButtons.None,
         };
     }
@@ -220,7 +220,7 @@ internal static class MacOsHidGamepadMapper
 /// Polls physical game hardware and atomically publishes
 /// mapped controller slots for emulation code.
 /// </summary>
-public sealed class PlatformGamepadBackend : IGamepadBackend
+public sealed class PlatformGamepadBackend : IGamepadBackend, IDisposable
 {
     private readonly IRawGamepadSource _source;
     /// <summary>

@@ -12,17 +12,17 @@ internal static class PlatformRawGamepadSource
         if (OperatingSystem.IsWindows())
         {
             // Each OS falls back to the null source, so Create never returns null.
-            return WindowsGamepadSource.TryCreate() ?? NullRawGamepadSource.Instance;
+            return (IRawGamepadSource?)WindowsGamepadSource.TryCreate() ?? NullRawGamepadSource.Instance;
         }
 
         if (OperatingSystem.IsLinux())
         {
-            return EvdevGamepadSource.TryCreate() ?? NullRawGamepadSource.Instance;
+            return (IRawGamepadSource?)EvdevGamepadSource.TryCreate() ?? NullRawGamepadSource.Instance;
         }
 
         if (OperatingSystem.IsMacOS())
         {
-            return MacOsGamepadSource.TryCreate() ?? NullRawGamepadSource.Instance;
+            return (IRawGamepadSource?)MacOsGamepadSource.TryCreate() ?? NullRawGamepadSource.Instance;
         }
 
         return NullRawGamepadSource.Instance;
@@ -193,26 +193,26 @@ internal sealed class XInputGamepadSource : IRawGamepadSource
     private static GamepadState Translate(XInputGamepad gamepad)
     {
         var buttons = GamepadButtons.None;
-        if ((gamepad.Buttons & 0x1000) != 0) buttons |= GamepadButtons.A;
-        if ((gamepad.Buttons & 0x2000) != 0) buttons |= GamepadButtons.B;
-        if ((gamepad.Buttons & 0x4000) != 0) buttons |= GamepadButtons.X;
-        if ((gamepad.Buttons & 0x8000) != 0) buttons |= GamepadButtons.Y;
-        if ((gamepad.Buttons & 0x0100) != 0) buttons |= GamepadButtons.LB;
-        if ((gamepad.Buttons & 0x0200) != 0) buttons |= GamepadButtons.RB;
-        if ((gamepad.Buttons & 0x0001) != 0) buttons |= GamepadButtons.Up;
-        if ((gamepad.Buttons & 0x0002) != 0) buttons |= GamepadButtons.Down;
-        if ((gamepad.Buttons & 0x0004) != 0) buttons |= GamepadButtons.Left;
-        if ((gamepad.Buttons & 0x0008) != 0) buttons |= GamepadButtons.Right;
+        if ((gamepad.Buttons & 0x1000) != 0) buttons |= GamepadButtons.South;
+        if ((gamepad.Buttons & 0x2000) != 0) buttons |= GamepadButtons.East;
+        if ((gamepad.Buttons & 0x4000) != 0) buttons |= GamepadButtons.West;
+        if ((gamepad.Buttons & 0x8000) != 0) buttons |= GamepadButtons.North;
+        if ((gamepad.Buttons & 0x0100) != 0) buttons |= GamepadButtons.LeftShoulder;
+        if ((gamepad.Buttons & 0x0200) != 0) buttons |= GamepadButtons.RightShoulder;
+        if ((gamepad.Buttons & 0x0001) != 0) buttons |= GamepadButtons.DpadUp;
+        if ((gamepad.Buttons & 0x0002) != 0) buttons |= GamepadButtons.DpadDown;
+        if ((gamepad.Buttons & 0x0004) != 0) buttons |= GamepadButtons.DpadLeft;
+        if ((gamepad.Buttons & 0x0008) != 0) buttons |= GamepadButtons.DpadRight;
         if ((gamepad.Buttons & 0x0010) != 0) buttons |= GamepadButtons.Start;
-        if ((gamepad.Buttons & 0x0020) != 0) buttons |= GamepadButtons.Back;
-        if ((gamepad.Buttons & 0x0040) != 0) buttons |= GamepadButtons.LS;
-        if ((gamepad.Buttons & 0x0080) != 0) buttons |= GamepadButtons.RS;
+        if ((gamepad.Buttons & 0x0020) != 0) buttons |= GamepadButtons.Select;
+        if ((gamepad.Buttons & 0x0040) != 0) buttons |= GamepadButtons.LeftStick;
+        if ((gamepad.Buttons & 0x0080) != 0) buttons |= GamepadButtons.RightStick;
 
         // Triggers are 0..255, so 128 or more (about 0.502) passes the 0.5 digital threshold.
         var left = gamepad.LeftTrigger / 255f;
         var right = gamepad.RightTrigger / 255f;
-        if (left >= 0.5f) buttons |= GamepadButtons.LT;
-        if (right >= 0.5f) buttons |= GamepadButtons.RT;
+        if (left >= 0.5f) buttons |= GamepadButtons.LeftTrigger;
+        if (right >= 0.5f) buttons |= GamepadButtons.RightTrigger;
         return new GamepadState(buttons, Normalize(gamepad.LeftThumbX),
             Normalize(gamepad.LeftThumbY), Normalize(gamepad.RightThumbX),
             Normalize(gamepad.RightThumbY), left, right);

@@ -248,7 +248,7 @@ public partial class BiosNvramManagerWindow : Window
 
         BiosList = Register("BiosList", new ListBox
         {
-            ItemTemplate = new FuncDataTemplate(typeof(BiosProfile), (_, _) => (Control)ListItemTemplates.Build_1(null!))
+            ItemTemplate = new FuncDataTemplate(typeof(BiosProfile), (_, _) => BuildBiosProfileItem())
         });
         Grid.SetColumn(BiosList, 0);
         BiosList.SelectionChanged += OnBiosSelectionChanged;
@@ -363,7 +363,7 @@ public partial class BiosNvramManagerWindow : Window
 
         NvramList = Register("NvramList", new ListBox
         {
-            ItemTemplate = new FuncDataTemplate(typeof(NvramInventoryEntry), (_, _) => (Control)ListItemTemplates.Build_2(null!))
+            ItemTemplate = new FuncDataTemplate(typeof(NvramInventoryEntry), (_, _) => BuildNvramEntryRow())
         });
         Grid.SetColumn(NvramList, 0);
         NvramList.SelectionChanged += OnNvramSelectionChanged;

@@ -43,7 +43,7 @@ public partial class BiosNvramManagerWindow : Window
             FontWeight = FontWeight.SemiBold,
             TextTrimming = TextTrimming.CharacterEllipsis,
         };
-        name.Bind(TextBlock.TextProperty, new Binding(nameof(NvramInventoryEntry.DisplayName)));
+        name.Bind(TextBlock.TextProperty, new Binding(nameof(NvramInventoryEntry.GameLabel)));
         info.Children.Add(name);
 
         var details = new TextBlock
@@ -56,21 +56,21 @@ public partial class BiosNvramManagerWindow : Window
         // These are Runs in one TextBlock, so region, version and key wrap as one line and share
         // its dimmed, smaller style.
         var region = new Run();
-        region.Bind(Run.TextProperty, new Binding(nameof(NvramInventoryEntry.Region)));
+        region.Bind(Run.TextProperty, new Binding(nameof(NvramInventoryEntry.ModeLabel)));
         details.Inlines.Add(region);
         details.Inlines.Add(" ");
         details.Inlines.Add(new Run { Text = " · version " });
         details.Inlines.Add(" ");
 
         var fileName = new Run();
-        fileName.Bind(Run.TextProperty, new Binding("DisplayName.FileName"));
+        fileName.Bind(Run.TextProperty, new Binding("File.Version"));
         details.Inlines.Add(fileName);
         details.Inlines.Add(" ");
         details.Inlines.Add(new Run { Text = " · " });
         details.Inlines.Add(" ");
 
         var versionKey = new Run();
-        versionKey.Bind(Run.TextProperty, new Binding(nameof(NvramInventoryEntry.VersionKey)));
+        versionKey.Bind(Run.TextProperty, new Binding(nameof(NvramInventoryEntry.SizeLabel)));
         details.Inlines.Add(versionKey);
 
         // The left margin keeps at least 8 px between the status and a trimmed name.
@@ -81,7 +81,7 @@ public partial class BiosNvramManagerWindow : Window
             Margin = new Thickness(8d, 0d, 0d, 0d),
         };
         Grid.SetColumn(status, 1);
-        status.Bind(TextBlock.TextProperty, new Binding(nameof(NvramInventoryEntry.StatusText)));
+        status.Bind(TextBlock.TextProperty, new Binding(nameof(NvramInventoryEntry.StateLabel)));
         grid.Children.Add(status);
 
         return grid;

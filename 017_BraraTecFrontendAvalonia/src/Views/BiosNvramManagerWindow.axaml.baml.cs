@@ -35,7 +35,7 @@ public partial class BiosNvramManagerWindow : global::Avalonia.Controls.Window
             FontWeight = FontWeight.SemiBold,
             TextTrimming = TextTrimming.CharacterEllipsis
         };
-        nameText.Bind(TextBlock.TextProperty, new Binding(nameof(BiosProfile.DisplayName)));
+        nameText.Bind(TextBlock.TextProperty, new Binding(nameof(BiosProfile.Name)));
         details.Children.Add(nameText);
 
         var hashText = new TextBlock
@@ -43,7 +43,7 @@ public partial class BiosNvramManagerWindow : global::Avalonia.Controls.Window
             Opacity = 0.7,
             TextTrimming = TextTrimming.CharacterEllipsis
         };
-        hashText.Bind(TextBlock.TextProperty, new Binding(nameof(BiosProfile.Sha256)));
+        hashText.Bind(TextBlock.TextProperty, new Binding(nameof(BiosProfile.FileName)));
         details.Children.Add(hashText);
 
         var infoText = new TextBlock
@@ -54,7 +54,7 @@ public partial class BiosNvramManagerWindow : global::Avalonia.Controls.Window
         details.Children.Add(infoText);
 
         var sourceRun = new Run();
-        sourceRun.Bind(Run.TextProperty, new Binding(nameof(BiosProfile.SourceName)));
+        sourceRun.Bind(Run.TextProperty, new Binding(nameof(BiosProfile.RegionLabel)));
         infoText.Inlines!.Add(sourceRun);
         // Two spaced strings plus the padded dot run put wider gaps around the separator between
         // source and kind.

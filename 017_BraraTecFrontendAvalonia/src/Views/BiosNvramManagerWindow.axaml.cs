@@ -115,7 +115,7 @@ public partial class BiosNvramManagerWindow : Window
 
         try
         {
-            BiosLibrary library = BiosInventory.Scan(folder, includeHashes: false);
+            BiosLibrary library = BiosInventory.Scan(folder);
             _biosProfiles = library.Profiles;
             BiosList.ItemsSource = _biosProfiles;
             BiosSummaryText.Text = $"{library.Primaries.Count} primary, {library.Secondaries.Count} secondary, " +

@@ -16,12 +16,10 @@ using Avalonia.Threading;
 using BraraTec.Audio;
 using BraraTec.Core;
 using BraraTec.Diagnostics.Logging;
-using BraraTec.Diagnostics.Reporting;
 using BraraTec.Frontend.Avalonia.Controls;
 using BraraTec.Frontend.Avalonia.Input;
 using BraraTec.Frontend.Avalonia.ViewModels;
 using BraraTec.Host;
-using BraraTec.Host.Cheats;
 using BraraTec.Host.Osd;
 using BraraTec.Input;
 using BraraTec.Localization;
@@ -44,7 +42,7 @@ public partial class MainWindow : Window, IDisposable
         // Load settings first so the saved UI language is available.
         _settings = AppSettingsStore.Load();
         Log.Information("Startup timing: settings loaded at {ElapsedMs} ms.", _startupClock.ElapsedMilliseconds);
-        // An explicit instance language (--lang) wins over the saved preference.
+        // An explicit instance language (--locale) wins over the saved preference.
         if (Program.LocaleOverride is null
             && !Localizer.TryUse(_settings.Language))
         {
@@ -54,6 +52,8 @@ public partial class MainWindow : Window, IDisposable
         }
 
         InitializeComponent();
+        // The literal texts of the window follow the language chosen above.
+        Localization.UiLocalizer.Apply(this);
         // Route keys before the tab pages, whichever control is focused.
         AddHandler(KeyDownEvent, OnPreviewKeyDownForFullscreen,
             RoutingStrategies.Tunnel);
@@ -129,7 +129,7 @@ public partial class MainWindow : Window, IDisposable
         _lastAutoSaveFrame = -1;
 
         _gamepad = PlatformGamepadBackend.TryCreate(_settings.Input);
-        _input = new InputManager(_settings.Input, _gamepad);
+        _input = new BraraTec.Input.InputManager(_settings.Input, _gamepad);
         _settings.ApplyInputDevices(_input);
         _audioDevice = _settings.AudioDevice;
         _audioBufferMilliseconds = _settings.AudioBufferMilliseconds;
@@ -139,7 +139,7 @@ public partial class MainWindow : Window, IDisposable
         _nvramMode = _settings.NvramStorageMode;
         _nvramVersion = _settings.NvramVersion;
         _nvramDirectory = _settings.NvramDirectory;
-        _nvramStore = CreateNvramStore();
+        _nvramStore = CreateNvramStore(_gameId);
         HighResMenuItem.IsChecked = _settings.HighResolution;
         OverlayPanel.IsVisible = _settings.ShowOverlay;
         InputDisplayPanel.IsVisible = _settings.ShowInputDisplay;
@@ -149,11 +149,11 @@ public partial class MainWindow : Window, IDisposable
         // flagged as a device loss, so frames go through that path instead. A smoke test that
         // requested no GL backend skips this and keeps the OpenGL control, which the smoke block
         // below then hides.
-        if (_rendererKind != VideoRendererKind.OpenGl && (!Program.SmokeTest || Program.RequestedGlBackend != GlBackendChoice.None))
+        if (_rendererKind != VideoRendererKind.OpenGl && (!Program.SmokeTest || Program.RequestedGlBackend != GlBackend.Auto))
         {
             _openGlDisabled = true;
             Video.IsVisible = false;
-            StartCpuFallback(new NotSupportedException(_rendererKind == VideoRendererKind.Vulkan ? "Vulkan renderer selected." : _rendererKind == VideoRendererKind.Direct3D11 ? "Direct3D 11 renderer selected." : "Software renderer selected."), showError: true, deviceLost: true);
+            StartCpuFallback(new NotSupportedException(_rendererKind == VideoRendererKind.Vulkan ? "Vulkan renderer selected." : _rendererKind == VideoRendererKind.Direct3D11 ? "Direct3D 11 renderer selected." : "Software renderer selected."), allowGpuPresenters: true, allowNativeVulkan: true);
         }
 
         if (Program.SmokeTest)
@@ -179,7 +179,7 @@ public partial class MainWindow : Window, IDisposable
         {
             if (LogPanel.IsVisible)
             {
-                RefreshLogDock();
+                RefreshLogDock(force: false);
             }
             // Flush live play time about once a minute so it survives a crash.
             if (_playtime.IsTracking && (DateTime.UtcNow - _lastPlaytimeFlushUtc).TotalSeconds >= 60)
@@ -434,10 +434,10 @@ public partial class MainWindow : Window, IDisposable
                 // A disc named on the command line always starts emulation. A disc from the
                 // settings starts only when auto-resume is on, an autosave exists and restoring it
                 // succeeds. A failed restore leaves the disc loaded but not running.
-                if ((_settings.AutoResumeEnabled && _autoSave.Exists && TryResumeAutoSave(quiet: true))
+                if ((_settings.AutoResumeEnabled && _autoSave.Exists && TryResumeAutoSave(announce: false))
                     || startupDisc is not null)
                 {
-                    StartEmulation(resume: true);
+                    StartEmulation(showGameView: true);
                     TryStartAutomatedNetplay();
                 }
                 else if (!_settings.AutoResumeEnabled && _autoSave.Exists)
@@ -470,16 +470,16 @@ public partial class MainWindow : Window, IDisposable
             // is used as given.
             ResolvedBios resolved = startupBios is not null
                 ? new ResolvedBios(startupBios, string.Empty, "startup", "Using the --bios startup path.", Array.Empty<string>())
-                : BiosResolver.Resolve(_settings);
+                : BiosResolver.Resolve(_settings, _gameId, null);
             foreach (string warning in resolved.Warnings)
             {
                 _logger.ForCategory(LogCategory.Storage).WithoutBugReport().Warning("BIOS selection: {Warning}", warning);
             }
             if (resolved.HasPrimary && File.Exists(resolved.PrimaryPath))
             {
-                // updateSettings is false so that a resolved or --bios path is not written back
+                // persist is false so that a resolved or --bios path is not written back
                 // over the saved choice.
-                OpenBiosPath(resolved.PrimaryPath, resolved.SecondaryPath, updateSettings: false, selectionReason: resolved.Reason);
+                OpenBiosPath(resolved.PrimaryPath, resolved.SecondaryPath, persist: false, reason: resolved.Reason);
             }
         }
         catch (Exception failure) when (failure is IOException or UnauthorizedAccessException

@@ -20,7 +20,6 @@ using BraraTec.Achievements; using BraraTec.Audio;
 using BraraTec.Cheats;
 using BraraTec.Core;
 using BraraTec.Cpu;
-using BraraTec.Cpu.R3000A;
 using BraraTec.Diagnostics;
 using BraraTec.Diagnostics.Logging;
 using BraraTec.Frontend.Avalonia.ViewModels;

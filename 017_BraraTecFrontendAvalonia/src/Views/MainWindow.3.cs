@@ -53,7 +53,7 @@ public partial class MainWindow
 
         // _scanGeneration is passed so that downloads can be matched against the library scan they
         // were resolved from.
-        await DownloadCoversAsync(missing, _scanGeneration).ConfigureAwait(true);
+        await DownloadCoversAsync(missing, _scanGeneration, CancellationToken.None).ConfigureAwait(true);
     }
 
     private void OnDownloadAllCoversAsync(object? sender, RoutedEventArgs e) =>
@@ -131,7 +131,7 @@ public partial class MainWindow
             _allGames.Add(new LibraryItem(DecorateEntry(entry)));
         }
         long creationElapsed = creationTimer.ElapsedMilliseconds;
-        ApplyLibraryFilter(retainExistingSelection: true);
+        ApplyLibraryFilter();
         _logger.ForCategory(LogCategory.Perf).Information(
             "Library UI replace: {Count} items created in {CreatedMs} ms, first page applied in {TotalMs} ms.",
             _allGames.Count, creationElapsed, creationTimer.ElapsedMilliseconds);
@@ -317,7 +317,7 @@ public partial class MainWindow
         }
         if (!AppSettingsStore.Save(_settings))
             StatusText.Text = "Settings could not be saved; check the data folder permissions.";
-        ApplyRetroAchievementsSettings(_settings.CreateRetroAchievementsSettings(), resetSession: false);
+        ApplyRetroAchievementsSettings(_settings.CreateRetroAchievementsSettings(), save: false);
         UpdateAutoSaveMenu();
         // An unknown language falls back to English, so the UI never stays without a locale.
         if (!Localizer.TryUse(_settings.Language))
@@ -377,7 +377,7 @@ public partial class MainWindow
         {
             // A capture cadence always wins over the display throttle.
             _runner.FrameSkip = _gifRecorder != null || _mp4Recorder != null
-                ? FrameSkipMode.Disabled : _settings.FrameSkip;
+                ? FrameSkipMode.Off : _settings.FrameSkip;
             ApplyLatencySettings(effective);
         }
         ApplyDisplayRefreshRate();
@@ -420,7 +420,7 @@ public partial class MainWindow
             // Any of these settings is fixed into the machine when it is created, so a change
             // rebuilds it. The reset also drops the running game, and the method returns here, so
             // the cheat reload and the "Settings saved." status below are skipped.
-            RecreateMachine(resetEmulation: true);
+            RecreateMachine(flushNvram: true);
             ShowOsd("Settings saved; machine restarted.", BraraTec.Host.Osd.OsdSeverity.Success);
             return;
         }
@@ -461,7 +461,7 @@ public partial class MainWindow
         // NVRAM is never written.
         bool wasRunning = _running;
         if (wasRunning)
-            PauseEmulation(saveAutomaticState: false);
+            PauseEmulation(showLibrary: false);
 
         string previousBiosPath = _settings.BiosPath;
         string previousBios2Path = _settings.Bios2Path;
@@ -480,7 +480,7 @@ public partial class MainWindow
         if (!settingsChanged && !nvramFilesChanged)
         {
             if (wasRunning)
-                StartEmulation(resetEmulation: false);
+                StartEmulation(showGameView: false);
             return;
         }
         if (settingsChanged)
@@ -501,7 +501,7 @@ public partial class MainWindow
             // When only NVRAM files changed, resetEmulation is false. A BIOS or NVRAM strategy
             // change alone rebuilds with a reset. This path returns without restarting a paused
             // session; the rebuild itself decides whether emulation resumes.
-            RecreateMachine(resetEmulation: !nvramFilesChanged);
+            RecreateMachine(flushNvram: !nvramFilesChanged);
             return;
         }
         // With no machine there is nothing to rebuild, but the NVRAM store still has to follow the
@@ -517,7 +517,7 @@ public partial class MainWindow
             settingsChanged, nvramFilesChanged);
 
         if (wasRunning)
-            StartEmulation(resetEmulation: false);
+            StartEmulation(showGameView: false);
     }
 
     private void OnSaveSlotsAsync(object? sender, RoutedEventArgs e) =>
@@ -528,8 +528,18 @@ public partial class MainWindow
         // In RetroAchievements hardcore mode, loading a save is not offered.
         bool allowLoad = !IsRetroAchievementsHardcore;
         var window = new SaveSlotsWindow(_slots,
-            slot => _slots.GetInfo(slot, allowPausedScreenshot: _running && !_paused), SaveSlot,
-            LoadSlot, allowLoad);
+            slot =>
+            {
+                _slots.Select(slot);
+                SaveStateToCurrentSlot();
+                return _machine is null ? null : _slots.GetInfo(slot);
+            },
+            slot =>
+            {
+                _slots.Select(slot);
+                LoadStateFromCurrentSlot();
+            },
+            slot => _slots.Delete(slot), allowLoad);
         await window.ShowDialog(this);
         // Slot choice is persisted even if the dialog only changed the selected slot.
         PersistSlot();
@@ -549,10 +559,10 @@ public partial class MainWindow
         AppSettingsStore.Save(_settings);
         // A movie recorded with the old bindings is stopped and saved before the input manager is
         // replaced.
-        StopMovie(saveRequested: true);
+        StopMovie(save: true);
         _gamepad?.UpdateProfile(profile);
         // A new InputManager is built, so the machine's PbusSource must be pointed at it too.
-        _input = new InputManager(_settings.Input, _gamepad);
+        _input = new BraraTec.Input.InputManager(_settings.Input, _gamepad);
         _settings.ApplyInputDevices(_input, _gameId);
         if (_machine != null) _machine.PbusSource = _input;
         IReadOnlyList<string> conflicts = _settings.Input.FindConflicts();

@@ -160,11 +160,11 @@ public partial class MainWindow
     /// </summary>
     private void RecreateMachine(bool flushNvram = true)
     {
-        StopInputRecording(finalize: true);
+        StopInputRecording(save: true);
         StopAudioRecording();
         StopGifRecording();
         StopMp4Recording();
-        StopMovie(finalize: true);
+        StopMovie(save: true);
         // NVRAM is flushed before the old machine goes away; callers pass false only when the
         // flush must be skipped.
         if (flushNvram)
@@ -349,8 +349,8 @@ public partial class MainWindow
     /// </summary>
     private void EnterRetroAchievementsHardcore()
     {
-        StopInputRecording(finalize: true);
-        StopMovie(finalize: true);
+        StopInputRecording(save: true);
+        StopMovie(save: true);
         CancelFastForward();
         if (_disc is not null && _machine is not null && _runner is not null)
         {
@@ -379,42 +379,42 @@ public partial class MainWindow
         // toggles.
         bool include = notification.Kind switch
         {
-            AchievementNotificationKind.Unlocked => _settings.RetroAchievementsShowNotifications,
-            AchievementNotificationKind.Progress => _settings.RetroAchievementsShowProgressNotifications,
+            AchievementNotificationKind.AchievementUnlocked => _settings.RetroAchievementsShowNotifications,
+            AchievementNotificationKind.AchievementProgress => _settings.RetroAchievementsShowProgressNotifications,
             AchievementNotificationKind.LeaderboardStarted or
                 AchievementNotificationKind.LeaderboardCanceled or
                 AchievementNotificationKind.LeaderboardSubmitted =>
                     _settings.RetroAchievementsShowLeaderboardNotifications,
-            AchievementNotificationKind.GameCompleted =>
+            AchievementNotificationKind.GameIdentified =>
                 _settings.RetroAchievementsShowNotifications && !_retroAchievementsGameNotified,
             AchievementNotificationKind.Error => _settings.RetroAchievementsShowNotifications,
-            AchievementNotificationKind.SessionEvent => true,
+            AchievementNotificationKind.GameNotIdentified => true,
             _ => false
         };
         if (!include)
             return;
 
-        if (notification.Kind == AchievementNotificationKind.GameCompleted)
+        if (notification.Kind == AchievementNotificationKind.GameIdentified)
             _retroAchievementsGameNotified = true;
 
         string message = notification.Kind switch
         {
-            AchievementNotificationKind.Unlocked =>
+            AchievementNotificationKind.AchievementUnlocked =>
                 FormattableString.Invariant($"Achievement unlocked: {notification.Title} ({notification.Points} pts)"),
-            AchievementNotificationKind.Progress => $"{notification.Title}: {notification.Message}",
+            AchievementNotificationKind.AchievementProgress => $"{notification.Title}: {notification.Message}",
             AchievementNotificationKind.LeaderboardStarted => $"Leaderboard: {notification.Title} started.",
             AchievementNotificationKind.LeaderboardCanceled => $"Leaderboard: {notification.Title} canceled.",
             AchievementNotificationKind.LeaderboardSubmitted => $"Leaderboard: {notification.Message}",
-            AchievementNotificationKind.GameCompleted when notification.Hardcore =>
+            AchievementNotificationKind.GameIdentified when notification.Hardcore =>
                 notification.Message + " Hardcore mode active.",
             _ => notification.Message
         };
         OsdSeverity severity = notification.Kind switch
         {
-            AchievementNotificationKind.Unlocked => OsdSeverity.Success,
-            AchievementNotificationKind.GameCompleted => OsdSeverity.Success,
+            AchievementNotificationKind.AchievementUnlocked => OsdSeverity.Success,
+            AchievementNotificationKind.GameIdentified => OsdSeverity.Success,
             AchievementNotificationKind.Error => OsdSeverity.Warning,
-            AchievementNotificationKind.SessionEvent => OsdSeverity.Warning,
+            AchievementNotificationKind.GameNotIdentified => OsdSeverity.Warning,
             _ => OsdSeverity.Info
         };
         ShowOsd(message, severity);
@@ -533,7 +533,7 @@ public partial class MainWindow
         _escapeQuit.Disarm();
         _quickMenuResumeAfterClose = _running;
         if (_running)
-            PauseEmulation();
+            PauseEmulation(false);
         UpdateQuickMenuState();
         QuickMenuPanel.IsVisible = true;
         // Keyboard and hotkey state are cleared so that keys held when the menu opened do not stay
@@ -579,7 +579,7 @@ public partial class MainWindow
             : $"Fast-Forward ({fastForwardMultiplier}x)";
         // The port is clamped to 0–7 so a bad saved port cannot index past the device list.
         InputDeviceType gunType = _input.Devices.GetDevice(Math.Clamp(_gamegunPort, 0, 7));
-        QuickMenuGamegunButton.Content = gunType == InputDeviceType.Gamegun || gunType == InputDeviceType.LightGun
+        QuickMenuGamegunButton.Content = gunType == InputDeviceType.Lightgun || gunType == InputDeviceType.ArcadeLightgun
             ? "Disconnect Gamegun"
             : "Connect Gamegun";
         QuickMenuSubtitleText.Text = _machine is null
@@ -610,14 +610,14 @@ public partial class MainWindow
     {
         if (_running)
         {
-            PauseEmulation();
+            PauseEmulation(false);
             CloseQuickMenu(resume: false);
             ShowOsd("Emulation paused.");
         }
         else
         {
             CloseQuickMenu(resume: false);
-            StartEmulation(showMessage: false);
+            StartEmulation(showGameView: false);
             ShowOsd("Emulation resumed.");
         }
     }
@@ -646,7 +646,7 @@ public partial class MainWindow
     {
         CloseQuickMenu(resume: true);
         if (!_running)
-            StartEmulation(showMessage: false);
+            StartEmulation(showGameView: false);
         StartFastForward();
     }
 

@@ -112,11 +112,11 @@ public partial class MainWindow : Window
         VideoFilter.Crt => "CRT",
         VideoFilter.ArcadeCrt => "Arcade CRT",
         VideoFilter.Xbr => "xBR",
-        VideoFilter.Hqx2X => "HQx 2x",
-        VideoFilter.Hqx3X => "HQx 3x",
-        VideoFilter.Hqx4X => "HQx 4x",
+        VideoFilter.Hqx => "HQx 2x",
+        VideoFilter.Hqx3x => "HQx 3x",
+        VideoFilter.Hqx4x => "HQx 4x",
         VideoFilter.Mmpx => "MMPX",
-        VideoFilter.FsrSharp => "FSR 1.0",
+        VideoFilter.Fsr => "FSR 1.0",
         _ => filter.ToString(),
     };
 
@@ -664,7 +664,7 @@ public partial class MainWindow : Window
 
     private static WriteableBitmap CreateBitmap(int width, int height) => new(
         new PixelSize(width, height), new Vector(96, 96),
-        PixelFormat.Bgra8888, AlphaFormat.Premul);
+        global::Avalonia.Platform.PixelFormat.Bgra8888, AlphaFormat.Premul);
 
 
     private RewindOptions CreateRewindOptions()

@@ -10,7 +10,6 @@ using BraraTec.Cheats;
 using BraraTec.Core;
 using BraraTec.Cpu;
 using BraraTec.Diagnostics.Logging;
-using BraraTec.Frontend.Avalonia.Collections;
 using BraraTec.Frontend.Avalonia.Controls;
 using BraraTec.Frontend.Avalonia.Localization;
 using BraraTec.Host;
@@ -105,13 +104,13 @@ public partial class MainWindow
         {
             try
             {
-                // Any NTSC BIOS maps to NtscJ. An unrecognised standard, or a read failure, keeps
+                // Any NTSC BIOS maps to Ntsc and any PAL BIOS to Pal1. An unrecognised standard, or a read failure, keeps
                 // the configured region, and the per-game override in ResolveRegionForGame still
                 // applies afterwards.
                 region = BiosLibrary.Describe(path).VideoStandard switch
                 {
-                    BiosVideoStandard.Ntsc => VideoRegion.NtscJ,
-                    BiosVideoStandard.Pal => VideoRegion.Pal,
+                    BiosVideoStandard.Ntsc => VideoRegion.Ntsc,
+                    BiosVideoStandard.Pal => VideoRegion.Pal1,
                     _ => _settings.Region
                 };
             }
@@ -434,7 +433,7 @@ public partial class MainWindow
             (byte)Math.Min(255, color.R + 28),
             (byte)Math.Min(255, color.G + 28),
             (byte)Math.Min(255, color.B + 28));
-        var tile = pattern == VoidPattern.Diagonal ? 32 : 16;
+        var tile = pattern == VoidPattern.FourDO ? 32 : 16;
         var drawing = new global::Avalonia.Media.DrawingGroup();
         drawing.Children.Add(new global::Avalonia.Media.GeometryDrawing
         {
@@ -444,7 +443,7 @@ public partial class MainWindow
 
         switch (pattern)
         {
-            case VoidPattern.Checkerboard:
+            case VoidPattern.Checker:
                 drawing.Children.Add(new global::Avalonia.Media.GeometryDrawing
                 {
                     Brush = new global::Avalonia.Media.SolidColorBrush(highlight),
@@ -472,7 +471,7 @@ public partial class MainWindow
                     }
                 });
                 break;
-            case VoidPattern.Stripes:
+            case VoidPattern.Metal:
                 var stripes = new global::Avalonia.Media.GeometryGroup();
                 // One-pixel lines every 4 rows, which gives 4 lines in the 16-pixel tile.
                 for (var y = 0; y < tile; y += 4)
@@ -486,7 +485,7 @@ public partial class MainWindow
                     Geometry = stripes
                 });
                 break;
-            case VoidPattern.Diagonal:
+            case VoidPattern.FourDO:
                 drawing.Children.Add(new global::Avalonia.Media.GeometryDrawing
                 {
                     Brush = new global::Avalonia.Media.LinearGradientBrush
@@ -503,7 +502,7 @@ public partial class MainWindow
                     Geometry = new global::Avalonia.Media.RectangleGeometry(new global::Avalonia.Rect(0, 0, 32, 32))
                 });
                 break;
-            case VoidPattern.Dots:
+            case VoidPattern.Bumps:
                 var dots = new global::Avalonia.Media.GeometryGroup();
                 foreach (var (x, y) in new[] { (4, 4), (12, 4), (4, 12), (12, 12) })
                 {
@@ -526,7 +525,7 @@ public partial class MainWindow
                     Geometry = dots
                 });
                 break;
-            case VoidPattern.Scanlines:
+            case VoidPattern.Scanline:
                 var scanLines = new global::Avalonia.Media.GeometryGroup();
                 // One-pixel lines every 2 rows, which gives 8 lines in the 16-pixel tile.
                 for (var y = 0; y < tile; y += 2)
@@ -581,8 +580,8 @@ public partial class MainWindow
     /// </summary>
     private static bool HasVisibleContent(VdlFrame frame)
     {
-        var width = Math.Clamp(frame.SourceWidth, 0, VdlFrame.MaxSourceWidth);
-        var height = Math.Clamp(frame.SourceHeight, 0, VdlFrame.MaxSourceHeight);
+        var width = Math.Clamp(frame.SourceWidth, 0, VdlLine.MaxPixels);
+        var height = Math.Clamp(frame.SourceHeight, 0, VdlFrame.MaxLines);
         for (var y = 0; y < height; y += 2)
         {
             var line = frame[y];

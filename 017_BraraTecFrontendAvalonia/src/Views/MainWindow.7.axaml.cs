@@ -155,14 +155,14 @@ public partial class MainWindow : Window, IDisposable
     _libraryScanCts?.Cancel();
     CancelLibraryPageQueue();
     _playtime.Stop();
-    StopInputRecording(flush: true);
+    StopInputRecording(save: true);
     _logTimer.Stop();
     _movieTimer?.Stop();
     _movieTimer = null;
     StopAudioRecording();
     StopGifRecording();
     StopMp4Recording();
-    StopMovie(flush: true);
+    StopMovie(save: true);
     _coverCts?.Cancel();
     _coverCts?.Dispose();
     _coverCts = null;
@@ -170,7 +170,7 @@ public partial class MainWindow : Window, IDisposable
     // The auto-save is written while the runner still exists, and netplay is asked to stop before
     // the runner is disposed.
     WriteAutoSave("exit");
-    _netplay?.Session.RequestStop(NetplayByeReason.Disconnected);
+    _netplay?.Session.RequestStop(NetplayByeReason.Normal);
     _runner?.Dispose();
     _netplay?.Session.Dispose();
     _netplay = null;
@@ -315,16 +315,16 @@ public partial class MainWindow : Window, IDisposable
         var current = _input.Devices.GetMouse(bit);
         // Deltas accumulate onto whatever the device has not yet consumed, rather than replacing
         // it, so fast motion between polls is not lost.
-        _input.Devices.SetMouse(bit, new MouseState(current.DeltaX + deltaX, current.DeltaY + deltaY, _pointerLeftDown, _pointerMiddleDown, _pointerRightDown));
+        _input.Devices.SetMouse(bit, new MouseState(current.DeltaX + deltaX, current.DeltaY + deltaY, _pointerLeftDown, _pointerMiddleDown, _pointerRightDown, false));
       }
       else if (device == InputDeviceType.Lightgun)
       {
-        _input.Devices.SetLightgun(bit, new LightgunState(pointerX, pointerY, _pointerLeftDown, _pointerRightDown, _pointerMiddleDown));
+        _input.Devices.SetLightgun(bit, new LightgunState(pointerX, pointerY, _pointerLeftDown, _pointerRightDown, _pointerMiddleDown, false));
         hasLightgun = true;
       }
       else if (device == InputDeviceType.ArcadeLightgun)
       {
-        _input.Devices.SetArcadeLightgun(bit, new ArcadeLightgunState(pointerX, pointerY, _pointerLeftDown, false, _pointerRightDown, _pointerMiddleDown));
+        _input.Devices.SetArcadeLightgun(bit, new ArcadeLightgunState(pointerX, pointerY, _pointerLeftDown, false, _pointerRightDown, _pointerMiddleDown, false, false));
         hasLightgun = true;
       }
       else if (device == InputDeviceType.OrbatakTrackball)
@@ -377,7 +377,7 @@ public partial class MainWindow : Window, IDisposable
 
     if (_quickMenuOpen)
     {
-      if (action == HotkeyAction.ToggleQuickMenu || e.Key == Key.Escape)
+      if (action == HotkeyAction.QuickMenu || e.Key == Key.Escape)
       {
         CloseQuickMenu(true);
         e.Handled = true;
@@ -442,7 +442,7 @@ public partial class MainWindow : Window, IDisposable
     // HashSet.Add returns false while the key is already held, so auto-repeat key-downs for these
     // toggle actions are swallowed. Without this, holding the key would flip the state on every
     // repeat. OnKeyUp removes the key to re-arm it.
-    if ((action == HotkeyAction.TogglePlayback || action == HotkeyAction.ToggleFastForward || action == HotkeyAction.ToggleGamegun)
+    if ((action == HotkeyAction.Pause || action == HotkeyAction.ToggleFastForward || action == HotkeyAction.ToggleGamegun)
       && !_heldToggleKeys.Add(e.Key))
     {
       e.Handled = true;
@@ -472,16 +472,16 @@ public partial class MainWindow : Window, IDisposable
       case HotkeyAction.LoadState: LoadStateFromCurrentSlot(); break;
       case HotkeyAction.Screenshot: CaptureScreenshot(); break;
       case HotkeyAction.Fullscreen: ToggleFullscreen(); break;
-      case HotkeyAction.TogglePlayback: TogglePlayPause(); break;
+      case HotkeyAction.Pause: TogglePlayPause(); break;
       case HotkeyAction.Reset: ResetMachine(); break;
-      case HotkeyAction.PreviousSlot: SelectPreviousSlot(); break;
-      case HotkeyAction.NextSlot: SelectNextSlot(); break;
+      case HotkeyAction.SlotPrevious: SelectPreviousSlot(); break;
+      case HotkeyAction.SlotNext: SelectNextSlot(); break;
       case HotkeyAction.FrameAdvance: AdvanceFrame(); break;
       case HotkeyAction.Rewind: RewindSeconds(1); break;
       case HotkeyAction.FastForward: StartFastForward(); break;
       case HotkeyAction.ToggleFastForward: ToggleFastForward(); break;
       case HotkeyAction.ToggleGamegun: ToggleGamegun(); break;
-      case HotkeyAction.ToggleQuickMenu: ToggleQuickMenu(); break;
+      case HotkeyAction.QuickMenu: ToggleQuickMenu(); break;
       case HotkeyAction.SwapDisc: AsyncEvent.Run(SwapDiscAsync, "swapping discs"); break;
       case HotkeyAction.ToggleInputDisplay: ToggleInputDisplay(); break;
     }
@@ -496,9 +496,8 @@ public partial class MainWindow : Window, IDisposable
       return;
     }
 
-    // Stepping always leaves emulation paused. A fast-forward already in effect is not cancelled
-    // by the pause.
-    if (_running) PauseEmulation(pauseFastForward: false);
+    // Stepping always leaves emulation paused.
+    if (_running) PauseEmulation(showLibrary: false);
     _runner.StepFrame();
     ResetFrameInterpolation();
     StatusText.Text = $"Advanced to frame {_machine.FramesExecuted}.";
@@ -704,7 +703,7 @@ public partial class MainWindow : Window, IDisposable
   }
 
   private void OnNetplayHostAsync(object? sender, global::Avalonia.Interactivity.RoutedEventArgs e)
-    => AsyncEvent.Run(() => StartNetplayAsync(host: true, reconnect: false), "hosting netplay");
+    => AsyncEvent.Run(() => StartNetplayAsync(host: true, reconnect: false, autoStart: false), "hosting netplay");
 
   private void TryStartAutomatedNetplay()
   {
@@ -731,8 +730,8 @@ public partial class MainWindow : Window, IDisposable
   }
 
   private void OnNetplayJoinAsync(object? sender, global::Avalonia.Interactivity.RoutedEventArgs e)
-    => AsyncEvent.Run(() => StartNetplayAsync(host: false, reconnect: false), "joining netplay");
+    => AsyncEvent.Run(() => StartNetplayAsync(host: false, reconnect: false, autoStart: false), "joining netplay");
 
   private void OnNetplayStopAsync(object? sender, global::Avalonia.Interactivity.RoutedEventArgs e)
-    => AsyncEvent.Run(() => StopNetplayAsync(reconnect: false), "stopping netplay");
+    => AsyncEvent.Run(() => StopNetplaySessionAsync(keepListener: false), "stopping netplay");
 }

@@ -11,21 +11,14 @@ using BraraTec.Frontend.Avalonia.Controls;
 using BraraTec.Host;
 using BraraTec.Host.Netplay;
 using BraraTec.Host.Netplay.Lobby;
-using BraraTec.Host.Movies;
 using BraraTec.Host.Osd;
 using BraraTec.Input;
 using BraraTec.Memory;
 using BraraTec.Video;
-using BraraTec.Video.OpenGl;
+using BraraTec.Video.OpenGL;
 using BraraTec.Diagnostics.Logging;
 using Serilog;
 using Serilog.Events;
-using MemoryCardType = BraraTec.Host.MemoryCardType;
-using MemoryCardSyncCoordinator = BraraTec.Host.MemoryCards.MemoryCardSyncCoordinator;
-using MemoryCardSyncRequest = BraraTec.Host.MemoryCards.MemoryCardSyncRequest;
-using MemoryCardSyncRequestResult = BraraTec.Host.MemoryCards.MemoryCardSyncRequestResult;
-using MemoryCardSyncState = BraraTec.Host.MemoryCards.MemoryCardSyncState;
-
 namespace BraraTec.Frontend.Avalonia.Views;
 
 public partial class MainWindow : Window, IDisposable
@@ -53,7 +46,7 @@ public partial class MainWindow : Window, IDisposable
 
         string? error = null;
         // Null means the state was applied; any other value is the message to show.
-        _runner.Invoke(() => error = NetplayStateTransfer.Apply(_machine, state, _gameId));
+        _runner.Invoke(() => NetplayStateTransfer.TryApply(_machine, state, _gameId, out error));
         return error;
     }
 
@@ -88,7 +81,7 @@ public partial class MainWindow : Window, IDisposable
         else if (serverRole)
         {
             transport = new UdpNetplayTransport(
-                listenPort: setup.Port,
+                localPort: setup.Port,
                 remote: null,
                 bindAddress: IPAddress.Any);
         }
@@ -101,7 +94,7 @@ public partial class MainWindow : Window, IDisposable
             }
 
             transport = new UdpNetplayTransport(
-                listenPort: 0,
+                localPort: 0,
                 remote: new IPEndPoint(address, setup.Port),
                 bindAddress: IPAddress.Any);
         }
@@ -110,7 +103,7 @@ public partial class MainWindow : Window, IDisposable
             transport,
             new NetplayOptions
             {
-                Role = serverRole ? NetplayRole.Server : NetplayRole.Client,
+                Role = serverRole ? NetplayRole.Host : NetplayRole.Join,
                 InputDelayFrames = setup.InputDelay,
                 SessionId = setup.SessionId,
                 ContentHash = setup.ContentHash,
@@ -152,7 +145,7 @@ public partial class MainWindow : Window, IDisposable
         // differ between peers, so netplay pins them to plain one-to-one stepping.
         _runner.RunAhead = 0;
         _runner.FrameDelay = 0;
-        _runner.FrameSkip = FrameSkipMode.Disabled;
+        _runner.FrameSkip = FrameSkipMode.Off;
         _runner.SpeedMultiplier = 1;
         _netplay = new NetplayRuntime
         {
@@ -256,7 +249,7 @@ public partial class MainWindow : Window, IDisposable
             ShowOsd("Netplay: " + message, OsdSeverity.Error);
             // The listener is kept so a host can wait for the peer to come back without binding
             // the port again.
-            await StopNetplayAsync(keepListener: true).ConfigureAwait(true);
+            await StopNetplaySessionAsync(keepListener: true).ConfigureAwait(true);
             // A reconnect needs something to go back to: a lobby room, the host's listener, or the
             // address of the host a client joined.
             bool reconnect = _netplayLobby is not null
@@ -268,7 +261,7 @@ public partial class MainWindow : Window, IDisposable
                 await StartNetplayAsync(
                         _netplayHostMode,
                         reconnect: true,
-                        resume: Program.NetplayHostMode
+                        autoStart: Program.NetplayHostMode
                             || !string.IsNullOrWhiteSpace(Program.NetplayJoinAddress))
                     .ConfigureAwait(true);
             }
@@ -281,6 +274,7 @@ public partial class MainWindow : Window, IDisposable
         }
     }
 
+#if FOREIGN_GENERATION // another design's teardown; StopNetplaySessionAsync (MainWindow.Netplay.cs) is built
     private async Task StopNetplayAsync(bool keepListener = false)
     {
         if (_netplay is null && _netplayLobby is null)
@@ -367,6 +361,7 @@ public partial class MainWindow : Window, IDisposable
         listener?.Server.Close();
         listener?.Stop();
     }
+#endif
 
     private void OnFrameCompleted(object? sender, EventArgs e)
     {
@@ -413,10 +408,8 @@ public partial class MainWindow : Window, IDisposable
 
         if (runtime.Session.State != NetplaySessionState.Running)
         {
-            // Any state other than Running ends the session here; Completed is told apart from
-            // other stops.
-            bool completed = runtime.Session.State == NetplaySessionState.Completed;
-            Dispatcher.UIThread.Post(() => _ = HandleNetplayStopAsync(completed));
+            // Any state other than Running ends the session here.
+            Dispatcher.UIThread.Post(() => _ = StopNetplaySessionAsync());
         }
     }
 
@@ -450,6 +443,7 @@ public partial class MainWindow : Window, IDisposable
         }
     }
 
+#if FOREIGN_GENERATION // WPF-style handlers that nothing calls
     private void WindowDeactivatedCandidate(object? sender, EventArgs e)
     {
         OnWindowDeactivated();
@@ -520,5 +514,5 @@ public partial class MainWindow : Window, IDisposable
         AppSettingsStore.Save(_settings);
         UpdateRecentMenu();
     }
-
+#endif
 }

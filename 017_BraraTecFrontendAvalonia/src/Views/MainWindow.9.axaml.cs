@@ -16,23 +16,15 @@ using BraraTec.Diagnostics.Logging;
 using BraraTec.Frontend.Avalonia.Controls;
 using BraraTec.Frontend.Avalonia.ViewModels;
 using BraraTec.Host;
-using BraraTec.Host.Descramble;
-using BraraTec.Host.Lobby;
 using BraraTec.Host.Netplay;
 using BraraTec.Host.Netplay.Lobby;
 using BraraTec.Host.Osd;
 using BraraTec.Input;
 using BraraTec.Localization;
 using BraraTec.Machine;
-using BraraTec.Machine.Synchronization;
 using BraraTec.Memory;
-using BraraTec.Memory.Dram;
 using BraraTec.Storage;
 using BraraTec.Tas;
-using BraraTec.Tas.Debug;
-using BraraTec.Tas.Netplay;
-using BraraTec.Tas.Scripting;
-using BraraTec.Tas.Undo;
 using BraraTec.Video;
 using System.Diagnostics;
 using System.Linq;
@@ -42,10 +34,12 @@ namespace BraraTec.Frontend.Avalonia.Views;
 
 public partial class MainWindow : Window, IDisposable
 {
+#if FOREIGN_GENERATION // the XAML generator makes InitializeComponent
     private void InitializeComponent()
     {
         AvaloniaXamlLoader.Load(this);
     }
+#endif
 
     private sealed class NetplayRuntime
     {
@@ -57,6 +51,7 @@ public partial class MainWindow : Window, IDisposable
     }
 
 
+#if FOREIGN_GENERATION // repeats of the constructor (MainWindow.2.axaml.cs) and PlayMovieAsync (MainWindow.xaml.cs); EnsureAutoSaveLoadedAsync is called by no one
     public MainWindow()
     {
         Topmost = Program.StartupStayOnTop;
@@ -282,6 +277,8 @@ public partial class MainWindow : Window, IDisposable
         StatusText.Text = $"Playing movie {Path.GetFileName(path)} ({movie.FrameCount} frames).";
         BraraTec.Diagnostics.Logging.LoggingExtensions.ForCategory(_logger, LogCategory.Frontend).Information("Movie playback started: {Path} ({Frames} frames).", path, movie.FrameCount);
     }
+
+#endif
 
     private async Task SaveDiagnosticsBundleAsync()
     {

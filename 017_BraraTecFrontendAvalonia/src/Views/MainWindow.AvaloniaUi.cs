@@ -67,11 +67,11 @@ public partial class MainWindow : Window, IDisposable
             // Defaults to port 1 with the Gamegun when no port holds a gun; otherwise the
             // lowest-numbered gun port wins because of the break.
             _gamegunPort = 1;
-            _gamegunDevice = InputDeviceType.Gamegun;
+            _gamegunDevice = InputDeviceType.Lightgun;
             for (int port = 0; port < 8; port++)
             {
                 var device = _input.Devices.GetDevice(port);
-                if (device is InputDeviceType.Gamegun or InputDeviceType.NamcoGun)
+                if (device is InputDeviceType.Lightgun or InputDeviceType.ArcadeLightgun)
                 {
                     _gamegunPort = port;
                     _gamegunDevice = device;
@@ -90,8 +90,8 @@ public partial class MainWindow : Window, IDisposable
                 for (int port = 0; port < 8; port++)
                 {
                     var device = _input.Devices.GetDevice(port);
-                    if (device is InputDeviceType.Gamegun or InputDeviceType.NamcoGun)
-                        _input.Devices.SetDevice(port, InputDeviceType.Unplugged);
+                    if (device is InputDeviceType.Lightgun or InputDeviceType.ArcadeLightgun)
+                        _input.Devices.SetDevice(port, InputDeviceType.None);
                 }
             }
             var effectiveInput = string.Join(",", Enumerable.Range(0, 8)
@@ -105,7 +105,7 @@ public partial class MainWindow : Window, IDisposable
                 ShowOsd($"Auto input: {Path.GetFileNameWithoutExtension(path)} uses {string.Join(", ", configuredInputDevices)}.");
             if (demolitionMan)
                 ShowOsd("Demolition Man: press Enter at the 3DO START screen. Press F1 after starting to connect the Gamegun.");
-            else if (configuredInputDevices.Contains(nameof(InputDeviceType.Gamegun),
+            else if (configuredInputDevices.Contains(nameof(InputDeviceType.Lightgun),
                 StringComparer.OrdinalIgnoreCase))
                 ShowOsd("Mouse aims the 3DO Gamegun. Left click fires; right click is the Gamegun option.");
             var fixMode = settings.ResolveFixMode(gameId);
@@ -178,7 +178,7 @@ public partial class MainWindow : Window, IDisposable
             // progress.
             _runner.Invoke(() =>
             {
-                machine.SetVideoRegion(region, updateSystemInfo: false);
+                machine.SetVideoRegion(region);
                 if (nvramChanged)
                 {
                     // The old game's NVRAM is written out before the new data overwrites the
@@ -398,7 +398,7 @@ public partial class MainWindow : Window, IDisposable
         ApplyDisplayRefreshRate();
         if (showGameView)
             ShowEmulationView();
-        if (_rendererKind == VideoRendererKind.Avalonia)
+        if (_rendererKind == VideoRendererKind.OpenGl)
             Video.RequestRedraw();
         else if (_direct3DPresenter)
             Direct3DVideo.RequestRedraw();
@@ -444,7 +444,7 @@ public partial class MainWindow : Window, IDisposable
     private void StopEmulation()
     {
         if (_netplay is not null)
-            StopNetplayAsync(notifyPeer: false).GetAwaiter().GetResult();
+            StopNetplaySessionAsync(keepListener: false).GetAwaiter().GetResult();
         _focusPause.Clear();
         _escapeQuit.Disarm();
         HideLoadingOverlay();
@@ -608,7 +608,7 @@ public partial class MainWindow : Window, IDisposable
         PersistSlot();
         UpdateSlotText();
         StatusText.Text = $"State saved: slot {slot + 1} ({_gameName}).";
-        ShowOsd($"State saved: slot {slot + 1}", OsdSeverity.Information);
+        ShowOsd($"State saved: slot {slot + 1}", OsdSeverity.Info);
         _logger.ForCategory(LogCategory.Save).Information("State saved to slot {Slot} ({Game}).", slot + 1, _gameName);
     }
 
@@ -676,13 +676,13 @@ public partial class MainWindow : Window, IDisposable
         else if (_machine.StateNotes.Count > 0)
         {
             StatusText.Text = $"State loaded: slot {slot + 1}.";
-            ShowOsd($"State loaded: slot {slot + 1}", OsdSeverity.Information);
+            ShowOsd($"State loaded: slot {slot + 1}", OsdSeverity.Info);
             _logger.ForCategory(LogCategory.Save).Information("State loaded from slot {Slot} with notes: {Notes}", slot + 1, string.Join(" ", _machine.StateNotes));
         }
         else
         {
             StatusText.Text = $"State loaded: slot {slot + 1}.";
-            ShowOsd($"State loaded: slot {slot + 1}", OsdSeverity.Information);
+            ShowOsd($"State loaded: slot {slot + 1}", OsdSeverity.Info);
             _logger.ForCategory(LogCategory.Save).Information("State loaded from slot {Slot}.", slot + 1);
         }
     }
@@ -691,7 +691,7 @@ public partial class MainWindow : Window, IDisposable
     {
         // Emulation starts here only when the autosave resumed and the runner is not already
         // running.
-        if (TryResumeAutoSave(startEmulation: true) && !_running)
+        if (TryResumeAutoSave(announce: true) && !_running)
             StartEmulation(showGameView: true);
     }
 
@@ -704,7 +704,7 @@ public partial class MainWindow : Window, IDisposable
             // passed.
             _lastAutoSaveFrame = -1;
             StatusText.Text = deleted ? "Autosave deleted." : "There is no autosave to delete.";
-            ShowOsd(StatusText.Text, deleted ? OsdSeverity.Information : OsdSeverity.Warning);
+            ShowOsd(StatusText.Text, deleted ? OsdSeverity.Info : OsdSeverity.Warning);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {

@@ -16,7 +16,6 @@ using Avalonia.Threading;
 using BraraTec.Achievements;
 using BraraTec.Audio;
 using BraraTec.Cheats;
-using BraraTec.Cheats.Inpainting;
 using BraraTec.Core;
 using BraraTec.Diagnostics;
 using BraraTec.Diagnostics.Donations;
@@ -70,9 +69,9 @@ public partial class MainWindow
             // no runner exists.
             void Snap()
             {
-                framesSnapshot = _machine.FramesCompleted;
-                pcSnapshot = _machine.Cpu.PC;
-                dspPcSnapshot = _machine.DspPc;
+                framesSnapshot = _machine.FramesExecuted;
+                pcSnapshot = _machine.Cpu.ProgramCounter;
+                dspPcSnapshot = _machine.Dsp.ProgramCounter;
             }
             // The machine state is read on the emulation runner when one exists so frame count and
             // both program counters come from one consistent moment rather than racing the
@@ -191,7 +190,7 @@ public partial class MainWindow
         _input.Reset();
         if (_netplay is null && _focusPause.OnDeactivated(_settings.PauseOnFocusLoss, _running))
         {
-            PauseEmulation(muteAudio: false);
+            PauseEmulation(showLibrary: false);
         }
     }
 
@@ -199,7 +198,7 @@ public partial class MainWindow
     {
         if (_focusPause.OnActivated(_running))
         {
-            StartEmulation(muteAudio: false);
+            StartEmulation(showGameView: false);
             ShowOsd("Resumed after focus returned.");
         }
 
@@ -474,7 +473,7 @@ public partial class MainWindow
 
         private void OnExit(object? sender, RoutedEventArgs e) => Close();
 
-    private void OnSearchChanged(object? sender, global::Avalonia.Controls.TextChangedEventArgs e) => ApplyLibraryFilter(selectFirst: false);
+    private void OnSearchChanged(object? sender, global::Avalonia.Controls.TextChangedEventArgs e) => ApplyLibraryFilter();
     private void OnIconSizeChanged(
         object? sender,
         global::Avalonia.Controls.Primitives.RangeBaseValueChangedEventArgs e)
@@ -558,6 +557,6 @@ public partial class MainWindow
             StatusText.Text = "Select a game first.";
             return;
         }
-        OpenDiscPath(item.Path, boot: true, cacheOnly: false);
+        OpenDiscPath(item.Path, autoStart: true, preservePlaylist: false);
     }
 }

@@ -59,8 +59,8 @@ public partial class MainWindow : Window, IDisposable
     /// The bound view of the library, filled page by page from the full list so the UI is not
     /// blocked by one large insert.
     /// </summary>
-    private readonly ObservableCollection<LibraryItem> _visibleGames;
-    private readonly List<LibraryItem> _allGames;
+    private readonly ObservableCollection<LibraryItem> _visibleGames = new();
+    private readonly List<LibraryItem> _allGames = new();
     private DispatcherTimer? _libraryPageTimer;
     /// <summary>
     /// Items still waiting to be added to the visible collection during paged loading.
@@ -103,8 +103,8 @@ public partial class MainWindow : Window, IDisposable
     private byte[]? _movieStartState;
     private long _movieStartFrame;
     private DispatcherTimer? _movieTimer;
-    private readonly OsdNotifications _osdNotifications;
-    private readonly ObservableCollection<OsdEntry> _osdEntries;
+    private readonly OsdNotifications _osdNotifications = new();
+    private readonly ObservableCollection<OsdEntry> _osdEntries = new();
     private readonly Button[] _quickMenuButtons;
     private DispatcherTimer? _osdTimer;
     private bool _quickMenuOpen;
@@ -127,20 +127,20 @@ public partial class MainWindow : Window, IDisposable
     /// The frame-skip mode in force before GIF capture began, kept so it can be put back when
     /// capture ends.
     /// </summary>
-    private FrameSkipMode _gifPreviousFrameSkip = FrameSkipMode.None;
+    private FrameSkipMode _gifPreviousFrameSkip = FrameSkipMode.Off;
     private Mp4Recorder? _mp4Recorder;
     private string? _mp4Path;
     /// <summary>
     /// Same as the GIF field, for MP4 capture.
     /// </summary>
-    private FrameSkipMode _mp4PreviousFrameSkip = FrameSkipMode.None;
+    private FrameSkipMode _mp4PreviousFrameSkip = FrameSkipMode.Off;
     private VdlFrame? _overscanFrame;
     private readonly AutoCropTracker _autoCrop = new();
     /// <summary>
     /// Applied only once the flag below is set; until then the auto-crop tracker decides the
     /// insets.
     /// </summary>
-    private CropInsets _manualOverscan = CropInsets.Centered;
+    private CropInsets _manualOverscan = CropInsets.None;
     private bool _manualOverscanSet;
     private WavAudioSink? _audioRecorder;
     private string? _audioRecordingPath;
@@ -163,7 +163,7 @@ public partial class MainWindow : Window, IDisposable
     private int _nvramVersion;
     private string _nvramDirectory = "";
     private ICpuFrameRenderer? _cpuVideo;
-    private VideoRendererKind _rendererKind = VideoRendererKind.OpenGL;
+    private VideoRendererKind _rendererKind = VideoRendererKind.OpenGl;
     private string _rendererLabel = "";
     /// <summary>
     /// Volatile because presenter flags and first-frame flags are read outside the UI thread.
@@ -176,9 +176,9 @@ public partial class MainWindow : Window, IDisposable
     private DispatcherTimer? _openGlRecoveryTimer;
     private byte[]? _cpuPixels;
     private bool _running;
-    private readonly EscapeQuitPolicy _escapeQuit;
+    private readonly EscapeQuitPolicy _escapeQuit = new();
     private readonly Stopwatch _startupClock = Stopwatch.StartNew();
-    private readonly DispatcherTimer _loadingOverlayTimer;
+    private readonly DispatcherTimer _loadingOverlayTimer = new() { Interval = TimeSpan.FromSeconds(5) };
     /// <summary>
     /// Cleared once the first emulated frame arrives, which lets the loading overlay hide.
     /// </summary>
@@ -227,7 +227,7 @@ public partial class MainWindow : Window, IDisposable
     private long _presentRateStartTicks;
     private bool _runAheadAutoDisabledShown;
     private readonly FocusPausePolicy _focusPause = new();
-    private readonly DisplaySleepPolicy _displaySleep = new();
+    private readonly DisplaySleepPolicy _displaySleep = new(DisplaySleepBackend.Create());
     private NetplayRuntime? _netplay;
     private NetplayControlListener? _netplayListener;
     private bool _netplayEnding;

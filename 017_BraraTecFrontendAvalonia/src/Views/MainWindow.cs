@@ -46,7 +46,7 @@ public partial class MainWindow
         var result = new AutoSaveLoadResult(false, "The autosave could not be restored.");
         try
         {
-            _runner.Invoke(() => result = _autoSave.Load(_machine, _gameId));
+            _runner.Invoke(() => result = _autoSave.TryLoad(_machine, _gameId, _biosMd5, out _));
         }
         catch (InvalidOperationException error)
         {
@@ -172,8 +172,7 @@ public partial class MainWindow
     /// <summary>Selects the previous RAM save slot.</summary>
     private void SelectPreviousSlot()
     {
-        // The false argument is passed the same way in both directions.
-        _slots.Previous(false);
+        _slots.Previous();
         PersistSlot();
         UpdateSlotText();
         // CurrentSlot is zero-based; the user-visible number adds one.
@@ -184,7 +183,7 @@ public partial class MainWindow
     /// <summary>Selects the next RAM save slot.</summary>
     private void SelectNextSlot()
     {
-        _slots.Next(false);
+        _slots.Next();
         PersistSlot();
         UpdateSlotText();
         StatusText.Text = $"Selected slot {_slots.CurrentSlot + 1}.";
@@ -280,10 +279,10 @@ public partial class MainWindow
         if (string.IsNullOrWhiteSpace(path))
             return;
 
-        Audio.WavAudioSink? newRecorder = null;
+        BraraTec.Audio.WavAudioSink? newRecorder = null;
         try
         {
-            newRecorder = new Audio.WavAudioSink(path);
+            newRecorder = new BraraTec.Audio.WavAudioSink(path);
             _audioRecorder = newRecorder;
             _audioRecordingPath = path;
             // The recorder is assigned before UpdateAudioSink, because the chain is built from the
@@ -376,15 +375,15 @@ public partial class MainWindow
             return;
         Core.IAudioSink? playbackSink = _audio;
         if (playbackSink is not null && _audioChannelSwap)
-            playbackSink = new Audio.ChannelSwapAudioSink(playbackSink);
+            playbackSink = new BraraTec.Audio.ChannelSwapAudioSink(playbackSink);
         Core.IAudioSink? recordingSink = _audioRecorder;
         if (_mp4Recorder is not null)
             recordingSink = recordingSink is null
                 ? _mp4Recorder.AudioSink
-                : new Audio.TeeAudioSink(recordingSink, _mp4Recorder.AudioSink);
+                : new BraraTec.Audio.TeeAudioSink(recordingSink, _mp4Recorder.AudioSink);
         _machine.AudioSink = recordingSink is null
             ? playbackSink
-            : new Audio.TeeAudioSink(playbackSink, recordingSink);
+            : new BraraTec.Audio.TeeAudioSink(playbackSink, recordingSink);
     }
 
     /// <summary>Starts or stops GIF recording without blocking the UI thread.</summary>
@@ -449,7 +448,7 @@ public partial class MainWindow
             _gifPreviousFrameSkip = _settings.FrameSkip;
             if (_runner is not null)
             {
-                _runner.FrameSkip = FrameSkipMode.None;
+                _runner.FrameSkip = FrameSkipMode.Off;
                 _runner.Invoke(() =>
                     _machine.FrameSink = _gifRecorder);
             }
@@ -549,7 +548,7 @@ public partial class MainWindow
         // recording.
         if (Mp4Recorder.FindFfmpeg() is null)
         {
-            var ffmpegPath = await FfmpegInstallWindow.ShowAsync(this, campaign: false).ConfigureAwait(true);
+            var ffmpegPath = await FfmpegInstallWindow.ShowAsync(this, autoStart: false).ConfigureAwait(true);
             if (string.IsNullOrWhiteSpace(ffmpegPath))
                 return;
         }
@@ -591,7 +590,7 @@ public partial class MainWindow
             _mp4PreviousFrameSkip = previousSkip;
             if (_runner is not null)
             {
-                _runner.FrameSkip = FrameSkipMode.None;
+                _runner.FrameSkip = FrameSkipMode.Off;
                 _runner.Invoke(() =>
                 {
                     // The frame sink and the audio chain are switched in one core-thread call, so

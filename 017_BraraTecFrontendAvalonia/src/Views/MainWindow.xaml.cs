@@ -353,19 +353,15 @@ public partial class MainWindow : Window, IDisposable
             if (movie.State is not null)
             {
                 using var stream = new System.IO.MemoryStream(movie.State, writable: false);
-                var loadErrors = _machine.LoadState(stream, _gameId, allowStale: false);
-                if (loadErrors.Count > 0)
-                {
-                    throw new InvalidDataException("Movie start state is invalid: " + loadErrors[0]);
-                }
+                _machine.LoadState(stream, _gameId);
             }
             var startErrors = MovieFile.Begin(movie, _machine, _biosMd5);
             if (startErrors.Count > 0)
             {
                 throw new InvalidDataException("Movie start state is invalid: " + startErrors[0]);
             }
-            // Playback wraps whatever source is installed at this moment, normally the live input.
-            var playback = new MoviePbusSource(_machine.PbusSource, movie);
+            // Playback replaces the live input source until the movie is stopped.
+            var playback = new MoviePbusSource(movie);
             _moviePlayback = movie;
             _moviePlaybackSource = playback;
             _machine.PbusSource = playback;
@@ -465,7 +461,7 @@ public partial class MainWindow : Window, IDisposable
             StopMovie(save: false);
             // The emulation is resumed after the movie stops, so the game keeps running on live
             // input.
-            PauseEmulation(pause: false);
+            PauseEmulation(showLibrary: false);
             StatusText.Text = $"Movie finished ({frames} frames).";
             return;
         }
@@ -535,7 +531,7 @@ public partial class MainWindow : Window, IDisposable
                 }
 
                 var buffer = new FrameBuffer(frame.SourceWidth, frame.SourceHeight,
-                    PixelFormat.Rgb888);
+                    PixelFormat.Bgra8888);
                 FrameAssembler.Assemble(frame, buffer, buffer.Width, buffer.Height);
                 PngDumper.Write(buffer, path);
                 WriteScreenshotMetadata(path);
@@ -710,7 +706,7 @@ public partial class MainWindow : Window, IDisposable
         LibraryView.IsVisible = true;
         // Keyboard state is reset so keys held while leaving the game do not stay pressed.
         _input.Keyboard.Reset();
-        ApplyLibraryFilter(reset: false);
+        ApplyLibraryFilter();
     }
 
     private void ShowEmulationView()

@@ -31,8 +31,8 @@ public partial class MovieEditorWindow : Window
         [
             (AButton, ControllerButton.A), (BButton, ControllerButton.B), (CButton, ControllerButton.C),
             (PButton, ControllerButton.P), (XButton, ControllerButton.X), (LButton, ControllerButton.L),
-            (RButton, ControllerButton.R), (UpButton, ControllerButton.DpadUp), (DownButton, ControllerButton.DpadDown),
-            (LeftButton, ControllerButton.DpadLeft), (RightButton, ControllerButton.DpadRight),
+            (RButton, ControllerButton.R), (UpButton, ControllerButton.Up), (DownButton, ControllerButton.Down),
+            (LeftButton, ControllerButton.Left), (RightButton, ControllerButton.Right),
         ];
         UpdateStatus();
     }

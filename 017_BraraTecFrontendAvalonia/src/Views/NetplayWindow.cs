@@ -160,8 +160,8 @@ namespace BraraTec.Frontend.Avalonia.Views
                     "Force relay",
                     "Direct only"
                 },
-                SelectedIndex = options.LobbySession?.Mode == LobbyTransportMode.ForceRelay ? 1 :
-                                options.LobbySession?.Mode == LobbyTransportMode.DirectOnly ? 2 : 0,
+                SelectedIndex = options.LobbySession?.Mode == LobbyTransportMode.Relay ? 1 :
+                                options.LobbySession?.Mode == LobbyTransportMode.Direct ? 2 : 0,
                 IsEnabled = !reconnect
             };
             _hostRow = FieldRow("Host", _host);
@@ -654,7 +654,7 @@ namespace BraraTec.Frontend.Avalonia.Views
             _status.Text = "Sending the machine state...";
             // The host applies the snapshot it is about to send, so both machines start from the
             // same state and frame.
-            _options.CreateState(out var state);
+            var state = _options.CaptureState();
             string applyError = _options.ApplyState(state);
             NetplayStateAck ack = new NetplayStateAck(
                 state.StartFrame, state.FrameHash, applyError == null, applyError ?? string.Empty);
@@ -696,7 +696,7 @@ namespace BraraTec.Frontend.Avalonia.Views
         {
             NetplayJoinRequest request = new NetplayJoinRequest(
                 _options.Mode == NetplayDialogMode.ReconnectJoin
-                    ? NetplayJoinKind.Rejoin : NetplayJoinKind.Join,
+                    ? NetplayJoinKind.Reconnect : NetplayJoinKind.Fresh,
                 _options.ContentHash, _options.SessionId, _options.LastFrame,
                 _options.LastFrameHash, (byte)(_delay.Value ?? _options.InputDelay),
                 (byte)2, _options.DiscId);
@@ -762,7 +762,7 @@ namespace BraraTec.Frontend.Avalonia.Views
         {
             NetplayJoinResponse response = new NetplayJoinResponse(
                 accepted,
-                accepted ? NetplayControlReason.None : NetplayControlReason.Busy,
+                accepted ? NetplayControlReason.Accepted : NetplayControlReason.Busy,
                 sessionId, _options.ContentHash, startFrame,
                 (byte)(_delay.Value ?? _options.InputDelay),
                 (byte)2, message);
@@ -794,11 +794,11 @@ namespace BraraTec.Frontend.Avalonia.Views
             switch (_transport.SelectedIndex)
             {
                 case 1:
-                    return LobbyTransportMode.ForceRelay;
+                    return LobbyTransportMode.Relay;
                 case 2:
-                    return LobbyTransportMode.DirectOnly;
+                    return LobbyTransportMode.Direct;
                 default:
-                    return LobbyTransportMode.Automatic;
+                    return LobbyTransportMode.Auto;
             }
         }
 

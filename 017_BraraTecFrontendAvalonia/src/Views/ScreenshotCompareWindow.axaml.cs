@@ -1,25 +1,16 @@
 using System;
-using System.CodeDom.Compiler;
-using System.Diagnostics.CodeAnalysis;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
-using Avalonia.Markup.Xaml;
 using Avalonia.Media.Imaging;
 using BraraTec.Host;
 namespace BraraTec.Frontend.Avalonia.Views;
 
 /// <summary>Shows two screenshots side by side for comparison.</summary>
-public class ScreenshotCompareWindow : Window
+public partial class ScreenshotCompareWindow : Window
 {
     private Bitmap? _left;
     private Bitmap? _right;
-
-    internal global::Avalonia.Controls.Image LeftImage = null!;
-    internal global::Avalonia.Controls.TextBlock LeftCaption = null!;
-    internal global::Avalonia.Controls.Image RightImage = null!;
-    internal global::Avalonia.Controls.TextBlock RightCaption = null!;
-    internal global::Avalonia.Controls.TextBlock StatusText = null!;
 
     public ScreenshotCompareWindow()
     {
@@ -63,21 +54,5 @@ public class ScreenshotCompareWindow : Window
         _right?.Dispose();
         _left = null;
         _right = null;
-    }
-
-    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.2.1.0")]
-    [ExcludeFromCodeCoverage]
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (loadXaml)
-        {
-            AvaloniaXamlLoader.Load(this);
-        }
-        var __nameScope = this.FindNameScope();
-        LeftImage = __nameScope?.Find<global::Avalonia.Controls.Image>("LeftImage")!;
-        LeftCaption = __nameScope?.Find<global::Avalonia.Controls.TextBlock>("LeftCaption")!;
-        RightImage = __nameScope?.Find<global::Avalonia.Controls.Image>("RightImage")!;
-        RightCaption = __nameScope?.Find<global::Avalonia.Controls.TextBlock>("RightCaption")!;
-        StatusText = __nameScope?.Find<global::Avalonia.Controls.TextBlock>("StatusText")!;
     }
 }

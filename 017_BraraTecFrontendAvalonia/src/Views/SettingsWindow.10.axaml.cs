@@ -5,14 +5,12 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
+using BraraTec.Audio;
 using BraraTec.Cheats;
-using BraraTec.Frontend.Avalonia.Services;
 using BraraTec.Host;
 using BraraTec.Input;
-using BraraTec.Input.Remote;
 using BraraTec.Lobby.Protocol;
 using BraraTec.Machine;
-using BraraTec.Machine.Debugging;
 using BraraTec.Tas;
 using Serilog;
 

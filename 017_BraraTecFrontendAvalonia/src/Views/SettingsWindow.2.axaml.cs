@@ -47,7 +47,7 @@ public partial class SettingsWindow : Window
         FilterOverrideCombo.SelectedItem = settings.GetFilterOverride(gameId) is { } filter ? filter : "Automatic";
         AspectCombo.ItemsSource = _aspectOptions;
         AspectCombo.SelectedItem = _aspectOptions.FirstOrDefault(option => option.Value == settings.Aspect) ??
-            _aspectOptions.First(option => option.Value == AspectMode.Fit);
+            _aspectOptions.First(option => option.Value == AspectMode.FourThree);
         CustomAspectBox.Text = settings.CustomAspect.ToString("0.###", CultureInfo.InvariantCulture);
         IntegerCheck.IsChecked = settings.IntegerScale;
         VsyncCheck.IsChecked = settings.Vsync;

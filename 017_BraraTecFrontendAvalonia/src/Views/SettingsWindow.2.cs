@@ -429,7 +429,7 @@ public partial class SettingsWindow : Window
     }
 
     private void OnScanBiosAsync(object? sender, RoutedEventArgs e) =>
-        AsyncEvent.Run(ScanBiosAsync, "scanning the BIOS folder");
+        AsyncEvent.Run(ScanBiosFolderAsync, "scanning the BIOS folder");
 
     private async Task<string?> PickFileAsync(
         string title,

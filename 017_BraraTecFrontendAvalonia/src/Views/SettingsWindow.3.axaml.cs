@@ -285,14 +285,14 @@ public partial class SettingsWindow : Window
         // FromSettings supplied.
         if (int.TryParse(NvramVersionBox.Text?.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out var nvramVersion) && nvramVersion is >= 0 and <= 9)
             profile.NvramVersion = nvramVersion;
-        profile.Profile = (ProfileCombo.SelectedItem as ProfileOption)?.Value ?? EmulationProfile.Accurate;
-        profile.Region = (RegionCombo.SelectedItem as RegionOption)?.Value ?? VideoRegion.Auto;
-        profile.ArmTiming = (ArmTimingCombo.SelectedItem as ArmTimingOption)?.Value ?? ArmTimingMode.Faithful;
-        profile.ClioTimers = (ClioTimersCombo.SelectedItem as ClioTimerOption)?.Value ?? ClioTimerMode.Faithful;
-        profile.CelTiming = (CelTimingCombo.SelectedItem as CelTimingOption)?.Value ?? CelTimingMode.Faithful;
-        profile.CdromTiming = (CdromTimingCombo.SelectedItem as CdromTimingOption)?.Value ?? CdromTimingMode.Faithful;
-        profile.CdSpeed = (CdSpeedCombo.SelectedItem as CdSpeedOption)?.Value ?? CdSpeed.Normal2x;
-        profile.MemoryConfiguration = (MemoryCombo.SelectedItem as MemoryOption)?.Value ?? MemoryConfiguration.Profile6Full;
+        profile.Profile = (ProfileCombo.SelectedItem as ProfileOption)?.Value ?? EmulationProfile.Accuracy;
+        profile.Region = (RegionCombo.SelectedItem as RegionOption)?.Value ?? VideoRegion.Ntsc;
+        profile.ArmTiming = (ArmTimingCombo.SelectedItem as ArmTimingOption)?.Value ?? ArmTimingMode.Arm60Datasheet;
+        profile.ClioTimers = (ClioTimersCombo.SelectedItem as ClioTimerOption)?.Value ?? ClioTimerMode.OperaScheduler;
+        profile.CelTiming = (CelTimingCombo.SelectedItem as CelTimingOption)?.Value ?? CelTimingMode.OperaBusy;
+        profile.CdromTiming = (CdromTimingCombo.SelectedItem as CdromTimingOption)?.Value ?? CdromTimingMode.OperaCycleBased;
+        profile.CdSpeed = (CdSpeedCombo.SelectedItem as CdSpeedOption)?.Value ?? CdSpeed.X2;
+        profile.MemoryConfiguration = (MemoryCombo.SelectedItem as MemoryOption)?.Value ?? MemoryConfiguration.Dram2MbVram1Mb;
         // The multiplier is accepted only when finite and within 0.5 to 4, so "NaN", "Infinity" or
         // "5" keep the value from FromSettings. Invariant culture means "1.5" parses but "1,5"
         // does not.

@@ -18,8 +18,8 @@ public sealed class TimelineStrip : Control
     private static readonly ControllerButton[] Buttons =
     [
         ControllerButton.Up, ControllerButton.Down, ControllerButton.Left, ControllerButton.Right,
-        ControllerButton.Circle, ControllerButton.Triangle, ControllerButton.Cross, ControllerButton.Square,
-        ControllerButton.Start, ControllerButton.Select, ControllerButton.L
+        ControllerButton.A, ControllerButton.B, ControllerButton.C, ControllerButton.P,
+        ControllerButton.X, ControllerButton.L, ControllerButton.R
     ];
     private static readonly IBrush[] RowBrushes = new[] { "#E4572E", "#F3A712", "#A8C686", "#669BBC", "#C9ADA7", "#9BC53D", "#5BC0EB", "#D81159", "#8F2D56", "#218380", "#F2C14E" }.Select(c => (IBrush)new SolidColorBrush(Color.Parse(c))).ToArray();
     private static readonly IBrush BackgroundBrush = new SolidColorBrush(Color.Parse("#101418"));

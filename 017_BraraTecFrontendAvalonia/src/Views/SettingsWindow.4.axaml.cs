@@ -6,7 +6,6 @@ using System.Globalization;
 using System.Text.Json;
 using BraraTec.Audio;
 using BraraTec.Core;
-using BraraTec.Frontend.Avalonia.Services;
 using BraraTec.Host;
 using BraraTec.Input;
 using BraraTec.Localization;
@@ -236,11 +235,6 @@ public partial class SettingsWindow
         CdromTimingCombo.SelectedItem = _cdromTimingOptions.First(item => item.Value == preview.CdromTiming);
         CdSpeedCombo.SelectedItem = _cdSpeedOptions.First(item => item.Value == preview.CdSpeed);
         CpuClockBox.Text = preview.CpuClockMultiplier.ToString("0.###", CultureInfo.InvariantCulture);
-    }
-
-    private void OnTestAudioClickAsync(object? sender, RoutedEventArgs e)
-    {
-        AsyncEvent.Run(TestAudioAsync, "testing audio output");
     }
 
     /// <summary>

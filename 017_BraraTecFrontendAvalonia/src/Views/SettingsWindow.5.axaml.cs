@@ -1,13 +1,11 @@
 using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.Platform.Storage;
-using BraraTec.Avalonia.Runtime;
 using BraraTec.Core;
 using BraraTec.Host;
 using BraraTec.Input;
 using BraraTec.Localization;
 using BraraTec.Video;
-using BraraTec.Video.Diagnostics;
 using System;
 using System.Diagnostics;
 using System.Globalization;
@@ -24,11 +22,11 @@ public partial class SettingsWindow : Window
         ArgumentNullException.ThrowIfNull(settings);
 
         // Each combo falls back to a fixed default when nothing of the expected type is selected.
-        settings.Filter = FilterCombo.SelectedItem is VideoFilter filter ? filter : VideoFilter.Scale2X;
+        settings.Filter = FilterCombo.SelectedItem is VideoFilter filter ? filter : VideoFilter.Xbr;
         settings.Deinterlace = DeinterlaceCombo.SelectedItem is DeinterlaceOption deinterlaceOption
             ? deinterlaceOption.Value : DeinterlaceMode.Auto;
         settings.Aspect = AspectCombo.SelectedItem is AspectOption aspectOption
-            ? aspectOption.Value : AspectMode.NativePixel;
+            ? aspectOption.Value : AspectMode.FourThree;
         // Parsing uses the invariant culture, so the decimal separator must be a dot. "1,333"
         // fails instead of being read by the user's locale. NaN, infinity, zero and negative
         // values are rejected.
@@ -152,23 +150,23 @@ public partial class SettingsWindow : Window
         }
 
         settings.ArmTiming = ArmTimingCombo.SelectedItem is ArmTimingOption armTimingOption
-            ? armTimingOption.Value : ArmTimingMode.PlatformDefault;
+            ? armTimingOption.Value : ArmTimingMode.FreeDoCompatible;
         settings.ClioTimers = ClioTimersCombo.SelectedItem is ClioTimerOption clioTimersOption
-            ? clioTimersOption.Value : ClioTimerMode.Accurate;
+            ? clioTimersOption.Value : ClioTimerMode.OperaScheduler;
         settings.CelTiming = CelTimingCombo.SelectedItem is CelTimingOption celTimingOption
-            ? celTimingOption.Value : CelTimingMode.Accurate;
+            ? celTimingOption.Value : CelTimingMode.OperaBusy;
         settings.CdromTiming = CdromTimingCombo.SelectedItem is CdromTimingOption cdromTimingOption
-            ? cdromTimingOption.Value : CdromTimingMode.Accurate;
+            ? cdromTimingOption.Value : CdromTimingMode.OperaCycleBased;
         settings.CdSpeed = CdSpeedCombo.SelectedItem is CdSpeedOption cdSpeedOption
-            ? cdSpeedOption.Value : CdSpeed.CdRom;
+            ? cdSpeedOption.Value : CdSpeed.X2;
         settings.MemoryConfiguration = MemoryCombo.SelectedItem is MemoryOption memoryOption
-            ? memoryOption.Value : MemoryConfiguration.Retail32Mb64Mb;
+            ? memoryOption.Value : MemoryConfiguration.Dram2MbVram1Mb;
         // Input devices are written here, in the middle of the sequence. A later FormatException
         // can still abort the method after this point.
         SaveInputDevices(settings);
         settings.NvramStorageMode = NvramStorageCombo.SelectedItem is NvramStorageOption nvramStorageOption
             ? nvramStorageOption.Value
-            : NvramStorageMode.Compatibility;
+            : NvramStorageMode.Global;
         string nvramVersionText = NvramVersionBox.Text?.Trim();
         if (string.IsNullOrEmpty(nvramVersionText))
         {
@@ -239,7 +237,7 @@ public partial class SettingsWindow : Window
             settings.FastForwardMultiplier = fastForward;
         }
 
-        settings.Region = RegionCombo.SelectedItem is RegionOption regionOption ? regionOption.Value : VideoRegion.Pal;
+        settings.Region = RegionCombo.SelectedItem is RegionOption regionOption ? regionOption.Value : VideoRegion.Pal1;
         settings.AutoRegion = AutoRegionCheck.IsChecked == true;
         settings.PointerPort = PointerPortCombo.SelectedItem is PointerPortOption pointerPortOption
             ? pointerPortOption.Value : 0;

@@ -7,11 +7,7 @@ using Avalonia.Controls.Primitives;
 using BraraTec.Core;
 using BraraTec.Frontend.Avalonia.Input;
 using BraraTec.Frontend.Avalonia.Localization;
-using BraraTec.Frontend.Avalonia.Services.OnlineLibrary;
-using BraraTec.Frontend.Avalonia.Services.Settings;
-using BraraTec.Frontend.Avalonia.ViewModels.Settings;
 using BraraTec.Host;
-using BraraTec.Host.Bios;
 using BraraTec.Host.Osd;
 using BraraTec.Input;
 using CommunityToolkit.Mvvm.Messaging;
@@ -21,13 +17,11 @@ using BraraTec.Audio;
 using BraraTec.Video.Direct3D;
 using BraraTec.Video.OpenGL;
 using BraraTec.Video.Vulkan;
-using BraraTec.Host.Lobby;
 using BraraTec.Localization;
 using BraraTec.Diagnostics;
 using BraraTec.Achievements;
 using BraraTec.Lobby.Protocol;
 using BraraTec.Cheats;
-using BraraTec.Lobby.Client;
 
 namespace BraraTec.Frontend.Avalonia.Views;
 
@@ -46,16 +40,16 @@ public partial class SettingsWindow : Window
     {
         new(FrameSkipMode.Auto, "Auto (recommended)"),
         new(FrameSkipMode.Off, "Off - present every frame"),
-        new(FrameSkipMode.Skip1Of2, "Skip 1 of 2 (30 fps)"),
-        new(FrameSkipMode.Skip2Of3, "Skip 2 of 3 (20 fps)"),
-        new(FrameSkipMode.Skip3Of4, "Skip 3 of 4 (15 fps)"),
-        new(FrameSkipMode.Skip4Of5, "Skip 4 of 5 (12 fps)"),
+        new(FrameSkipMode.OneInTwo, "Skip 1 of 2 (30 fps)"),
+        new(FrameSkipMode.OneInThree, "Skip 2 of 3 (20 fps)"),
+        new(FrameSkipMode.OneInFour, "Skip 3 of 4 (15 fps)"),
+        new(FrameSkipMode.OneInFive, "Skip 4 of 5 (12 fps)"),
     };
 
     /// <summary>Interlaced-field handling options for 480i.</summary>
     private static readonly DeinterlaceOption[] _deinterlaceOptions =
     {
-        new(DeinterlaceMode.Off, "Auto (detect 480i)"),
+        new(DeinterlaceMode.Auto, "Auto (detect 480i)"),
         new(DeinterlaceMode.Bob, "Bob - show each field"),
         new(DeinterlaceMode.Weave, "Weave - combine fields"),
         new(DeinterlaceMode.Blend, "Blend - average fields"),
@@ -127,29 +121,29 @@ public partial class SettingsWindow : Window
     /// <summary>ARM60 timing model options (<see cref="ArmTimingMode"/>).</summary>
     private static readonly ArmTimingOption[] _armTimingOptions =
     {
-        new(ArmTimingMode.Compatible, "FreeDO-compatible (N=4, default)"),
-        new(ArmTimingMode.Datasheet, "ARM60 datasheet (N=2, accuracy)"),
+        new(ArmTimingMode.FreeDoCompatible, "FreeDO-compatible (N=4, default)"),
+        new(ArmTimingMode.Arm60Datasheet, "ARM60 datasheet (N=2, accuracy)"),
     };
 
     /// <summary>CLIO/Slow bus timer scheduling options (<see cref="ClioTimerMode"/>).</summary>
     private static readonly ClioTimerOption[] _clioTimerOptions =
     {
-        new(ClioTimerMode.Compatible, "FreeDO-compatible (all timers, default)"),
+        new(ClioTimerMode.FreeDoCompatible, "FreeDO-compatible (all timers, default)"),
         new(ClioTimerMode.OperaScheduler, "Opera per-slot scheduler (accuracy)"),
     };
 
     /// <summary>CEL engine timing options (<see cref="CelTimingMode"/>).</summary>
     private static readonly CelTimingOption[] _celTimingOptions =
     {
-        new(CelTimingMode.Compatible, "FreeDO-compatible (synchronous, default)"),
-        new(CelTimingMode.Opera, "Opera busy timing (accuracy)"),
+        new(CelTimingMode.FreeDoCompatible, "FreeDO-compatible (synchronous, default)"),
+        new(CelTimingMode.OperaBusy, "Opera busy timing (accuracy)"),
     };
 
     /// <summary>CD-ROM command timing options (<see cref="CdromTimingMode"/>).</summary>
     private static readonly CdromTimingOption[] _cdromTimingOptions =
     {
-        new(CdromTimingMode.Compatible, "FreeDO-compatible (immediate, default)"),
-        new(CdromTimingMode.Opera, "Opera cycle-based (2x, accuracy)"),
+        new(CdromTimingMode.FreeDoCompatible, "FreeDO-compatible (immediate, default)"),
+        new(CdromTimingMode.OperaCycleBased, "Opera cycle-based (2x, accuracy)"),
     };
 
     /// <summary>CD spin-up speed options (<see cref="CdSpeed"/>), extending the core presets with
@@ -170,14 +164,14 @@ public partial class SettingsWindow : Window
     /// (DRAM megabytes, then VRAM megabytes).</summary>
     private static readonly MemoryOption[] _memoryOptions =
     {
-        new(MemoryConfiguration.Dram2Vram1, "2 MB DRAM / 1 MB VRAM (stock, 21)"),
-        new(MemoryConfiguration.Dram2Vram2, "2 MB DRAM / 2 MB VRAM (22)"),
-        new(MemoryConfiguration.Dram4Vram1, "4 MB DRAM / 1 MB VRAM (41)"),
-        new(MemoryConfiguration.Dram4Vram2, "4 MB DRAM / 2 MB VRAM (42)"),
-        new(MemoryConfiguration.Dram8Vram1, "8 MB DRAM / 1 MB VRAM (81)"),
-        new(MemoryConfiguration.Dram8Vram2, "8 MB DRAM / 2 MB VRAM (82)"),
-        new(MemoryConfiguration.Dram14Vram2, "14 MB DRAM / 2 MB VRAM (E2)"),
-        new(MemoryConfiguration.Dram15Vram1, "15 MB DRAM / 1 MB VRAM (F1)"),
+        new(MemoryConfiguration.Dram2MbVram1Mb, "2 MB DRAM / 1 MB VRAM (stock, 21)"),
+        new(MemoryConfiguration.Dram2MbVram2Mb, "2 MB DRAM / 2 MB VRAM (22)"),
+        new(MemoryConfiguration.Dram4MbVram1Mb, "4 MB DRAM / 1 MB VRAM (41)"),
+        new(MemoryConfiguration.Dram4MbVram2Mb, "4 MB DRAM / 2 MB VRAM (42)"),
+        new(MemoryConfiguration.Dram8MbVram1Mb, "8 MB DRAM / 1 MB VRAM (81)"),
+        new(MemoryConfiguration.Dram8MbVram2Mb, "8 MB DRAM / 2 MB VRAM (82)"),
+        new(MemoryConfiguration.Dram14MbVram2Mb, "14 MB DRAM / 2 MB VRAM (E2)"),
+        new(MemoryConfiguration.Dram15MbVram1Mb, "15 MB DRAM / 1 MB VRAM (F1)"),
     };
 
     /// <summary>Active-device overrides; null follows the configured pointer/controller ports.</summary>
@@ -201,16 +195,16 @@ public partial class SettingsWindow : Window
         new(InputDeviceType.Joypad, "Joypad"),
         new(InputDeviceType.Flightstick, "Flightstick"),
         new(InputDeviceType.Mouse, "Mouse"),
-        new(InputDeviceType.LightGun, "Lightgun"),
-        new(InputDeviceType.ArcadeLightGun, "Arcade lightgun"),
-        new(InputDeviceType.Orbatak, "Orbatak trackball"),
+        new(InputDeviceType.Lightgun, "Lightgun"),
+        new(InputDeviceType.ArcadeLightgun, "Arcade lightgun"),
+        new(InputDeviceType.OrbatakTrackball, "Orbatak trackball"),
         new(InputDeviceType.None, "None"),
     };
 
     /// <summary>NVRAM storage modes (<see cref="NvramStorageMode"/>).</summary>
     private static readonly NvramStorageOption[] _nvramStorageOptions =
     {
-        new(NvramStorageMode.Shared, "Shared (one image, default)"),
+        new(NvramStorageMode.Global, "Shared (one image, default)"),
         new(NvramStorageMode.PerGame, "Per game (isolated saves)"),
     };
 
@@ -228,26 +222,26 @@ public partial class SettingsWindow : Window
     /// <summary>Internal presentation resolutions.</summary>
     private static readonly ResolutionOption[] _resolutionOptions =
     {
-        new(OutputResolution.WindowClient, "Match window"),
+        new(OutputResolution.Window, "Match window"),
         new(OutputResolution.Native, "Native 320 x 240"),
-        new(OutputResolution.SVGA2x, "2x 640 x 480"),
-        new(OutputResolution.SVGA3x, "3x 960 x 720"),
-        new(OutputResolution.SVGA4x, "4x 1280 x 960"),
-        new(OutputResolution.HD720, "HD 1280 x 720"),
-        new(OutputResolution.FullHD1080p, "Full HD 1920 x 1080"),
-        new(OutputResolution.QuadHD1440p, "QHD 2560 x 1440"),
-        new(OutputResolution.UltraHD2160p, "4K UHD 3840 x 2160"),
+        new(OutputResolution.Scale2X, "2x 640 x 480"),
+        new(OutputResolution.Scale3X, "3x 960 x 720"),
+        new(OutputResolution.Scale4X, "4x 1280 x 960"),
+        new(OutputResolution.Hd720, "HD 1280 x 720"),
+        new(OutputResolution.FullHd1080, "Full HD 1920 x 1080"),
+        new(OutputResolution.Qhd1440, "QHD 2560 x 1440"),
+        new(OutputResolution.Uhd2160, "4K UHD 3840 x 2160"),
     };
 
     /// <summary>Aspect ratio and scaling options.</summary>
     private static readonly AspectOption[] _aspectOptions =
     {
         new(AspectMode.Integer, "Integer"),
-        new(AspectMode.Aspect4x3, "4:3"),
-        new(AspectMode.Aspect5x4, "5:4"),
-        new(AspectMode.Aspect16x9, "16:9"),
-        new(AspectMode.Aspect16x10, "16:10"),
-        new(AspectMode.Aspect21x9, "21:9"),
+        new(AspectMode.FourThree, "4:3"),
+        new(AspectMode.FiveFour, "5:4"),
+        new(AspectMode.SixteenNine, "16:9"),
+        new(AspectMode.SixteenTen, "16:10"),
+        new(AspectMode.TwentyOneNine, "21:9"),
         new(AspectMode.Stretch, "Stretch"),
         new(AspectMode.Custom, "Custom"),
     };

@@ -2,7 +2,6 @@ using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Platform.Storage;
 using BraraTec.Frontend.Avalonia.ViewModels;
-using BraraTec.Frontend.Avalonia.Interop;
 using BraraTec.Video;
 using Avalonia.Media;
 using Avalonia.Threading;

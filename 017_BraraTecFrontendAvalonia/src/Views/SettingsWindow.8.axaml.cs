@@ -13,40 +13,7 @@ using System.Threading.Channels;
 namespace BraraTec.Frontend.Avalonia.Views;
 public partial class SettingsWindow : Window
 {
-    private sealed partial record RegionOverrideOption
-    {
-        /// <summary>
-        /// Null means no region override is chosen, so the emulator's own region choice stands; the
-        /// non-null options map to a fixed region.
-        /// </summary>
-        public VideoRegion? Value
-        {
-            get => bfw;
-            init => bfw = value;
-        }
-
-        public string Label
-        {
-            get => bfx;
-            init => bfx = value;
-        }
-
-        /// <summary>
-        /// Avalonia list controls show an item's ToString() when no template is set, so every
-        /// option record returns its Label here.
-        /// </summary>
-        public override string ToString() => Label;
-
-        /// <summary>
-        /// Lets callers write var (value, label) = option, matching what the positional records
-        /// below get for free.
-        /// </summary>
-        public void Deconstruct(out VideoRegion? Value, out string Label)
-        {
-            Value = this.Value;
-            Label = this.Label;
-        }
-    }
+    // RegionOverrideOption is the positional record in SettingsWindow.7.
 
     /// <summary>
     /// Record equality compares Value and Label together, so a selection lookup must build the

@@ -11,6 +11,7 @@ using BraraTec.Core;
 using BraraTec.Diagnostics;
 using BraraTec.Host;
 using BraraTec.Input;
+using BraraTec.Localization;
 using BraraTec.Machine;
 using BraraTec.Video;
 using BraraTec.Video.Direct3D;
@@ -49,20 +50,20 @@ public partial class SettingsWindow : Window
         }
         if (string.IsNullOrWhiteSpace(folder))
         {
-            BiosScanText.Text = Localization.T("settings.accurate.biosScan.needFolder");
+            BiosScanText.Text = Localizer.Translate("settings.accurate.biosScan.needFolder");
             return;
         }
 
         // The button is disabled for the length of the scan so the same folder is not scanned
         // twice at once. The finally block always enables it again.
         ScanBiosButton.IsEnabled = false;
-        BiosScanText.Text = Localization.T("settings.accurate.biosScan.progress");
+        BiosScanText.Text = Localizer.Translate("settings.accurate.biosScan.progress");
         try
         {
             var library = await Task.Run(() => Storage.BiosLibrary.Scan(folder, null, false)).ConfigureAwait(true);
             // Only the first error is shown in the summary; the count reports the rest.
-            var firstError = library.Errors.Count == 0 ? string.Empty : Localization.F("settings.accurate.biosScan.firstError", library.Errors[0]);
-            BiosScanText.Text = Localization.F(
+            var firstError = library.Errors.Count == 0 ? string.Empty : Localizer.Format("settings.accurate.biosScan.firstError", library.Errors[0]);
+            BiosScanText.Text = Localizer.Format(
                 "settings.accurate.biosScan.summary",
                 library.Primaries.Count,
                 library.Secondaries.Count,
@@ -75,7 +76,7 @@ public partial class SettingsWindow : Window
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or ArgumentException)
         {
             Log.ForContext<SettingsWindow>().Debug(exception, "BIOS scan failed in the settings dialog.");
-            BiosScanText.Text = Localization.F("settings.accurate.biosScan.failed", exception.Message);
+            BiosScanText.Text = Localizer.Format("settings.accurate.biosScan.failed", exception.Message);
         }
         finally
         {
@@ -100,9 +101,9 @@ public partial class SettingsWindow : Window
         {
             using var cover = CreateCoverServiceFromControls();
             CoverCacheStatusText.Text = "Refreshing cover catalog...";
-            var result = await cover.RefreshCatalogAsync().ConfigureAwait(true);
+            var result = await cover.RefreshCatalogAsync(force: true).ConfigureAwait(true);
             CoverCacheStatusText.Text = result.Success
-                ? $"Catalog {result.PackVersion}: {result.CoverCount} covers. {DescribeCache(cover.GetCacheStats())}"
+                ? $"Catalog {result.PackVersion}: {result.CoverCount} covers. {DescribeCache(cover.Store.GetStats())}"
                 : $"Cover catalog unavailable: {result.Error}";
             if (result.Success)
             {
@@ -164,8 +165,8 @@ public partial class SettingsWindow : Window
             else
             {
                 CoverCacheStatusText.Text = result.Failed == 0
-                    ? $"Downloaded {result.Downloaded}, cached {result.Skipped}. {DescribeCache(cover.GetCacheStats())}"
-                    : $"Downloaded {result.Downloaded}, cached {result.Skipped}, failed {result.Failed}. {DescribeCache(cover.GetCacheStats())}";
+                    ? $"Downloaded {result.Downloaded}, cached {result.Skipped}. {DescribeCache(cover.Store.GetStats())}"
+                    : $"Downloaded {result.Downloaded}, cached {result.Skipped}, failed {result.Failed}. {DescribeCache(cover.Store.GetStats())}";
                 CoversChanged = true;
             }
         }
@@ -187,32 +188,5 @@ public partial class SettingsWindow : Window
             ClearCoverCacheButton.IsEnabled = true;
             CoverDownloadProgressBar.IsVisible = false;
         }
-    }
-
-    private async Task TestAudioAsync()
-    {
-        using var output = new OpenAlAudioOutput();
-        if (!output.IsOutputOpen)
-        {
-            return;
-        }
-        // The sample loop runs off the UI thread. ConfigureAwait(true) resumes on the dialog's
-        // context so the delay and disposal happen there.
-        await Task.Run(() =>
-        {
-            // Writes 44,100 frames, one second at 44.1 kHz, of a 440 Hz sine. Each frame pushes
-            // the same value to both channels.
-            for (var frame = 0; frame < 44_100; frame++)
-            {
-                // The amplitude 6000 stays well inside the short range of ±32767, so the cast
-                // never wraps. For example, frame 25 gives sin(2π·440·25/44100) ≈ 0.92, which is
-                // about 5520.
-                var value = (short)(Math.Sin((frame * 2.0 * Math.PI * 440.0) / 44_100.0) * 6000);
-                output.PushSample(new AudioSample(value, value).Packed);
-            }
-        }).ConfigureAwait(true);
-        // The output is disposed when this method returns. The 1.2 second wait gives the pushed
-        // second of samples time to play before that happens.
-        await Task.Delay(1_200).ConfigureAwait(true);
     }
 }

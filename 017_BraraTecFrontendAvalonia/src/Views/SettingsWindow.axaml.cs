@@ -2,12 +2,9 @@ using System.Collections.Generic;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
-using BraraTec.Core.IO;
-using BraraTec.Frontend.Avalonia.Services;
 using BraraTec.Host;
 using BraraTec.Input;
 using BraraTec.Localization;
-using BraraTec.Storage.Covers;
 
 namespace BraraTec.Frontend.Avalonia.Views;
 
@@ -22,9 +19,9 @@ public partial class SettingsWindow : Window
 
     private readonly string _gameId;
     private readonly AppSettings _settings;
-    private readonly List<string> _libraryFolders;
+    private readonly List<string> _libraryFolders = new();
     /// <summary>
     /// Set during initial load.
     /// </summary>
-    private bool _initializing;
+    private bool _initializing = true;
 }

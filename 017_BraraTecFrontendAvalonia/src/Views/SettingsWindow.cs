@@ -13,9 +13,7 @@ public partial class SettingsWindow : Window
     /// </summary>
     internal bool CoversChanged { get; private set; }
 
-    // Selectable video backends for this OS.
-    private sealed record RendererOption(VideoRendererKind Kind, string Label);
-
+    // Selectable video backends for this OS (RendererOption is declared in SettingsWindow.7).
     /// <summary>
     /// The Windows list adds Direct3D11 second, after OpenGL; every other OS gets the same list
     /// without it, so indices differ between platforms.
@@ -36,8 +34,8 @@ public partial class SettingsWindow : Window
                 new RendererOption(VideoRendererKind.Software, "Software (CPU)"),
             };
 
-    // "System" first, then each available language with its display name and locale.
-    private sealed record LanguageOption(string Locale, string Label);
+    // "System" first, then each available language with its display name and locale
+    // (LanguageOption is declared in SettingsWindow.7).
 
     private static LanguageOption[] CreateLanguageOptions()
     {

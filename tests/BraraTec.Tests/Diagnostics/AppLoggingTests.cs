@@ -65,7 +65,7 @@ public sealed class AppLoggingTests : IDisposable
     }
 
     [Fact]
-    public void BugReportsGoOutForWarningsUnlessSuppressedAndWhenForced()
+    public void BugReportsGoOutForErrorsUnlessSuppressedAndWhenForced()
     {
         using var service = new LocalHttpStandIn();
         AppLogging.Initialize(Options with
@@ -76,7 +76,7 @@ public sealed class AppLoggingTests : IDisposable
         });
         Log.Error("Reported error.");
         Log.Logger.WithoutBugReport().Error("Suppressed error.");
-        Log.Information("Plain information.");
+        Log.Warning("Plain warning.");
         Log.ForContext("SuppressBugReport", false).Information("Forced information.");
         AppLogging.Shutdown();
 
@@ -85,7 +85,7 @@ public sealed class AppLoggingTests : IDisposable
             {
                 Assert.Equal("test-key", request.ApiKey);
                 using JsonDocument payload = JsonDocument.Parse(request.Body);
-                Assert.Equal("5DO", payload.RootElement.GetProperty("applicationName").GetString());
+                Assert.Equal(BraraTecVersion.ProductName, payload.RootElement.GetProperty("applicationName").GetString());
                 return payload.RootElement.GetProperty("message").GetString()!;
             })
             .ToList();

@@ -19,7 +19,7 @@ public sealed class DiagnosticsBundleTests : IDisposable
             {"RetroAchievementsToken":"secret","BiosPath":"/roms/bios.bin","Audio":{"Device":"/dev/dsp","Note":"kept in {{_directory}}"},"Volume":0.5}
             """);
         string logs = Directory.CreateDirectory(Path.Combine(_directory, "logs")).FullName;
-        File.WriteAllText(Path.Combine(logs, "5do-20260101.log"), new string('x', 100) + "last line");
+        File.WriteAllText(Path.Combine(logs, "app-20260101.log"), new string('x', 100) + "last line");
         File.WriteAllText(Path.Combine(logs, "notes.txt"), "not a log");
 
         DiagnosticsResultCheck(DiagnosticsBundle.Create(Path.Combine(_directory, "out", "bundle.zip"), new DiagnosticsBundleOptions
@@ -35,7 +35,7 @@ public sealed class DiagnosticsBundleTests : IDisposable
     {
         using ZipArchive archive = ZipFile.OpenRead(result.Path);
         Assert.Equal(
-            ["environment.txt", "settings.json", "logs/5do-20260101.log", "manifest.json"],
+            ["environment.txt", "settings.json", "logs/app-20260101.log", "manifest.json"],
             archive.Entries.Select(entry => entry.FullName));
         Assert.Equal(archive.Entries.Select(entry => entry.FullName), result.Entries);
 
@@ -46,11 +46,11 @@ public sealed class DiagnosticsBundleTests : IDisposable
         Assert.DoesNotContain(_directory, (string?)settings["Audio"]!["Note"]);
         Assert.Equal(0.5, (double)settings["Volume"]!);
 
-        Assert.Equal("[truncated to the last 20 bytes]" + Environment.NewLine + "xxxxxxxxxxxlast line", Read(archive, "logs/5do-20260101.log"));
+        Assert.Equal("[truncated to the last 20 bytes]" + Environment.NewLine + "xxxxxxxxxxxlast line", Read(archive, "logs/app-20260101.log"));
 
         JsonObject manifest = JsonNode.Parse(Read(archive, "manifest.json"))!.AsObject();
         Assert.True((bool)manifest["settingsIncluded"]!);
-        Assert.Equal(["logs/5do-20260101.log"], manifest["logFiles"]!.AsArray().Select(node => (string)node!));
+        Assert.Equal(["logs/app-20260101.log"], manifest["logFiles"]!.AsArray().Select(node => (string)node!));
         Assert.StartsWith("seen in <", (string?)manifest["notes"]);
         Assert.Empty(manifest["evidence"]!.AsArray());
         // At least two keys removed, one path replaced and the temp folder scrubbed twice.

@@ -7,15 +7,21 @@ namespace BraraTec.Tests.Diagnostics;
 
 /// <summary>
 /// A stand-in service on 127.0.0.1 for the tests: records each request's body and API-key header
-/// and answers every request with one fixed status and body.
+/// and answers every request with one fixed status and body, or with the body a reply function
+/// gives for the request body.
 /// </summary>
 internal sealed class LocalHttpStandIn : IDisposable
 {
     private readonly HttpListener _listener = new();
     private readonly HttpStatusCode _status;
-    private readonly string _reply;
+    private readonly Func<string, string> _reply;
 
     public LocalHttpStandIn(HttpStatusCode status = HttpStatusCode.OK, string reply = "{}")
+        : this(_ => reply, status)
+    {
+    }
+
+    public LocalHttpStandIn(Func<string, string> reply, HttpStatusCode status = HttpStatusCode.OK)
     {
         _status = status;
         _reply = reply;
@@ -47,12 +53,14 @@ internal sealed class LocalHttpStandIn : IDisposable
                 return;
             }
 
+            string body;
             using (var reader = new StreamReader(context.Request.InputStream, Encoding.UTF8))
             {
-                Requests.Enqueue((await reader.ReadToEndAsync(), context.Request.Headers["X-API-KEY"]));
+                body = await reader.ReadToEndAsync();
+                Requests.Enqueue((body, context.Request.Headers["X-API-KEY"]));
             }
 
-            byte[] reply = Encoding.UTF8.GetBytes(_reply);
+            byte[] reply = Encoding.UTF8.GetBytes(_reply(body));
             context.Response.StatusCode = (int)_status;
             context.Response.ContentType = "application/json";
             await context.Response.OutputStream.WriteAsync(reply);

@@ -1,5 +1,6 @@
 using System.Net;
 using System.Text.Json;
+using BraraTec.Core;
 using BraraTec.Diagnostics.Donations;
 using BraraTec.Diagnostics.Statistics;
 using Xunit;
@@ -24,12 +25,12 @@ public sealed class ServiceClientTests
         }
 
         using JsonDocument record = JsonDocument.Parse(Assert.Single(service.Requests).Body);
-        Assert.Equal("5DO", record.RootElement.GetProperty("product").GetString());
+        Assert.Equal(BraraTecVersion.ProductName, record.RootElement.GetProperty("product").GetString());
     }
 
     /// <summary>The donation service stand-in always refuses; a refusal and an outage give different answers.</summary>
     [Theory]
-    [InlineData(HttpStatusCode.OK, "{\"donated\":false,\"applicationSlug\":\"5do\"}", DonationVerificationStatus.NotDonated)]
+    [InlineData(HttpStatusCode.OK, "{\"donated\":false}", DonationVerificationStatus.NotDonated)]
     [InlineData(HttpStatusCode.ServiceUnavailable, "{}", DonationVerificationStatus.Unavailable)]
     public async Task VerifyAsyncReadsTheServiceAnswer(HttpStatusCode status, string reply, DonationVerificationStatus expected)
     {
@@ -44,6 +45,6 @@ public sealed class ServiceClientTests
         Assert.Equal(DonationVerificationOptions.DefaultApiKey, apiKey);
         using JsonDocument request = JsonDocument.Parse(body);
         Assert.Equal("fan@example.org", request.RootElement.GetProperty("email").GetString());
-        Assert.Equal("5do", request.RootElement.GetProperty("applicationSlug").GetString());
+        Assert.Equal(DonationVerificationOptions.DefaultApplicationSlug, request.RootElement.GetProperty("applicationSlug").GetString());
     }
 }

@@ -260,7 +260,7 @@ public sealed class LobbyNetplayTransport : INetplayTransport, IDisposable
         }
         switch (datagram.Type)
         {
-            case LobbyDatagramType.RegisterOk:
+            case LobbyDatagramType.RegisterAck:
                 if (!IsFromRendezvous(source))
                 {
                     return;
@@ -275,7 +275,7 @@ public sealed class LobbyNetplayTransport : INetplayTransport, IDisposable
                     SetPeer(datagram.PeerEndPoint);
                 }
                 break;
-            case LobbyDatagramType.PeerCandidate:
+            case LobbyDatagramType.Peer:
                 if (!IsFromRendezvous(source))
                 {
                     return;
@@ -307,7 +307,7 @@ public sealed class LobbyNetplayTransport : INetplayTransport, IDisposable
                     _remote = null;
                 }
                 break;
-            case LobbyDatagramType.RelayRegisterOk:
+            case LobbyDatagramType.RelayAck:
                 if (_relay is null || !EndpointsEqual(source, _relay))
                 {
                     return;
