@@ -404,40 +404,63 @@ public sealed class Dsp : IDsp, IStateSection
         }
     }
 
+    /// <summary>
+    /// The layout FourDoStateConverter reads and writes: pca, pc, r14, r15, ramp, acc, mod, remain,
+    /// flags, pload, dload, a1, a2 (u32 then 16-bit words), dato (i32), tima, ctrl2, waitpc (byte),
+    /// running, irq, pc2 (u32), dato2 (i32), timer (u32), 16 supply flags, NMem (2048 data words),
+    /// IMem (1024 code words). pca holds the return address, ramp the register base, pload the
+    /// period reload, tima the audio counter, dato the semaphore data, the supply flags the
+    /// semaphore status bits and dato2 the noise seed; r14, r15, mod, remain, dload, a1, a2,
+    /// ctrl2, waitpc, irq and timer have no counterpart here and are written as zero.
+    /// </summary>
     public void Save(IStateWriter writer)
     {
-        foreach (ushort word in _code) writer.WriteUInt16(word);
-        foreach (ushort word in _data) writer.WriteUInt16(word);
+        writer.WriteUInt32(_returnAddress);
         writer.WriteUInt16(_pc);
-        writer.WriteUInt16(_returnAddress);
-        writer.WriteUInt16((ushort)_acc);
-        writer.WriteByte((byte)((_n ? 8 : 0) | (_v ? 4 : 0) | (_c ? 2 : 0) | (_z ? 1 : 0)));
+        writer.WriteUInt32(0);
         writer.WriteUInt16(_registerBase);
-        writer.WriteBoolean(_running);
-        writer.WriteUInt16(SemaphoreStatus);
-        writer.WriteUInt16(SemaphoreData);
-        writer.WriteUInt32(Seed);
-        writer.WriteUInt32(_initialSeed);
+        writer.WriteUInt16((ushort)_acc);
+        writer.WriteUInt32(0);
+        writer.WriteUInt16((ushort)((_n ? 8 : 0) | (_v ? 4 : 0) | (_c ? 2 : 0) | (_z ? 1 : 0)));
         writer.WriteUInt16(PeriodReload);
+        writer.WriteBytes(stackalloc byte[6]);
+        writer.WriteInt32(SemaphoreData);
         writer.WriteUInt16(AudioCounter);
+        writer.WriteBytes(stackalloc byte[3]);
+        writer.WriteBoolean(_running);
+        writer.WriteBoolean(false);
+        writer.WriteUInt32(_pc);
+        writer.WriteUInt32(Seed);
+        writer.WriteUInt32(0);
+        for (int bit = 0; bit < 16; bit++) writer.WriteBoolean((SemaphoreStatus >> bit & 1) != 0);
+        foreach (ushort word in _data) writer.WriteUInt16(word);
+        foreach (ushort word in _code) writer.WriteUInt16(word);
     }
 
     public void Load(IStateReader reader)
     {
-        for (int i = 0; i < CodeWords; i++) _code[i] = reader.ReadUInt16();
-        for (int i = 0; i < DataWords; i++) _data[i] = reader.ReadUInt16();
+        _returnAddress = (ushort)(reader.ReadUInt32() & (CodeWords - 1));
         _pc = (ushort)(reader.ReadUInt16() & (CodeWords - 1));
-        _returnAddress = (ushort)(reader.ReadUInt16() & (CodeWords - 1));
-        _acc = (short)reader.ReadUInt16();
-        byte flags = reader.ReadByte();
-        _n = (flags & 8) != 0; _v = (flags & 4) != 0; _c = (flags & 2) != 0; _z = (flags & 1) != 0;
+        reader.ReadUInt32();
         _registerBase = reader.ReadUInt16();
-        _running = reader.ReadBoolean();
-        SemaphoreStatus = reader.ReadUInt16();
-        SemaphoreData = reader.ReadUInt16();
-        Seed = reader.ReadUInt32();
-        _initialSeed = reader.ReadUInt32();
+        _acc = (short)reader.ReadUInt16();
+        reader.ReadUInt32();
+        int flags = reader.ReadUInt16();
+        _n = (flags & 8) != 0; _v = (flags & 4) != 0; _c = (flags & 2) != 0; _z = (flags & 1) != 0;
         PeriodReload = reader.ReadUInt16();
+        reader.ReadBytes(stackalloc byte[6]);
+        SemaphoreData = (ushort)reader.ReadInt32();
         AudioCounter = reader.ReadUInt16();
+        reader.ReadBytes(stackalloc byte[3]);
+        _running = reader.ReadBoolean();
+        reader.ReadBoolean();
+        reader.ReadUInt32();
+        Seed = reader.ReadUInt32();
+        reader.ReadUInt32();
+        ushort status = 0;
+        for (int bit = 0; bit < 16; bit++) status |= (ushort)(reader.ReadBoolean() ? 1 << bit : 0);
+        SemaphoreStatus = status;
+        for (int i = 0; i < DataWords; i++) _data[i] = reader.ReadUInt16();
+        for (int i = 0; i < CodeWords; i++) _code[i] = reader.ReadUInt16();
     }
 }

@@ -275,7 +275,6 @@ public sealed class CoreRunner : IDisposable
         }
 
         item.Done.Wait();
-        item.Done.Dispose();
         if (item.Error is not null)
         {
             ExceptionDispatchInfo.Throw(item.Error);

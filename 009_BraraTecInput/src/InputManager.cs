@@ -86,10 +86,17 @@ public sealed class InputManager : IPbusSource
 
 /// <summary>
 /// Keyboard part of <see cref="InputManager"/>: held keys (Avalonia key names) resolved through each
-/// player's keyboard bindings, ignoring case.
+/// player's keyboard bindings, ignoring case. The toolkit names Enter "Return" and Backspace
+/// "Back", while the default profile uses "Enter" and "Backspace"; both spellings match.
 /// </summary>
 public sealed class KeyboardInput
 {
+    private static readonly Dictionary<string, string> Aliases = new(StringComparer.OrdinalIgnoreCase)
+    {
+        ["Return"] = "Enter",
+        ["Back"] = "Backspace",
+    };
+
     private readonly InputProfile _profile;
     private readonly HashSet<string> _held = new(StringComparer.OrdinalIgnoreCase);
     private readonly Lock _gate = new();
@@ -110,7 +117,7 @@ public sealed class KeyboardInput
         bool bound = false;
         foreach (var player in _profile.Players)
         {
-            if (ControllerPreview.FindKeyboardButton(player, key) != ControllerButton.None)
+            if (Lookup(player, key) != ControllerButton.None)
             {
                 bound = true;
                 break;
@@ -121,11 +128,11 @@ public sealed class KeyboardInput
         {
             if (pressed)
             {
-                _held.Add(key);
+                _held.Add(Canonical(key));
             }
             else
             {
-                _held.Remove(key);
+                _held.Remove(Canonical(key));
             }
         }
 
@@ -146,7 +153,7 @@ public sealed class KeyboardInput
         {
             foreach (var key in _held)
             {
-                buttons |= ControllerPreview.FindKeyboardButton(players[player], key);
+                buttons |= Lookup(players[player], key);
             }
         }
 
@@ -165,7 +172,24 @@ public sealed class KeyboardInput
         using var scope = _gate.EnterScope();
         foreach (var key in keys)
         {
-            _held.Remove(key);
+            _held.Remove(Canonical(key));
         }
+    }
+
+    private static string Canonical(string key) => Aliases.GetValueOrDefault(key, key);
+
+    private static ControllerButton Lookup(PlayerProfile player, string key)
+    {
+        var wanted = Canonical(key);
+        var buttons = ControllerButton.None;
+        foreach (var (bound, button) in player.Keyboard)
+        {
+            if (string.Equals(Canonical(bound), wanted, StringComparison.OrdinalIgnoreCase))
+            {
+                buttons |= button;
+            }
+        }
+
+        return buttons;
     }
 }

@@ -33,8 +33,13 @@ internal sealed class FocusPausePolicy
     /// <summary>True when the running game should pause now.</summary>
     public bool OnDeactivated(bool pauseOnFocusLoss, bool running)
     {
-        _pausedByFocus = pauseOnFocusLoss && running;
-        return _pausedByFocus;
+        if (!pauseOnFocusLoss || !running)
+        {
+            return false;
+        }
+
+        _pausedByFocus = true;
+        return true;
     }
 
     /// <summary>True when the game paused by focus loss should resume now.</summary>

@@ -14,10 +14,12 @@ public sealed partial class OpenAlAudioOutputTests
     private static readonly string Folder = Directory.CreateTempSubdirectory("braratec-openal-").FullName;
     private static readonly string DeviceFile = Path.Combine(Folder, "device.wav");
 
-    static OpenAlAudioOutputTests()
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void PointOpenAlAtTheWaveWriter()
     {
-        // OpenAL Soft reads these from the native environment at its first call, which no test
-        // makes before this class is set up; .NET's Environment does not reach the native one.
+        // OpenAL Soft reads these from the native environment at its first call, so they are set
+        // when the test assembly loads, before any test opens a device; .NET's Environment does
+        // not reach the native one.
         string config = Path.Combine(Folder, "alsoft.conf");
         File.WriteAllText(config, $"[general]\nfrequency = 44100\nchannels = stereo\nsample-type = int16\n[wave]\nfile = {DeviceFile}\n");
         SetNativeEnvironment("ALSOFT_DRIVERS", "wave", 1);

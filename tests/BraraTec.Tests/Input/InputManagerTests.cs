@@ -40,7 +40,8 @@ public sealed class InputManagerTests
         input.FrameProvider = () => 7;
         Assert.False(input.Keyboard.SetKey("Q", true));
         input.Keyboard.SetKey("Up", true);
-        input.Keyboard.SetKey("Enter", true);
+        // The toolkit reports Enter as "Return"; the default profile binds "Enter".
+        input.Keyboard.SetKey("Return", true);
 
         var packet = new byte[256];
         int length = input.GetPbusData(packet);
