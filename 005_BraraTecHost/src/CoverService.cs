@@ -17,12 +17,12 @@ public sealed class CoverService : IDisposable
     private readonly CoverServiceOptions _options;
     private readonly CoverDownloader _downloader;
 
-    public CoverService(CoverServiceOptions options, HttpClient? httpClient = null)
+    public CoverService(CoverServiceOptions options)
     {
         ArgumentNullException.ThrowIfNull(options);
         _options = options;
         Store = new CoverStore(options.CacheDirectory);
-        _downloader = new CoverDownloader(httpClient);
+        _downloader = new CoverDownloader();
     }
 
     public CoverStore Store { get; }

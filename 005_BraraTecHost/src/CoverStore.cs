@@ -34,7 +34,7 @@ public sealed class CoverStore
 
     public bool HasImage(string id) => IsValidId(id) && File.Exists(GetImagePath(id));
 
-    public static bool IsValidId(string? id) =>
+    private static bool IsValidId(string? id) =>
         id is { Length: 64 } && id.All(Uri.IsHexDigit);
 
     /// <summary>

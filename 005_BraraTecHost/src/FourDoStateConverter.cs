@@ -248,8 +248,8 @@ public static class FourDoStateConverter {
     }
 
     /// <summary>
-    /// Version-4 MADAM: registers, PLUT and the 5 queue words 4DO keeps (the rest of the 64-word
-    /// queue stays zero), then three words. The 5DO timing extensions start at zero; whether MCTL
+    /// Version-4 MADAM: registers, PLUT and the 5 queue words the imported record keeps (the rest of
+    /// the 64-word queue stays zero), then three words. The timing extensions start at zero; whether MCTL
     /// was written follows the MCTL register, as the MADAM loader does for older sections.
     /// </summary>
     private static byte[] WriteMadam(FourDoSaveState fourDo) {

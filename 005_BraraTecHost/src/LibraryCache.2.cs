@@ -1,6 +1,5 @@
 using System.IO;
 using System.Text.Json;
-using System.Text.Json.Serialization;
 
 namespace BraraTec.Host;
 
@@ -104,10 +103,3 @@ internal static class LibraryCacheStore
         }
     }
 }
-
-/// <summary>AOT-safe serializer context for the cache file — same
-/// reasons as <see cref="SavedState.JsonContext"/>: PublishAot has no
-/// reflection-based fallback.</summary>
-[JsonSourceGenerationOptions(WriteIndented = true, PropertyNameCaseInsensitive = true)]
-[JsonSerializable(typeof(LibraryCache))]
-internal sealed partial class LibraryCacheJsonContext : JsonSerializerContext;

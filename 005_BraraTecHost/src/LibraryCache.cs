@@ -3,6 +3,7 @@ using System.Text.Json.Serialization;
 
 namespace BraraTec.Host;
 
+#if false // repeats of CachedLibraryEntry and LibraryCache in LibraryCache.2.cs, which are built
 /// <summary>One cache row: the per-format metadata plus the two
 /// staleness signals (file size + last-write ticks). Public because
 /// it is part of the source-generated context's shape; nothing else
@@ -38,6 +39,8 @@ public sealed class LibraryCache
     public int Version { get; set; }
     public List<CachedLibraryEntry> Entries { get; set; } = new();
 }
+
+#endif
 
 /// <summary>AOT-safe serializer context for the cache file — same
 /// reasons as <see cref="SavedState.JsonContext"/>: PublishAot has no

@@ -12,14 +12,7 @@ namespace BraraTec.Host;
 public sealed class MetadataCatalogClient : IDisposable
 {
     private const double TitleThreshold = 0.85;
-    private readonly HttpClient _http;
-    private readonly bool _ownsClient;
-
-    public MetadataCatalogClient(HttpClient? httpClient = null)
-    {
-        _ownsClient = httpClient is null;
-        _http = httpClient ?? new HttpClient { Timeout = TimeSpan.FromSeconds(30) };
-    }
+    private readonly HttpClient _http = new() { Timeout = TimeSpan.FromSeconds(30) };
 
     public static string DefaultCachePath => Path.Combine(AppSettingsStore.DefaultDirectory, "metadata-catalog.json");
 
@@ -128,8 +121,5 @@ public sealed class MetadataCatalogClient : IDisposable
         return normalized.Length <= 8 ? normalized : normalized[..8];
     }
 
-    public void Dispose()
-    {
-        if (_ownsClient) _http.Dispose();
-    }
+    public void Dispose() => _http.Dispose();
 }

@@ -284,7 +284,7 @@ public static class UpdateChecker
             // The per-check timeout is linked to the caller's token; the shared client also has
             // its own 10-second limit.
             timeout.CancelAfter(options.Timeout);
-            using HttpRequestMessage request = new(HttpMethod.Get, ReleaseApiUrl);
+            using HttpRequestMessage request = new(HttpMethod.Get, options.ReleaseApiUrl);
             request.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("application/vnd.github+json"));
             request.Headers.Add("X-GitHub-Api-Version", "2022-11-28");
 
@@ -566,4 +566,7 @@ public sealed record UpdateCheckOptions
     public TimeSpan CacheDuration { get; init; } = UpdateChecker.DefaultCacheDuration;
 
     public TimeSpan Timeout { get; init; } = UpdateChecker.DefaultTimeout;
+
+    /// <summary>The release service asked; tests point it at a stand-in on 127.0.0.1.</summary>
+    public string ReleaseApiUrl { get; init; } = UpdateChecker.ReleaseApiUrl;
 }

@@ -131,7 +131,7 @@ internal static partial class Program
     private static int GameDbExport(ParsedOptions options)
     {
         var output = options.Get("--out") ?? "GameDatabase.xml";
-        // This writes the bundled database unchanged, so Records and ResultCount are always equal
+        // This writes the bundled database unchanged, so DatabaseRecords and Written are always equal
         // here.
         GameDatabase.Default.Save(output);
         WriteGameDbResult(new CliGameDbResult(
@@ -177,8 +177,8 @@ internal static partial class Program
         // with 3 known give added 7 and skipped 3.
         int added = incoming.Records.Count(record => database.FindByChecksum(record.CheckSum) is null);
         int skipped = incoming.Records.Count - added;
-        // Records in the result still reports the size before the merge; the merged size goes to
-        // ResultCount.
+        // DatabaseRecords in the result still reports the size before the merge; the merged size
+        // goes to Written, and the skipped count to Updated.
         var merged = database.Merge(incoming.Records, overwrite);
         merged.Save(output);
         WriteGameDbResult(new CliGameDbResult(

@@ -18,8 +18,8 @@ public sealed class FourDoStateTests
         BraraTecStateDocument.Parse(state).Find(StateSectionIds.Dsp)!.Payload;
 
     /// <summary>
-    /// 4DO has no boot-overlay flag (the import clears it), so RedFrame, which runs from the ROM
-    /// overlaid at 0, cannot run on alike; the DSP section and the CPU come back as they were.
+    /// The imported format has no boot-overlay flag (the import clears it), so RedFrame, which runs
+    /// from the ROM overlaid at 0, cannot run on alike; the DSP section and the CPU come back as they were.
     /// </summary>
     [Fact]
     public void ExportedStateImportsBackAndLoadsWithItsDspState()

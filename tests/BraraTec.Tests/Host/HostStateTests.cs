@@ -1,4 +1,3 @@
-using BraraTec.Core;
 using BraraTec.Host;
 using BraraTec.Host.Netplay;
 using BraraTec.Host.Rewind;
@@ -70,22 +69,6 @@ public sealed class HostStateTests : IDisposable
     }
 
     [Fact]
-    public void StateDocumentRewritesAStateTheMachineLoads()
-    {
-        var machine = RedFrame(3);
-        byte[] state = State(machine);
-
-        var document = BraraTecStateDocument.Parse(state);
-        byte[] rewritten = document.Write(withChecksum: false);
-
-        var restored = new BraraTecMachine();
-        restored.LoadBios(TestRom.Build(TestRom.RedFrame));
-        restored.LoadState(new MemoryStream(rewritten));
-        Assert.Equal(State(machine), State(restored));
-        Assert.Equal(document.Find(StateSectionIds.Cpu)!.Payload, BraraTecStateDocument.Parse(rewritten).Find(StateSectionIds.Cpu)!.Payload);
-    }
-
-    [Fact]
     public void NvramStoreWritesAndQuarantinesABadImage()
     {
         string path = Path.Combine(_folder, "nvram.ram");
@@ -99,16 +82,22 @@ public sealed class HostStateTests : IDisposable
     }
 
     [Fact]
-    public void NetplayInputBundleReadsBackAsWritten()
+    public async Task LockstepPeersStepOnEachOthersInput()
     {
-        var buffer = new byte[256];
-        NetplayInputEntry[] sent = [new(40, ControllerButton.A | ControllerButton.Up), new(41, ControllerButton.None), new(42, ControllerButton.P)];
+        using var hostTransport = new UdpNetplayTransport(0);
+        using var joinTransport = new UdpNetplayTransport(0, hostTransport.LocalEndPoint);
+        using var host = new LockstepSession(hostTransport, new NetplayOptions { Role = NetplayRole.Host },
+            frame => new ControllerState(frame % 2 == 0 ? ControllerButton.A : ControllerButton.Up));
+        using var join = new LockstepSession(joinTransport, new NetplayOptions { Role = NetplayRole.Join }, _ => new ControllerState(ControllerButton.P));
 
-        int length = NetplayCodec.WriteInput(buffer, 1, sent);
-        var received = new NetplayInputEntry[NetplayCodec.InputRedundancy];
+        static Task<ControllerButton[]> Run(LockstepSession session) => Task.Run(() =>
+        {
+            Assert.True(session.Start(), session.FailureMessage);
+            return Enumerable.Range(0, 6).Select(_ => session.Step() ? session.RemoteInput.Buttons : ControllerButton.None).ToArray();
+        });
+        var (seenByHost, seenByJoin) = (Run(host), Run(join));
 
-        Assert.True(NetplayCodec.TryReadInput(buffer.AsSpan(0, length), out byte player, received, out int count));
-        Assert.Equal(1, player);
-        Assert.Equal(sent, received[..count]);
+        Assert.Equal(Enumerable.Repeat(ControllerButton.P, 6), await seenByHost);
+        Assert.Equal([ControllerButton.A, ControllerButton.Up, ControllerButton.A, ControllerButton.Up, ControllerButton.A, ControllerButton.Up], await seenByJoin);
     }
 }

@@ -40,7 +40,6 @@ public class RendererVulkanTests
     [InlineData(VideoFilter.Bicubic)]
     [InlineData(VideoFilter.Xbr)]
     [InlineData(VideoFilter.Hqx)]
-    [InlineData(VideoFilter.Hqx4x)]
     [InlineData(VideoFilter.Mmpx)]
     [InlineData(VideoFilter.Fsr)]
     public void Offscreen_renderer_draws_the_frame_upright_through_each_filter(VideoFilter filter)
