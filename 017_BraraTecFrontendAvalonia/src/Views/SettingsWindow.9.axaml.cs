@@ -189,4 +189,6 @@ public partial class SettingsWindow : Window
             CoverDownloadProgressBar.IsVisible = false;
         }
     }
+
+    // The test tone is played by OnTestAudio in SettingsWindow.10.axaml.cs, the copy that is built.
 }

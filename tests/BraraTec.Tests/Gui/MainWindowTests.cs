@@ -12,9 +12,11 @@ namespace BraraTec.Tests.Gui;
 [Collection("MainWindow")]
 public sealed class MainWindowTests
 {
-    /// <summary>Keeps the window's settings, states and logs out of the home folder.</summary>
+    /// <summary>Keeps the window's settings, states and logs out of the home folder, and the update check off.</summary>
     internal static void UseTemporaryDataDirectory()
     {
+        // No window test may reach the release server, whatever the settings say.
+        Environment.SetEnvironmentVariable("BRARATEC_UPDATE_CHECK", "0");
         if (string.IsNullOrWhiteSpace(Environment.GetEnvironmentVariable("BRARATEC_DATA_DIR")))
             Environment.SetEnvironmentVariable("BRARATEC_DATA_DIR", Directory.CreateTempSubdirectory("brara-gui-").FullName);
     }
