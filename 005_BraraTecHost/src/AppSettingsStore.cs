@@ -5,7 +5,7 @@ using Serilog;
 namespace BraraTec.Host;
 
 /// <summary>What a settings file holds, read without applying it.</summary>
-public sealed record AppSettingsFileInfo(bool Exists, bool Valid, int Version, string Error);
+public sealed record AppSettingsFileInfo(bool Exists, bool Valid, int Version, string? Error);
 
 /// <summary>
 /// Reads and writes settings.json in the data folder; named profiles live under the profiles folder.
@@ -79,13 +79,13 @@ public static class AppSettingsStore
 
     public static AppSettingsFileInfo Inspect(string path)
     {
-        if (!File.Exists(path)) return new AppSettingsFileInfo(false, false, 0, string.Empty);
+        if (!File.Exists(path)) return new AppSettingsFileInfo(false, false, 0, null);
         try
         {
             var settings = JsonSerializer.Deserialize(File.ReadAllText(path), AppSettingsJsonContext.Default.AppSettings);
             return settings is null
                 ? new AppSettingsFileInfo(true, false, 0, "The file holds no settings object.")
-                : new AppSettingsFileInfo(true, true, settings.SettingsVersion, string.Empty);
+                : new AppSettingsFileInfo(true, true, settings.SettingsVersion, null);
         }
         catch (Exception error) when (error is IOException or UnauthorizedAccessException or JsonException or NotSupportedException)
         {
@@ -93,12 +93,16 @@ public static class AppSettingsStore
         }
     }
 
-    /// <summary>Rewrites the file at the current version and returns the version it had before.</summary>
+    /// <summary>
+    /// Rewrites the file at the current version and returns the version it had before. A file that
+    /// does not parse is left untouched and refused with the error <see cref="Inspect"/> gives.
+    /// </summary>
     public static int Migrate(string path)
     {
-        var fromVersion = Inspect(path).Version;
+        var info = Inspect(path);
+        if (info.Exists && !info.Valid) throw new InvalidDataException(info.Error);
         Save(Load(path), path);
-        return fromVersion;
+        return info.Version;
     }
 
     private static void Upgrade(AppSettings settings)
