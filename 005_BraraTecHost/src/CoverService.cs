@@ -73,17 +73,19 @@ public sealed class CoverService : IDisposable
             return new CoverCatalogRefreshResult(false, fromCache, notModified, string.Empty, 0, loaded.Error ?? error ?? "The cover catalog is invalid.");
         Catalog = loaded.Catalog;
         Index = loaded.Index;
-        return new CoverCatalogRefreshResult(true, fromCache, notModified, Catalog!.PackVersion, Catalog.Covers.Count, error ?? string.Empty);
+        return new CoverCatalogRefreshResult(true, fromCache, notModified, Catalog!.PackVersion, Catalog.Covers.Count, error);
     }
 
     /// <summary>
     /// For each entry: a cover found beside the disc, then the user's cover folder, then the
     /// catalog by game id and by title. A catalog cover not yet cached is returned with its cache
-    /// path and <see cref="CoverResolution.NeedsDownload"/>.
+    /// path and <see cref="CoverResolution.NeedsDownload"/>. A catalog not yet loaded is loaded
+    /// first, as <see cref="RefreshCatalogAsync"/> does without force.
     /// </summary>
-    public Task<IReadOnlyList<CoverResolution>> ResolveAllAsync(IReadOnlyList<GameLibraryEntry> entries, CancellationToken cancellationToken = default)
+    public async Task<IReadOnlyList<CoverResolution>> ResolveAllAsync(IReadOnlyList<GameLibraryEntry> entries, CancellationToken cancellationToken = default)
     {
         ArgumentNullException.ThrowIfNull(entries);
+        if (Index is null) await RefreshCatalogAsync(force: false, cancellationToken).ConfigureAwait(false);
         var local = string.IsNullOrWhiteSpace(_options.CoverDirectory) ? null : LocalCoverIndex.Build(_options.CoverDirectory, _options.AnnotationStripping);
         var results = new List<CoverResolution>(entries.Count);
         foreach (var entry in entries)
@@ -91,7 +93,7 @@ public sealed class CoverService : IDisposable
             cancellationToken.ThrowIfCancellationRequested();
             results.Add(Resolve(entry, local));
         }
-        return Task.FromResult<IReadOnlyList<CoverResolution>>(results);
+        return results;
     }
 
     private CoverResolution Resolve(GameLibraryEntry entry, LocalCoverIndex? local)
