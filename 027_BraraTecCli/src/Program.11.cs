@@ -355,14 +355,11 @@ internal static partial class Program {
         var metadataPath = options.Get("--metadata");
         var add = options.Get("--add");
         var remove = options.Get("--remove");
-        var catalog = LibraryMetadataStore.Load(metadataPath);
-        // Game ids are compared trimmed and case-insensitively, so stored ids with stray
-        // whitespace or different case still match.
-        LibraryMetadataRecord? record = catalog.Records.FirstOrDefault(
-            item => string.Equals(
-                item.GameId.Trim(),
-                gameId.Trim(),
-                StringComparison.OrdinalIgnoreCase));
+        // The record is found by the store's own key: the game id's first 8 characters in any
+        // case, then the disc path.
+        LibraryMetadataRecord? record = LibraryMetadataCatalog.Load(metadataPath).Find(
+            gameId,
+            disc ?? string.Empty);
         // A bare record is created and stored first only when media is being added. A remove on an
         // unknown game creates nothing and ends with exit code 1.
         if (record == null && add != null) {

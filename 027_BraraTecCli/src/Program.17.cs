@@ -25,7 +25,7 @@ namespace BraraTec.Cli;
 internal static partial class Program
 {
     // Repeat of the BiosLoadResult in Program.16.cs, which is built.
-#if CLI_FOREIGN_RECORDS
+#if false
     private sealed record BiosLoadResult(
         BiosImage Image,
         string PrimaryPath,
@@ -200,7 +200,7 @@ internal static partial class Program
             "--all", "--allow-patched", "--allow-unsigned-discs", "--audio-hash",
             "--audio-swap", "--cheat-auto", "--clio-timer-stats",
             "--cycle-classes", "--disabled", "--dry-run", "--fix", "--force", "--high-res",
-            "--include-known", "--json", "--latency", "--list-locales", "--movie-no-state",
+            "--include-known", "--json", "--latency", "--list", "--list-locales", "--movie-no-state",
             "--movie-verify", "--mute-cd", "--no-game-fixes", "--no-recursive",
             "--no-update-check", "--opera-dipir", "--opera-soft-reset", "--overwrite",
             "--prefer-anvil", "--prefetch", "--realtime", "--recursive",
