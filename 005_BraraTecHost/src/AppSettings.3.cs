@@ -327,11 +327,9 @@ public sealed class AppSettings
         get => Renderer == VideoRendererKind.OpenGl;
         init
         {
-            // Setting true selects OpenGl. Setting false moves Direct3D11 to Software and leaves
-            // any other renderer unchanged.
-            if (value)
-                Renderer = VideoRendererKind.OpenGl;
-            else if (Renderer == VideoRendererKind.Direct3D11)
+            // Setting false moves Direct3D11 to Software. Setting true does nothing, and false
+            // leaves any other renderer unchanged.
+            if (!value && Renderer == VideoRendererKind.Direct3D11)
                 Renderer = VideoRendererKind.Software;
         }
     }
