@@ -21,7 +21,7 @@ internal sealed record CliCoverDownloadFailure(string EntryPath, string? CoverId
 internal sealed record CliCoverVerifyResult(bool Ok, int Valid, int Missing, int Corrupt, long Bytes, IReadOnlyList<CliCoverVerifyFailure> Failures, string? Error = null);
 
 // The CliCoverVerifyFailure that is built stands in CliMachineObservability.cs.
-#if CLI_FOREIGN_RECORDS
+#if false
 internal sealed record CliCoverVerifyFailure(string Path, string Reason);
 #endif
 #pragma warning restore CA1812

@@ -133,15 +133,17 @@ public sealed record CliFiqPartialTranslationResult(
 /// </param>
 public sealed record CliFirstLivelock(
     int ServicedPc,
-    [System.Text.Json.Serialization.JsonConverter(typeof(BraraTec.Localization.HexUintConverter))] uint? FaultLocation,
-    [System.Text.Json.Serialization.JsonConverter(typeof(BraraTec.Localization.HexUintConverter))] uint? DynamicPcMatchedFaultLocation,
-    [System.Text.Json.Serialization.JsonConverter(typeof(BraraTec.Localization.HexUintConverter))] uint? CurrentExecutionPc,
+    [property: System.Text.Json.Serialization.JsonConverter(typeof(BraraTec.Localization.HexUintConverter))] uint? FaultLocation,
+    [property: System.Text.Json.Serialization.JsonConverter(typeof(BraraTec.Localization.HexUintConverter))] uint? DynamicPcMatchedFaultLocation,
+    [property: System.Text.Json.Serialization.JsonConverter(typeof(BraraTec.Localization.HexUintConverter))] uint? CurrentExecutionPc,
     bool CurrentExecutionPcInDump,
     bool ExecutionMatchesFaultLocation,
-    [System.Text.Json.Serialization.JsonConverter(typeof(BraraTec.Localization.HexUintConverter))] uint? ServicedFaultLocation,
-    [System.Text.Json.Serialization.JsonConverter(typeof(BraraTec.Localization.HexUintConverter))] uint? LoopPos,
+    [property: System.Text.Json.Serialization.JsonConverter(typeof(BraraTec.Localization.HexUintConverter))] uint? ServicedFaultLocation,
+    [property: System.Text.Json.Serialization.JsonConverter(typeof(BraraTec.Localization.HexUintConverter))] uint? LoopPos,
     FirstLivelockInsight? Insight);
 
+// Rival of a record that is built: CliFiqResult (Scripts.cs).
+#if false
 /// <summary>
 /// The result of <c>five.do --dump-dsp-disc … --jit</c>: the subroutine cache as it stood after
 /// translating the disc, plus the end-to-end fault-handler checkpoint run — recovery through
@@ -167,3 +169,4 @@ public sealed record CliFiqResult(
     CliFirstLivelock? FirstLivelock,
     int? LivelockCount,
     bool? Ok);
+#endif

@@ -2,6 +2,9 @@ using System.Text.Json.Serialization;
 
 namespace BraraTec.Cli;
 
+// Rivals of records that are built: CliErrorResult (CliJsonRecords.cs), CliRunResult
+// (Program.7.cs).
+#if false
 /// <summary>
 /// Error payload; all members may be null, and a null member is still written as a JSON null
 /// because no ignore condition is set.
@@ -65,6 +68,7 @@ internal sealed class CliRunResult
     public CliRuntimeStats? RuntimeStats { get; init; }
     public CliCpuContentVisibility? ContentVisibility { get; init; }
 }
+#endif
 
 internal sealed class CliRunMadamStats
 {
@@ -103,6 +107,11 @@ internal sealed class CliRunCpuStats
     public bool Faulted { get; init; }
 }
 
+// Rivals of records that are built: CliFiqResult (Scripts.cs), CliDspResult (CliJsonRecords.cs),
+// CliCheckpointResult (CliCheckpointResult.cs), CliCycleClassResult (CliMachineObservability.cs),
+// CliTimerStatResult (CliTimerStatResult.cs), CliInfoResult (CliInfoResult.2.cs), CliGameDbResult
+// (CliGameDbResult.2.cs), CliDiscTracksResult (CliDiscTracks.cs).
+#if false
 internal sealed class CliFiqResult
 {
     public string Image { get; init; } = string.Empty;
@@ -220,6 +229,7 @@ internal sealed class CliDiscTracksResult
     /// </summary>
     public IReadOnlyList<CliDiscTrackEntryResult> Tracks { get; init; } = Array.Empty<CliDiscTrackEntryResult>();
 }
+#endif
 
 internal sealed class CliDiscTrackEntryResult
 {
@@ -242,6 +252,8 @@ internal sealed class CliDiscTrackEntryResult
     public string SizeSectorsDecimal { get; init; } = string.Empty;
 }
 
+// Rival of a record that is built: CliDiscAudioResult (CliMachineObservability.cs).
+#if false
 internal sealed class CliDiscAudioResult
 {
     public int RetainedStart { get; init; }
@@ -251,6 +263,7 @@ internal sealed class CliDiscAudioResult
     public double TotalSeconds { get; init; }
     public IReadOnlyList<CliDiscAudioTrackResult> Tracks { get; init; } = Array.Empty<CliDiscAudioTrackResult>();
 }
+#endif
 
 internal sealed class CliDiscAudioTrackResult
 {
@@ -277,11 +290,14 @@ internal sealed class CliDiscAudioTrackResult
     public bool TwoThousandThreeHundredEightyFourSamplesPerSector => SamplesPerFrame == 2351;
 }
 
+// Rival of a record that is built: CliDiscPlaylistResult (CliDiscPlaylist.cs).
+#if false
 internal sealed class CliDiscPlaylistResult
 {
     public string Output { get; init; } = string.Empty;
     public IReadOnlyList<CliDiscPlaylistEntryResult> Tracks { get; init; } = Array.Empty<CliDiscPlaylistEntryResult>();
 }
+#endif
 
 internal sealed class CliDiscPlaylistEntryResult
 {
@@ -293,6 +309,11 @@ internal sealed class CliDiscPlaylistEntryResult
     public double Seconds { get; init; }
 }
 
+// Rivals of records that are built: CliDiscVerifyResult (CliModels.3.cs), CliDiscConvertResult
+// (CliDiscConvertResult.cs), CliLibraryVerifyResult (Program.5.cs), CliDiscDatResult
+// (CliModels.3.cs), CliDatTrackResult (CliModels.3.cs), CliSettingsValidationResult
+// (CliParsing.cs).
+#if false
 internal sealed class CliDiscVerifyResult
 {
     public int TocFormat { get; init; }
@@ -415,6 +436,7 @@ internal sealed class CliSettingsValidationResult
     public bool Valid => Diagnostics.Count == 0;
     public IReadOnlyList<CliSettingsDiagnostic> Diagnostics { get; init; } = Array.Empty<CliSettingsDiagnostic>();
 }
+#endif
 
 internal sealed class CliSettingsDiagnostic
 {
@@ -428,6 +450,10 @@ internal sealed class CliSettingsDiagnostic
     public string Message { get; init; } = string.Empty;
 }
 
+// Rivals of records that are built: CliSettingsMigrationResult (CliParsing.cs),
+// CliSettingsProfilesResult (CliParsing.cs), CliSettingsProfile (CliParsing.cs),
+// CliMachineOptionsResult (CliResult_Machine_Options.cs).
+#if false
 internal sealed class CliSettingsMigrationResult
 {
     public string File { get; init; } = string.Empty;
@@ -462,6 +488,7 @@ internal sealed class CliMachineOptionsResult
     public string File { get; init; } = string.Empty;
     public IReadOnlyList<CliMachineOption> Options { get; init; } = Array.Empty<CliMachineOption>();
 }
+#endif
 
 internal sealed class CliMachineOption
 {
@@ -470,6 +497,9 @@ internal sealed class CliMachineOption
     public string Name { get; init; } = string.Empty;
 }
 
+// Rivals of records that are built: CliBiosInfoResult (BraraTecCommandApps.cs),
+// CliBiosProfileResult (CliBiosProfileResult.cs).
+#if false
 internal sealed class CliBiosInfoResult
 {
     public string File { get; init; } = string.Empty;
@@ -514,6 +544,7 @@ internal sealed class CliBiosProfileResult
     public bool SignatureVerified { get; init; }
     public IReadOnlyList<CliBiosProfileSlot> Slots { get; init; } = Array.Empty<CliBiosProfileSlot>();
 }
+#endif
 
 internal sealed class CliBiosProfileSlot
 {
@@ -533,6 +564,8 @@ internal sealed class CliBiosProfileSlot
     public bool Required { get; init; }
 }
 
+// Rival of a record that is built: CliNetplayResult (Program.6.cs).
+#if false
 /// <summary>
 /// Failure stays null on success; the other string members default to empty so they are never
 /// written as null.
@@ -561,3 +594,4 @@ internal sealed class CliNetplayResult
     public string RoomCode { get; init; } = string.Empty;
     public string Transport { get; init; } = string.Empty;
 }
+#endif

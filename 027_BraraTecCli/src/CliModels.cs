@@ -37,6 +37,10 @@ internal sealed record CliCheckpointValidationResult(
     string Message,
     CliReplaySummaryResult? Replay);
 
+// Rivals of records that are built: CliCheckpointResult (CliCheckpointResult.cs),
+// CliCycleClassResult (CliMachineObservability.cs), CliTimerStatResult (CliTimerStatResult.cs), and
+// a copy of the CliJsonContext declaration (CliJsonContext.cs).
+#if false
 /// <summary>
 /// Output property names come from these parameter names under the camel-case policy, so renaming
 /// or reordering parameters changes the keys or their order in every checkpoint report.
@@ -140,3 +144,4 @@ internal sealed record CliTimerStatResult(
 [JsonSerializable(typeof(CliMetadataRecord))]
 [JsonSerializable(typeof(CliMetadataMediaResult))]
 internal sealed partial class CliJsonContext : JsonSerializerContext;
+#endif

@@ -10,7 +10,7 @@ namespace BraraTec.Cli;
 // Records in shapes no CLI code builds or reads stay out of the build; the built ones are in
 // CliJsonRecords.cs (CliDoctorResult), WavInspect.cs (audio), CliMachineObservability.cs (diagnostics),
 // Program.6.cs (CliNetplayResult) and SelfTest.cs (CliSelfTestResult).
-#if CLI_FOREIGN_RECORDS
+#if false
 /// <summary>
 /// Environment report. Paths and Writable are parallel dictionaries keyed by the same path names,
 /// one giving the location and the other whether it can be written.
@@ -38,7 +38,7 @@ internal sealed record CliBiosDiscoveryFolder(
     IReadOnlyList<CliBiosProfileResult> Primaries,
     IReadOnlyList<string> Errors);
 
-#if CLI_FOREIGN_RECORDS
+#if false
 /// <summary>
 /// Audio probe report. DeviceId is the only optional member, so it must stay last in the positional
 /// list.
@@ -88,7 +88,7 @@ internal sealed record CliBenchResult(
     double? SnapshotRestoreMilliseconds = null,
     int? SnapshotBytes = null);
 
-#if CLI_FOREIGN_RECORDS
+#if false
 internal sealed record CliNetplayResult(
     bool Ok,
     string Encoding,

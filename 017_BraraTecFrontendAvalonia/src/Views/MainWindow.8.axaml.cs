@@ -274,7 +274,7 @@ public partial class MainWindow : Window, IDisposable
         }
     }
 
-#if FOREIGN_GENERATION // another design's teardown; StopNetplaySessionAsync (MainWindow.Netplay.cs) is built
+#if false // another design's teardown; StopNetplaySessionAsync (MainWindow.Netplay.cs) is built
     private async Task StopNetplayAsync(bool keepListener = false)
     {
         if (_netplay is null && _netplayLobby is null)
@@ -443,7 +443,7 @@ public partial class MainWindow : Window, IDisposable
         }
     }
 
-#if FOREIGN_GENERATION // WPF-style handlers that nothing calls
+#if false // WPF-style handlers that nothing calls
     private void WindowDeactivatedCandidate(object? sender, EventArgs e)
     {
         OnWindowDeactivated();

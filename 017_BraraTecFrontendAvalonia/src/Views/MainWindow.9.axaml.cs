@@ -34,7 +34,7 @@ namespace BraraTec.Frontend.Avalonia.Views;
 
 public partial class MainWindow : Window, IDisposable
 {
-#if FOREIGN_GENERATION // the XAML generator makes InitializeComponent
+#if false // the XAML generator makes InitializeComponent
     private void InitializeComponent()
     {
         AvaloniaXamlLoader.Load(this);
@@ -51,7 +51,7 @@ public partial class MainWindow : Window, IDisposable
     }
 
 
-#if FOREIGN_GENERATION // repeats of the constructor (MainWindow.2.axaml.cs) and PlayMovieAsync (MainWindow.xaml.cs); EnsureAutoSaveLoadedAsync is called by no one
+#if false // repeats of the constructor (MainWindow.2.axaml.cs) and PlayMovieAsync (MainWindow.xaml.cs); EnsureAutoSaveLoadedAsync is called by no one
     public MainWindow()
     {
         Topmost = Program.StartupStayOnTop;
