@@ -1,6 +1,9 @@
 using System.Buffers.Binary;
+using System.Security.Cryptography;
 using System.Text.Json;
 using BraraTec.Cli;
+using BraraTec.Storage;
+using BraraTec.Tests.Diagnostics;
 using BraraTec.Tests.Storage;
 using Xunit;
 
@@ -171,5 +174,67 @@ public sealed class CliTests : IDisposable
         var (code, output) = Cli("disasm", _rom, "--count", "1", "--base", "256", "--no-update-check");
         Assert.Equal(0, code);
         Assert.StartsWith("00000100 e3a0070b", output);
+    }
+
+    [Fact]
+    public void SettingsMigrateUpgradesAValidFileAndRefusesABrokenOne()
+    {
+        string valid = PathOf("valid.json"), broken = PathOf("broken.json");
+        File.WriteAllText(valid, """{"SettingsVersion":3}""");
+        var migrated = Json("settings", "migrate", valid, "--json");
+        Assert.Equal((3, true), (migrated.GetProperty("fromVersion").GetInt32(), migrated.GetProperty("changed").GetBoolean()));
+        Assert.Equal(JsonValueKind.Null, Json("settings", "validate", valid, "--json").GetProperty("error").ValueKind);
+
+        File.WriteAllText(broken, """{"SettingsVersion":3,"Volume":40,""");
+        var (_, validate) = Cli("settings", "validate", broken, "--json");
+        var (code, migrate) = Cli("settings", "migrate", broken, "--json");
+        Assert.Equal(1, code);
+        Assert.Equal(JsonDocument.Parse(validate).RootElement.GetProperty("error").GetString(), JsonDocument.Parse(migrate).RootElement.GetProperty("error").GetString());
+        Assert.Equal("""{"SettingsVersion":3,"Volume":40,""", File.ReadAllText(broken));
+    }
+
+    [Fact]
+    public void CoversDownloadFetchesTheFolderCoversFromACatalogThatVerifyThenPasses()
+    {
+        string library = Directory.CreateDirectory(PathOf("library")).FullName, cache = PathOf("covers");
+        byte[] red = new byte[4096], blue = [1, .. new byte[4095]];
+        File.WriteAllBytes(Path.Combine(library, "disc one.iso"), red);
+        File.WriteAllBytes(Path.Combine(library, "Blue Racer (USA).iso"), blue);
+        string redId;
+        using (var disc = DiscImageFactory.Open(Path.Combine(library, "disc one.iso")))
+            redId = GameId.Compute(disc)[..8];
+        string redImage = "RIFF\u0001\u0002\u0003\u0004WEBP", blueImage = "RIFF\u0005\u0006\u0007\u0008WEBP";
+        string Hash(string image) => Convert.ToHexStringLower(SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(image)));
+        using var server = new LocalHttpStandIn(new Dictionary<string, string>
+        {
+            ["/catalog.json"] = $$"""{"schema":1,"covers":[{"id":"{{Hash(redImage)}}","file":"{{Hash(redImage)}}.webp","name":"Red Racer","game_ids":["{{redId}}"]},{"id":"{{Hash(blueImage)}}","file":"{{Hash(blueImage)}}.webp","name":"Blue Racer"}]}""",
+            ["/images/" + Hash(redImage) + ".webp"] = redImage,
+            ["/images/" + Hash(blueImage) + ".webp"] = blueImage,
+        });
+        string catalog = new Uri(server.Uri, "catalog.json").AbsoluteUri;
+
+        var download = Json("covers", "download", "--folder", library, "--catalog", catalog, "--cache", cache, "--json");
+        Assert.Equal((2, 2), (download.GetProperty("matched").GetInt32(), download.GetProperty("downloaded").GetInt32()));
+        var verify = Json("covers", "verify", "--catalog", catalog, "--cache", cache, "--json");
+        Assert.Equal((2, 0, 0), (verify.GetProperty("valid").GetInt32(), verify.GetProperty("missing").GetInt32(), verify.GetProperty("corrupt").GetInt32()));
+    }
+
+    [Fact]
+    public void MetadataMediaAddKeepsTheRecordThatLookupWrote()
+    {
+        string disc = PathOf("red.iso"), metadata = PathOf("metadata.json"), manual = PathOf("manual.pdf");
+        File.WriteAllBytes(disc, new byte[4096]);
+        string gameId;
+        using (var source = DiscImageFactory.Open(disc))
+            gameId = GameId.Compute(source);
+        using var server = new LocalHttpStandIn(reply: $$"""{"Version":1,"Records":[{"GameId":"{{gameId[..8]}}","Title":"Red Racer","Developer":"Studio Red"}]}""");
+
+        Json("metadata", "lookup", "Red Racer", "--url", server.Uri.AbsoluteUri, "--cache", PathOf("catalog.json"), "--write", metadata, "--json");
+        Json("metadata", "media", disc, "--add", manual, "--metadata", metadata, "--json");
+        var list = Json("metadata", "media", disc, "--list", "--metadata", metadata, "--json");
+        Assert.Equal(new[] { manual }, list.GetProperty("media").EnumerateArray().Select(item => item.GetString()));
+
+        var record = Assert.Single(JsonDocument.Parse(File.ReadAllText(metadata)).RootElement.GetProperty("Records").EnumerateArray());
+        Assert.Equal(("Red Racer", "Studio Red"), (record.GetProperty("Title").GetString(), record.GetProperty("Developer").GetString()));
     }
 }

@@ -7,14 +7,15 @@ namespace BraraTec.Tests.Diagnostics;
 
 /// <summary>
 /// A stand-in service on 127.0.0.1 for the tests: records each request's body and API-key header
-/// and answers every request with one fixed status and body, or with the body a reply function
-/// gives for the request body.
+/// and answers every request with one fixed status and body, with the body a reply function
+/// gives for the request body, or with the text of the requested path.
 /// </summary>
 internal sealed class LocalHttpStandIn : IDisposable
 {
     private readonly HttpListener _listener = new();
     private readonly HttpStatusCode _status;
     private readonly Func<string, string> _reply;
+    private readonly IReadOnlyDictionary<string, string>? _files;
 
     public LocalHttpStandIn(HttpStatusCode status = HttpStatusCode.OK, string reply = "{}")
         : this(_ => reply, status)
@@ -34,6 +35,10 @@ internal sealed class LocalHttpStandIn : IDisposable
         _listener.Start();
         _ = ServeAsync();
     }
+
+    /// <summary>Serves each URL path in <paramref name="files"/> with its text, and any other path with 404.</summary>
+    public LocalHttpStandIn(IReadOnlyDictionary<string, string> files)
+        : this(_ => string.Empty) => _files = files;
 
     public Uri Uri { get; }
 
@@ -60,8 +65,9 @@ internal sealed class LocalHttpStandIn : IDisposable
                 Requests.Enqueue((body, context.Request.Headers["X-API-KEY"]));
             }
 
-            byte[] reply = Encoding.UTF8.GetBytes(_reply(body));
-            context.Response.StatusCode = (int)_status;
+            string? text = _files is null ? _reply(body) : _files.GetValueOrDefault(context.Request.Url!.AbsolutePath);
+            byte[] reply = Encoding.UTF8.GetBytes(text ?? string.Empty);
+            context.Response.StatusCode = text is null ? (int)HttpStatusCode.NotFound : (int)_status;
             context.Response.ContentType = "application/json";
             await context.Response.OutputStream.WriteAsync(reply);
             context.Response.Close();
