@@ -208,8 +208,9 @@ internal static partial class Program {
                 "migrate",
                 StringComparison.OrdinalIgnoreCase)) {
             var fromVersion = AppSettingsStore.Migrate(path);
-            // Migration always reports success and targets version 11. Changed is true only when
-            // the file started at another version.
+            // Migrate throws, with the error validate shows, on a file that does not parse; a
+            // migration that returns reports success and targets version 11. Changed is true only
+            // when the file started at another version.
             var result = new CliSettingsMigrationResult(
                 true,
                 path,
