@@ -30,7 +30,7 @@ public sealed class CliTests : IDisposable
 
     public void Dispose() => Directory.Delete(_folder, true);
 
-    private static (int Code, string Out) Cli(params string[] args)
+    internal static (int Code, string Out) Cli(params string[] args)
     {
         lock (ConsoleGate)
         {
@@ -50,7 +50,7 @@ public sealed class CliTests : IDisposable
         }
     }
 
-    private static JsonElement Json(params string[] args)
+    internal static JsonElement Json(params string[] args)
     {
         var (code, output) = Cli(args);
         Assert.True(code == 0, output);
