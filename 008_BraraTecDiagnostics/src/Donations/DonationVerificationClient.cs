@@ -13,6 +13,9 @@ public static class DonationVerificationClient
         Timeout = TimeSpan.FromSeconds(10),
     };
 
+    /// <summary>Where <see cref="VerifyAsync(string, CancellationToken)"/> posts; tests point it at a stand-in on 127.0.0.1.</summary>
+    public static string? Endpoint { get; set; } = DonationVerificationOptions.DefaultEndpoint;
+
     public static Uri CreateDonationPageUri(string email)
     {
         // The app value is always present; email is appended only when it has non-whitespace
@@ -30,8 +33,8 @@ public static class DonationVerificationClient
         string email,
         CancellationToken cancellationToken = default)
     {
-        // Uses the shared client, which has a ten-second timeout, with default options.
-        return VerifyAsync(email, new DonationVerificationOptions(), Http, cancellationToken);
+        // Uses the shared client, which has a ten-second timeout, with default options and the set endpoint.
+        return VerifyAsync(email, new DonationVerificationOptions { Endpoint = Endpoint }, Http, cancellationToken);
     }
 
     internal static async Task<DonationVerificationResult> VerifyAsync(
