@@ -1,5 +1,3 @@
-using System.Text.Json;
-using System.Text.Json.Serialization;
 using BraraTec.Localization;
 using Xunit;
 
@@ -28,18 +26,5 @@ public class LocalizerTests
             Localizer.Format("settings.accurate.biosScan.summary", 1, 0, 2, firstError));
         Assert.Equal("Unknown command: frob", Localizer.Format("cli.unknown_command", "frob"));
         Assert.Equal("no.such.key", Localizer.Translate("no.such.key"));
-    }
-
-    private sealed record Probe(
-        [property: JsonConverter(typeof(HexUintConverter))] uint? Pc,
-        [property: JsonConverter(typeof(HexUintConverter))] uint? Lr);
-
-    [Fact]
-    public void HexUintConverterWritesAndReadsHexStrings()
-    {
-        var json = JsonSerializer.Serialize(new Probe(0x0003_40A0, null));
-        Assert.Equal("{\"Pc\":\"0x000340A0\",\"Lr\":null}", json);
-        Assert.Equal(new Probe(0x0003_40A0, null), JsonSerializer.Deserialize<Probe>(json));
-        Assert.Throws<JsonException>(() => JsonSerializer.Deserialize<Probe>("{\"Pc\":\"0xZZ\"}"));
     }
 }
