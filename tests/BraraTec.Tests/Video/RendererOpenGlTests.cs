@@ -11,33 +11,32 @@ public class RendererOpenGlTests
     // A headless GL 3.3 core context from Mesa's EGL (surfaceless platform, llvmpipe): the
     // renderer draws the frame into an OffscreenRenderTarget and reads it back.
     [Theory]
-    [InlineData(VideoFilter.Nearest)]
-    [InlineData(VideoFilter.Bicubic)]
-    [InlineData(VideoFilter.Xbr)]
-    [InlineData(VideoFilter.Hqx3x)]
-    [InlineData(VideoFilter.Mmpx)]
-    [InlineData(VideoFilter.Fsr)]
-    public void Renderer_draws_the_frame_upright_into_an_offscreen_target(VideoFilter filter)
+    [InlineData(VideoFilter.Nearest, 2)]
+    [InlineData(VideoFilter.SharpBilinear, 2.5)]
+    [InlineData(VideoFilter.Bicubic, 2)]
+    [InlineData(VideoFilter.Crt, 2)]
+    [InlineData(VideoFilter.ArcadeCrt, 2)]
+    [InlineData(VideoFilter.Xbr, 2)]
+    [InlineData(VideoFilter.Hqx, 2)]
+    [InlineData(VideoFilter.Hqx3x, 3)]
+    [InlineData(VideoFilter.Hqx4x, 4)]
+    [InlineData(VideoFilter.Mmpx, 2)]
+    [InlineData(VideoFilter.Fsr, 2)]
+    public void Renderer_filters_the_edge_like_the_cpu_filter(VideoFilter filter, double scale)
     {
-        using var context = SurfacelessContext.Create();
-        var gl = GL.GetApi(SurfacelessContext.GetProcAddress);
-        using var target = OffscreenRenderTarget.Create(gl, 640, 480);
-        using var renderer = new OpenGlRenderer(new GlContextAdapter(gl, (int)target.Framebuffer));
-        renderer.Settings = new RendererSettings { Filter = filter, Aspect = AspectMode.Stretch, IntegerScale = false };
-        renderer.Initialize(640, 480);
-        renderer.Present(RendererVulkanTests.HalfRedHalfBlue());
-
-        var pixels = new byte[640 * 480 * 4];
-        renderer.ReadPixels(pixels, out var width, out _);
-
-        Assert.False(renderer.Capabilities.IsOpenGlEs);
-        foreach (var x in new[] { 20, 320, 620 })
+        RendererVulkanTests.AssertFilterOutput(filter, scale, (settings, width, height) =>
         {
-            var top = RendererVulkanTests.At(pixels, width, x, 100);
-            var bottom = RendererVulkanTests.At(pixels, width, x, 380);
-            Assert.True(top.R > 240 && top.G < 16 && top.B < 16, $"top at {x}: {top}");
-            Assert.True(bottom.B > 240 && bottom.R < 16 && bottom.G < 16, $"bottom at {x}: {bottom}");
-        }
+            using var context = SurfacelessContext.Create();
+            var gl = GL.GetApi(SurfacelessContext.GetProcAddress);
+            using var target = OffscreenRenderTarget.Create(gl, width, height);
+            using var renderer = new OpenGlRenderer(new GlContextAdapter(gl, (int)target.Framebuffer)) { Settings = settings };
+            renderer.Initialize(width, height);
+            renderer.Present(RendererVulkanTests.Diagonal());
+            var pixels = new byte[width * height * 4];
+            renderer.ReadPixels(pixels, out _, out _);
+            Assert.False(renderer.Capabilities.IsOpenGlEs);
+            return pixels;
+        });
     }
 
     private sealed class SurfacelessContext : IDisposable
