@@ -655,6 +655,8 @@ public partial class MainWindow : Window
         if (locked.RowBytes == rowBytes) Marshal.Copy(_cpuPixels, 0, locked.Address, _cpuPixels.Length);
         else for (var y = 0; y < outputHeight; y++)
             Marshal.Copy(_cpuPixels, y * rowBytes, IntPtr.Add(locked.Address, y * locked.RowBytes), rowBytes);
+        // The Image keeps the same bitmap object, so it repaints only when told its pixels changed.
+        CpuVideo.InvalidateVisual();
     }
 
     private (int Width, int Height) ResolveOutputSize(int fallbackWidth, int fallbackHeight) =>
