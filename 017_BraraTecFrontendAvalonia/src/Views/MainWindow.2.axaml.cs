@@ -351,8 +351,57 @@ public partial class MainWindow : Window, IDisposable
                 DeckMode.IsDeckSession(),
                 DiscoverBiosForWelcome);
             // Attach the Closed handler before disabling the window, so closing the guide in any
-            // way re-enables the main window.
-            welcome.Closed += (_, _) => IsEnabled = true;
+            // way re-enables the main window and acts on the chosen button.
+            welcome.Closed += (_, _) =>
+            {
+                IsEnabled = true;
+                if (firstRun)
+                {
+                    _settings.FirstRunCompleted = true;
+                    AppSettingsStore.Save(_settings);
+                }
+                switch (welcome.Action)
+                {
+                    case WelcomeAction.OpenBios:
+                        AsyncEvent.Run(async () =>
+                        {
+                            await OpenBiosAsync("Open 3DO BIOS").ConfigureAwait(true);
+                            // A startup disc is loaded once a BIOS is open and no disc is loaded yet.
+                            if (Program.StartupDiscPath is not null && _disc is null)
+                            {
+                                LoadConfiguredPaths();
+                            }
+                        }, "opening a BIOS");
+                        break;
+                    case WelcomeAction.UseDiscoveredBios:
+                        if (!string.IsNullOrWhiteSpace(welcome.DiscoveredBiosPath))
+                        {
+                            OpenBiosPath(welcome.DiscoveredBiosPath);
+                            if (Program.StartupDiscPath is not null && _disc is null)
+                            {
+                                LoadConfiguredPaths();
+                            }
+                        }
+                        break;
+                    case WelcomeAction.OpenDisc:
+                        OnOpenDiscAsync(null, new RoutedEventArgs());
+                        break;
+                    default:
+                        if (Program.StartupDiscPath is not null && _disc is null)
+                        {
+                            LoadConfiguredPaths();
+                        }
+                        break;
+                }
+                // On first run OnOpened left the start-up work to the guide: fullscreen, the
+                // library refresh and the update check follow every way of closing it.
+                if (firstRun)
+                {
+                    EnterFullscreenIfRequested();
+                    AsyncEvent.Run(RefreshLibraryAsync, "refreshing the game library");
+                    StartUpdateCheck();
+                }
+            };
             IsEnabled = false;
             welcome.Show(this);
         }
