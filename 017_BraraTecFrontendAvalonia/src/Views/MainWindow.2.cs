@@ -438,7 +438,7 @@ public partial class MainWindow : Window
             foreach (var item in _allGames) byPath[item.Path] = item;
             foreach (var entry in decorated)
             {
-                if (byPath.TryGetValue(entry.Path, out var item)) { item.Update(entry); decoratedUpdated++; }
+                if (byPath.TryGetValue(entry.Path, out var item)) { item.Update(DecorateEntry(entry)); decoratedUpdated++; }
             }
         }
 
