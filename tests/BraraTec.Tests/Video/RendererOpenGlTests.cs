@@ -11,17 +11,7 @@ public class RendererOpenGlTests
     // A headless GL 3.3 core context from Mesa's EGL (surfaceless platform, llvmpipe): the
     // renderer draws the frame into an OffscreenRenderTarget and reads it back.
     [Theory]
-    [InlineData(VideoFilter.Nearest, 2)]
-    [InlineData(VideoFilter.SharpBilinear, 2.5)]
-    [InlineData(VideoFilter.Bicubic, 2)]
-    [InlineData(VideoFilter.Crt, 2)]
-    [InlineData(VideoFilter.ArcadeCrt, 2)]
-    [InlineData(VideoFilter.Xbr, 2)]
-    [InlineData(VideoFilter.Hqx, 2)]
-    [InlineData(VideoFilter.Hqx3x, 3)]
-    [InlineData(VideoFilter.Hqx4x, 4)]
-    [InlineData(VideoFilter.Mmpx, 2)]
-    [InlineData(VideoFilter.Fsr, 2)]
+    [MemberData(nameof(RendererVulkanTests.Filters), MemberType = typeof(RendererVulkanTests))]
     public void Renderer_filters_the_edge_like_the_cpu_filter(VideoFilter filter, double scale)
     {
         RendererVulkanTests.AssertFilterOutput(filter, scale, (settings, width, height) =>

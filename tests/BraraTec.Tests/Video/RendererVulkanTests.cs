@@ -93,20 +93,18 @@ public class RendererVulkanTests
         return sum / (double)count;
     }
 
+    /// <summary>Each filter and the output scale it is drawn at (SharpBilinear equals nearest at a whole multiple).</summary>
+    public static TheoryData<VideoFilter, double> Filters => new()
+    {
+        { VideoFilter.Nearest, 2 }, { VideoFilter.SharpBilinear, 2.5 }, { VideoFilter.Bicubic, 2 },
+        { VideoFilter.Crt, 2 }, { VideoFilter.ArcadeCrt, 2 }, { VideoFilter.Xbr, 2 }, { VideoFilter.Hqx, 2 },
+        { VideoFilter.Hqx3x, 3 }, { VideoFilter.Hqx4x, 4 }, { VideoFilter.Mmpx, 2 }, { VideoFilter.Fsr, 2 },
+    };
+
     // Lavapipe (Mesa's CPU Vulkan driver) runs every pass of the pipeline: palette, the prescalers
     // and the final scale, then reads the output back.
     [Theory]
-    [InlineData(VideoFilter.Nearest, 2)]
-    [InlineData(VideoFilter.SharpBilinear, 2.5)]
-    [InlineData(VideoFilter.Bicubic, 2)]
-    [InlineData(VideoFilter.Crt, 2)]
-    [InlineData(VideoFilter.ArcadeCrt, 2)]
-    [InlineData(VideoFilter.Xbr, 2)]
-    [InlineData(VideoFilter.Hqx, 2)]
-    [InlineData(VideoFilter.Hqx3x, 3)]
-    [InlineData(VideoFilter.Hqx4x, 4)]
-    [InlineData(VideoFilter.Mmpx, 2)]
-    [InlineData(VideoFilter.Fsr, 2)]
+    [MemberData(nameof(Filters))]
     public void Offscreen_renderer_filters_the_edge_like_the_cpu_filter(VideoFilter filter, double scale)
     {
         AssertFilterOutput(filter, scale, (settings, width, height) =>
