@@ -236,9 +236,9 @@ public partial class MainWindow : Window, IDisposable
     private ulong _netplaySessionId;
     private string? _netplayDiscId;
     private string? _netplayHost;
-    private int _netplayPort;
-    private byte _netplayInputDelay;
-    private int _netplayReconnectTimeout;
+    private int _netplayPort = Program.NetplayPort;
+    private byte _netplayInputDelay = Program.NetplayDelay;
+    private int _netplayReconnectTimeout = 30;
     private long _netplayLastFrame;
     private uint _netplayLastHash;
     private bool _netplayUseLobby;

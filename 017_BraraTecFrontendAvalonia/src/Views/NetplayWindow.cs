@@ -671,6 +671,16 @@ namespace BraraTec.Frontend.Avalonia.Views
                 _status.Text = applyError;
                 return null;
             }
+            // The channel stays open until the peer's ack arrives, and the ack must echo the frame
+            // and hash that were sent, so both machines start from the same state.
+            byte[] peerAckBytes = await channel.ReceiveAsync(cancellationToken).ConfigureAwait(true);
+            NetplayStateAck peerAck;
+            if (peerAckBytes == null || !NetplayControlCodec.TryDecodeStateAck(peerAckBytes, out peerAck) ||
+                !peerAck.Ok || peerAck.StartFrame != state.StartFrame || peerAck.FrameHash != state.FrameHash)
+            {
+                _status.Text = "The joining peer did not load the transferred state.";
+                return null;
+            }
             // The session values come from the response this host sent, so both peers record the
             // same session id, hash and input delay.
             return new NetplaySetup
@@ -725,6 +735,16 @@ namespace BraraTec.Frontend.Avalonia.Views
                 state == null)
             {
                 _status.Text = "The host did not send a readable state.";
+                return null;
+            }
+            // The host's ack follows its state and tells whether the host could apply it; a host
+            // that could not has abandoned the session.
+            byte[] hostAckBytes = await channel.ReceiveAsync(cancellationToken).ConfigureAwait(true);
+            NetplayStateAck hostAck;
+            if (hostAckBytes == null || !NetplayControlCodec.TryDecodeStateAck(hostAckBytes, out hostAck) ||
+                !hostAck.Ok)
+            {
+                _status.Text = "The host could not apply the state it sent.";
                 return null;
             }
             string applyError = _options.ApplyState(state);
