@@ -231,7 +231,7 @@ public sealed class InputAndMediaWindowTests
         Assert.Equal(" (could not open a browser; copy this URL)", url);
     }
 
-    /// <summary>Answers a window's open and save pickers with one file, as a user picking it would.</summary>
+    /// <summary>Answers a window's open, save and folder pickers with one path, as a user picking it would.</summary>
     public class PickedFile : DispatchProxy
     {
         private object _answer = null!;
@@ -254,6 +254,7 @@ public sealed class InputAndMediaWindowTests
         {
             "OpenFilePickerAsync" => Task.FromResult<IReadOnlyList<IStorageFile>>([(IStorageFile)_answer]),
             "SaveFilePickerAsync" => Task.FromResult((IStorageFile?)_answer),
+            "OpenFolderPickerAsync" => Task.FromResult<IReadOnlyList<IStorageFolder>>([Create<IStorageFolder>(_path, null!)]),
             "get_CanOpen" or "get_CanSave" => true,
             "get_Path" => new Uri(_path),
             "get_Name" => Path.GetFileName(_path),

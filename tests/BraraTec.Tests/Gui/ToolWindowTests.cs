@@ -67,10 +67,11 @@ public sealed class ToolWindowTests
     }
 
     [Fact]
-    public void DiscBrowserListsTheDiscFilesAndShowsTheSelectedOne()
+    public void DiscBrowserListsTheDiscFilesAndExtractsTheSelectedOne()
     {
         using var discs = new TestDiscs();
         var iso = discs.Build("iso");
+        var target = Directory.CreateTempSubdirectory("brara-extract-").FullName;
         OnUiThread(async () =>
         {
             var window = new DiscBrowserWindow(iso);
@@ -82,8 +83,13 @@ public sealed class ToolWindowTests
             var list = window.FindControl<ListBox>("EntryList")!;
             list.SelectedItem = list.ItemsSource!.Cast<DiscBrowserNode>().Single(node => node.Name == "LaunchMe");
             Assert.Equal("2.93 KB", window.FindControl<TextBlock>("DetailSize")!.Text);
+            InputAndMediaWindowTests.PickedFile.Answer(window, target);
+            Click(window, "Extract Selected...");
+            await Until(() => status.Text!.StartsWith("Extracted"));
+            Assert.StartsWith("Extracted 1 files", status.Text);
             window.Close();
         });
+        Assert.Equal(discs.LaunchMe, File.ReadAllBytes(Directory.GetFiles(target, "LaunchMe", SearchOption.AllDirectories).Single()));
     }
 
     [Fact]
