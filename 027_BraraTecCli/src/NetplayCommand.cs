@@ -224,6 +224,11 @@ internal static class NetplayCommand
                     byte[] stateData = NetplayControlCodec.Encode(state);
                     await control.SendAsync(stateData, acceptCts.Token).ConfigureAwait(false);
                     sent += stateData.Length;
+                    // The host's own ack follows the state, as the window's host sends it; this
+                    // host runs on from the state it captured, so the ack is always Ok.
+                    byte[] hostAckData = NetplayControlCodec.Encode(new NetplayStateAck(state.StartFrame, state.FrameHash, true, string.Empty));
+                    await control.SendAsync(hostAckData, acceptCts.Token).ConfigureAwait(false);
+                    sent += hostAckData.Length;
                     byte[]? ackData = await control.ReceiveAsync(acceptCts.Token).ConfigureAwait(false);
                     received += ackData?.Length ?? 0;
                     // The ack must echo the same start frame and frame hash that were sent; a
@@ -406,6 +411,13 @@ internal static class NetplayCommand
                 if (stateData is null || !NetplayControlCodec.TryDecodeState(stateData, out NetplayStateMessage? state) || state is null)
                 {
                     failure = "The hosting peer did not send a readable state.";
+                    break;
+                }
+                // The host's ack follows its state and tells whether the host could apply it.
+                byte[]? hostAckData = await control.ReceiveAsync(CancellationToken.None).ConfigureAwait(false); received += hostAckData?.Length ?? 0;
+                if (hostAckData is null || !NetplayControlCodec.TryDecodeStateAck(hostAckData, out NetplayStateAck hostAck) || !hostAck.Ok)
+                {
+                    failure = "The hosting peer could not apply the state it sent.";
                     break;
                 }
                 // A rejected state is still acknowledged with Ok false so the host sees the

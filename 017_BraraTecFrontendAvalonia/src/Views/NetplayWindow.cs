@@ -411,7 +411,9 @@ namespace BraraTec.Frontend.Avalonia.Views
             {
                 return await HostLobbyAsync(cancellationToken).ConfigureAwait(true);
             }
-            NetplayControlListener listener = _options.Listener
+            // A listener left open by an earlier attempt, after a timeout or a rejected peer, is
+            // listened on again, so a joiner already waiting in its queue gets through.
+            NetplayControlListener listener = _options.Listener ?? _ownedListener
                 ?? new NetplayControlListener((int)_port.Value.GetValueOrDefault(5600m), IPAddress.Any);
             if (_options.Listener == null)
             {

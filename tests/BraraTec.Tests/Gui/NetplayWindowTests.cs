@@ -1,5 +1,8 @@
+using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
+using System.Text.Json;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Interactivity;
@@ -21,27 +24,11 @@ public sealed class NetplayWindowTests
     [Fact]
     public void HostAndJoinWindowsOnLoopbackPlayInStep()
     {
-        MainWindowTests.UseTemporaryDataDirectory();
-        var rom = Path.Combine(Directory.CreateTempSubdirectory("brara-rom-").FullName, "red.rom");
-        File.WriteAllBytes(rom, TestRom.Build(TestRom.RedFrame));
         using var discs = new TestDiscs();
-        var settingsPath = AppSettingsStore.DefaultPath;
-        Assert.True(AppSettingsStore.Save(new AppSettings
-        {
-            BiosPath = rom,
-            DiscPath = discs.Build("iso"),
-            Renderer = VideoRendererKind.Software,
-            FirstRunCompleted = true,
-            CheckForUpdates = false,
-            AudioEnabled = false,
-        }));
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
+        var (_, _, port) = SaveSettings(discs);
         try
         {
-            var status = HeadlessUnitTestSession.GetOrStartForAssembly(typeof(NetplayWindowTests).Assembly).Dispatch(async () =>
+            var status = Dispatch(async () =>
             {
                 MainWindow host = await StartGame(), guest = await StartGame();
                 Window hostDialog = await OpenDialog(host, "_Host Netplay...");
@@ -62,12 +49,153 @@ public sealed class NetplayWindowTests
                 host.Close();
                 guest.Close();
                 return result;
-            }, CancellationToken.None).GetAwaiter().GetResult();
+            });
             Assert.Equal("Netplay: hosting as player 1. | Netplay: connected as player 2.", status);
         }
         finally
         {
-            File.Delete(settingsPath);
+            File.Delete(AppSettingsStore.DefaultPath);
+        }
+    }
+
+    /// <summary>
+    /// <c>netplay host --high-res</c> runs through <c>Program.Main</c> and a window joins it (the window's
+    /// settings turn high resolution on): the window's last netplay frame hash is the host's final one.
+    /// </summary>
+    [Fact]
+    public void CommandLineHostAndJoiningWindowReachTheSameFrameHash()
+    {
+        using var discs = new TestDiscs();
+        var (rom, disc, port) = SaveSettings(discs);
+        var cli = new ConsoleCapture();
+        try
+        {
+            var (code, hashes) = Dispatch(async () =>
+            {
+                var host = cli.Run(["netplay", "host", disc, "--bios", rom, "--port", port.ToString(), "--frames", "120", "--high-res", "--json"]);
+                await Until(() => cli.Messages.ToString().Contains("listening"));
+                MainWindow guest = await StartGame();
+                var hashes = RecordNetplayHashes(guest);
+                Window joinDialog = await OpenDialog(guest, "_Join Netplay...");
+                joinDialog.GetLogicalDescendants().OfType<TextBox>().First(box => box.PlaceholderText == "Host address").Text = "127.0.0.1";
+                joinDialog.GetLogicalDescendants().OfType<NumericUpDown>().First().Value = port;
+                Click(joinDialog, "Join session");
+                int code = await host.WaitAsync(TimeSpan.FromSeconds(60));
+                // The window ends its session as soon as the peer's close arrives, which can be a
+                // few frames before the peer's last one.
+                await Task.Delay(1000);
+                guest.Close();
+                return (code, hashes);
+            });
+            Assert.True(code == 0, cli.Output + cli.Messages.ToString());
+            Assert.Equal(cli.Result.GetProperty("finalFrameHash").GetUInt32(), hashes[hashes.Keys.Where(frame => frame <= cli.LastFrame).Max()]);
+        }
+        finally
+        {
+            File.Delete(AppSettingsStore.DefaultPath);
+        }
+    }
+
+    /// <summary>
+    /// The host dialog times out, a <c>netplay join</c> connects meanwhile, and a second "Start hosting"
+    /// listens on the same port again: the joiner gets through and both reach the same frame hash.
+    /// </summary>
+    [Fact]
+    public void HostDialogListensAgainAfterATimeoutAndLetsACommandLineJoinThrough()
+    {
+        using var discs = new TestDiscs();
+        var (rom, disc, port) = SaveSettings(discs);
+        var cli = new ConsoleCapture();
+        try
+        {
+            var (code, hashes) = Dispatch(async () =>
+            {
+                MainWindow host = await StartGame();
+                var hashes = RecordNetplayHashes(host);
+                Window hostDialog = await OpenDialog(host, "_Host Netplay...");
+                var fields = hostDialog.GetLogicalDescendants().OfType<NumericUpDown>().ToArray();
+                fields[0].Value = port;
+                fields[2].Value = 1;
+                Click(hostDialog, "Start hosting");
+                await Until(() => hostDialog.GetLogicalDescendants().OfType<TextBlock>().Any(text => text.Text == "Timed out waiting for player 2."));
+                var join = cli.Run(["netplay", "join", "127.0.0.1", disc, "--bios", rom, "--port", port.ToString(), "--frames", "120", "--high-res", "--json"]);
+                await Until(() => cli.Messages.ToString().Contains("connecting"));
+                fields[2].Value = 30;
+                Click(hostDialog, "Start hosting");
+                int code = await join.WaitAsync(TimeSpan.FromSeconds(60));
+                // The window ends its session as soon as the peer's close arrives, which can be a
+                // few frames before the peer's last one.
+                await Task.Delay(1000);
+                host.Close();
+                return (code, hashes);
+            });
+            Assert.True(code == 0, cli.Output + cli.Messages.ToString());
+            Assert.Equal(cli.Result.GetProperty("finalFrameHash").GetUInt32(), hashes[hashes.Keys.Where(frame => frame <= cli.LastFrame).Max()]);
+        }
+        finally
+        {
+            File.Delete(AppSettingsStore.DefaultPath);
+        }
+    }
+
+    /// <summary>Settings that start the red-frame ROM with a small disc, and a free loopback port.</summary>
+    private static (string Rom, string Disc, int Port) SaveSettings(TestDiscs discs)
+    {
+        MainWindowTests.UseTemporaryDataDirectory();
+        var rom = Path.Combine(discs.Folder, "red.rom");
+        File.WriteAllBytes(rom, TestRom.Build(TestRom.RedFrame));
+        var disc = discs.Build("iso");
+        Assert.True(AppSettingsStore.Save(new AppSettings
+        {
+            BiosPath = rom,
+            DiscPath = disc,
+            Renderer = VideoRendererKind.Software,
+            FirstRunCompleted = true,
+            CheckForUpdates = false,
+            AudioEnabled = false,
+        }));
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        return (rom, disc, port);
+    }
+
+    private static T Dispatch<T>(Func<Task<T>> action) =>
+        HeadlessUnitTestSession.GetOrStartForAssembly(typeof(NetplayWindowTests).Assembly).Dispatch(action, CancellationToken.None).GetAwaiter().GetResult();
+
+    /// <summary>Records the window's netplay frame hash after each emulated frame, by frame number.</summary>
+    private static ConcurrentDictionary<long, uint> RecordNetplayHashes(MainWindow window)
+    {
+        static object? Field(MainWindow window, string name) =>
+            typeof(MainWindow).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(window);
+        var hashes = new ConcurrentDictionary<long, uint>();
+        ((CoreRunner)Field(window, "_runner")!).FrameCompleted += (_, _) =>
+            hashes[(long)Field(window, "_netplayLastFrame")!] = (uint)Field(window, "_netplayLastHash")!;
+        return hashes;
+    }
+
+    /// <summary>Runs the command-line program in the background with its console gathered here.</summary>
+    private sealed class ConsoleCapture
+    {
+        public StringWriter Output { get; } = new();
+        public StringWriter Messages { get; } = new();
+
+        public JsonElement Result => JsonDocument.Parse(Output.ToString()).RootElement;
+
+        public long LastFrame => Result.GetProperty("startFrame").GetInt64() + Result.GetProperty("frames").GetInt64() - 1;
+
+        public Task<int> Run(string[] args)
+        {
+            TextWriter stdout = Console.Out, stderr = Console.Error;
+            Console.SetOut(TextWriter.Synchronized(Output));
+            Console.SetError(TextWriter.Synchronized(Messages));
+            return Task.Run(() => BraraTec.Cli.Program.Main(args)).ContinueWith(run =>
+            {
+                Console.SetOut(stdout);
+                Console.SetError(stderr);
+                return run.GetAwaiter().GetResult();
+            });
         }
     }
 
