@@ -63,45 +63,50 @@ public sealed class NetplayWindowTests
     /// settings turn high resolution on): the window's last netplay frame hash is the host's final one.
     /// </summary>
     [Fact]
-    public void CommandLineHostAndJoiningWindowReachTheSameFrameHash()
-    {
-        using var discs = new TestDiscs();
-        var (rom, disc, port) = SaveSettings(discs);
-        var cli = new ConsoleCapture();
-        try
+    public void CommandLineHostAndJoiningWindowReachTheSameFrameHash() =>
+        PlayAgainstCommandLine(async (cli, args, port) =>
         {
-            var (code, hashes) = Dispatch(async () =>
-            {
-                var host = cli.Run(["netplay", "host", disc, "--bios", rom, "--port", port.ToString(), "--frames", "120", "--high-res", "--json"]);
-                await Until(() => cli.Messages.ToString().Contains("listening"));
-                MainWindow guest = await StartGame();
-                var hashes = RecordNetplayHashes(guest);
-                Window joinDialog = await OpenDialog(guest, "_Join Netplay...");
-                joinDialog.GetLogicalDescendants().OfType<TextBox>().First(box => box.PlaceholderText == "Host address").Text = "127.0.0.1";
-                joinDialog.GetLogicalDescendants().OfType<NumericUpDown>().First().Value = port;
-                Click(joinDialog, "Join session");
-                int code = await host.WaitAsync(TimeSpan.FromSeconds(60));
-                // The window ends its session as soon as the peer's close arrives, which can be a
-                // few frames before the peer's last one.
-                await Task.Delay(1000);
-                guest.Close();
-                return (code, hashes);
-            });
-            Assert.True(code == 0, cli.Output + cli.Messages.ToString());
-            Assert.Equal(cli.Result.GetProperty("finalFrameHash").GetUInt32(), hashes[hashes.Keys.Where(frame => frame <= cli.LastFrame).Max()]);
-        }
-        finally
-        {
-            File.Delete(AppSettingsStore.DefaultPath);
-        }
-    }
+            var host = cli.Run(["netplay", "host", .. args]);
+            await Until(() => cli.Messages.ToString().Contains("listening"));
+            MainWindow guest = await StartGame();
+            var hashes = RecordNetplayHashes(guest);
+            Window joinDialog = await OpenDialog(guest, "_Join Netplay...");
+            joinDialog.GetLogicalDescendants().OfType<TextBox>().First(box => box.PlaceholderText == "Host address").Text = "127.0.0.1";
+            joinDialog.GetLogicalDescendants().OfType<NumericUpDown>().First().Value = port;
+            Click(joinDialog, "Join session");
+            return (host, guest, hashes);
+        });
 
     /// <summary>
     /// The host dialog times out, a <c>netplay join</c> connects meanwhile, and a second "Start hosting"
     /// listens on the same port again: the joiner gets through and both reach the same frame hash.
     /// </summary>
     [Fact]
-    public void HostDialogListensAgainAfterATimeoutAndLetsACommandLineJoinThrough()
+    public void HostDialogListensAgainAfterATimeoutAndLetsACommandLineJoinThrough() =>
+        PlayAgainstCommandLine(async (cli, args, port) =>
+        {
+            MainWindow host = await StartGame();
+            var hashes = RecordNetplayHashes(host);
+            Window hostDialog = await OpenDialog(host, "_Host Netplay...");
+            var fields = hostDialog.GetLogicalDescendants().OfType<NumericUpDown>().ToArray();
+            fields[0].Value = port;
+            fields[2].Value = 1;
+            Click(hostDialog, "Start hosting");
+            await Until(() => hostDialog.GetLogicalDescendants().OfType<TextBlock>().Any(text => text.Text == "Timed out waiting for player 2."));
+            var join = cli.Run(["netplay", "join", "127.0.0.1", .. args]);
+            await Until(() => cli.Messages.ToString().Contains("connecting"));
+            fields[2].Value = 30;
+            Click(hostDialog, "Start hosting");
+            return (join, host, hashes);
+        });
+
+    /// <summary>
+    /// Plays a window against the command-line program for 120 frames: <paramref name="play"/> gets the
+    /// program's disc, BIOS and port arguments, starts both sides and hands back the program's run and the
+    /// window. The run must succeed, and the window's last netplay frame hash must be the run's final one.
+    /// </summary>
+    private static void PlayAgainstCommandLine(
+        Func<ConsoleCapture, string[], int, Task<(Task<int> Run, MainWindow Window, ConcurrentDictionary<long, uint> Hashes)>> play)
     {
         using var discs = new TestDiscs();
         var (rom, disc, port) = SaveSettings(discs);
@@ -110,23 +115,12 @@ public sealed class NetplayWindowTests
         {
             var (code, hashes) = Dispatch(async () =>
             {
-                MainWindow host = await StartGame();
-                var hashes = RecordNetplayHashes(host);
-                Window hostDialog = await OpenDialog(host, "_Host Netplay...");
-                var fields = hostDialog.GetLogicalDescendants().OfType<NumericUpDown>().ToArray();
-                fields[0].Value = port;
-                fields[2].Value = 1;
-                Click(hostDialog, "Start hosting");
-                await Until(() => hostDialog.GetLogicalDescendants().OfType<TextBlock>().Any(text => text.Text == "Timed out waiting for player 2."));
-                var join = cli.Run(["netplay", "join", "127.0.0.1", disc, "--bios", rom, "--port", port.ToString(), "--frames", "120", "--high-res", "--json"]);
-                await Until(() => cli.Messages.ToString().Contains("connecting"));
-                fields[2].Value = 30;
-                Click(hostDialog, "Start hosting");
-                int code = await join.WaitAsync(TimeSpan.FromSeconds(60));
+                var (run, window, hashes) = await play(cli, [disc, "--bios", rom, "--port", port.ToString(), "--frames", "120", "--high-res", "--json"], port);
+                int code = await run.WaitAsync(TimeSpan.FromSeconds(60));
                 // The window ends its session as soon as the peer's close arrives, which can be a
                 // few frames before the peer's last one.
                 await Task.Delay(1000);
-                host.Close();
+                window.Close();
                 return (code, hashes);
             });
             Assert.True(code == 0, cli.Output + cli.Messages.ToString());
