@@ -34,6 +34,8 @@ public sealed partial class PrefetchingDiscSource : ITrackedDiscSource
 	/// once.
 	/// </summary>
 	private readonly int _capacity;
+	/// <summary>One past the last sector the worker may prefetch, set from the furthest read plus Ahead.</summary>
+	private long _prefetchEnd;
 
 	public PrefetchingDiscSource(IDiscSource inner, int ahead = 32, int capacity = 128)
 	{
@@ -230,6 +232,7 @@ public sealed partial class PrefetchingDiscSource : ITrackedDiscSource
 			_next = lba + 1;
 		}
 
+		_prefetchEnd = Math.Max(_prefetchEnd, (long)lba + 1 + Ahead);
 		_wake.Set();
 	}
 
@@ -324,7 +327,7 @@ public sealed partial class PrefetchingDiscSource : ITrackedDiscSource
 				{
 					// SectorCount takes _innerGate while _gate is held here, the only place the
 					// two locks nest.
-					if (_next >= SectorCount) break;
+					if (_next >= SectorCount || _next >= _prefetchEnd) break;
 					// Claiming the sector advances the shared position, so a read that moves it
 					// further on also moves where the worker continues.
 					lba = _next++;
