@@ -136,6 +136,14 @@ public sealed class CueDiscImage : ITrackedDiscSource, IDisposable
         stream.Position = offset;
         var target = destination[..sectorSize];
         stream.ReadExactly(target);
+        if (selected.Info.Swap)
+        {
+            // Big-endian (MOTOROLA) audio is byte-swapped in pairs to the little-endian samples readers expect.
+            for (var index = 0; index + 1 < sectorSize; index += 2)
+            {
+                (target[index], target[index + 1]) = (target[index + 1], target[index]);
+            }
+        }
         return sectorSize;
     }
 

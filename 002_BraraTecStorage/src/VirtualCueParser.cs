@@ -23,6 +23,7 @@ internal static class VirtualCueParser
 
         var pending = new List<PendingTrack>();
         string currentFile = string.Empty;
+        bool currentMotorola = false;
         PendingTrack? current = null;
 
         // Splitting on '\n' and trimming '\r' accepts both LF and CRLF sheets.
@@ -64,6 +65,7 @@ internal static class VirtualCueParser
                         current = null;
                     }
                     currentFile = ResolveEntry(cueEntry, tokens[1]);
+                    currentMotorola = string.Equals(tokens[2], "MOTOROLA", StringComparison.OrdinalIgnoreCase);
                     break;
                 case "TRACK":
                     if (tokens.Count < 3)
@@ -85,7 +87,7 @@ internal static class VirtualCueParser
                     {
                         throw new DiscImageException("Invalid CUE track number '" + tokens[1] + "'.");
                     }
-                    current = new PendingTrack(number, currentFile, ParseTrackType(tokens[2]));
+                    current = new PendingTrack(number, currentFile, ParseTrackType(tokens[2])) { Motorola = currentMotorola };
                     break;
                 case "INDEX":
                     if (current == null || tokens.Count < 3)
@@ -205,7 +207,7 @@ internal static class VirtualCueParser
                 FileOffset = start,
                 Index00 = -1,
                 Index01 = track.Index01,
-                Swap = track.Type.Kind == (int)CdRom.TRACK_TYPE.AUDIO,
+                Swap = track.Type.Kind == (int)CdRom.TRACK_TYPE.AUDIO && track.Motorola,
                 LeadIn = -1,
                 LeadOut = -1
             });
@@ -357,5 +359,6 @@ internal static class VirtualCueParser
         /// </summary>
         public int Index00 { get; set; } = -1;
         public int Index01 { get; set; } = -1;
+        public bool Motorola { get; set; }
     }
 }
