@@ -502,6 +502,8 @@ internal sealed class RcCondSet
         if (evalState.AddHits != 0 && condition.RequiredHits != 0)
             result = EvaluateTotalHits(condition, evalState) >= condition.RequiredHits;
 
+        evalState.AddHits = 0;
+
         // ResetNextIf applies to just one condition.
         evalState.ResetNext = false;
         return result;
@@ -585,8 +587,8 @@ internal sealed class RcCondSet
     private static void EvaluateAddHits(RcCondition condition, RcEvalState evalState)
     {
         EvaluateConditionNoAddHits(condition, evalState);
-        // Adds this condition's hit count to the running sum used by the next condition that has a
-        // target.
+        // Adds this condition's hit count to the running sum used by the next non-combining
+        // condition; that condition drops the sum when it has no target.
         evalState.AddHits += (int)condition.CurrentHits;
         evalState.ResetNext = false;
     }
