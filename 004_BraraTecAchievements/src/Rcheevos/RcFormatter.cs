@@ -116,10 +116,11 @@ internal static class RcFormatter
     private static string FormatFixed(int value, int factor, string digitsFormat)
     {
         // Integer division truncates toward zero and the fraction uses an absolute value. Example:
-        // -5 with factor 10 gives "0.5", so the minus sign is lost when the whole part is 0.
+        // -5 with factor 10 gives "-0.5", as the minus sign is added when the whole part is 0.
         var fixedPoint = value / factor;
         var fraction = Math.Abs(value % factor);
-        return fixedPoint.ToString(CultureInfo.InvariantCulture) + "." +
+        var sign = value < 0 && fixedPoint == 0 ? "-" : "";
+        return sign + fixedPoint.ToString(CultureInfo.InvariantCulture) + "." +
                fraction.ToString(digitsFormat, CultureInfo.InvariantCulture);
     }
 
