@@ -312,15 +312,12 @@ internal sealed class RcRichPresence
 		while (!parser.End)
 		{
 			var line = parser.NextLine();
-			// A line shorter than two characters ends the lookup, including an empty line; the
-			// nested check never passes at that length.
-			if (line.Text.Length < 2)
-			{
-				if (!line.Text.StartsWith("//", StringComparison.Ordinal))
-					return;
-
+			// A comment line is skipped; any other line shorter than two characters, including an
+			// empty line, ends the lookup.
+			if (line.Text.StartsWith("//", StringComparison.Ordinal))
 				continue;
-			}
+			if (line.Text.Length < 2)
+				return;
 
 			if (line.Text.StartsWith("*=", StringComparison.Ordinal))
 			{
@@ -783,6 +780,13 @@ internal sealed class RcRichPresence
 			if (chars == eol)
 			{
 				// no comments found, check for CR
+				if (chars > start && Text[chars - 1] == '\r')
+					--chars;
+			}
+			else if (chars == start)
+			{
+				// a line that is only a comment is kept whole so callers can recognise it
+				chars = eol;
 				if (chars > start && Text[chars - 1] == '\r')
 					--chars;
 			}
