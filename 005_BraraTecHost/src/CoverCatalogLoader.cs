@@ -33,7 +33,10 @@ public static class CoverCatalogLoader
         {
             // Read failures are also reported as a result; the content then follows the same path
             // as LoadJson.
-            return LoadJson(File.ReadAllText(path), stripAnnotations);
+            var json = File.ReadAllText(path);
+            if (string.IsNullOrWhiteSpace(json))
+                return new CoverCatalogLoadResult(null, null, "The cover catalog is empty.");
+            return LoadJson(json, stripAnnotations);
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
         {

@@ -180,7 +180,7 @@ public partial class SettingsWindow : Window
         var store = new CoverStore();
         var stats = store.GetStats();
         // A cached catalog that fails to load falls through to the image-only status below.
-        if (store.TryLoadCatalog(out var catalogJson, out _))
+        if (store.TryLoadCatalog(out var catalogJson, out _) && !string.IsNullOrWhiteSpace(catalogJson))
         {
             var result = CoverCatalogLoader.LoadJson(catalogJson, true);
             if (result.Success)
