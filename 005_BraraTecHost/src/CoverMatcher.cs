@@ -49,6 +49,7 @@ public static class CoverMatcher
         ["ii"] = 2,
         ["iii"] = 3,
         ["iv"] = 4,
+        ["v"] = 5,
         ["vi"] = 6,
         ["vii"] = 7,
         ["viii"] = 8,
