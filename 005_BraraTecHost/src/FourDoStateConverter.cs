@@ -287,7 +287,7 @@ public static class FourDoStateConverter {
 
     /// <summary>
     /// Version-3 CLIO: 65536 register words and three counters from 4DO, four zeroed fields, the
-    /// seed, then 13 input and 4 output address words and their FIFOs.
+    /// seed, then 13 input and 4 output channels, each an address word followed by its FIFO.
     /// </summary>
     private static byte[] WriteClio(FourDoSaveState fourDo) {
         var source = fourDo.Clio;
@@ -311,19 +311,12 @@ public static class FourDoStateConverter {
         writer.WriteUInt32(0);
         writer.WriteUInt32(ClioDefaultRandomSeed);
 
-        for (var index = 0; index < ClioInputFifoCount; index++) {
+        // 4DO keeps all 17 address words before the FIFOs; 5DO stores each address with its FIFO.
+        var fifoOffset = offset + (ClioInputFifoCount + ClioOutputFifoCount) * WordSize;
+        for (var index = 0; index < ClioInputFifoCount + ClioOutputFifoCount; index++) {
             writer.WriteInt32(BinaryPrimitives.ReadInt32LittleEndian(source[offset..]));
             offset += WordSize;
-        }
-        for (var index = 0; index < ClioOutputFifoCount; index++) {
-            writer.WriteInt32(BinaryPrimitives.ReadInt32LittleEndian(source[offset..]));
-            offset += WordSize;
-        }
-        for (var index = 0; index < ClioInputFifoCount; index++) {
-            WriteFifo(writer, source, ref offset);
-        }
-        for (var index = 0; index < ClioOutputFifoCount; index++) {
-            WriteFifo(writer, source, ref offset);
+            WriteFifo(writer, source, ref fifoOffset);
         }
         return writer.ToArray();
     }
