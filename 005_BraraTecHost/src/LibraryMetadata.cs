@@ -187,7 +187,7 @@ public static class LibraryMetadataStore
         }
         // The new record goes last, so when loaded into a catalog it wins any remaining key clash.
         metadata.Records.Add(record);
-        Save(metadata, path);
+        if (!TrySave(metadata, path)) throw new IOException("Library metadata could not be saved.");
     }
 
     public static bool Remove(string? gameId, string? discPath, string? path = null)
@@ -209,7 +209,7 @@ public static class LibraryMetadataStore
             }
         }
         // The file is rewritten only when something was removed.
-        if (removed) Save(metadata, path);
+        if (removed && !TrySave(metadata, path)) throw new IOException("Library metadata could not be saved.");
         return removed;
     }
 
@@ -231,20 +231,27 @@ public static class LibraryMetadataStore
         }
     }
 
-    public static void Save(LibraryMetadata metadata, string? path = null)
+    public static void Save(LibraryMetadata metadata, string? path = null) => TrySave(metadata, path);
+
+    private static bool TrySave(LibraryMetadata metadata, string? path)
     {
         ArgumentNullException.ThrowIfNull(metadata);
         var resolved = path ?? DefaultPath;
         try
         {
             var json = JsonSerializer.Serialize(metadata, LibraryMetadataJsonContext.Default.LibraryMetadata);
-            // Write failures are logged only; the caller is not told that the edit was lost.
+            // Write failures are logged here; the result tells the caller whether the edit was saved.
             if (!AtomicFile.WriteAllText(resolved, json, "library metadata"))
+            {
                 Serilog.Log.Debug("Library metadata {Path} could not be written.", resolved);
+                return false;
+            }
+            return true;
         }
         catch (Exception exception) when (exception is JsonException or NotSupportedException)
         {
             Serilog.Log.Debug(exception, "Library metadata {Path} could not be serialized.", resolved);
+            return false;
         }
     }
 }
