@@ -42,7 +42,7 @@ public static partial class LibraryQuery
             LibrarySort.MostPlayed => right.PlaytimeSeconds.CompareTo(left.PlaytimeSeconds) is var playtime && playtime != 0
                 ? playtime
                 : CompareTitles(left, right),
-            LibrarySort.ReleaseYear => CompareYears(right.ReleaseYear, left.ReleaseYear) is var year && year != 0
+            LibrarySort.ReleaseYear => CompareYears(left.ReleaseYear, right.ReleaseYear) is var year && year != 0
                 ? year
                 : CompareTitles(left, right),
             LibrarySort.Publisher => CompareText(left.Publisher, right.Publisher) is var publisher && publisher != 0
@@ -100,7 +100,7 @@ public static partial class LibraryQuery
             System.Globalization.CultureInfo.InvariantCulture, out var rightYear);
         // Years that parse come before years that do not. Two unparseable years compare equal and
         // fall through to the title.
-        return leftKnown && rightKnown ? leftYear.CompareTo(rightYear)
+        return leftKnown && rightKnown ? rightYear.CompareTo(leftYear)
             : leftKnown ? -1
             : rightKnown ? 1
             : 0;
