@@ -287,7 +287,7 @@ public sealed class LobbyNetplayTransport : INetplayTransport, IDisposable
                 SetPeer(datagram.PeerEndPoint);
                 break;
             case LobbyDatagramType.Punch:
-                if (_peer is null)
+                if (_peer is null && _punchNonce != 0 && datagram.Nonce == _punchNonce)
                 {
                     SetPeer(source);
                 }
