@@ -125,6 +125,30 @@ public static class PbusDecoder
     /// </summary>
     private static ControllerState DecodeChainController(ReadOnlySpan<byte> packet, int slot)
     {
+        var offset = ChainJoypadOffset(packet, slot);
+        if (offset < 0)
+            return ControllerState.Empty;
+
+        var marker = packet[offset];
+        var buttons = ControllerButton.None;
+        if ((marker & 0x01) != 0) buttons |= ControllerButton.A;
+        if ((marker & 0x02) != 0) buttons |= ControllerButton.Left;
+        if ((marker & 0x04) != 0) buttons |= ControllerButton.Right;
+        if ((marker & 0x08) != 0) buttons |= ControllerButton.Up;
+        if ((marker & 0x10) != 0) buttons |= ControllerButton.Down;
+        var second = packet[offset + 1];
+        if ((second & 0x80) != 0) buttons |= ControllerButton.B;
+        if ((second & 0x40) != 0) buttons |= ControllerButton.C;
+        if ((second & 0x20) != 0) buttons |= ControllerButton.P;
+        if ((second & 0x10) != 0) buttons |= ControllerButton.X;
+        if ((second & 0x08) != 0) buttons |= ControllerButton.R;
+        if ((second & 0x04) != 0) buttons |= ControllerButton.L;
+        return new ControllerState(buttons);
+    }
+
+    /// <summary>Offset of the joypad in the requested chain slot, or -1 when the chain has none there.</summary>
+    private static int ChainJoypadOffset(ReadOnlySpan<byte> packet, int slot)
+    {
         var current = 0;
         var offset = 0;
         while (offset < packet.Length)
@@ -145,38 +169,24 @@ public static class PbusDecoder
                 if ((marker & 0xC0) == 0 || offset + 1 >= packet.Length)
                     break;
                 if (current == slot)
-                {
-                    var buttons = ControllerButton.None;
-                    if ((marker & 0x01) != 0) buttons |= ControllerButton.A;
-                    if ((marker & 0x02) != 0) buttons |= ControllerButton.Left;
-                    if ((marker & 0x04) != 0) buttons |= ControllerButton.Right;
-                    if ((marker & 0x08) != 0) buttons |= ControllerButton.Up;
-                    if ((marker & 0x10) != 0) buttons |= ControllerButton.Down;
-                    var second = packet[offset + 1];
-                    if ((second & 0x80) != 0) buttons |= ControllerButton.B;
-                    if ((second & 0x40) != 0) buttons |= ControllerButton.C;
-                    if ((second & 0x20) != 0) buttons |= ControllerButton.P;
-                    if ((second & 0x10) != 0) buttons |= ControllerButton.X;
-                    if ((second & 0x08) != 0) buttons |= ControllerButton.R;
-                    if ((second & 0x04) != 0) buttons |= ControllerButton.L;
-                    return new ControllerState(buttons);
-                }
+                    return offset;
                 current++;
                 offset += 2;
             }
         }
-        return ControllerState.Empty;
+        return -1;
     }
 
     public static bool IsConnected(ReadOnlySpan<byte> packet, int slot)
     {
         ArgumentOutOfRangeException.ThrowIfNegative(slot);
         ArgumentOutOfRangeException.ThrowIfGreaterThanOrEqual(slot, 8);
-        if (packet.Length >= 2 && packet[0] == 0x00 && packet[1] == 0x48 && slot >= 6)
+        if (packet.Length < 2 || packet[0] != 0x00 || packet[1] != 0x48)
+            return ChainJoypadOffset(packet, slot) >= 0;
+        if (slot >= 6)
             return false;
         var offset = OffsetForSlot(slot);
-        // Connection is read from the fixed-layout offsets even for chain packets, where bit 7 of
-        // the byte sits at a different position.
+        // In the fixed layout, connection is read from bit 7 of the slot's second byte.
         return packet.Length >= offset + 2 && (packet[offset + 1] & 0x80) != 0;
     }
 
