@@ -134,6 +134,7 @@ public sealed class CcbParser
 
     if ((header.Flags & CcbControl.CcbPreamble) != 0)
     {
+      header.PDataCursor = header.PData;
       header.Pre0 = ReadWord(cursor);
       cursor += 4;
 
