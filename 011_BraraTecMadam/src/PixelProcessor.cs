@@ -95,9 +95,9 @@ public static class PixelProcessor
         // Sign-extends each lane's low 5 bits, so a field of 0x1F becomes -1.
         if (cbd)
         {
-            b0 = (sbyte)(b0 << 3 >> 3);
-            b1 = (sbyte)(b1 << 3 >> 3);
-            b2 = (sbyte)(b2 << 3 >> 3);
+            b0 = (sbyte)((sbyte)(b0 << 3) >> 3);
+            b1 = (sbyte)((sbyte)(b1 << 3) >> 3);
+            b2 = (sbyte)((sbyte)(b2 << 3) >> 3);
         }
 
         // The sbyte cast keeps the sum to 8-bit lane arithmetic before the shift's result is used.
