@@ -66,10 +66,10 @@ public sealed class Sport : ISportBus, IStateSection {
                 for (uint i = 0; i < 512; ++i) {
                     var va = VramOffset + ((address + i) << 2);
                     var cur = _ram.Read32(va);
-                    // Masked merge: each bit set in value keeps the current word's bit, and each
-                    // clear bit takes the colour's bit. For example, cur 0xFF, colour 0x00 and
-                    // mask 0x0F give 0x0F.
-                    _ram.Write32(va, ((((cur ^ _color) & value)) ^ _color));
+                    // Masked merge: each bit set in value takes the colour's bit, and each
+                    // clear bit keeps the current word's bit. For example, cur 0xFF, colour 0x00 and
+                    // mask 0x0F give 0xF0.
+                    _ram.Write32(va, ((((cur ^ _color) & value)) ^ cur));
                 }
 
                 if (TrueHighResolutionMode) {
@@ -77,7 +77,7 @@ public sealed class Sport : ISportBus, IStateSection {
                         for (uint i = 0; i < 512; ++i) {
                             var va = VramOffset + (uint)(plane * VramPlaneSize) + ((address + i) << 2);
                             var cur = _ram.Read32(va);
-                            _ram.Write32(va, ((((cur ^ _color) & value)) ^ _color));
+                            _ram.Write32(va, ((((cur ^ _color) & value)) ^ cur));
                         }
                     }
                 }
@@ -101,8 +101,8 @@ public sealed class Sport : ISportBus, IStateSection {
                     var sa = _ram.Read32(VramOffset + ((_source + i) << 2));
                     var cur = _ram.Read32(da);
                     // Same masked merge as the fill, with the source word in place of the colour.
-                    // Set mask bits keep the destination and clear bits take the source.
-                    _ram.Write32(da, ((((cur ^ sa) & value)) ^ sa));
+                    // Set mask bits take the source and clear bits keep the destination.
+                    _ram.Write32(da, ((((cur ^ sa) & value)) ^ cur));
                 }
 
                 if (TrueHighResolutionMode) {
@@ -111,7 +111,7 @@ public sealed class Sport : ISportBus, IStateSection {
                             var da = VramOffset + (uint)(plane * VramPlaneSize) + ((_destination + i) << 2);
                             var sa = _ram.Read32(VramOffset + (uint)(plane * VramPlaneSize) + ((_source + i) << 2));
                             var cur = _ram.Read32(da);
-                            _ram.Write32(da, ((((cur ^ sa) & value)) ^ sa));
+                            _ram.Write32(da, ((((cur ^ sa) & value)) ^ cur));
                         }
                     }
                 }
