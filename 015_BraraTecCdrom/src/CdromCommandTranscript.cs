@@ -78,19 +78,21 @@ public sealed class CdromCommandTranscript
 	{
 		ArgumentNullException.ThrowIfNull(device);
 		_device = device;
-		_previousOpcodeObserver = device.CommandOpcodeObserver;
+		var previousOpcodeObserver = device.CommandOpcodeObserver;
+		_previousOpcodeObserver = previousOpcodeObserver;
 		// Chains any observer already set so attaching does not silence it; the earlier observer
 		// runs first.
 		_issuedObserver = opcode =>
 		{
-			_previousOpcodeObserver?.Invoke(opcode);
+			previousOpcodeObserver?.Invoke(opcode);
 			CaptureIssued(opcode);
 		};
 		device.CommandOpcodeObserver = _issuedObserver;
-		_previousCompletedObserver = device.CommandCompleted;
+		var previousCompletedObserver = device.CommandCompleted;
+		_previousCompletedObserver = previousCompletedObserver;
 		_completedObserver = () =>
 		{
-			_previousCompletedObserver?.Invoke();
+			previousCompletedObserver?.Invoke();
 			Capture();
 		};
 		device.CommandCompleted = _completedObserver;
@@ -136,6 +138,7 @@ public sealed class CdromCommandTranscript
 
 	private void CaptureIssued(byte opcode)
 	{
+		if (_device is null) return;
 		_issuedOpcodes.Add(opcode);
 		_issuedCycles.Add(_device?.Cycles ?? 0UL);
 		// Hosts without a program counter or instruction provider record 0, so the issued lists
