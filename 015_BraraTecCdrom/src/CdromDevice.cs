@@ -314,6 +314,8 @@ public sealed class CdromDevice : IXbusDevice, IStateSection
     /// </summary>
     public void Initialize()
     {
+        _requested = 0;
+        _dataLength = 0;
         _dataPointer = 0;
         _cycles = 0;
         _nextReadyCycle = 0;
@@ -1153,6 +1155,7 @@ public sealed class CdromDevice : IXbusDevice, IStateSection
         _xbusStatus |= CdstReady;
         _xbusStatus &= unchecked((byte)~CdstError);
         _meiStatus = MeiError.NoError;
+        _poll |= PollStatus;
         SetStatus(0x0A);
     }
 
@@ -1570,6 +1573,7 @@ public sealed class CdromDevice : IXbusDevice, IStateSection
             _status[i] = 0;
 
         _status[count + 1] = _xbusStatus;
+        _poll |= PollStatus;
     }
 
     private void FailWithStatus(byte command, MeiError meiError = MeiError.ReceiveEcc)
