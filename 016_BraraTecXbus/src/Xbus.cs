@@ -360,8 +360,8 @@ public sealed class Xbus : IClioXbus, IStateSection
         {
             if (PollFiqPending()) RaiseFiq(3);
         }
-        else if (((_pollDevice & 0x10) != 0 && (_pollDevice & 0x01) != 0)
-            || ((_pollDevice & 0x20) != 0 && (_pollDevice & 0x02) != 0))
+        else if (((_pollDevice & 0x10) != 0 && (_poll & 0x01) != 0)
+            || ((_pollDevice & 0x20) != 0 && (_poll & 0x02) != 0))
         {
             RaiseFiq(3);
         }
