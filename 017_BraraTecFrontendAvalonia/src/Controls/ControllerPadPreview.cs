@@ -113,10 +113,10 @@ public sealed class ControllerPadPreview : Control
 
         DrawRoundedButton(context, Map(new Rect(40, 32, 14, 17), scale, offsetX, offsetY), 2.5 * scale, ControllerButton.Up, PlateFill, ButtonText);
         DrawRoundedButton(context, Map(new Rect(40, 56, 14, 17), scale, offsetX, offsetY), 2.5 * scale, ControllerButton.Down, PlateFill, ButtonText);
-        // Right sits at the lower x (26) and Left at the higher x (52), so the horizontal d-pad
-        // arms swap sides from their names.
-        DrawRoundedButton(context, Map(new Rect(26, 48, 16, 10), scale, offsetX, offsetY), 2.5 * scale, ControllerButton.Right, PlateFill, ButtonText);
-        DrawRoundedButton(context, Map(new Rect(52, 48, 16, 10), scale, offsetX, offsetY), 2.5 * scale, ControllerButton.Left, PlateFill, ButtonText);
+        // Left sits at the lower x (26) and Right at the higher x (52), matching the horizontal
+        // d-pad arms to their names.
+        DrawRoundedButton(context, Map(new Rect(26, 48, 16, 10), scale, offsetX, offsetY), 2.5 * scale, ControllerButton.Left, PlateFill, ButtonText);
+        DrawRoundedButton(context, Map(new Rect(52, 48, 16, 10), scale, offsetX, offsetY), 2.5 * scale, ControllerButton.Right, PlateFill, ButtonText);
         DrawRoundedButton(context, Map(new Rect(94, 63, 11, 11), scale, offsetX, offsetY), 2.5 * scale, ControllerButton.X, ShoulderFill, ShoulderText, "X", 6.5 * scale);
         DrawRoundedButton(context, Map(new Rect(114, 63, 11, 11), scale, offsetX, offsetY), 2.5 * scale, ControllerButton.P, ShoulderFill, ShoulderText, "P", 6.5 * scale);
         DrawRoundButton(context, MapPoint(152, 62, scale, offsetX, offsetY), 10.5 * scale, ControllerButton.A, ButtonFill, ButtonText, "A", 9 * scale);
@@ -208,11 +208,11 @@ public sealed class ControllerPadPreview : Control
     };
 
     /// <summary>
-    /// Selected and pressed fills are light, so their labels switch to dark text; mapped and normal
-    /// keep the caller's text brush.
+    /// Selected, pressed and mapped fills are light, so their labels switch to dark text; normal
+    /// keeps the caller's text brush.
     /// </summary>
     private static IBrush TextFor(ControllerPreviewState state, IBrush normalText) =>
-        state is ControllerPreviewState.Selected or ControllerPreviewState.Pressed ? DarkText : normalText;
+        state is ControllerPreviewState.Selected or ControllerPreviewState.Pressed or ControllerPreviewState.Mapped ? DarkText : normalText;
 
     /// <summary>
     /// Unmapped buttons get no outline, so they blend into the plate or body behind them.
