@@ -446,13 +446,16 @@ internal sealed class MacOsGamepadSource : IRawGamepadSource
                     continue;
                 }
 
+                // The value follows the get rule and is owned by the device, so it is retained
+                // here for the read and released afterwards.
+                CFRetain(value);
                 try
                 {
                     _samples[index] = _samples[index] with { Value = (int)IOHIDValueGetIntegerValue(value) };
                 }
                 finally
                 {
-                    // Released because it is treated here as owned by the caller.
+                    // Balances the retain taken above.
                     CFRelease(value);
                 }
             }
