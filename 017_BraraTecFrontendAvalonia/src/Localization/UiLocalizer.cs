@@ -62,7 +62,7 @@ internal static class UiLocalizer
             SetObjectText(menuItem, HeaderedItemsControl.HeaderProperty, menuItem.Header, value => menuItem.Header = value);
         // Only literal string tips are translated; tips holding controls or other objects are left
         // alone.
-        if (ToolTip.GetTip(control) is string tip)
+        if (ToolTip.GetTip(control) is string tip && BindingOperations.GetBindingExpressionBase(control, ToolTip.TipProperty) is null)
         {
             var translatedTip = Translate(control, ToolTip.TipProperty, tip);
             if (!string.Equals(translatedTip, tip, StringComparison.Ordinal))
