@@ -226,12 +226,12 @@ internal static class MacObjC
 	/// <summary>
 	/// The run loop mode and the date are created once and reused for every event poll.
 	/// </summary>
-	private static readonly nint RunLoopMode = CreateAutoreleasedString("kCFRunLoopDefaultMode");
+	private static readonly nint RunLoopMode = SendPtr(CreateAutoreleasedString("kCFRunLoopDefaultMode"), RetainSelector);
 	/// <summary>
 	/// A date in the past makes the event query return at once instead of waiting, so pumping never
 	/// blocks.
 	/// </summary>
-	private static readonly nint DistantPast = SendPtr(NsDateClass, NsDateSelector);
+	private static readonly nint DistantPast = SendPtr(SendPtr(NsDateClass, NsDateSelector), RetainSelector);
 
 	private const string ObjC = "/usr/lib/libobjc.A.dylib";
 	private const string Metal = "/System/Library/Frameworks/Metal.framework/Metal";
