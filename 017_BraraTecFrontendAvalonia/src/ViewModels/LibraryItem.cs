@@ -185,7 +185,8 @@ public sealed class LibraryItem : IDisposable, INotifyPropertyChanged
     {
         ArgumentNullException.ThrowIfNull(entry);
         // Compared before Entry is replaced; after the swap the old path is gone.
-        bool coverChanged = !string.Equals(Entry.CoverPath, entry.CoverPath, StringComparison.OrdinalIgnoreCase);
+        bool coverChanged = !string.Equals(Entry.CoverPath, entry.CoverPath, StringComparison.OrdinalIgnoreCase)
+            || (Entry.Pending && !entry.Pending);
         Entry = entry;
         if (coverChanged)
         {
@@ -197,6 +198,13 @@ public sealed class LibraryItem : IDisposable, INotifyPropertyChanged
         }
         OnPropertyChanged(nameof(Entry));
         OnPropertyChanged(nameof(Name));
+        OnPropertyChanged(nameof(Path));
+        OnPropertyChanged(nameof(Format));
+        OnPropertyChanged(nameof(Known));
+        OnPropertyChanged(nameof(IsUnknown));
+        OnPropertyChanged(nameof(DatabaseBadge));
+        OnPropertyChanged(nameof(GameIdText));
+        OnPropertyChanged(nameof(SectorText));
         OnPropertyChanged(nameof(FavoriteGlyph));
         OnPropertyChanged(nameof(IsFavorite));
         OnPropertyChanged(nameof(MetadataText));
