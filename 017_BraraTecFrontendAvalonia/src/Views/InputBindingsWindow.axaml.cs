@@ -128,6 +128,7 @@ public partial class InputBindingsWindow : Window
 
         string keyName = e.Key.ToString();
         _editor.Rebind(button, keyName);
+        _editor.ApplyTo(_profile.Players[_playerIndex]);
         _pendingButton = null;
         _selectedButton = button;
         StatusText.Text = $"Bound player {_playerIndex + 1} {button} to {keyName}.";
@@ -442,6 +443,7 @@ public partial class InputBindingsWindow : Window
         // Resets keyboard and gamepad bindings for the current player only; the other players keep
         // their edits.
         _editor.ResetDefaults();
+        _editor.ApplyTo(_profile.Players[_playerIndex]);
         PlayerProfile defaults = PlayerProfile.CreateDefault(_playerIndex + 1);
         // A new case-insensitive dictionary is built, so later edits do not alter the defaults
         // object.
