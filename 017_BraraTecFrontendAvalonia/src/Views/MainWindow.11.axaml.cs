@@ -28,7 +28,7 @@ public partial class MainWindow : Window, IDisposable
         if (!point.Properties.IsLeftButtonPressed && !point.Properties.IsRightButtonPressed)
             return;
 
-        vm.SetMouseState(GameMouseButtons.None, point.Properties.IsLeftButtonPressed, point.Properties.IsRightButtonPressed, false);
+        vm.SetMouseState(GameMouseButtons.Left | GameMouseButtons.Right, point.Properties.IsLeftButtonPressed, point.Properties.IsRightButtonPressed, false);
         e.Handled = true;
     }
 
