@@ -294,7 +294,7 @@ public partial class MainWindow : Window, IDisposable
         }
 
         TcpListener? listener = null;
-        if (keepListener)
+        if (!keepListener)
         {
             lock (_netplayGate)
             {
@@ -339,7 +339,7 @@ public partial class MainWindow : Window, IDisposable
             // instead of being replaced by a report or a stop message.
             bool reconnecting = lobby is not null
                 || (_netplayHostMode
-                    ? listener is not null
+                    ? _netplayListener is not null
                     : !string.IsNullOrEmpty(_netplayHost));
             if (!reconnecting
                 && stopResult.Telemetry is { Samples.Count: > 0 } telemetry)
@@ -351,7 +351,7 @@ public partial class MainWindow : Window, IDisposable
                 StatusText.Text = "Netplay stopped.";
             }
         }
-        else if (listener is null)
+        else if (_netplayListener is null)
         {
             StatusText.Text = lobby is null ? "Netplay stopped." : "Lobby room closed.";
         }
