@@ -490,13 +490,25 @@ public partial class MainWindow
         {
             if (_runner is not null)
             {
-                _runner.Invoke(() =>
+                try
                 {
-                    // The sink is cleared only when it is still this recorder, so a sink installed
-                    // since then is left alone.
-                    if (ReferenceEquals(_machine.FrameSink, recorder))
-                        _machine.FrameSink = null;
-                });
+                    _runner.Invoke(() =>
+                    {
+                        // The sink is cleared only when it is still this recorder, so a sink installed
+                        // since then is left alone.
+                        if (ReferenceEquals(_machine.FrameSink, recorder))
+                            _machine.FrameSink = null;
+                    });
+                }
+                catch (InvalidOperationException error)
+                {
+                    _gifRecorder = recorder;
+                    _gifStream = fileStream;
+                    _gifPath = path;
+                    _logger.ForCategory(LogCategory.Renderer).Warning(error,
+                        "GIF recording could not be detached from the stopping core thread.");
+                    return;
+                }
             }
             else if (ReferenceEquals(_machine.FrameSink, recorder))
             {
