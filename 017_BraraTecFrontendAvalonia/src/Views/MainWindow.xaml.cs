@@ -241,7 +241,7 @@ public partial class MainWindow : Window, IDisposable
         {
             return;
         }
-        if (_machine is null || _runner is null || _moviePlayback is not null)
+        if (_machine is null || _runner is null || _moviePlayback is not null || _movieRecordingSource is not null)
         {
             StatusText.Text = "Open a BIOS and stop any movie first.";
             return;
