@@ -1553,6 +1553,10 @@ public sealed unsafe partial class VulkanOffscreenRenderer : ICpuFrameRenderer, 
             var viewport = ViewportCalculator.Compute(_sourceWidth, _sourceHeight, _outputWidth, _outputHeight, _settings, _sourcePixelAspect);
             if (viewport.Width <= _capabilities.MaxTextureSize && viewport.Height <= _capabilities.MaxTextureSize)
             {
+                ViewportX = viewport.X;
+                ViewportY = viewport.Y;
+                ViewportWidth = viewport.Width;
+                ViewportHeight = viewport.Height;
                 EnsureFsrTarget(Math.Max(1, viewport.Width), Math.Max(1, viewport.Height));
                 RecordFsrEasuPass(viewport);
                 RecordFsrRcasPass(viewport);
@@ -2455,7 +2459,10 @@ public sealed unsafe partial class VulkanOffscreenRenderer : ICpuFrameRenderer, 
         {
             return;
         }
-        Check(result, "vkAcquireNextImageKHR");
+        if (result != Result.SuboptimalKhr)
+        {
+            Check(result, "vkAcquireNextImageKHR");
+        }
         // Reuses the frame's command buffer. Present already waited on the queue, so the buffer is
         // idle.
         Check(_vk.ResetCommandBuffer(_commandBuffer, 0), "vkResetCommandBuffer");
