@@ -510,6 +510,8 @@ public sealed class OpenGlRenderer : IVideoRenderer, IRendererTiming
                 gl.Uniform2(_uHqxOutput, (float)hqxWidth, (float)hqxHeight);
                 gl.ActiveTexture(TextureUnit.Texture0);
                 gl.BindTexture(TextureTarget.Texture2D, _paletteTexture);
+                gl.TexParameter(TextureTarget.Texture2D, TextureParameterName.TextureMinFilter, (int)GLEnum.Nearest);
+                gl.TexParameter(TextureTarget.Texture2D, TextureParameterName.TextureMagFilter, (int)GLEnum.Nearest);
                 gl.ActiveTexture(TextureUnit.Texture1);
                 gl.BindTexture(TextureTarget.Texture2D, _hqxRuleTexture);
                 gl.BindVertexArray(_vao);
