@@ -441,8 +441,8 @@ internal static class Direct3D11Shaders
     /// three away. When all eight direct neighbours equal e, no rule runs and the block stays e.
     /// The rules run in sequence and later ones overwrite earlier choices, so reordering them
     /// changes output. The 2:1 slope rules copy an already chosen corner, such as l = m, so they
-    /// must stay after the 1:1 and intersection rules. AnyEq3 and NoneEq use any() per channel, so
-    /// one matching channel is enough for AnyEq3 and enough to fail NoneEq. Colours are compared as
+    /// must stay after the 1:1 and intersection rules. AnyEq3 and NoneEq compare whole colours, so
+    /// every channel must match for a colour to count as equal. Colours are compared as
     /// 8-bit integers after rounding, which keeps equality exact for 8-bit sources.
     /// </summary>
     internal const string Mmpx = Common + "\n" + """
@@ -473,17 +473,17 @@ internal static class Direct3D11Shaders
 
         bool AnyEq3(uint3 b, uint3 a0, uint3 a1, uint3 a2)
         {
-            return any(b == a0) || any(b == a1) || any(b == a2);
+            return all(b == a0) || all(b == a1) || all(b == a2);
         }
 
         bool NoneEq2(uint3 b, uint3 a0, uint3 a1)
         {
-            return !any(b == a0) && !any(b == a1);
+            return !all(b == a0) && !all(b == a1);
         }
 
         bool NoneEq4(uint3 b, uint3 a0, uint3 a1, uint3 a2, uint3 a3)
         {
-            return !any(b == a0) && !any(b == a1) && !any(b == a2) && !any(b == a3);
+            return !all(b == a0) && !all(b == a1) && !all(b == a2) && !all(b == a3);
         }
 
         int Luma(uint3 c)
@@ -1032,9 +1032,9 @@ internal static class Direct3D11Shaders
             float hitMinR = min(mn4R, e.r) / max(4.0 * mx4R, 1e-6);
             float hitMinG = min(mn4G, e.g) / max(4.0 * mx4G, 1e-6);
             float hitMinB = min(mn4B, e.b) / max(4.0 * mx4B, 1e-6);
-            float hitMaxR = (1.0 - max(mx4R, e.r)) / max((4.0 * mn4R) - 4.0, 1e-6);
-            float hitMaxG = (1.0 - max(mx4G, e.g)) / max((4.0 * mn4G) - 4.0, 1e-6);
-            float hitMaxB = (1.0 - max(mx4B, e.b)) / max((4.0 * mn4B) - 4.0, 1e-6);
+            float hitMaxR = (1.0 - max(mx4R, e.r)) / min((4.0 * mn4R) - 4.0, -1e-6);
+            float hitMaxG = (1.0 - max(mx4G, e.g)) / min((4.0 * mn4G) - 4.0, -1e-6);
+            float hitMaxB = (1.0 - max(mx4B, e.b)) / min((4.0 * mn4B) - 4.0, -1e-6);
 
             float lobeR = max(-hitMinR, hitMaxR);
             float lobeG = max(-hitMinG, hitMaxG);
