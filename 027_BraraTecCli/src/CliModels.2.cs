@@ -284,10 +284,10 @@ internal sealed class CliDiscAudioTrackResult
     public bool PackedSubchannels { get; init; }
     public string SubchannelMode { get; init; } = string.Empty;
     /// <summary>
-    /// True only for a SamplesPerFrame of exactly 2351; every other value, including the zero
+    /// True only for a SamplesPerFrame of exactly 2384; every other value, including the zero
     /// default, gives false.
     /// </summary>
-    public bool TwoThousandThreeHundredEightyFourSamplesPerSector => SamplesPerFrame == 2351;
+    public bool TwoThousandThreeHundredEightyFourSamplesPerSector => SamplesPerFrame == 2384;
 }
 
 // Rival of a record that is built: CliDiscPlaylistResult (CliDiscPlaylist.cs).
