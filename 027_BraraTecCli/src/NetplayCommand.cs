@@ -169,11 +169,12 @@ internal static class NetplayCommand
                 NetplayControlChannel control;
                 try
                 {
-                    // The linked source bounds only the wait for a peer by the reconnect timeout;
-                    // later control traffic uses acceptCts, which is never cancelled in this
-                    // method.
+                    // The linked source bounds only the wait for a peer by a nonzero reconnect
+                    // timeout; later control traffic uses acceptCts, which is never cancelled in
+                    // this method.
                     using var sessionCts = CancellationTokenSource.CreateLinkedTokenSource(acceptCts.Token);
-                    sessionCts.CancelAfter(TimeSpan.FromSeconds(options.ReconnectTimeoutSeconds));
+                    if (options.ReconnectTimeoutSeconds > 0)
+                        sessionCts.CancelAfter(TimeSpan.FromSeconds(options.ReconnectTimeoutSeconds));
                     control = lobbyRoom is null
                         ? await listener.AcceptAsync(sessionCts.Token).ConfigureAwait(false)
                         : await LobbyControlRelay.ConnectAsync(lobbyRoom.Room.ControlRelay.Host,
@@ -367,7 +368,9 @@ internal static class NetplayCommand
             NetplayControlChannel control;
             try
             {
-                using var connectCts = new CancellationTokenSource(TimeSpan.FromSeconds(options.ReconnectTimeoutSeconds));
+                using var connectCts = options.ReconnectTimeoutSeconds > 0
+                    ? new CancellationTokenSource(TimeSpan.FromSeconds(options.ReconnectTimeoutSeconds))
+                    : new CancellationTokenSource();
                 control = lobbyJoin is null
                     ? await NetplayControlChannel.ConnectAsync(address.ToString(), options.Port, connectCts.Token).ConfigureAwait(false)
                     : await LobbyControlRelay.ConnectAsync(lobbyJoin.Room.ControlRelay.Host,
