@@ -618,6 +618,8 @@ internal static partial class Program
                         inputScript = new ScriptedPbusSource(
                             InputScript.Offset(loadedInputScript, machine.FramesExecuted));
                         machine.PbusSource = inputScript;
+                        ApplyInputDevices(machine.PbusSource, inputDevices, ParseActiveDevices(options.Get("--active-devices")));
+                        ApplyPbusFormat(machine.PbusSource, pbusFormat);
                     }
                 } else if (inputMovie?.State is not null) {
                     // An embedded movie state is used only when no --state-in was given. An
