@@ -1015,7 +1015,7 @@ public sealed class Clio : IClioBus, IInterruptSink, IClioFifo, IDspHost, IState
             _outputPointers[channel] = 0;
             GenerateFiq(1u << (channel + 12), 0);
 
-            if (fifo.NextAddress != 0 && ((int)_registers[0x304] & (1 << channel)) != 0)
+            if (fifo.NextAddress != 0 && ((int)_registers[0x304] & (1 << (channel + 16))) != 0)
             {
                 fifo.StartAddress = fifo.NextAddress;
                 fifo.StartLength = fifo.NextLength;
