@@ -70,9 +70,9 @@ void main()
     float hitMinR = min(mn4R, e.r) / max(4.0 * mx4R, 1e-6);
     float hitMinG = min(mn4G, e.g) / max(4.0 * mx4G, 1e-6);
     float hitMinB = min(mn4B, e.b) / max(4.0 * mx4B, 1e-6);
-    float hitMaxR = (1.0 - max(mx4R, e.r)) / max((4.0 * mn4R) - 4.0, 1e-6);
-    float hitMaxG = (1.0 - max(mx4G, e.g)) / max((4.0 * mn4G) - 4.0, 1e-6);
-    float hitMaxB = (1.0 - max(mx4B, e.b)) / max((4.0 * mn4B) - 4.0, 1e-6);
+    float hitMaxR = (1.0 - max(mx4R, e.r)) / min((4.0 * mn4R) - 4.0, -1e-6);
+    float hitMaxG = (1.0 - max(mx4G, e.g)) / min((4.0 * mn4G) - 4.0, -1e-6);
+    float hitMaxB = (1.0 - max(mx4B, e.b)) / min((4.0 * mn4B) - 4.0, -1e-6);
 
     float lobeR = max(-hitMinR, hitMaxR);
     float lobeG = max(-hitMinG, hitMaxG);

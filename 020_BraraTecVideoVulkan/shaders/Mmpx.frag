@@ -63,17 +63,17 @@ bool AllEq4(uvec3 b, uvec3 a0, uvec3 a1, uvec3 a2, uvec3 a3)
 
 bool AnyEq3(uvec3 b, uvec3 a0, uvec3 a1, uvec3 a2)
 {
-    return any(equal(b, a0)) || any(equal(b, a1)) || any(equal(b, a2));
+    return all(equal(b, a0)) || all(equal(b, a1)) || all(equal(b, a2));
 }
 
 bool NoneEq2(uvec3 b, uvec3 a0, uvec3 a1)
 {
-    return !any(equal(b, a0)) && !any(equal(b, a1));
+    return !all(equal(b, a0)) && !all(equal(b, a1));
 }
 
 bool NoneEq4(uvec3 b, uvec3 a0, uvec3 a1, uvec3 a2, uvec3 a3)
 {
-    return !any(equal(b, a0)) && !any(equal(b, a1)) && !any(equal(b, a2)) && !any(equal(b, a3));
+    return !all(equal(b, a0)) && !all(equal(b, a1)) && !all(equal(b, a2)) && !all(equal(b, a3));
 }
 
 int Luma(uvec3 c)
