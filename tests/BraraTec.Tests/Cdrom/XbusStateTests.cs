@@ -24,6 +24,29 @@ public class XbusStateTests
         RoundTrip(new Xbus.Xbus());
     }
 
+    [Theory]
+    [InlineData(0x0A)]
+    [InlineData(0x0B)]
+    public void ResetAndDriveStatusRepliesSetStatusReady(byte opcode)
+    {
+        var cdrom = new CdromDevice();
+        cdrom.SetCommand(opcode);
+        for (var i = 1; i < 7; i++) cdrom.SetCommand(0);
+        Assert.Equal(opcode, cdrom.StatusBytes[0]);
+        Assert.NotEqual(0, cdrom.Poll & 0x10);
+    }
+
+    [Fact]
+    public void BuiltInControllerReplyRaisesFiqWhenStatusMaskIsSet()
+    {
+        var raised = new List<byte>();
+        var xbus = new Xbus.Xbus { FiqTrace = raised.Add };
+        xbus.SetSelect(Xbus.Xbus.BuiltInDevice);
+        xbus.SetCommandFifo(0x83);
+        for (var i = 1; i < 7; i++) xbus.SetCommandFifo(0);
+        Assert.Equal([(byte)3], raised);
+    }
+
     private static void RoundTrip(IStateSection original)
     {
         var (fresh, loaded) = (Activator.CreateInstance(original.GetType())!, (IStateSection)Activator.CreateInstance(original.GetType())!);
