@@ -12,8 +12,10 @@ namespace BraraTec.Tests.Cli;
 [Collection(nameof(CliTests))]
 public sealed class CliNetplayTests
 {
-    [Fact]
-    public void HostAndJoinOnLoopbackEndOnTheSameFrame()
+    [Theory]
+    [InlineData("10")]
+    [InlineData("0")]
+    public void HostAndJoinOnLoopbackEndOnTheSameFrame(string reconnectTimeout)
     {
         if (string.IsNullOrWhiteSpace(Environment.GetEnvironmentVariable("BRARATEC_DATA_DIR")))
             Environment.SetEnvironmentVariable("BRARATEC_DATA_DIR", Directory.CreateTempSubdirectory("brara-cli-").FullName);
@@ -33,7 +35,7 @@ public sealed class CliNetplayTests
         int[] codes;
         try
         {
-            string[] common = ["--bios", rom, "--port", port, "--frames", "10", "--reconnect-timeout", "10", "--json"];
+            string[] common = ["--bios", rom, "--port", port, "--frames", "10", "--reconnect-timeout", reconnectTimeout, "--json"];
             var host = Task.Run(() => Program.Main(["netplay", "host", disc, .. common]));
             for (var tries = 0; tries < 500 && !messages.ToString().Contains("listening"); tries++)
                 Thread.Sleep(20);
