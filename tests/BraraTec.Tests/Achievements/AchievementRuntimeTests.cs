@@ -63,4 +63,31 @@ public class AchievementRuntimeTests
         var events = Run(restored, memory, [(3, 0)], firstFrame: 4);
         Assert.Equal([(4, RcRuntimeEventType.AchievementTriggered)], events);
     }
+
+    [Fact]
+    public void AddHitsSumIsNotCarriedPastAConditionWithoutATarget()
+    {
+        // Byte 0 adds hits to a ResetIf with no target; byte 1 must then be 1 on 3 frames of its own.
+        var runtime = new RcRuntime();
+        Assert.Equal(RcError.Ok, runtime.ActivateAchievement(7, "C:0xH0000=1_R:0xH0002=1_0xH0001=1.3."));
+        var memory = new byte[4];
+        memory[0] = 1;
+
+        var events = Run(runtime, memory, [(0, 0), (1, 0), (1, 0), (1, 0)]);
+
+        Assert.Equal([(4, RcRuntimeEventType.AchievementTriggered)], events);
+    }
+
+    [Fact]
+    public void RichPresenceSkipsCommentLinesInLookupsAndDisplay()
+    {
+        var runtime = new RcRuntime();
+        Assert.Equal(RcError.Ok, runtime.ActivateRichPresence(
+            "Lookup:Stage\n0=Intro\n// bosses\n1=Castle\n\nDisplay:\n// stage name\nIn @Stage(0xH0001)"));
+        var memory = new byte[4];
+
+        Run(runtime, memory, [(1, 0)]);
+
+        Assert.Equal("In Castle", runtime.GetRichPresence((address, _, _) => Peek(memory, address), null));
+    }
 }
