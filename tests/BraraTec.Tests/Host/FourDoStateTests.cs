@@ -43,4 +43,27 @@ public sealed class FourDoStateTests
         copy.RunFrame();
         Assert.Equal(3, copy.FramesExecuted);
     }
+
+    [Fact]
+    public void ClioFifoSurvivesExportAndImport()
+    {
+        var machine = new BraraTecMachine();
+        machine.LoadBios(TestRom.Build(TestRom.RedFrame));
+        machine.Clio.SetFifo(0x410, 0x1234);
+        machine.Clio.SetFifo(0x418, 0x5678);
+        byte[] state = State(machine);
+
+        byte[] exported = FourDoStateConverter.Export(state, out _);
+        // 4DO: 65536 registers, 3 counters, 17 address words, then the FIFOs of 16 bytes each.
+        var fifo = FourDoSaveState.Parse(exported).Clio[((65536 + 3 + 17) * 4 + 16)..];
+        Assert.Equal((0x1234u, 0x5678u), (BitConverter.ToUInt32(fifo), BitConverter.ToUInt32(fifo[8..])));
+
+        byte[] imported = FourDoStateConverter.Import(exported, state, out _);
+        var copy = new BraraTecMachine();
+        copy.LoadBios(TestRom.Build(TestRom.RedFrame));
+        using (var stream = new MemoryStream(imported)) copy.LoadState(stream);
+
+        Assert.Equal(0x1234u, copy.Clio.FifoStruct(0x410));
+        Assert.Equal(0x5678u, copy.Clio.FifoStruct(0x418));
+    }
 }
