@@ -114,6 +114,37 @@ public sealed class DiscImageTests : IDisposable
         Assert.Equal((0, 150, false), (track.StartLba, track.SectorCount, track.IsAudio));
     }
 
+    [Theory]
+    [InlineData("cue")]
+    [InlineData("zip")]
+    public void MotorolaAudioIsReadAsLittleEndianSamples(string format)
+    {
+        // The audio file holds each 16-bit sample big-endian; the reader hands back little-endian samples.
+        var swapped = _discs.Audio[..TestDiscs.Raw];
+        for (int i = 0; i < swapped.Length; i += 2) (swapped[i], swapped[i + 1]) = (swapped[i + 1], swapped[i]);
+        var files = new Dictionary<string, byte[]>
+        {
+            ["motorola.cue"] = System.Text.Encoding.ASCII.GetBytes("FILE \"data.bin\" BINARY\n  TRACK 01 MODE1/2352\n    INDEX 01 00:00:00\n" +
+                "FILE \"audio.bin\" MOTOROLA\n  TRACK 02 AUDIO\n    INDEX 01 00:00:00\n"),
+            ["data.bin"] = _discs.RawData,
+            ["audio.bin"] = swapped,
+        };
+        string path = Path.Combine(_discs.Folder, "motorola." + format);
+        using (var zip = format == "zip" ? System.IO.Compression.ZipFile.Open(path, System.IO.Compression.ZipArchiveMode.Create) : null)
+        {
+            foreach (var (name, data) in files)
+            {
+                using var stream = zip?.CreateEntry(name).Open() ?? File.Create(Path.Combine(_discs.Folder, name));
+                stream.Write(data);
+            }
+        }
+
+        using var disc = (ITrackedDiscSource)DiscImageFactory.Open(path);
+        var raw = new byte[TestDiscs.Raw];
+        disc.ReadTrackSector(TestDiscs.DataSectors, raw);
+        Assert.True(_discs.Audio.AsSpan(0, TestDiscs.Raw).SequenceEqual(raw));
+    }
+
     private string WriteChd()
     {
         using var iso = DiscImageFactory.Open(_discs.Build("iso"));
