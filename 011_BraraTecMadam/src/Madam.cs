@@ -153,13 +153,13 @@ public sealed class Madam : IMadamBus, IStateSection
     /// </summary>
     public bool VideoDmaEnabled => !_mctlWritten || (_registers[0x008] & MctlVsctXen) != 0;
 
-    /// <summary>Gets the cumulative pixels committed by MADAM CEL writes.</summary>
+    /// <summary>Gets the pixels committed by MADAM CEL writes in the most recent CEL pass.</summary>
     public long CelPixelsDrawn => _celPixelsDrawn;
 
-    /// <summary>Gets the cumulative source texels walked by MADAM CEL scans.</summary>
+    /// <summary>Gets the source texels walked by MADAM CEL scans in the most recent CEL pass.</summary>
     public long CelTexelsWalked => _celTexelsWalked;
 
-    /// <summary>Gets the cumulative CEL list entries processed.</summary>
+    /// <summary>Gets the CEL list entries processed in the most recent CEL pass.</summary>
     public int CelCelsProcessed => _celCelsProcessed;
 
     /// <summary>
@@ -194,7 +194,7 @@ public sealed class Madam : IMadamBus, IStateSection
 
     /// <summary>
     /// Resets MADAM registers, PLUT, queued PBUS bytes, CEL state, and temporary
-    /// matrix results. Clears the cumulative instrumentation counters.
+    /// matrix results. Clears the instrumentation counters.
     /// </summary>
     public void Reset()
     {
@@ -432,8 +432,8 @@ public sealed class Madam : IMadamBus, IStateSection
         // time.
         _cel.TrackWork = _celTiming == CelTimingMode.OperaBusy;
         int pixels = _cel.HandleCel();
-        // The counters are copied from the engine, which holds running totals, so they accumulate
-        // across passes and are not per-pass values.
+        // The counters are copied from the engine, which zeroes them at the start of each pass, so
+        // they hold this pass's values and do not accumulate across passes.
         _celPixelsDrawn = _cel.PixelsDrawn;
         _celTexelsWalked = _cel.TexelsWalked;
         _celCelsProcessed = _cel.CelsProcessed;
