@@ -407,7 +407,7 @@ public sealed class Madam : IMadamBus, IStateSection
     /// CLUT-bank, horizontal-V, and HDY settings, and updates the
     /// instrumentation counters from the CEL engine.
     /// </summary>
-    /// <returns>The number of confirmed pixel writes.</returns>
+    /// <returns>The CEL memory cycles the pass took, as the CEL engine counts them.</returns>
     public int HandleCel()
     {
         if (Ram is null)
@@ -431,7 +431,7 @@ public sealed class Madam : IMadamBus, IStateSection
         // Work is counted only in cycle-approximate mode, where StartCelBusy turns it into busy
         // time.
         _cel.TrackWork = _celTiming == CelTimingMode.OperaBusy;
-        int pixels = _cel.HandleCel();
+        int cycles = _cel.HandleCel();
         // The counters are copied from the engine, which zeroes them at the start of each pass, so
         // they hold this pass's values and do not accumulate across passes.
         _celPixelsDrawn = _cel.PixelsDrawn;
@@ -443,11 +443,11 @@ public sealed class Madam : IMadamBus, IStateSection
             _celDrawPending = false;
             _celBusyCyclesRemaining = 0;
             _celBusyCyclesTotal = 0;
-            return pixels;
+            return cycles;
         }
 
         StartCelBusy();
-        return pixels;
+        return cycles;
     }
 
     /// <summary>
