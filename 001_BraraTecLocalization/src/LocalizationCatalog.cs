@@ -5,11 +5,11 @@ namespace BraraTec.Localization;
 /// <summary>One locale's translation catalog, loaded from one embedded JSON file.</summary>
 public sealed class LocalizationCatalog
 {
+    private readonly Dictionary<string, string> _strings;
     /// <summary>
     /// Reverse map from English text to key, filled only for the catalog whose locale is exactly
     /// "en"; it is empty for every other catalog.
     /// </summary>
-    private readonly Dictionary<string, string> _strings;
     private readonly Dictionary<string, string> _englishTextToKey;
 
     private LocalizationCatalog(

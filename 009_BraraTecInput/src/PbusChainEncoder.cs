@@ -7,7 +7,7 @@ public static class PbusChainEncoder
     public const int MaxPacketSize = 80;
     public const byte PadByte = 255;
 
-    /// <summary>Encodes controllers 1-8 as a Saturn PBUS chain.</summary>
+    /// <summary>Encodes controllers 1-8 as a daisy-chained PBUS packet.</summary>
     public static int Encode(ReadOnlySpan<ControllerState> controllers, Span<byte> destination)
     {
         // Callers can rely on MaxPacketSize bytes being enough; checking up front means a short

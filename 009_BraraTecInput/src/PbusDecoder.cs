@@ -28,7 +28,7 @@ public static class PbusDecoder
         DecodeChain(packet, destination);
     }
 
-    /// <summary>Reverses PbusChainEncoder for Saturn's daisy-chained input path.</summary>
+    /// <summary>Reverses PbusChainEncoder for the daisy-chained PBUS input path.</summary>
     private static void DecodeChain(ReadOnlySpan<byte> packet, Span<ControllerState> destination)
     {
         // Slots that the chain does not fill stay empty, so stale results from an earlier call
