@@ -95,10 +95,10 @@ public static class Localizer
             {
                 // Drops the codeset and modifier, so "de_DE.UTF-8@euro" becomes "de_DE" and then
                 // normalizes to "de-de".
-                var dialectFree = candidate
+                var withoutCodeset = candidate
                     .Split('.', 2, StringSplitOptions.None)[0]
                     .Split('@', 2, StringSplitOptions.None)[0];
-                var normalized = NormalizeLocale(dialectFree);
+                var normalized = NormalizeLocale(withoutCodeset);
                 if (normalized.Length > 0 && FindCatalog(normalized) is not null)
                 {
                     // Returns the normalized request rather than the catalog's locale; TryUse

@@ -270,12 +270,12 @@ public sealed partial class NrgImage : IDisposable
     {
       var entry = payload.Slice (22 + (index * entryLength), entryLength);
       var isrc = ReadFixedString (entry[..12]);
-      var bigMode = BinaryPrimitives.ReadUInt16BigEndian (entry[12..14]);
+      var sectorSize = BinaryPrimitives.ReadUInt16BigEndian (entry[12..14]);
       // The same mode field is read little-endian here, while the sector size just before it is
       // big-endian.
       var rawMode = BinaryPrimitives.ReadUInt16LittleEndian (entry[14..16]);
-      var mode = NormalizeMode (rawMode, bigMode, index + 1, path);
-      var layout = ResolveLayout (mode, bigMode, index + 1, path);
+      var mode = NormalizeMode (rawMode, sectorSize, index + 1, path);
+      var layout = ResolveLayout (mode, sectorSize, index + 1, path);
 
       ulong firstSector;
       ulong fileOffset;
@@ -300,12 +300,12 @@ public sealed partial class NrgImage : IDisposable
       // 1000, offset 1000, end 236200 gives 235200 bytes, or 100 sectors of 2352.
       var usableOffset = fileOffset >= firstSector && fileOffset < endOffset ? fileOffset : firstSector;
       var byteCount = endOffset - usableOffset;
-      // Zero-length tracks are rejected here, and since bigMode already passed ResolveLayout it is
+      // Zero-length tracks are rejected here, and since sectorSize already passed ResolveLayout it is
       // never zero in this division.
-      if (byteCount == 0 || byteCount % (ulong)bigMode != 0)
-        throw new InvalidDataException ($"NRG track {index + 1} in '{path}' does not contain whole {bigMode}-byte sectors.");
+      if (byteCount == 0 || byteCount % (ulong)sectorSize != 0)
+        throw new InvalidDataException ($"NRG track {index + 1} in '{path}' does not contain whole {sectorSize}-byte sectors.");
 
-      var sectorCount = byteCount / (ulong)bigMode;
+      var sectorCount = byteCount / (ulong)sectorSize;
       // Both values become signed types next, so anything past their range would wrap.
       if (sectorCount > int.MaxValue || usableOffset > long.MaxValue)
         throw new InvalidDataException ($"NRG track {index + 1} in '{path}' is larger than 2 GiB.");
@@ -316,7 +316,7 @@ public sealed partial class NrgImage : IDisposable
         Mode = mode,
         SectorCount = (int)sectorCount,
         SectorSize = layout.SectorSize,
-        BytesPerSector = bigMode,
+        BytesPerSector = sectorSize,
         PayloadOffset = layout.PayloadOffset,
         FileOffset = (long)usableOffset,
         Isrc = isrc,

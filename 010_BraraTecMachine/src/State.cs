@@ -420,10 +420,10 @@ public sealed class Quartz : IStateSection
         }
         else
         {
-            uint b = TimerDelayProvider?.Invoke() ?? 0;
+            uint delay = TimerDelayProvider?.Invoke() ?? 0;
             // A zero delay would divide by zero, so no timer progress is made for that
             // instruction.
-            if (b != 0) _tCount += a * (25000000u / b);
+            if (delay != 0) _tCount += a * (25000000u / delay);
         }
     }
 
@@ -528,11 +528,11 @@ public sealed class Quartz : IStateSection
     {
         // The 24-bit fraction is written for readers of older layouts. The exact accumulator
         // follows at the end of the section for version 4.
-        uint q = _vdlThreshold == 0
+        uint vdlFraction = _vdlThreshold == 0
             ? 0
             : unchecked((uint)((_vdlAccumulator << 24) / _vdlThreshold));
         writer.WriteUInt32(_accArm); writer.WriteUInt32(_dspCycleRemainder);
-        writer.WriteUInt32(q); writer.WriteUInt32(_tCount); writer.WriteUInt32(_vdlLine);
+        writer.WriteUInt32(vdlFraction); writer.WriteUInt32(_tCount); writer.WriteUInt32(_vdlLine);
         writer.WriteUInt64(_timerAccumulator1616);
         writer.WriteUInt32(_timerSlot); writer.WriteUInt32(_timerInGap ? 1u : 0u);
         writer.WriteUInt64(_vdlAccumulator);

@@ -33,7 +33,7 @@ public sealed class CelBitReader
   /// <summary>
   /// The width is never 0. SetBitRate turns 0 into 1 and clamps anything over 32 to 32.
   /// </summary>
-  private int _bitSet = 1;
+  private int _bitRate = 1;
 
   /// <summary>
   /// Initializes a reader over RAM.
@@ -58,7 +58,7 @@ public sealed class CelBitReader
   /// <summary>
   /// Gets the active bit width.
   /// </summary>
-  public int BitRate => _bitSet;
+  public int BitRate => _bitRate;
 
   /// <summary>
   /// Attaches a data buffer and resets the read position.
@@ -77,11 +77,11 @@ public sealed class CelBitReader
   /// <param name="bits">The bit width from 0 through 32.</param>
   public void SetBitRate(byte bits)
   {
-    _bitSet = bits <= 32 ? bits : 32;
+    _bitRate = bits <= 32 ? bits : 32;
 
-    if (_bitSet == 0)
+    if (_bitRate == 0)
     {
-      _bitSet = 1;
+      _bitRate = 1;
     }
   }
 
@@ -132,15 +132,15 @@ public sealed class CelBitReader
       return value;
     }
 
-    int remaining = _bitSet;
+    int remaining = _bitRate;
 
     // Fast path when the value fits in the current byte
-    if ((8 - _bitPoint) > _bitSet)
+    if ((8 - _bitPoint) > _bitRate)
     {
       value = ReadByte(_point);
-      value >>= 8 - _bitPoint - _bitSet;
-      value &= Masks[_bitSet];
-      _bitPoint += _bitSet;
+      value >>= 8 - _bitPoint - _bitRate;
+      value &= Masks[_bitRate];
+      _bitPoint += _bitRate;
       return value;
     }
 
@@ -203,8 +203,8 @@ public sealed class CelBitReader
       value <<= 1;
 
       // We are swapping the order of the 16 bit chunks.
-      uint mask = (_point & 0b1) + ((_point >> 1) << 2);
-      value |= (uint)((ReadByte(mask) >> (7 - _bitPoint)) & 0b1);
+      uint offset = (_point & 0b1) + ((_point >> 1) << 2);
+      value |= (uint)((ReadByte(offset) >> (7 - _bitPoint)) & 0b1);
 
       _bitPoint++;
       if (_bitPoint == 8)

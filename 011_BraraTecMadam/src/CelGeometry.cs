@@ -345,10 +345,10 @@ public sealed class CelGeometry
     // height 20, the last row would be at -14, so the limit is 6.
     if (Vdx1616 < 0)
     {
-      int nexty = ((XPosition1616 - ((SpriteHeight - 1) << 16))
+      int lastRowX = ((XPosition1616 - ((SpriteHeight - 1) << 16))
         >> 16);
 
-      if (nexty < 0)
+      if (lastRowX < 0)
       {
         TextureHeightLimit = (XPosition1616 >> 16) + 1;
       }
@@ -368,10 +368,10 @@ public sealed class CelGeometry
     // same holds for the width blocks below.
     if (Vdy1616 < 0)
     {
-      int nexty = ((YPosition1616 - ((SpriteHeight - 1) << 16))
+      int lastRowY = ((YPosition1616 - ((SpriteHeight - 1) << 16))
         >> 16);
 
-      if (nexty < 0)
+      if (lastRowY < 0)
       {
         TextureHeightLimit = (YPosition1616 >> 16) + 1;
       }
@@ -523,13 +523,13 @@ public sealed class CelGeometry
       YPosition1616 -= FixedHalf;
     }
 
-    int hdz1616 = Hdx1616 + Vdx1616;
-    int hdw1616 = Hdy1616 + Vdy1616;
+    int stepSumX1616 = Hdx1616 + Vdx1616;
+    int stepSumY1616 = Hdy1616 + Vdy1616;
 
     // The signs come from the summed H and V steps. The X increment ends as ±4 and the Y increment
     // as ±1.
-    TexelIncrementX = hdz1616 < 0 ? -1 : 1;
-    TexelIncrementY = hdw1616 < 0 ? -1 : 1;
+    TexelIncrementX = stepSumX1616 < 0 ? -1 : 1;
+    TexelIncrementY = stepSumY1616 < 0 ? -1 : 1;
     TexelIncrementX <<= 2;
 
     TextureWidthStart = 0;

@@ -150,10 +150,10 @@ public sealed class PixelDecoder
                            (ccbFlags & CcbBackground) == 0;
         // Flag bit 0x200 chooses where the blue-bit mode comes from: bits 21:20 of the control
         // word, or bits 13:12 of Preamble1.
-        uint bluenMode = (ccbFlags & 0x200) != 0
+        uint blueLsbMode = (ccbFlags & 0x200) != 0
             ? control0 >> 20 & 3
             : (pre1 >> 12) & 3;
-        word = SubstituteBlueLsb(word, bluenMode);
+        word = SubstituteBlueLsb(word, blueLsbMode);
         return new PixelDecodeResult(word, amv, transparent, vhBits);
     }
 

@@ -98,20 +98,20 @@ public sealed class Sport : ISportBus, IStateSection {
             } else {
                 for (uint i = 0; i < 512; ++i) {
                     var da = VramOffset + ((_destination + i) << 2);
-                    var sa = _ram.Read32(VramOffset + ((_source + i) << 2));
+                    var sourceWord = _ram.Read32(VramOffset + ((_source + i) << 2));
                     var cur = _ram.Read32(da);
                     // Same masked merge as the fill, with the source word in place of the colour.
                     // Set mask bits take the source and clear bits keep the destination.
-                    _ram.Write32(da, ((((cur ^ sa) & value)) ^ cur));
+                    _ram.Write32(da, ((((cur ^ sourceWord) & value)) ^ cur));
                 }
 
                 if (TrueHighResolutionMode) {
                     for (var plane = 1; plane < 4; ++plane) {
                         for (uint i = 0; i < 512; ++i) {
                             var da = VramOffset + (uint)(plane * VramPlaneSize) + ((_destination + i) << 2);
-                            var sa = _ram.Read32(VramOffset + (uint)(plane * VramPlaneSize) + ((_source + i) << 2));
+                            var sourceWord = _ram.Read32(VramOffset + (uint)(plane * VramPlaneSize) + ((_source + i) << 2));
                             var cur = _ram.Read32(da);
-                            _ram.Write32(da, ((((cur ^ sa) & value)) ^ cur));
+                            _ram.Write32(da, ((((cur ^ sourceWord) & value)) ^ cur));
                         }
                     }
                 }

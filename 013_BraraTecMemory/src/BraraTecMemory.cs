@@ -240,10 +240,10 @@ public sealed class BraraTecMemory : IAddressBus, IRam, IPcAdjustSource, IRomSel
         uint offset;
         if (address < _layout.RamSize)
         {
-            uint real = address ^ 3;
+            uint swapped = address ^ 3;
             // A direct write is observed as one access.
-            WriteRam8(real, value);
-            MirrorHighResolutionWrite8(real, value);
+            WriteRam8(swapped, value);
+            MirrorHighResolutionWrite8(swapped, value);
             return;
         }
         offset = address ^ 0x03100003;
@@ -259,10 +259,10 @@ public sealed class BraraTecMemory : IAddressBus, IRam, IPcAdjustSource, IRomSel
         }
         if (address < _layout.RamSize)
         {
-            uint rt = address ^ 2;
+            uint swapped = address ^ 2;
             // A direct write is observed as one access.
-            WriteRam16(rt, value);
-            MirrorHighResolutionWrite16(rt, value);
+            WriteRam16(swapped, value);
+            MirrorHighResolutionWrite16(swapped, value);
             return;
         }
         if (address >= NvramBase && address < NvramBase + 0x40000u)

@@ -562,7 +562,7 @@ public sealed class CdiImage : IDisposable
         return sessions.ToArray();
     }
 
-    private static (int TotalSize, int DataBytes, int PayloadOffset) ResolveLayout(
+    private static (int SectorSize, int BytesPerSector, int PayloadOffset) ResolveLayout(
         CdiTrackMode mode, CdiReadMode readMode, int trackNumber, string path)
     {
         if (readMode == CdiReadMode.Mode1 && mode != CdiTrackMode.Mode1)

@@ -39,10 +39,10 @@ public sealed class Xbus : IClioXbus, IStateSection
     public uint SelectedDeviceAddress => (uint)((_selectHigh & 0x80) | _select);
     public uint Id => 8;
     public bool FiqPending => DeviceFiqPending() || (_select == BuiltInDevice && PollFiqPending());
-    private const byte PolStatusMask = 0x01;
-    private const byte PolDataMask = 0x02;
-    private const byte PolStatus = 0x10;
-    private const byte PolData = 0x20;
+    private const byte PollStatusMask = 0x01;
+    private const byte PollDataMask = 0x02;
+    private const byte PollStatus = 0x10;
+    private const byte PollData = 0x20;
 
     /// <summary>
     /// Only one FIQ is raised per tick, and pending device FIQs take priority over the built-in
@@ -173,7 +173,7 @@ public sealed class Xbus : IClioXbus, IStateSection
         _commandPointer = 0;
         Array.Clear(_statusFifo);
         Array.Clear(_commandFifo);
-        _pollDevice = (byte)(_pollDevice & ~(PolStatus | PolData));
+        _pollDevice = (byte)(_pollDevice & ~(PollStatus | PollData));
     }
 
     private bool PollFiqPending()
@@ -182,8 +182,8 @@ public sealed class Xbus : IClioXbus, IStateSection
         // the pending flags; a FIQ is pending when a flag and its mask are both set, e.g. 0x10
         // with 0x01.
         byte poll = (byte)(_poll | (_pollDevice & 0xf0));
-        return ((poll & (PolStatus | PolStatusMask)) == (PolStatus | PolStatusMask))
-            || ((poll & (PolData | PolDataMask)) == (PolData | PolDataMask))
+        return ((poll & (PollStatus | PollStatusMask)) == (PollStatus | PollStatusMask))
+            || ((poll & (PollData | PollDataMask)) == (PollData | PollDataMask))
             || ((poll & (0x40 | 0x04)) == (0x40 | 0x04));
     }
 
