@@ -415,9 +415,9 @@ public sealed partial class NrgImage : IDisposable
   {
     NrgTrackMode.Data or NrgTrackMode.DataMode2Form1 => UserDataSectorSize,
     NrgTrackMode.DataMode2Form2 => 2336,
-    NrgTrackMode.RawData or NrgTrackMode.RawMode2 or NrgTrackMode.Audio or NrgTrackMode.AudioAlt => 2352,
+    NrgTrackMode.RawData or NrgTrackMode.RawMode2 or NrgTrackMode.Audio or NrgTrackMode.AudioAlt => RawSectorSize,
     NrgTrackMode.RawDataSubchannel or NrgTrackMode.AudioSubchannel or NrgTrackMode.RawMode2Subchannel => 2448,
-    _ => 2352,
+    _ => RawSectorSize,
   };
 
   /// <summary>
@@ -431,7 +431,7 @@ public sealed partial class NrgImage : IDisposable
     int trackNumber,
     string path) => bytesPerSector switch
   {
-    UserDataSectorSize or 2324 or 2336 or 2352 or 2353 or 2368 or 2448 or 2449 => true,
+    UserDataSectorSize or 2324 or 2336 or RawSectorSize or 2353 or 2368 or 2448 or 2449 => true,
     _ => false,
   }
       ? mode switch

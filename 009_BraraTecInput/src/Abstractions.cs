@@ -145,10 +145,9 @@ public sealed class InputDeviceSet
     public int Encode(Span<byte> destination)
     {
         // The buffer must hold at least 80 bytes, checked before any device is written.
-        const int CopySize = 80;
-        if (destination.Length < CopySize)
+        if (destination.Length < PbusChainEncoder.MaxPacketSize)
         {
-            throw new ArgumentException($"The PBUS chain packet needs at least {CopySize} bytes.", nameof(destination));
+            throw new ArgumentException($"The PBUS chain packet needs at least {PbusChainEncoder.MaxPacketSize} bytes.", nameof(destination));
         }
         var position = 0;
         for (var index = 0; index < _portCount; index++)

@@ -287,10 +287,10 @@ public sealed class Quartz : IStateSection
     }
 
     /// <summary>Horizontal VDL clock, fixed for all Opera video regions in v1.</summary>
-    public static int VdlClock => 15780;
+    public static int VdlClock => EmulatorConstants.VdlClock;
     /// <summary>NTSC/M compatibility display-line constants. Regional properties are preferred.</summary>
-    public static int VdlHalfFrameLines => 263;
-    public static int VdlFrameLines => 526;
+    public static int VdlHalfFrameLines => EmulatorConstants.VdlLinesPerHalfFrame;
+    public static int VdlFrameLines => EmulatorConstants.VdlFrameLines;
     public VideoRegionProfile RegionProfile => _region;
     public void SetRegion(VideoRegion region)
     {
@@ -410,7 +410,7 @@ public sealed class Quartz : IStateSection
         }
         // The DSP ticks 44,100 times per _armClock cycles: each cycle adds 44,100, and QueueDsp
         // takes one tick per _armClock accumulated.
-        _dspCycleRemainder += cycles * 44100u;
+        _dspCycleRemainder += cycles * EmulatorConstants.SoundClock;
         /* Maintain this prescaled product, rather than a modulo-remainder,
          * so the line ratio remains regionally exact. */
         _vdlAccumulator += (ulong)cycles * (uint)_region.FieldLines * (uint)_region.FieldRateNumerator;
@@ -423,7 +423,7 @@ public sealed class Quartz : IStateSection
             uint delay = TimerDelayProvider?.Invoke() ?? 0;
             // A zero delay would divide by zero, so no timer progress is made for that
             // instruction.
-            if (delay != 0) _tCount += a * (25000000u / delay);
+            if (delay != 0) _tCount += a * (EmulatorConstants.TimerClock / delay);
         }
     }
 
@@ -475,7 +475,7 @@ public sealed class Quartz : IStateSection
             /* Convert the slot's ticks to the 25 MHz Quartz domain with a
              * 16-bit fraction. */
             ulong required = ((ulong)(uint)_armClock * busTicks << 16) /
-                             25000000ul;
+                             EmulatorConstants.TimerClock;
             // A minimum of one unit guarantees the accumulator shrinks on each tick, so a draining
             // loop always ends.
             if (required == 0) required = 1;

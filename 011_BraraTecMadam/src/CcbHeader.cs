@@ -136,10 +136,10 @@ public struct CcbHeader
     /// <summary>
     /// Gets the raw selector held in flag bits 8:7.
     /// </summary>
-    public readonly uint PixelOverMode => (uint)Flags & 0b1_1000_0000;
+    public readonly uint PixelOverMode => (uint)(Flags & CcbControl.PixelOverMask);
 
     /// <summary>
     /// Gets the PLUT block offset held in the low nibble of the flags.
     /// </summary>
-    public readonly uint PlutOffset => (uint)Flags & 0xf;
+    public readonly uint PlutOffset => (uint)(Flags & CcbControl.PlutOffsetMask);
 }

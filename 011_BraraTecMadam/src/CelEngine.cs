@@ -382,7 +382,7 @@ internal sealed class CelEngine
           {
             _rasterizer.DrawPackedCel();
           }
-          else if ((_pre1 & (1u << 11)) != 0 && BppTable[bppIdx] == 16)
+          else if ((_pre1 & (uint)CcbPreamble1.LrForm) != 0 && BppTable[bppIdx] == 16)
           {
             _rasterizer.DrawLrCel();
           }

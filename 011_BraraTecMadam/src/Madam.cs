@@ -29,7 +29,7 @@ public sealed class Madam : IMadamBus, IStateSection
     private ulong _celBusyCyclesRemaining;
     private ulong _celBusyCyclesTotal;
     private bool _mctlWritten;
-    private int _armClock = 12_500_000;
+    private int _armClock = EmulatorConstants.ArmClock;
     private long _pbusReadCount;
 
     // MCTL enable bits: an access is permitted when MCTL was never written

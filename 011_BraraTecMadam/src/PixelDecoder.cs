@@ -123,7 +123,7 @@ public sealed class PixelDecoder
                 amv = _mapC16BAmv[(pixel >>> 5) & 0x1ff];
                 break;
             default:
-                uint mask = (pre0 & 7) switch
+                uint mask = (pre0 & Pre0BppMask) switch
                 {
                     0 or 1 => 1u,
                     2 => 3u,
@@ -132,7 +132,7 @@ public sealed class PixelDecoder
                 // The PLUT offset is counted in bytes, and the final index is halved into entries.
                 // For 2 bpp with flags 0x6 the offset is 48 bytes, so code 3 selects entry
                 // (48+6)/2 = 27.
-                uint plutOffset = (pre0 & 7) switch
+                uint plutOffset = (pre0 & Pre0BppMask) switch
                 {
                     0 or 1 => (ccbFlags & 15) * 4,
                     2 => (ccbFlags & 14) * 4,

@@ -157,7 +157,7 @@ public sealed class BraraTecMemory : IAddressBus, IRam, IPcAdjustSource, IRomSel
             if ((offset & ~0x1FFFu) == 0) return Sport?.SetSource(offset) ?? 0;
             // An unmapped address inside the SPORT window returns the open-bus pattern here
             // instead of falling through to later windows.
-            return 0xBADACCE5;
+            return EmulatorConstants.UnmappedValue;
         }
         offset = address ^ BiosBase;
         if ((offset & 0xFFF00000u) == 0) return ReadRom32(offset);
@@ -169,7 +169,7 @@ public sealed class BraraTecMemory : IAddressBus, IRam, IPcAdjustSource, IRomSel
             // wrap as the byte path.
             if ((offset & 0x40000u) != 0) return _nvram[(int)(offset >> 2) & 0x7FFF];
         }
-        return 0xBADACCE5;
+        return EmulatorConstants.UnmappedValue;
     }
 
     // Read/Write8/16 are the CPU-side physical bus

@@ -140,7 +140,7 @@ public sealed class CdiImage : IDisposable
             // track count of at most 99.
             return descriptor.Length >= 16
                 && descriptor[0] is > 0 and <= MaxSessions
-                && descriptor[2] is > 0 and <= MaxSessions
+                && descriptor[2] is > 0 and <= MaxTracks
                 && LooksLikeSessionBlock(descriptor.AsSpan(1, SessionBlockSize));
         }
         catch (IOException)
@@ -500,7 +500,7 @@ public sealed class CdiImage : IDisposable
         }
 
         // The lead-in is assumed to be stored in the first track's sector format.
-        long requiredWithLeadIn = 150L * rawTracks[0].BytesPerSector;
+        long requiredWithLeadIn = (long)LeadInSectors * rawTracks[0].BytesPerSector;
         long requiredWithoutLeadIn = 0;
         foreach (var raw in rawTracks)
         {
@@ -519,7 +519,7 @@ public sealed class CdiImage : IDisposable
         }
 
         var result = new CdiTrack[rawTracks.Count];
-        long dataOffset = leadInStored ? 150L * rawTracks[0].BytesPerSector : 0;
+        long dataOffset = leadInStored ? (long)LeadInSectors * rawTracks[0].BytesPerSector : 0;
         // Logical LBAs are packed back to back from 0, regardless of the descriptor's start
         // values; those are kept only as SourceStartSector.
         int startSector = 0;

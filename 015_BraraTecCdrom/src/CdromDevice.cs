@@ -57,7 +57,7 @@ public sealed class CdromDevice : IXbusDevice, IStateSection
     private CdSpeed _configuredSpeed = CdSpeed.X2;
     private byte _driveSpeedByte = MeiDoubleSpeed;
     private CdromTimingMode _timingMode;
-    private int _armClock = 12_500_000;
+    private int _armClock = EmulatorConstants.ArmClock;
     private ulong _cycles;
     private ulong _nextReadyCycle;
     private bool _readStatusPending;

@@ -271,7 +271,7 @@ public sealed class Xbus : IClioXbus, IStateSection
         {
             // The last status byte was just read, so bit 0x10 (status available) is cleared and
             // can no longer raise a poll FIQ.
-            _pollDevice &= unchecked((byte)~0x10);
+            _pollDevice &= unchecked((byte)~PollStatus);
         }
         return value;
     }
@@ -355,13 +355,13 @@ public sealed class Xbus : IClioXbus, IStateSection
                 _statusFifo[index] = 1;
             }
         }
-        _pollDevice |= 0x10;
+        _pollDevice |= PollStatus;
         if (OperaSemantics)
         {
             if (PollFiqPending()) RaiseFiq(3);
         }
-        else if (((_pollDevice & 0x10) != 0 && (_poll & 0x01) != 0)
-            || ((_pollDevice & 0x20) != 0 && (_poll & 0x02) != 0))
+        else if (((_pollDevice & PollStatus) != 0 && (_poll & PollStatusMask) != 0)
+            || ((_pollDevice & PollData) != 0 && (_poll & PollDataMask) != 0))
         {
             RaiseFiq(3);
         }
