@@ -120,7 +120,7 @@ public sealed class Xbus : IClioXbus, IStateSection
         _select = 0;
         _selectHigh = 0;
         // After a reset the built-in controller's poll register starts with every mask bit set.
-        _poll = BuiltInDevice;
+        _poll = 0x0f;
         _pollDevice = 0;
         _statusLength = 0;
         _commandPointer = 0;
