@@ -102,11 +102,11 @@ internal sealed class CelEngine
     uint x = _madam.ReadRegister(320);
     uint y = _madam.ReadRegister(324);
 
-    _geometry.XPosition1616 = unchecked((int)x & unchecked((int)0xFFFF0000))
+    _geometry.XPosition1616 = unchecked((int)x & (int)0xFFFF0000)
       | (int)((y >>> 16) & 0x0000_FFFF);
     _geometry.YPosition1616 = unchecked((int)x & 0x0000_FFFF)
       << 16
-      | unchecked((int)y & unchecked((int)0x0000_FFFF));
+      | unchecked((int)y & 0x0000_FFFF);
   }
 
   /// <summary>
@@ -117,7 +117,7 @@ internal sealed class CelEngine
   internal void StoreXYPosToRegisters(int x, int y)
   {
     // Example: x = 0x0010_8000 and y = 0x0020_4000 pack to 0x0010_0020 and 0x8000_4000.
-    uint packedX = unchecked((uint)(x & unchecked((int)0xFFFF0000)
+    uint packedX = unchecked((uint)(x & (int)0xFFFF0000
       | ((y >>> 16) & 0x0000_FFFF)));
     uint packedY = unchecked((uint)((x & 0x0000_FFFF) << 16
       | (y & 0x0000_FFFF)));

@@ -585,7 +585,7 @@ public sealed class CelGeometry
       return false;
     }
 
-    return (uint)test == ((uint)Flags & (uint)bothDirections);
+    return test == (Flags & bothDirections);
   }
 
   private static CcbControl TexelCcwTest(

@@ -31,7 +31,7 @@ public static class Projector
         switch ((B15Position)fifteenPosition)
         {
             case B15Position.Zero:
-                zeroPosition &= unchecked((uint)~0x00008000u);
+                zeroPosition &= ~0x00008000u;
                 break;
             case B15Position.One:
                 zeroPosition |= 0x00008000u;
@@ -43,11 +43,11 @@ public static class Projector
         {
             // Only bit 0 of the processor output is used here.
             case B0Position.PixelProcessor:
-                zeroPosition &= unchecked((uint)~1u);
+                zeroPosition &= ~1u;
                 zeroPosition |= processorOutput & 1u;
                 break;
             case B0Position.Zero:
-                zeroPosition &= unchecked((uint)~1u);
+                zeroPosition &= ~1u;
                 break;
             case B0Position.One:
                 zeroPosition |= 1u;

@@ -412,8 +412,7 @@ public sealed class CdromDevice : IXbusDevice, IStateSection
         // The sector count must be resolved before the total MSF is computed, since the total is
         // derived from it.
         _totalSectorCount = ResolveSectorCount();
-        var totalSectors = (uint)_totalSectorCount;
-        _discState.TempLba = (int)totalSectors;
+        _discState.TempLba = _totalSectorCount;
         LbaToMsf();
         CopyMsf(_discState.TotalMsf, _discState.TempMsf);
         _discState.TempLba = 0;
@@ -830,7 +829,7 @@ public sealed class CdromDevice : IXbusDevice, IStateSection
             case 0x88:
             case 0x89:
             case 0x8E:
-                FailWithStatus((byte)_command[0], MeiError.IllegalRequest);
+                FailWithStatus(_command[0], MeiError.IllegalRequest);
                 break;
 
             case 0x07:
