@@ -1424,7 +1424,7 @@ public sealed class CdromDevice : IXbusDevice, IStateSection
             return sectorCount;
 
         // MMC START/STOP UNIT(start 1) and Opera's select-media stage use this advertised block
-        // count. Pure PCM discs do not have the AudioCd header block count at LBA 80, so probing
+        // count. Pure PCM discs do not have the AudioCd header block count at byte 80 of LBA 0, so probing
         // their first sector issues a bogus guest track read before audio playback is requested.
         if (_disc is ITrackedDiscSource sourceTrack &&
             sourceTrack.Tracks.Count > 0 && sourceTrack.Tracks[0].IsAudio)
