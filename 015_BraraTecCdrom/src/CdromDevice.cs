@@ -1426,8 +1426,8 @@ public sealed class CdromDevice : IXbusDevice, IStateSection
         // MMC START/STOP UNIT(start 1) and Opera's select-media stage use this advertised block
         // count. Pure PCM discs do not have the AudioCd header block count at byte 80 of LBA 0, so probing
         // their first sector issues a bogus guest track read before audio playback is requested.
-        if (_disc is ITrackedDiscSource sourceTrack &&
-            sourceTrack.Tracks.Count > 0 && sourceTrack.Tracks[0].IsAudio)
+        if (_disc is ITrackedDiscSource tracked &&
+            tracked.Tracks.Count > 0 && tracked.Tracks[0].IsAudio)
             return sectorCount;
 
         var buffer = new byte[RequestSize];
