@@ -13,7 +13,7 @@ public partial class SettingsWindow : Window
     /// </summary>
     internal bool CoversChanged { get; private set; }
 
-    // Selectable video backends for this OS (RendererOption is declared in SettingsWindow.7).
+    // Selectable video backends for this OS (RendererOption is declared in SettingsWindow.OptionRecords.axaml.cs).
     /// <summary>
     /// The Windows list adds Direct3D11 second, after OpenGL; every other OS gets the same list
     /// without it, so indices differ between platforms.
@@ -35,7 +35,7 @@ public partial class SettingsWindow : Window
             };
 
     // "System" first, then each available language with its display name and locale
-    // (LanguageOption is declared in SettingsWindow.7).
+    // (LanguageOption is declared in SettingsWindow.OptionRecords.axaml.cs).
 
     private static LanguageOption[] CreateLanguageOptions()
     {

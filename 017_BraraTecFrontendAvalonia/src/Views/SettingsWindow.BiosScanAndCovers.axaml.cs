@@ -190,5 +190,5 @@ public partial class SettingsWindow : Window
         }
     }
 
-    // The test tone is played by OnTestAudio in SettingsWindow.10.axaml.cs, the copy that is built.
+    // The test tone is played by OnTestAudio in SettingsWindow.TestAudio.axaml.cs, the copy that is built.
 }

@@ -237,7 +237,7 @@ public partial class SettingsWindow
         CpuClockBox.Text = preview.CpuClockMultiplier.ToString("0.###", CultureInfo.InvariantCulture);
     }
 
-    // The test-audio handler is OnTestAudio in SettingsWindow.10.axaml.cs, the copy that is built.
+    // The test-audio handler is OnTestAudio in SettingsWindow.TestAudio.axaml.cs, the copy that is built.
 
     /// <summary>
     /// Empty input means 0. Anything else must be an integer from 0 to 32, otherwise a

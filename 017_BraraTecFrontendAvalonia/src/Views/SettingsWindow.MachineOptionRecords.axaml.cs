@@ -13,7 +13,7 @@ using System.Threading.Channels;
 namespace BraraTec.Frontend.Avalonia.Views;
 public partial class SettingsWindow : Window
 {
-    // RegionOverrideOption is the positional record in SettingsWindow.7.
+    // RegionOverrideOption is the positional record in SettingsWindow.OptionRecords.axaml.cs.
 
     /// <summary>
     /// Record equality compares Value and Label together, so a selection lookup must build the
