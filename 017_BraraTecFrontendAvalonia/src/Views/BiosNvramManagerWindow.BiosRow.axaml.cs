@@ -15,7 +15,7 @@ public partial class BiosNvramManagerWindow : global::Avalonia.Controls.Window
     /// </summary>
     private static Control BuildBiosProfileItem()
     {
-        // Star column takes the leftover width so long names and hashes trim with an ellipsis,
+        // Star column takes the leftover width so long names and file names trim with an ellipsis,
         // while the Auto column always keeps the MD5 at full width.
         var grid = new Grid
         {
@@ -38,13 +38,13 @@ public partial class BiosNvramManagerWindow : global::Avalonia.Controls.Window
         nameText.Bind(TextBlock.TextProperty, new Binding(nameof(BiosProfile.Name)));
         details.Children.Add(nameText);
 
-        var hashText = new TextBlock
+        var fileNameText = new TextBlock
         {
             Opacity = 0.7,
             TextTrimming = TextTrimming.CharacterEllipsis
         };
-        hashText.Bind(TextBlock.TextProperty, new Binding(nameof(BiosProfile.FileName)));
-        details.Children.Add(hashText);
+        fileNameText.Bind(TextBlock.TextProperty, new Binding(nameof(BiosProfile.FileName)));
+        details.Children.Add(fileNameText);
 
         var infoText = new TextBlock
         {
@@ -53,11 +53,11 @@ public partial class BiosNvramManagerWindow : global::Avalonia.Controls.Window
         };
         details.Children.Add(infoText);
 
-        var sourceRun = new Run();
-        sourceRun.Bind(Run.TextProperty, new Binding(nameof(BiosProfile.RegionLabel)));
-        infoText.Inlines!.Add(sourceRun);
+        var regionRun = new Run();
+        regionRun.Bind(Run.TextProperty, new Binding(nameof(BiosProfile.RegionLabel)));
+        infoText.Inlines!.Add(regionRun);
         // Two spaced strings plus the padded dot run put wider gaps around the separator between
-        // source and kind.
+        // region and kind.
         infoText.Inlines.Add(" ");
         infoText.Inlines.Add(new Run { Text = " · " });
         infoText.Inlines.Add(" ");

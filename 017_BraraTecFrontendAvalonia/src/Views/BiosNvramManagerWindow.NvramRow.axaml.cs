@@ -53,25 +53,25 @@ public partial class BiosNvramManagerWindow : Window
         };
         info.Children.Add(details);
 
-        // These are Runs in one TextBlock, so region, version and key wrap as one line and share
+        // These are Runs in one TextBlock, so mode, version and size wrap as one line and share
         // its dimmed, smaller style.
-        var region = new Run();
-        region.Bind(Run.TextProperty, new Binding(nameof(NvramInventoryEntry.ModeLabel)));
-        details.Inlines.Add(region);
+        var mode = new Run();
+        mode.Bind(Run.TextProperty, new Binding(nameof(NvramInventoryEntry.ModeLabel)));
+        details.Inlines.Add(mode);
         details.Inlines.Add(" ");
         details.Inlines.Add(new Run { Text = " · version " });
         details.Inlines.Add(" ");
 
-        var fileName = new Run();
-        fileName.Bind(Run.TextProperty, new Binding("File.Version"));
-        details.Inlines.Add(fileName);
+        var version = new Run();
+        version.Bind(Run.TextProperty, new Binding("File.Version"));
+        details.Inlines.Add(version);
         details.Inlines.Add(" ");
         details.Inlines.Add(new Run { Text = " · " });
         details.Inlines.Add(" ");
 
-        var versionKey = new Run();
-        versionKey.Bind(Run.TextProperty, new Binding(nameof(NvramInventoryEntry.SizeLabel)));
-        details.Inlines.Add(versionKey);
+        var size = new Run();
+        size.Bind(Run.TextProperty, new Binding(nameof(NvramInventoryEntry.SizeLabel)));
+        details.Inlines.Add(size);
 
         // The left margin keeps at least 8 px between the status and a trimmed name.
         var status = new TextBlock
