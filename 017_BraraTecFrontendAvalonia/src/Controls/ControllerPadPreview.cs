@@ -104,10 +104,10 @@ public sealed class ControllerPadPreview : Control
             new RoundedRect(Map(new Rect(28, 12, 163, 78), scale, offsetX, offsetY), 26 * scale));
         // The two side ellipses form the grips; the plates drawn next are slightly offset from
         // them, so their centres differ from the grip centres.
-        var analogCenter = MapPoint(40, 52, scale, offsetX, offsetY);
-        var yCenter = MapPoint(179, 52, scale, offsetX, offsetY);
-        context.DrawEllipse(BodyFill, BodyPen, analogCenter, 40 * scale, 43 * scale);
-        context.DrawEllipse(BodyFill, BodyPen, yCenter, 40 * scale, 43 * scale);
+        var leftGripCenter = MapPoint(40, 52, scale, offsetX, offsetY);
+        var rightGripCenter = MapPoint(179, 52, scale, offsetX, offsetY);
+        context.DrawEllipse(BodyFill, BodyPen, leftGripCenter, 40 * scale, 43 * scale);
+        context.DrawEllipse(BodyFill, BodyPen, rightGripCenter, 40 * scale, 43 * scale);
         context.DrawEllipse(PlateFill, null, MapPoint(42, 53, scale, offsetX, offsetY), 32 * scale, 31 * scale);
         context.DrawEllipse(PlateFill, null, MapPoint(179, 50, scale, offsetX, offsetY), 32 * scale, 31 * scale);
 

@@ -285,26 +285,26 @@ internal sealed partial class DirectInputGamepadSource : IRawGamepadSource, IDis
         var header = Marshal.AllocHGlobal(size);
         try
         {
-            for (var offset = 0; offset < 8; offset++)
+            for (var axis = 0; axis < 8; axis++)
             {
                 Marshal.StructureToPtr(
                     new DidPropertyRange
                     {
                         Size = (uint)size,
                         HeaderSize = 16,
-                        Object = (uint)(offset * 4),
+                        Object = (uint)(axis * 4),
                         How = DipHowByOffset,
-                        Minimum = -ReenumerationMilliseconds,
-                        Maximum = ReenumerationMilliseconds
+                        Minimum = -10_000,
+                        Maximum = 10_000
                     },
                     header,
                     false);
                 var result = setProperty(handle, DipropRange, header);
                 // Only the first six axes are logged on failure; the two further offsets are
                 // attempted without a log entry.
-                if (result < 0 && offset < 6)
+                if (result < 0 && axis < 6)
                 {
-                    Log.Debug("DirectInput DIPROP_RANGE for axis {Axis} returned 0x{Result:X8}.", offset, result);
+                    Log.Debug("DirectInput DIPROP_RANGE for axis {Axis} returned 0x{Result:X8}.", axis, result);
                 }
             }
         }

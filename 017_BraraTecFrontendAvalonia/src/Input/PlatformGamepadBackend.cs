@@ -43,7 +43,7 @@ internal static class MacOsHidGamepadMapper
             && HasUsage(elements, GenericDesktopPage, Rz);
         // A controller with Z and Rz but no Rx/Ry reports its right stick on Z/Rz only when both
         // are signed; unsigned Z/Rz stay triggers.
-        var signedZXy = !separateRightStick
+        var rightStickOnZRz = !separateRightStick
             && separateTriggers
             && IsSignedAxis(elements, Z)
             && IsSignedAxis(elements, Rz);
@@ -65,11 +65,11 @@ internal static class MacOsHidGamepadMapper
                 // These right-stick cases sit before the plain Z and Rz cases, so a Z or Rz used
                 // as a stick never also feeds a trigger.
                 case GenericDesktopPage when (element.Usage == Rx && separateRightStick)
-                    || (element.Usage == Z && signedZXy):
+                    || (element.Usage == Z && rightStickOnZRz):
                     rightX = NormalizeAxis(element, invert: false);
                     break;
                 case GenericDesktopPage when (element.Usage == Ry && separateRightStick)
-                    || (element.Usage == Rz && signedZXy):
+                    || (element.Usage == Rz && rightStickOnZRz):
                     rightY = NormalizeAxis(element, invert: true);
                     break;
                 case GenericDesktopPage when element.Usage == Z:
@@ -279,17 +279,17 @@ public sealed class PlatformGamepadBackend : IGamepadBackend, IDisposable
         _source.Poll();
         // The menu chord is read from source index 0 before profile mapping, so it works whatever
         // the player 1 mapping is.
-        var player1 = _source.Count > 0 && GamepadMenuChord.IsPressed(_source.Read(0));
+        var chordPressed = _source.Count > 0 && GamepadMenuChord.IsPressed(_source.Read(0));
         // Only the press edge sets the toggle; holding the chord does not fire it again until
         // release.
-        if (player1 && !_menuChordHeld)
+        if (chordPressed && !_menuChordHeld)
         {
             // Interlocked so a reader on another thread can consume the flag without losing a
             // press.
             Interlocked.Exchange(ref _quickMenuToggle, 1);
         }
 
-        _menuChordHeld = player1;
+        _menuChordHeld = chordPressed;
 
         // The profile is read once so that every slot in this poll uses the same mapping.
         var profile = Volatile.Read(ref _profile);

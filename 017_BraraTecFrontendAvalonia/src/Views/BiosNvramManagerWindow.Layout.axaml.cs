@@ -232,7 +232,7 @@ public partial class BiosNvramManagerWindow : Window
         ToolTip.SetTip(BiosFolderBox, "Folder scanned for 1 MB BIOS images and optional BIOS2/Kanji fonts.");
         biosToolbar.Children.Add(BiosFolderBox);
         biosToolbar.Children.Add(ToolbarButton(2, "Browse...", OnBrowseBiosFolderAsync, "Choose the BIOS folder."));
-        biosToolbar.Children.Add(ToolbarButton(3, "Scan", OnScanBiosAsync, "Re-scan the folder and validate every BIOS image."));
+        biosToolbar.Children.Add(ToolbarButton(3, "Scan", OnScanBios, "Re-scan the folder and validate every BIOS image."));
         biosToolbar.Children.Add(ToolbarButton(4, "Import...", OnImportBiosAsync, "Copy a validated BIOS image into the folder."));
 
         BiosSummaryText = SummaryText("BiosSummaryText", "Scan summary and recognized image counts.");

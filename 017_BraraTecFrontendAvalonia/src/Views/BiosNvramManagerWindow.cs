@@ -114,7 +114,7 @@ public partial class BiosNvramManagerWindow : Window
     /// A rescan keeps the current selection if there is one; otherwise it falls back to the
     /// configured BIOS1.
     /// </summary>
-    private void OnScanBiosAsync(object? sender, RoutedEventArgs e) =>
+    private void OnScanBios(object? sender, RoutedEventArgs e) =>
         RefreshBios(SelectedBios?.Path ?? _settings.BiosPath);
     private void OnImportBiosAsync(object? sender, RoutedEventArgs e) =>
         AsyncEvent.Run(ImportBiosAsync, "importing a BIOS image");
