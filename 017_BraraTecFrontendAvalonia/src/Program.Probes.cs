@@ -234,14 +234,12 @@ internal sealed record GlProbeOptions(
         {
             return false;
         }
-        // The literal 30 matches DefaultWarmupFrames; changing the constant does not change this
-        // default.
-        if (!TryParseRange(Program.FindOptionValue(args, "--gl-probe-warmup"), 30, 0, 10_000, "--gl-probe-warmup", out int warmup, out error))
+        if (!TryParseRange(Program.FindOptionValue(args, "--gl-probe-warmup"), DefaultWarmupFrames, 0, 10_000, "--gl-probe-warmup", out int warmup, out error))
         {
             return false;
         }
-        // The literal 30 matches DefaultTimeoutSeconds, in seconds, limited to 1 to 600.
-        if (!TryParseRange(Program.FindOptionValue(args, "--gl-probe-timeout"), 30, 1, 600, "--gl-probe-timeout", out int timeout, out error))
+        // The timeout is in seconds, limited to 1 to 600.
+        if (!TryParseRange(Program.FindOptionValue(args, "--gl-probe-timeout"), DefaultTimeoutSeconds, 1, 600, "--gl-probe-timeout", out int timeout, out error))
         {
             return false;
         }

@@ -265,7 +265,7 @@ internal sealed partial class DirectInputGamepadSource : IRawGamepadSource, IDis
             }
             device = new Device(
                 handle,
-                Marshal.AllocHGlobal(272));
+                Marshal.AllocHGlobal(DirectInputDataFormat.DataSize));
             return true;
         }
         catch (Exception exception) when (exception is InvalidOperationException or ArgumentException)
@@ -285,7 +285,7 @@ internal sealed partial class DirectInputGamepadSource : IRawGamepadSource, IDis
         var header = Marshal.AllocHGlobal(size);
         try
         {
-            for (var axis = 0; axis < 8; axis++)
+            for (var axis = 0; axis < DirectInputDataFormat.AxisCount; axis++)
             {
                 Marshal.StructureToPtr(
                     new DidPropertyRange

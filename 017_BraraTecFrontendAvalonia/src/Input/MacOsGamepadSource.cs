@@ -396,7 +396,7 @@ internal sealed class MacOsGamepadSource : IRawGamepadSource
                     // Only Generic Desktop (axes, hat) and Button page (0x09) elements are
                     // sampled.
                     if (usagePage != GenericDesktopUsagePage &&
-                        usagePage != 0x09)
+                        usagePage != MacOsHidGamepadMapper.ButtonPage)
                     {
                         continue;
                     }

@@ -711,7 +711,7 @@ namespace BraraTec.Frontend.Avalonia.Views
                     ? NetplayJoinKind.Reconnect : NetplayJoinKind.Fresh,
                 _options.ContentHash, _options.SessionId, _options.LastFrame,
                 _options.LastFrameHash, (byte)(_delay.Value ?? _options.InputDelay),
-                (byte)2, _options.DiscId);
+                2, _options.DiscId);
             await channel.SendAsync(NetplayControlCodec.Encode(request), cancellationToken)
                 .ConfigureAwait(true);
             byte[] responseBytes = await channel.ReceiveAsync(cancellationToken).ConfigureAwait(true);
@@ -787,7 +787,7 @@ namespace BraraTec.Frontend.Avalonia.Views
                 accepted ? NetplayControlReason.Accepted : NetplayControlReason.Busy,
                 sessionId, _options.ContentHash, startFrame,
                 (byte)(_delay.Value ?? _options.InputDelay),
-                (byte)2, message);
+                2, message);
             // Sent without the dialog token, so a rejection or acceptance is still delivered when
             // the user has just cancelled.
             await channel.SendAsync(

@@ -154,10 +154,10 @@ public partial class SettingsWindow : Window
         new(CdSpeed.X1, "1x (~150 KB/s)"),
         new(CdSpeed.X2, "2x (~300 KB/s, stock)"),
         new(CdSpeed.X4, "4x (~600 KB/s)"),
-        new((CdSpeed)8, "8x (~1200 KB/s)"),
-        new((CdSpeed)16, "16x (~2400 KB/s)"),
-        new((CdSpeed)24, "24x (~3600 KB/s)"),
-        new((CdSpeed)32, "32x (~4800 KB/s)"),
+        new(CdSpeed.X8, "8x (~1200 KB/s)"),
+        new(CdSpeed.X16, "16x (~2400 KB/s)"),
+        new(CdSpeed.X24, "24x (~3600 KB/s)"),
+        new(CdSpeed.X32, "32x (~4800 KB/s)"),
     };
 
     /// <summary>Memory configurations offered; labels carry the configuration code in hex

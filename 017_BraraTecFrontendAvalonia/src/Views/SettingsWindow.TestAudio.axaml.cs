@@ -31,7 +31,7 @@ public partial class SettingsWindow : Window
             await Task.Run(() =>
             {
                 // One second of stereo frames at 44.1 kHz, 44,100 frames in all.
-                const int rate = 44_100, frames = rate; var pcm = new StereoSampleFrame[frames];
+                const int rate = OpenAlAudioOutput.OutputSampleRate, frames = rate; var pcm = new StereoSampleFrame[frames];
                 for (int i = 0; i < frames; i++)
                 {
                     // Ramps up over 15 ms (about 661 frames) and down over the last 80 ms (about
