@@ -357,8 +357,7 @@ internal static class MacObjC
 			throw new InvalidOperationException("NSWindow initialization failed.");
 		}
 
-		nint titleStringValue = CreateAutoreleasedString(title);
-		SendVoidPtr(window, NsWindowSetTitleSelector, titleStringValue);
+		SendVoidPtr(window, NsWindowSetTitleSelector, CreateAutoreleasedString(title));
 		// Automatic release on close is turned off because CloseWindow sends its own release after
 		// close, and the object must not be freed twice.
 		SendVoidBool(window, NsWindowSetReleasedSelector, 0);

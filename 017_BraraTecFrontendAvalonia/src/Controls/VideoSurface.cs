@@ -427,8 +427,7 @@ public sealed class VideoSurface : OpenGlControlBase, IDisposable
         if (MeasureAllocations)
         {
             var rendererFinished = GC.GetAllocatedBytesForCurrentThread();
-            var rendererBytes = rendererFinished - rendererStarted;
-            _rendererOnlyAllocatedBytes += rendererBytes;
+            _rendererOnlyAllocatedBytes += rendererFinished - rendererStarted;
             _rendererAllocatedBytes += rendererFinished - measureStarted;
         }
         if (_captureRequested)

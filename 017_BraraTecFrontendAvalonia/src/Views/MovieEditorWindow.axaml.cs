@@ -44,8 +44,7 @@ public partial class MovieEditorWindow : Window
 
     private async Task LoadAsync()
     {
-        var provider = StorageProvider;
-        var files = await provider.OpenFilePickerAsync(new FilePickerOpenOptions
+        var files = await StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions
         {
             Title = "Open 5DO movie",
             AllowMultiple = false,
@@ -90,8 +89,7 @@ public partial class MovieEditorWindow : Window
             return;
         }
 
-        var provider = StorageProvider;
-        var file = await provider.SaveFilePickerAsync(new FilePickerSaveOptions
+        var file = await StorageProvider.SaveFilePickerAsync(new FilePickerSaveOptions
         {
             Title = "Save edited movie",
             SuggestedFileName = string.IsNullOrWhiteSpace(_path)

@@ -216,8 +216,7 @@ public partial class SettingsWindow
     {
         // With no selection, the refresh rate is treated as 60.
         var selected = (DisplayRefreshRateCombo.SelectedItem as DisplayRefreshRateOption)?.Value ?? 60;
-        var unsupportedDisplayLock = selected > 60 && VrrCheck.IsChecked != true;
-        FrameInterpolationCheck.IsEnabled = unsupportedDisplayLock;
+        FrameInterpolationCheck.IsEnabled = selected > 60 && VrrCheck.IsChecked != true;
     }
 
     private void OnProfileChanged(object? sender, SelectionChangedEventArgs e)
