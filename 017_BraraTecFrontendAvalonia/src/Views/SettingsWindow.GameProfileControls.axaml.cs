@@ -94,7 +94,7 @@ public partial class SettingsWindow
         }
         finally
         {
-            // Reset in finally so a throw from First() below does not leave every handler switched
+            // Reset in finally so a throw from First() above does not leave every handler switched
             // off.
             _initializing = false;
         }

@@ -21,8 +21,8 @@ public partial class SettingsWindow : Window
     private async void OnTestAudio(object? sender, RoutedEventArgs e)
     {
         TestAudioButton.IsEnabled = false; TestAudioText.Text = "Playing a 1 s 440 Hz tone...";
-        // The 500 passed here is handed to TryCreate unexplained; the tone buffer below is sized
-        // independently of it.
+        // The 500 is the buffer latency in milliseconds, the top of TryCreate's range; the tone
+        // buffer below is sized independently of it.
         var output = BraraTec.Audio.OpenAlAudioOutput.TryCreate(500, (AudioDeviceCombo.SelectedItem as AudioDeviceOption)?.Name, out var error);
         if (output == null) { TestAudioText.Text = "OpenAL is unavailable: " + (error ?? "unknown error") + "."; TestAudioButton.IsEnabled = true; return; }
         try
