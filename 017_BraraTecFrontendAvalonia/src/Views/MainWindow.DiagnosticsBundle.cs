@@ -51,7 +51,7 @@ public partial class MainWindow : Window, IDisposable
     }
 
 
-#if false // repeats of the constructor (MainWindow.2.axaml.cs) and PlayMovieAsync (MainWindow.xaml.cs); EnsureAutoSaveLoadedAsync is called by no one
+#if false // repeats of the constructor (MainWindow.Startup.cs) and PlayMovieAsync (MainWindow.CaptureAndViews.cs); EnsureAutoSaveLoadedAsync is called by no one
     public MainWindow()
     {
         Topmost = Program.StartupStayOnTop;
