@@ -105,7 +105,7 @@ public partial class MainWindow
             previous?.Dispose();
             _logger.ForCategory(LogCategory.Audio).Information(
                 "OpenAL audio ready ({SampleRate} Hz stereo, {BufferMs} ms, sync {SyncMs} ms, device {Device}).",
-                44100,
+                OpenAlAudioOutput.OutputSampleRate,
                 _audioBufferMilliseconds,
                 _audioSyncMilliseconds,
                 string.IsNullOrWhiteSpace(_audioDevice) ? "default" : _audioDevice);

@@ -68,7 +68,7 @@ public partial class MainWindow : Window, IDisposable
             // lowest-numbered gun port wins because of the break.
             _gamegunPort = 1;
             _gamegunDevice = InputDeviceType.Lightgun;
-            for (int port = 0; port < 8; port++)
+            for (int port = 0; port < PbusEncoder.MaxPorts; port++)
             {
                 var device = _input.Devices.GetDevice(port);
                 if (device is InputDeviceType.Lightgun or InputDeviceType.ArcadeLightgun)
@@ -87,14 +87,14 @@ public partial class MainWindow : Window, IDisposable
             // with F1.
             if (demolitionMan)
             {
-                for (int port = 0; port < 8; port++)
+                for (int port = 0; port < PbusEncoder.MaxPorts; port++)
                 {
                     var device = _input.Devices.GetDevice(port);
                     if (device is InputDeviceType.Lightgun or InputDeviceType.ArcadeLightgun)
                         _input.Devices.SetDevice(port, InputDeviceType.None);
                 }
             }
-            var effectiveInput = string.Join(",", Enumerable.Range(0, 8)
+            var effectiveInput = string.Join(",", Enumerable.Range(0, PbusEncoder.MaxPorts)
                 .Select(port => _input.Devices.GetDevice(port)));
             _logger.ForCategory(LogCategory.Video).Information(
                 "Input devices for {Game}: {Devices}; pointer port {PointerPort}.",

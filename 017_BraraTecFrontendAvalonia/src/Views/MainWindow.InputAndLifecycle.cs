@@ -121,7 +121,7 @@ public partial class MainWindow : Window, IDisposable
   {
     // The buffer is 32768 bytes, and CopyNvram fills it from the machine. The store is then marked
     // changed and flushed immediately.
-    var nvram = new byte[32768];
+    var nvram = new byte[EmulatorConstants.NvramSize];
     machine.CopyNvram(nvram);
     _nvramStore.MarkChanged(nvram);
     _nvramStore.Flush();
@@ -241,7 +241,7 @@ public partial class MainWindow : Window, IDisposable
     _pointerRightDown = false;
     // On exit, light guns go off-screen with trigger and reload/holster released, and pending
     // mouse deltas are dropped. This stops a button held as the pointer left from staying latched.
-    for (var index = 0; index < 8; index++)
+    for (var index = 0; index < PbusEncoder.MaxPorts; index++)
     {
       if (_input.Devices.GetDevice(index) == InputDeviceType.Lightgun)
       {
@@ -274,12 +274,12 @@ public partial class MainWindow : Window, IDisposable
     var height = VideoSurfaceHost.Bounds.Height;
     if (width <= 0 || height <= 0) return;
     var source = _overscanFrame;
-    var sourceWidth = source?.SourceWidth ?? _machine?.Frame.SourceWidth ?? 320;
-    var sourceHeight = source?.SourceHeight ?? _machine?.Frame.SourceHeight ?? 240;
+    var sourceWidth = source?.SourceWidth ?? _machine?.Frame.SourceWidth ?? EmulatorConstants.VideoWidth;
+    var sourceHeight = source?.SourceHeight ?? _machine?.Frame.SourceHeight ?? EmulatorConstants.VideoHeight;
     // A zero or negative reported size falls back to 320x240, so the divisions below never use a
     // zero source dimension.
-    if (sourceWidth <= 0) sourceWidth = 320;
-    if (sourceHeight <= 0) sourceHeight = 240;
+    if (sourceWidth <= 0) sourceWidth = EmulatorConstants.VideoWidth;
+    if (sourceHeight <= 0) sourceHeight = EmulatorConstants.VideoHeight;
     var renderer = _settings.ToRendererSettings(_gameId);
     var pixelAspect = source?.PixelAspect ?? _machine?.Frame.PixelAspect ?? 1;
     var viewport = ViewportCalculator.Compute(sourceWidth, sourceHeight, Math.Max(1, (int)Math.Round(width)), Math.Max(1, (int)Math.Round(height)), renderer, pixelAspect);
@@ -305,7 +305,7 @@ public partial class MainWindow : Window, IDisposable
 
     _lastPointerPosition = position;
     var hasLightgun = false;
-    for (var bit = 0; bit < 8; bit++)
+    for (var bit = 0; bit < PbusEncoder.MaxPorts; bit++)
     {
       // Ports are 0-based here, but RoutesPointerTo takes the 1-based port number.
       if (!_settings.RoutesPointerTo(bit + 1)) continue;

@@ -102,7 +102,7 @@ public partial class MainWindow : Window
         filtered.Sort((left, right) => LibraryQuery.Compare(left.Entry, right.Entry, sort));
         _visibleGames.Clear();
         // Stage 1: the first page of cards right away; the rest stream in below.
-        int initial = stage ? Math.Min(100, filtered.Count) : filtered.Count;
+        int initial = stage ? Math.Min(LibraryInitialPageSize, filtered.Count) : filtered.Count;
         for (int i = 0; i < initial; i++) _visibleGames.Add(filtered[i]);
         if (stage && filtered.Count > initial)
         {
@@ -191,7 +191,7 @@ public partial class MainWindow : Window
         // timer were still running; the lambda captures this value, not the field.
         var generation = ++_libraryPageGeneration;
         _libraryPageQueue = new Queue<ViewModels.LibraryItem>(remaining);
-        _libraryPageTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(16) };
+        _libraryPageTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(LibraryPageIntervalMilliseconds) };
         _libraryPageTimer.Tick += (_, _) => PumpLibraryPageQueue(generation);
         _libraryPageTimer.Start();
     }
@@ -203,7 +203,7 @@ public partial class MainWindow : Window
         if (generation != _libraryPageGeneration || _libraryPageQueue is null) return;
         // At most 100 items per 16 ms tick keeps each dispatcher turn short; for example, 1,250
         // remaining items land in 13 ticks, the last one adding 50.
-        for (var added = 0; added < 100 && _libraryPageQueue.Count > 0; added++)
+        for (var added = 0; added < LibraryPageSize && _libraryPageQueue.Count > 0; added++)
         {
             var item = _libraryPageQueue.Dequeue();
             _visibleGames.Add(item);

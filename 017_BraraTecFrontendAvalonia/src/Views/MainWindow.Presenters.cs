@@ -438,8 +438,8 @@ public partial class MainWindow : Window
             || _shuttingDown) return;
         // When the machine has no frame yet, or reports a zero or negative size, the presenter
         // starts at 320x240 and RenderCpuFrame resizes it once real frames arrive.
-        var sourceWidth = _machine?.Frame.SourceWidth > 0 ? _machine.Frame.SourceWidth : 320;
-        var sourceHeight = _machine?.Frame.SourceHeight > 0 ? _machine.Frame.SourceHeight : 240;
+        var sourceWidth = _machine?.Frame.SourceWidth > 0 ? _machine.Frame.SourceWidth : EmulatorConstants.VideoWidth;
+        var sourceHeight = _machine?.Frame.SourceHeight > 0 ? _machine.Frame.SourceHeight : EmulatorConstants.VideoHeight;
         // A fixed output resolution from the settings overrides the source size; otherwise the
         // presenter is sized like the emulated frame.
         var (width, height) = ResolveOutputSize(sourceWidth, sourceHeight);
@@ -629,7 +629,7 @@ public partial class MainWindow : Window
         var source = _overscanFrame ?? _machine?.Frame;
         var width = source?.SourceWidth ?? 0;
         var height = source?.SourceHeight ?? 0;
-        if (width <= 0 || height <= 0) { width = 320; height = 240; }
+        if (width <= 0 || height <= 0) { width = EmulatorConstants.VideoWidth; height = EmulatorConstants.VideoHeight; }
         var (outputWidth, outputHeight) = ResolveOutputSize(width, height);
         // The output size can change while running, when the source resolution or the output
         // resolution setting changes; the renderer, buffer and bitmap are then replaced together
