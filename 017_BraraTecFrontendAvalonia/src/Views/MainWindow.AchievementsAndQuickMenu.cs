@@ -208,7 +208,7 @@ public partial class MainWindow
         _achievements?.Dispose();
         _achievements = null;
         _machine = null;
-        ((IDisposable?)_disc)?.Dispose();
+        _disc?.Dispose();
         _disc = null;
         _biosLoaded = false;
         _biosMd5 = string.Empty;

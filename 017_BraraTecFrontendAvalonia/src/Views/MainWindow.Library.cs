@@ -478,8 +478,7 @@ public partial class MainWindow : Window
             // skipped.
             foreach (var pair in result.CoverPaths)
             {
-                var path = pair.Key;
-                _allGames.FirstOrDefault(candidate => string.Equals(candidate.Path, path, StringComparison.OrdinalIgnoreCase))?.SetCoverPath(pair.Value);
+                _allGames.FirstOrDefault(candidate => string.Equals(candidate.Path, pair.Key, StringComparison.OrdinalIgnoreCase))?.SetCoverPath(pair.Value);
             }
             foreach (var failure in result.Failures)
                 _logger.ForCategory(LogCategory.Host).Debug("Cover download failed for {CoverId}: {Message}", failure.CoverId, failure.Message);

@@ -609,7 +609,7 @@ public partial class MainWindow : Window
         // Callers that switch to another non-OpenGL presenter pass showVideo false so the OpenGL
         // surface does not flash visible between the two.
         Video.IsVisible = showVideo;
-        (_cpuVideo as IDisposable)?.Dispose();
+        _cpuVideo?.Dispose();
         _cpuVideo = null;
         _vulkanPresenter = false;
         _direct3DPresenter = false;
