@@ -305,34 +305,34 @@ public partial class MainWindow : Window, IDisposable
 
     _lastPointerPosition = position;
     var hasLightgun = false;
-    for (var bit = 0; bit < PbusEncoder.MaxPorts; bit++)
+    for (var port = 0; port < PbusEncoder.MaxPorts; port++)
     {
       // Ports are 0-based here, but RoutesPointerTo takes the 1-based port number.
-      if (!_settings.RoutesPointerTo(bit + 1)) continue;
-      var device = _input.Devices.GetDevice(bit);
+      if (!_settings.RoutesPointerTo(port + 1)) continue;
+      var device = _input.Devices.GetDevice(port);
       if (device == InputDeviceType.Mouse)
       {
-        var current = _input.Devices.GetMouse(bit);
+        var current = _input.Devices.GetMouse(port);
         // Deltas accumulate onto whatever the device has not yet consumed, rather than replacing
         // it, so fast motion between polls is not lost.
-        _input.Devices.SetMouse(bit, new MouseState(current.DeltaX + deltaX, current.DeltaY + deltaY, _pointerLeftDown, _pointerMiddleDown, _pointerRightDown, false));
+        _input.Devices.SetMouse(port, new MouseState(current.DeltaX + deltaX, current.DeltaY + deltaY, _pointerLeftDown, _pointerMiddleDown, _pointerRightDown, false));
       }
       else if (device == InputDeviceType.Lightgun)
       {
-        _input.Devices.SetLightgun(bit, new LightgunState(pointerX, pointerY, _pointerLeftDown, _pointerRightDown, _pointerMiddleDown, false));
+        _input.Devices.SetLightgun(port, new LightgunState(pointerX, pointerY, _pointerLeftDown, _pointerRightDown, _pointerMiddleDown, false));
         hasLightgun = true;
       }
       else if (device == InputDeviceType.ArcadeLightgun)
       {
-        _input.Devices.SetArcadeLightgun(bit, new ArcadeLightgunState(pointerX, pointerY, _pointerLeftDown, false, _pointerRightDown, _pointerMiddleDown, false, false));
+        _input.Devices.SetArcadeLightgun(port, new ArcadeLightgunState(pointerX, pointerY, _pointerLeftDown, false, _pointerRightDown, _pointerMiddleDown, false, false));
         hasLightgun = true;
       }
       else if (device == InputDeviceType.OrbatakTrackball)
       {
-        var current = _input.Devices.GetTrackball(bit);
+        var current = _input.Devices.GetTrackball(port);
         // Each event's contribution is capped at ±24 before accumulating. For example, a delta of
         // 100 adds only 24. The running total itself is not capped here.
-        _input.Devices.SetTrackball(bit, new OrbatakTrackballState(current.DeltaX + Math.Clamp(deltaX, -24, 24), current.DeltaY + Math.Clamp(deltaY, -24, 24)));
+        _input.Devices.SetTrackball(port, new OrbatakTrackballState(current.DeltaX + Math.Clamp(deltaX, -24, 24), current.DeltaY + Math.Clamp(deltaY, -24, 24)));
       }
     }
 

@@ -43,12 +43,12 @@ public partial class MainWindow
 
         // Up to the first 8 characters of the game id go into the suggested name; "5do" is used
         // when no id is known.
-        string gameNibble = _gameId.Length > 0 ? _gameId[..Math.Min(8, _gameId.Length)] : "5do";
+        string gameIdPrefix = _gameId.Length > 0 ? _gameId[..Math.Min(8, _gameId.Length)] : "5do";
         string timestamp = DateTime.Now.ToString("yyyyMMdd-HHmmss", System.Globalization.CultureInfo.InvariantCulture);
         var file = await StorageProvider.SaveFilePickerAsync(new FilePickerSaveOptions
         {
             Title = "Record 5DO Movie",
-            SuggestedFileName = $"{SanitizeFileName(_gameName.Length > 0 ? _gameName : "5do")}-{gameNibble}-{timestamp}.5domovie",
+            SuggestedFileName = $"{SanitizeFileName(_gameName.Length > 0 ? _gameName : "5do")}-{gameIdPrefix}-{timestamp}.5domovie",
             DefaultExtension = "5domovie",
             FileTypeChoices = new[]
             {
