@@ -459,8 +459,8 @@ public partial class MainWindow : Window, IDisposable
             // The frame count is read before StopMovie clears the playback source.
             var frames = playback.FrameCount;
             StopMovie(save: false);
-            // The emulation is resumed after the movie stops, so the game keeps running on live
-            // input.
+            // Emulation is paused once the movie stops, so the game does not run on past the
+            // recorded input.
             PauseEmulation(showLibrary: false);
             StatusText.Text = $"Movie finished ({frames} frames).";
             return;

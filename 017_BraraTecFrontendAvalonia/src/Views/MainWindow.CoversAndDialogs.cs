@@ -475,8 +475,7 @@ public partial class MainWindow
 
         bool settingsChanged = window.SettingsChanged;
         bool nvramFilesChanged = window.NvramFilesChanged;
-        // With nothing changed the session just resumes where it stopped. resetEmulation is false,
-        // so no state is lost.
+        // With nothing changed the session just resumes where it stopped, so no state is lost.
         if (!settingsChanged && !nvramFilesChanged)
         {
             if (wasRunning)
@@ -498,9 +497,10 @@ public partial class MainWindow
 
         if (_machine != null && (biosLoadChanged || nvramStrategyChanged || nvramFilesChanged))
         {
-            // When only NVRAM files changed, resetEmulation is false. A BIOS or NVRAM strategy
-            // change alone rebuilds with a reset. This path returns without restarting a paused
-            // session; the rebuild itself decides whether emulation resumes.
+            // When NVRAM files changed, flushNvram is false, so the old machine's NVRAM is not
+            // written over the new files. A BIOS or NVRAM strategy change alone flushes first.
+            // This path returns without restarting a paused session; the rebuild itself decides
+            // whether emulation resumes.
             RecreateMachine(flushNvram: !nvramFilesChanged);
             return;
         }

@@ -418,7 +418,7 @@ public partial class MainWindow
     /// <summary>
     /// Builds a background brush. Solid returns a plain colour brush. Every other pattern draws one
     /// tile, filled with the base colour plus a highlight or overlay layer, and repeats it.
-    /// Diagonal uses a 32-pixel tile; all the others use 16.
+    /// FourDO uses a 32-pixel tile; all the others use 16.
     /// </summary>
     internal static global::Avalonia.Media.IBrush CreateVoidBrush(Color color, VoidPattern pattern)
     {

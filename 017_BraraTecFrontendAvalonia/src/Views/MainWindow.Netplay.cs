@@ -181,7 +181,7 @@ public partial class MainWindow
             _runner.FrameSkip = _settings.FrameSkip;
             _runner.SpeedMultiplier = 1;
         }
-        // Leaving netplay resumes single-player emulation unless the window is already shutting down.
+        // Leaving netplay resumes single-player emulation unless a failed session is being handled.
         if (!keepListener && !_netplayEnding && _running && _runner?.IsRunning == true)
             _runner.Resume();
         if (!keepListener)
