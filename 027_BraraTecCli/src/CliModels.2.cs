@@ -3,7 +3,7 @@ using System.Text.Json.Serialization;
 namespace BraraTec.Cli;
 
 // Rivals of records that are built: CliErrorResult (CliJsonRecords.cs), CliRunResult
-// (Program.7.cs).
+// (CliRunResult.Emulation.cs).
 #if false
 /// <summary>
 /// Error payload; all members may be null, and a null member is still written as a JSON null
@@ -310,7 +310,7 @@ internal sealed class CliDiscPlaylistEntryResult
 }
 
 // Rivals of records that are built: CliDiscVerifyResult (CliModels.3.cs), CliDiscConvertResult
-// (CliDiscConvertResult.cs), CliLibraryVerifyResult (Program.5.cs), CliDiscDatResult
+// (CliDiscConvertResult.cs), CliLibraryVerifyResult (CliMetadataLibraryResults.cs), CliDiscDatResult
 // (CliModels.3.cs), CliDatTrackResult (CliModels.3.cs), CliSettingsValidationResult
 // (CliParsing.cs).
 #if false
@@ -564,7 +564,7 @@ internal sealed class CliBiosProfileSlot
     public bool Required { get; init; }
 }
 
-// Rival of a record that is built: CliNetplayResult (Program.6.cs).
+// Rival of a record that is built: CliNetplayResult (CliNetplayNvramResults.cs).
 #if false
 /// <summary>
 /// Failure stays null on success; the other string members default to empty so they are never

@@ -9,7 +9,7 @@ namespace BraraTec.Cli;
 
 // Records in shapes no CLI code builds or reads stay out of the build; the built ones are in
 // CliJsonRecords.cs (CliDoctorResult), WavInspect.cs (audio), CliMachineObservability.cs (diagnostics),
-// Program.6.cs (CliNetplayResult) and SelfTest.cs (CliSelfTestResult).
+// CliNetplayNvramResults.cs (CliNetplayResult) and SelfTest.cs (CliSelfTestResult).
 #if false
 /// <summary>
 /// Environment report. Paths and Writable are parallel dictionaries keyed by the same path names,

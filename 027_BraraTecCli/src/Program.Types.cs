@@ -24,7 +24,7 @@ namespace BraraTec.Cli;
 
 internal static partial class Program
 {
-    // Repeat of the BiosLoadResult in Program.16.cs, which is built.
+    // Repeat of the BiosLoadResult in Program.Options.cs, which is built.
 #if false
     private sealed record BiosLoadResult(
         BiosImage Image,
