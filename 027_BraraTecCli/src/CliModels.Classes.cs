@@ -109,8 +109,8 @@ internal sealed class CliRunCpuStats
 
 // Rivals of records that are built: CliFiqResult (Scripts.cs), CliDspResult (CliJsonRecords.cs),
 // CliCheckpointResult (CliCheckpointResult.cs), CliCycleClassResult (CliMachineObservability.cs),
-// CliTimerStatResult (CliTimerStatResult.cs), CliInfoResult (CliInfoResult.2.cs), CliGameDbResult
-// (CliGameDbResult.2.cs), CliDiscTracksResult (CliDiscTracks.cs).
+// CliTimerStatResult (CliTimerStatResult.cs), CliInfoResult (CliInfoResult.Defaults.cs), CliGameDbResult
+// (CliGameDbResult.Defaults.cs), CliDiscTracksResult (CliDiscTracks.cs).
 #if false
 internal sealed class CliFiqResult
 {
@@ -309,9 +309,9 @@ internal sealed class CliDiscPlaylistEntryResult
     public double Seconds { get; init; }
 }
 
-// Rivals of records that are built: CliDiscVerifyResult (CliModels.3.cs), CliDiscConvertResult
+// Rivals of records that are built: CliDiscVerifyResult (CliModels.DiscVerify.cs), CliDiscConvertResult
 // (CliDiscConvertResult.cs), CliLibraryVerifyResult (CliMetadataLibraryResults.cs), CliDiscDatResult
-// (CliModels.3.cs), CliDatTrackResult (CliModels.3.cs), CliSettingsValidationResult
+// (CliModels.DiscVerify.cs), CliDatTrackResult (CliModels.DiscVerify.cs), CliSettingsValidationResult
 // (CliParsing.cs).
 #if false
 internal sealed class CliDiscVerifyResult
