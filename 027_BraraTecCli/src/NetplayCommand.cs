@@ -248,10 +248,10 @@ internal static class NetplayCommand
                         $"5DO netplay host: player 2 connected; state at frame {state.StartFrame}, " +
                         $"running {options.Frames - completedFrames} frame(s).");
                 }
-                using INetplayTransport transportFor2 = lobbyRoom is null
+                using INetplayTransport sessionTransport = lobbyRoom is null
                     ? new UdpNetplayTransport(actualPort, null, System.Net.IPAddress.Any)
                     : CreateLobbyTransport(lobbyRoom.Room, lobbyRoom.HostToken, 0, options);
-                using var session = new LockstepSession(transportFor2, new NetplayOptions
+                using var session = new LockstepSession(sessionTransport, new NetplayOptions
                 {
                     Role = NetplayRole.Host,
                     InputDelayFrames = options.InputDelay,
@@ -274,7 +274,7 @@ internal static class NetplayCommand
                 // executed frame count stands in as the resume point.
                 long finalFrame = run.LastFrame >= 0 ? run.LastFrame : machine.FramesExecuted;
                 startFrame = finalFrame; lastHash = run.LastFrameHash; lastAudioHash = run.LastAudioHash;
-                sent += session.Metrics.BytesSent; received += session.Metrics.BytesReceived; if (transportFor2 is BraraTec.Host.Netplay.Lobby.LobbyNetplayTransport lobbyTransport) transport = FormatTransport(lobbyTransport.TransportMode);
+                sent += session.Metrics.BytesSent; received += session.Metrics.BytesReceived; if (sessionTransport is BraraTec.Host.Netplay.Lobby.LobbyNetplayTransport lobbyTransport) transport = FormatTransport(lobbyTransport.TransportMode);
                 if (run.Completed) break;
                 failure = run.Failure;
                 // A diverged session cannot be resumed from a consistent state, and a reconnect
@@ -439,11 +439,10 @@ internal static class NetplayCommand
                     $"5DO netplay join: state loaded at frame {state.StartFrame}; " +
                     $"running {options.Frames - completedFrames} frame(s).");
             }
-            INetplayTransport transportFor3 = lobbyJoin is null
+            using INetplayTransport sessionTransport = lobbyJoin is null
                 ? new UdpNetplayTransport(0, new System.Net.IPEndPoint(address, options.Port), System.Net.IPAddress.Any)
                 : CreateLobbyTransport(lobbyJoin.Room, lobbyJoin.SlotToken, (byte)lobbyJoin.Slot, options);
-            using var transport2 = transportFor3;
-            using var session = new LockstepSession(transport2, new NetplayOptions
+            using var session = new LockstepSession(sessionTransport, new NetplayOptions
             {
                 Role = NetplayRole.Join,
                 InputDelayFrames = options.InputDelay,
@@ -472,7 +471,7 @@ internal static class NetplayCommand
             lastFrame = finalFrame;
             lastHash = run.LastFrameHash;
             lastAudioHash = run.LastAudioHash;
-            sent += session.Metrics.BytesSent; received += session.Metrics.BytesReceived; if (transport2 is BraraTec.Host.Netplay.Lobby.LobbyNetplayTransport lobbyTransport) transport = FormatTransport(lobbyTransport.TransportMode);
+            sent += session.Metrics.BytesSent; received += session.Metrics.BytesReceived; if (sessionTransport is BraraTec.Host.Netplay.Lobby.LobbyNetplayTransport lobbyTransport) transport = FormatTransport(lobbyTransport.TransportMode);
             if (simulatedExit) { failure = "Simulated join exit for reconnect testing."; break; }
             if (run.Completed) break;
             failure = run.Failure;
