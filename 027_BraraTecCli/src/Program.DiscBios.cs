@@ -251,19 +251,19 @@ namespace BraraTec.Cli
                 throw new ArgumentException("disc needs the 'audio', 'convert', 'dump', 'tracks', 'verify', or 'playlist' subcommand.", nameof(args));
 
             var dumpOptions = Parse(args, 2);
-            var path2 = dumpOptions.Positional ?? throw new ArgumentException("disc dump needs a disc path.", nameof(args));
+            var dumpPath = dumpOptions.Positional ?? throw new ArgumentException("disc dump needs a disc path.", nameof(args));
             var sector = dumpOptions.GetInt("--sector", 0);
             var count = dumpOptions.GetInt("--count", 1);
-            var out_ = dumpOptions.Get("--out") ?? throw new ArgumentException("disc dump needs --out <path>.", nameof(args));
+            var outPath = dumpOptions.Get("--out") ?? throw new ArgumentException("disc dump needs --out <path>.", nameof(args));
 
-            using var disc2 = DiscImageFactory.Open(path2);
+            using var dumpDisc = DiscImageFactory.Open(dumpPath);
             // Each sector is read as a 2048-byte user-data block into its own slice. For example,
             // --count 4 gives an 8192-byte file starting at --sector.
-            var buf = new byte[2048 * count];
+            var dumpData = new byte[2048 * count];
             for (var i = 0; i < count; i++)
-                disc2.ReadSector(sector + i, buf.AsSpan(i * 2048, 2048));
-            File.WriteAllBytes(out_, buf);
-            Console.WriteLine($"wrote {count} sector(s) from LBA {sector} to {out_}");
+                dumpDisc.ReadSector(sector + i, dumpData.AsSpan(i * 2048, 2048));
+            File.WriteAllBytes(outPath, dumpData);
+            Console.WriteLine($"wrote {count} sector(s) from LBA {sector} to {outPath}");
             return 0;
         }
 

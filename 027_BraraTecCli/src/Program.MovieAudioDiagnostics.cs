@@ -478,12 +478,12 @@ internal static partial class Program
         ParsedOptions options = Parse(args, 1);
         int frames = options.GetInt("--frames", 600);
         EmulationProfile benchProfile = ParseEmulationProfile(options.Get("--profile"));
-        EmulatorTuning base_ = EmulationProfiles.Apply(benchProfile);
-        EmulatorTuning benchTuning = base_ with
+        EmulatorTuning profileTuning = EmulationProfiles.Apply(benchProfile);
+        EmulatorTuning benchTuning = profileTuning with
         {
-            ArmClock = ParseCpuClock(options.Get("--cpu-clock"), base_.ArmClock),
-            MemoryConfiguration = ParseMemoryConfiguration(options.Get("--memory"), base_.MemoryConfiguration),
-            SwiHle = HasFlag(args, "--swi-hle") || base_.SwiHle
+            ArmClock = ParseCpuClock(options.Get("--cpu-clock"), profileTuning.ArmClock),
+            MemoryConfiguration = ParseMemoryConfiguration(options.Get("--memory"), profileTuning.MemoryConfiguration),
+            SwiHle = HasFlag(args, "--swi-hle") || profileTuning.SwiHle
         };
         BraraTecMachine machine = CreateSyntheticMachine(benchTuning);
         // Ten warm-up frames run before the stopwatch starts, so start-up work is excluded from
