@@ -120,12 +120,12 @@ internal static class NetplayCommand
                 {
                     lobbyRoom = await lobby.CreateRoomAsync(new BraraTec.Lobby.Protocol.CreateRoomRequest
                     {
-                        Emulator = "5do",
-                        ProtocolVersion = 1,
+                        Emulator = BraraTec.Lobby.Protocol.LobbyProtocol.Emulator5Do,
+                        ProtocolVersion = BraraTec.Lobby.Protocol.LobbyProtocol.Version,
                         ContentId = discId,
                         ContentHash = FormatContentHash(contentHash),
                         DisplayName = options.LobbyName,
-                        MaxPlayers = 2
+                        MaxPlayers = BraraTec.Lobby.Protocol.LobbyProtocol.PlayerSlots
                     }, acceptCts.Token).ConfigureAwait(false);
                 }
                 catch (Exception ex) when (ex is BraraTec.Lobby.Protocol.LobbyApiException or HttpRequestException
@@ -327,8 +327,8 @@ internal static class NetplayCommand
             {
                 lobbyJoin = await lobby.JoinRoomAsync(hostAddress, new BraraTec.Lobby.Protocol.JoinRoomRequest
                 {
-                    Emulator = "5do",
-                    ProtocolVersion = 1,
+                    Emulator = BraraTec.Lobby.Protocol.LobbyProtocol.Emulator5Do,
+                    ProtocolVersion = BraraTec.Lobby.Protocol.LobbyProtocol.Version,
                     ContentId = discId,
                     ContentHash = FormatContentHash(contentHash),
                     DisplayName = options.LobbyName

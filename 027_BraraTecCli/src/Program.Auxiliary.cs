@@ -506,7 +506,7 @@ internal static partial class Program {
 
                 // Reset reports a fixed size of 32768 bytes; it does not read back the file the
                 // store wrote.
-                WriteNvramActionResult(options, "reset", outputPath, null, 32768L);
+                WriteNvramActionResult(options, "reset", outputPath, null, EmulatorConstants.NvramSize);
                 return 0;
             }
 

@@ -141,7 +141,7 @@ namespace BraraTec.Cli
                 var outputHash = GameId.Compute(converted);
                 var result = new CliDiscConvertResult(
                     string.Equals(sourceHash, outputHash, StringComparison.OrdinalIgnoreCase),
-                    source, output, format.ToString().ToLowerInvariant(), sectors, sectors * 2048L, sourceHash, outputHash);
+                    source, output, format.ToString().ToLowerInvariant(), sectors, sectors * (long)IsoImage.SectorBytes, sourceHash, outputHash);
                 if (convertOptions.Json)
                     Console.WriteLine(JsonSerializer.Serialize(result, CliJsonContext.Default.CliDiscConvertResult));
                 else
@@ -259,9 +259,9 @@ namespace BraraTec.Cli
             using var dumpDisc = DiscImageFactory.Open(dumpPath);
             // Each sector is read as a 2048-byte user-data block into its own slice. For example,
             // --count 4 gives an 8192-byte file starting at --sector.
-            var dumpData = new byte[2048 * count];
+            var dumpData = new byte[IsoImage.SectorBytes * count];
             for (var i = 0; i < count; i++)
-                dumpDisc.ReadSector(sector + i, dumpData.AsSpan(i * 2048, 2048));
+                dumpDisc.ReadSector(sector + i, dumpData.AsSpan(i * IsoImage.SectorBytes, IsoImage.SectorBytes));
             File.WriteAllBytes(outPath, dumpData);
             Console.WriteLine($"wrote {count} sector(s) from LBA {sector} to {outPath}");
             return 0;

@@ -639,10 +639,10 @@ internal static partial class Program
     {
         uint[] instructions =
         [
-            Arm.Mov(0, 0x03300000),
+            Arm.Mov(0, EmulatorConstants.MadamBase),
             Arm.Mov(1, 0x000b0000),
             Arm.StrImmediate(1, 0, 0x580),
-            Arm.Mov(2, 0x03200000),
+            Arm.Mov(2, EmulatorConstants.SportBase),
             Arm.AddImmediate(2, 2, 0x2000),
             Arm.Mvn(3, 0),
             Arm.StrImmediate(3, 2, 0),
@@ -650,7 +650,7 @@ internal static partial class Program
         ];
         // The BIOS image is 0x100000 bytes. The program fills its first 8 words, written
         // big-endian, and the rest stays zero.
-        var bios = new byte[0x100000];
+        var bios = new byte[BraraTec.Storage.BiosImage.Length];
         for (int i = 0; i < instructions.Length; i++)
             BinaryPrimitives.WriteUInt32BigEndian(bios.AsSpan(i * 4, 4), instructions[i]);
         var machine = new BraraTecMachine(tuning);

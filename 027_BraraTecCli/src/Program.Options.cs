@@ -167,7 +167,7 @@ internal static partial class Program
     /// The fallback is returned only for null or whitespace. Any other text must parse, or a
     /// validation exception carries the option key and the raw value.
     /// </summary>
-    private static int ParseCpuClock(string? value, int fallback = 12_500_000)
+    private static int ParseCpuClock(string? value, int fallback = EmulatorConstants.ArmClock)
     {
         if (string.IsNullOrWhiteSpace(value))
         {
@@ -202,7 +202,7 @@ internal static partial class Program
         // The value scales from 12.5 MHz for a multiplier and from 1 MHz for a MHz suffix. "2x"
         // and a bare "2" both give 25,000,000, "25MHz" gives 25,000,000, and "0.5x" gives
         // 6,250,000. The result is rounded to whole hertz before the range check.
-        var clock = (int)Math.Round(megahertz ? multiplier * 1_000_000d : multiplier * 12_500_000d);
+        var clock = (int)Math.Round(megahertz ? multiplier * 1_000_000d : multiplier * EmulatorConstants.ArmClock);
 
         // These bounds are 0.5x and 4x of the 12.5 MHz base, written in hertz. "4.0001x" rounds to
         // 50,001,250 and is rejected.

@@ -80,7 +80,7 @@ internal sealed record CliBenchResult(
     string ClioTimers = "FreeDoCompatible",
     string CelTiming = "FreeDoCompatible",
     string CdromTiming = "FreeDoCompatible",
-    int CpuClock = 12_500_000,
+    int CpuClock = BraraTec.Core.EmulatorConstants.ArmClock,
     string Memory = "21",
     bool SwiHle = false,
     long SwiHleInstructions = 0,
