@@ -478,7 +478,7 @@ internal static class NetplayCommand
             if (run.SessionState == NetplaySessionState.Desynchronized || options.ReconnectTimeoutSeconds == 0) break;
             reconnects++;
         }
-        var result = new NetplayRunResult(
+        return new NetplayRunResult(
             failure is null && completedFrames == options.Frames,
             lobbyJoin?.Room.ControlRelay.Port ?? options.Port,
             completedFrames,
@@ -492,7 +492,6 @@ internal static class NetplayCommand
             options.LobbyUrl ?? string.Empty,
             lobbyJoin?.Room.JoinCode ?? string.Empty,
             transport);
-        return result;
     }
 
     private static BraraTec.Lobby.Protocol.LobbyApiClient? CreateLobbyClient(NetplayCliOptions options) =>
