@@ -828,7 +828,7 @@ internal static partial class Program
                             autopilotSource![0] = roadAutopilot.Update(machine.FieldFrame, machine.FramesExecuted);
                         }
                         if (progressEvery > 0 && machine.FramesExecuted % progressEvery == 0) {
-                            string ap = roadAutopilot is null ? string.Empty :
+                            string autopilotProgress = roadAutopilot is null ? string.Empty :
                                 $" lineX={roadAutopilot.LineX:F1} cov={roadAutopilot.RoadCoverage:F2}" +
                                 $" steer={roadAutopilot.Steering} obst={roadAutopilot.ObstacleSteer}" +
                                 $" la={roadAutopilot.LookaheadLeft:F2}/{roadAutopilot.LookaheadCentre:F2}/{roadAutopilot.LookaheadRight:F2}" +
@@ -841,7 +841,7 @@ internal static partial class Program
                                 $"frame {machine.FramesExecuted} pc={machine.Cpu.ProgramCounter:x8} " +
                                 $"dsp={machine.Dsp.ProgramCounter:x4} run={machine.Dsp.IsRunning} " +
                                 $"sema={machine.Dsp.SemaphoreStatus:x4}/{machine.Dsp.SemaphoreData:x4} " +
-                                $"audio={machine.AudioSamplesProduced}" + ap);
+                                $"audio={machine.AudioSamplesProduced}" + autopilotProgress);
                         }
                         if (madamTraceWriter is not null) {
                             madamTraceWriter.WriteLine(
