@@ -315,7 +315,7 @@ internal static partial class Program
                 Console.WriteLine(JsonSerializer.Serialize(new CliUpdateResult(
                     false,
                     result.Error ?? "The update check failed.",
-                    "1.21.3",
+                    BraraTecVersion.Version,
                     null,
                     false,
                     null,
