@@ -30,7 +30,7 @@ public static class EmulationProfiles
         {
             EmulationProfile.Compatible => baseTuning with
             {
-                ArmClock = 12_500_000,
+                ArmClock = EmulatorConstants.ArmClock,
                 ArmTiming = ArmTimingMode.FreeDoCompatible,
                 ClioTimers = ClioTimerMode.FreeDoCompatible,
                 CelTiming = CelTimingMode.FreeDoCompatible,
@@ -39,7 +39,7 @@ public static class EmulationProfiles
             },
             EmulationProfile.Accuracy => baseTuning with
             {
-                ArmClock = 12_500_000,
+                ArmClock = EmulatorConstants.ArmClock,
                 ArmTiming = ArmTimingMode.Arm60Datasheet,
                 ClioTimers = ClioTimerMode.OperaScheduler,
                 CelTiming = CelTimingMode.OperaBusy,
@@ -48,7 +48,7 @@ public static class EmulationProfiles
             },
             EmulationProfile.Performance => baseTuning with
             {
-                ArmClock = (int)System.Math.Round(12_500_000 * PerformanceCpuClockMultiplier),
+                ArmClock = (int)System.Math.Round(EmulatorConstants.ArmClock * PerformanceCpuClockMultiplier),
                 ArmTiming = ArmTimingMode.FreeDoCompatible,
                 ClioTimers = ClioTimerMode.FreeDoCompatible,
                 CelTiming = CelTimingMode.FreeDoCompatible,

@@ -14,7 +14,7 @@ public sealed record EmulatorTuning
     public static EmulatorTuning Default { get; } = new();
 
     /// <summary>Diagnostic ARM core clock in Hz. Production profiles keep the PDF's 12.5 MHz.</summary>
-    public int ArmClock { get; init; } = 12_500_000;
+    public int ArmClock { get; init; } = EmulatorConstants.ArmClock;
 
     public VideoRegion Region { get; init; } = VideoRegion.Ntsc;
     /// <summary>Deliberately disabled in every profile; state carries and validates the detection mask.</summary>

@@ -18,7 +18,7 @@ internal static class StateCompression
         out int storedLength)
     {
         storedLength = 0;
-        if (payload.Length < 4 * 1024)
+        if (payload.Length < StateFormat.CompressionThreshold)
         {
             return false;
         }
@@ -26,7 +26,7 @@ internal static class StateCompression
         scratch.SetLength(0);
         scratch.Position = 0;
         // Reserves the length slot. Its value is filled in only after compression succeeds.
-        Span<byte> header = stackalloc byte[4];
+        Span<byte> header = stackalloc byte[StateFormat.CompressedSectionPrefixSize];
         scratch.Write(header);
         // Disposing the stream flushes the final Brotli block; leaveOpen keeps scratch usable
         // afterwards.
@@ -55,7 +55,7 @@ internal static class StateCompression
         ReadOnlySpan<byte> stored,
         uint sectionId)
     {
-        if (stored.Length < sizeof(int))
+        if (stored.Length < StateFormat.CompressedSectionPrefixSize)
         {
             throw new InvalidStateException(
                 $"Section 0x{sectionId:X8} has a truncated compressed "
@@ -65,7 +65,7 @@ internal static class StateCompression
             stored);
         // The 64 MiB cap bounds the allocation, so a corrupt header can't request a huge buffer.
         if (uncompressedLength < 0
-            || uncompressedLength > 64 * 1024 * 1024)
+            || uncompressedLength > StateFormat.MaxUncompressedSectionLength)
         {
             throw new InvalidStateException(
                 $"Section 0x{sectionId:X8} has an invalid uncompressed "
@@ -73,7 +73,7 @@ internal static class StateCompression
         }
         if (uncompressedLength == 0)
         {
-            if (stored.Length != sizeof(int))
+            if (stored.Length != StateFormat.CompressedSectionPrefixSize)
             {
                 throw new InvalidStateException(
                     $"Section 0x{sectionId:X8} has trailing compressed data.");
@@ -85,8 +85,8 @@ internal static class StateCompression
         {
             using var input = new MemoryStream(
                 stored.ToArray(),
-                sizeof(int),
-                stored.Length - sizeof(int),
+                StateFormat.CompressedSectionPrefixSize,
+                stored.Length - StateFormat.CompressedSectionPrefixSize,
                 writable: false);
             using var brotli = new BrotliStream(
                 input,

@@ -18,8 +18,8 @@ public sealed class VdlFrame
         {
             _lines[i] = new VdlLine();
         }
-        SourceWidth = 320;
-        SourceHeight = 240;
+        SourceWidth = EmulatorConstants.VideoWidth;
+        SourceHeight = EmulatorConstants.VideoHeight;
     }
 
     public int SourceWidth { get; set; }
@@ -117,8 +117,8 @@ public sealed class VdlFrame
         {
             line.Clear();
         }
-        SourceWidth = 320;
-        SourceHeight = 240;
+        SourceWidth = EmulatorConstants.VideoWidth;
+        SourceHeight = EmulatorConstants.VideoHeight;
         PixelAspect = 1.0;
     }
 }
