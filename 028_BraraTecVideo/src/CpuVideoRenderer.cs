@@ -50,8 +50,8 @@ public sealed class CpuVideoRenderer : ICpuFrameRenderer
     public void Present(VdlFrame frame)
     {
         ArgumentNullException.ThrowIfNull(frame);
-        int width = frame.SourceWidth > 0 ? frame.SourceWidth : 320;
-        int height = frame.SourceHeight > 0 ? frame.SourceHeight : 240;
+        int width = frame.SourceWidth > 0 ? frame.SourceWidth : EmulatorConstants.VideoWidth;
+        int height = frame.SourceHeight > 0 ? frame.SourceHeight : EmulatorConstants.VideoHeight;
 
         // Direct assembly is only possible when the output already matches the source size and
         // pixels are square; anything else needs scaling from an intermediate buffer.

@@ -22,8 +22,8 @@ public sealed class FrameAssembler
         ArgumentNullException.ThrowIfNull(destination);
 
         // Copies are capped at 1280x576 whatever the requested or destination size.
-        int width = Math.Min(Math.Min(copyWidth, destination.Width), 1280);
-        int height = Math.Min(Math.Min(copyHeight, destination.Height), 576);
+        int width = Math.Min(Math.Min(copyWidth, destination.Width), VdlLine.MaxPixels);
+        int height = Math.Min(Math.Min(copyHeight, destination.Height), VdlFrame.MaxLines);
         var output = destination.PixelSpan;
 
         for (int y = 0; y < height; y++)
@@ -111,8 +111,8 @@ public sealed class FrameAssembler
         int copyWidth, int copyHeight)
     {
         ArgumentNullException.ThrowIfNull(source);
-        int width = Math.Min(Math.Min(copyWidth, stride), 1280);
-        int height = Math.Min(copyHeight, 576);
+        int width = Math.Min(Math.Min(copyWidth, stride), VdlLine.MaxPixels);
+        int height = Math.Min(copyHeight, VdlFrame.MaxLines);
 
         for (int y = 0; y < height; y++)
         {
@@ -134,8 +134,8 @@ public sealed class FrameAssembler
         int copyWidth, int copyHeight)
     {
         ArgumentNullException.ThrowIfNull(source);
-        int width = Math.Min(Math.Min(copyWidth, stride), 1280);
-        int height = Math.Min(copyHeight, 576);
+        int width = Math.Min(Math.Min(copyWidth, stride), VdlLine.MaxPixels);
+        int height = Math.Min(copyHeight, VdlFrame.MaxLines);
 
         for (int y = 0; y < height; y++)
         {
@@ -156,8 +156,8 @@ public sealed class FrameAssembler
         int copyWidth, int copyHeight)
     {
         ArgumentNullException.ThrowIfNull(source);
-        int width = Math.Min(Math.Min(copyWidth, stride), 1280);
-        int height = Math.Min(copyHeight, 576);
+        int width = Math.Min(Math.Min(copyWidth, stride), VdlLine.MaxPixels);
+        int height = Math.Min(copyHeight, VdlFrame.MaxLines);
 
         for (int y = 0; y < height; y++)
         {

@@ -139,15 +139,15 @@ public sealed class FrameInterpolator
         // and 192 for the previous one.
         int fraction = (int)Math.Round(position * 256);
         int inverse = 256 - fraction;
-        int height = Math.Clamp(_current.SourceHeight, 0, 576);
+        int height = Math.Clamp(_current.SourceHeight, 0, VdlFrame.MaxLines);
         for (int y = 0; y < height; y++)
         {
             VdlLine currentLine = _current[y];
             VdlLine previousLine = _previous[y];
             VdlLine blended = _blend[y];
-            int width = Math.Clamp(currentLine.Width, 0, 1280);
+            int width = Math.Clamp(currentLine.Width, 0, VdlLine.MaxPixels);
             int common = Math.Min(width,
-                Math.Clamp(previousLine.Width, 0, 1280));
+                Math.Clamp(previousLine.Width, 0, VdlLine.MaxPixels));
             // Both frames are expanded to RGB first, since their palettes can differ, and the mix
             // is stored as a direct colour.
             for (int x = 0; x < common; x++)

@@ -109,7 +109,7 @@ public sealed class GifRecorder : IFrameSink, IDisposable
         // complete header and palette.
         if (!_headerWritten)
         {
-            WriteHeader(320, 240);
+            WriteHeader(EmulatorConstants.VideoWidth, EmulatorConstants.VideoHeight);
         }
 
         // 0x3B is the GIF trailer; setting the flag afterwards makes repeated Complete or Dispose

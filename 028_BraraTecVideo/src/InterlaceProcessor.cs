@@ -101,7 +101,7 @@ public sealed class InterlaceProcessor
             && field.SourceWidth > 0;
         // Fields taller than 288 lines already give a full frame when doubled past 576, so they
         // are neither detected nor combined.
-        bool smallEnoughToDetect = field.SourceHeight * 2 <= 576;
+        bool smallEnoughToDetect = field.SourceHeight * 2 <= VdlFrame.MaxLines;
 
         if (_mode == DeinterlaceMode.Auto && compatible && smallEnoughToDetect)
         {
@@ -237,7 +237,7 @@ public sealed class InterlaceProcessor
         // 288 pairs give at most 576 output lines. The current field goes on the odd or even rows
         // according to its parity.
         int pairs = Math.Min(Math.Min(field.SourceHeight, _previousField.SourceHeight), pairLimit);
-        int composedWidth = Math.Clamp(Math.Max(field.SourceWidth, _previousField.SourceWidth), 0, 1280);
+        int composedWidth = Math.Clamp(Math.Max(field.SourceWidth, _previousField.SourceWidth), 0, VdlLine.MaxPixels);
         int secondOffset = secondField ? 1 : 0;
         int firstOffset = 1 - secondOffset;
 
@@ -257,13 +257,13 @@ public sealed class InterlaceProcessor
 
     private VdlFrame ComposeBlend(VdlFrame field)
     {
-        int height = Math.Min(Math.Min(field.SourceHeight, _previousField.SourceHeight), 576);
+        int height = Math.Min(Math.Min(field.SourceHeight, _previousField.SourceHeight), VdlFrame.MaxLines);
         for (int row = 0; row < height; row++)
         {
             VdlLine current = field[row];
             VdlLine previous = _previousField[row];
             VdlLine destination = _composite[row];
-            int width = Math.Clamp(current.Width, 0, 1280);
+            int width = Math.Clamp(current.Width, 0, VdlLine.MaxPixels);
             for (int column = 0; column < width; column++)
             {
                 FrameAssembler.ExpandPixel(current, current.PixelBuffer[column], out byte r, out byte g, out byte b);
@@ -285,12 +285,12 @@ public sealed class InterlaceProcessor
             current.ClutR.CopyTo(destination.ClutR);
             // The pixels are now direct color, so this bit is set in OutControl alongside the
             // copied control value.
-            destination.OutControl = current.OutControl | 0x0200_0000u;
+            destination.OutControl = current.OutControl | FrameAssembler.FixedClutEnable;
             destination.ClutDma = current.ClutDma;
             destination.Background = current.Background;
         }
 
-        _composite.SourceWidth = Math.Clamp(field.SourceWidth, 0, 1280);
+        _composite.SourceWidth = Math.Clamp(field.SourceWidth, 0, VdlLine.MaxPixels);
         _composite.SourceHeight = height;
         _composite.PixelAspect = 1.0;
         return _composite;
@@ -299,7 +299,7 @@ public sealed class InterlaceProcessor
     private static void CopyLine(VdlLine source, VdlLine destination)
     {
         // Widths are clamped to 1280, the composite's line capacity used throughout this class.
-        int width = Math.Clamp(source.Width, 0, 1280);
+        int width = Math.Clamp(source.Width, 0, VdlLine.MaxPixels);
         destination.Width = width;
         Span<ushort> pixels = source.PixelBuffer;
         pixels.Slice(0, width).CopyTo(destination.PixelBuffer);

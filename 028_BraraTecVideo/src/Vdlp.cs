@@ -452,15 +452,15 @@ public sealed class Vdlp : IVdlp, IStateSection
                 switch (clutEntry & VdlRgbControlMask)
                 {
                     case 0: // all three components
-                        _clutR[index] = (byte)((clutEntry & VdlRedMask) >> 16);
-                        _clutG[index] = (byte)((clutEntry & VdlGreenMask) >> 8);
+                        _clutR[index] = (byte)((clutEntry & VdlRedMask) >> VdlRedShift);
+                        _clutG[index] = (byte)((clutEntry & VdlGreenMask) >> VdlGreenShift);
                         _clutB[index] = (byte)(clutEntry & VdlBlueMask);
                         break;
                     case 0x60000000:
-                        _clutR[index] = (byte)((clutEntry & VdlRedMask) >> 16);
+                        _clutR[index] = (byte)((clutEntry & VdlRedMask) >> VdlRedShift);
                         break;
                     case 0x40000000:
-                        _clutG[index] = (byte)((clutEntry & VdlGreenMask) >> 8);
+                        _clutG[index] = (byte)((clutEntry & VdlGreenMask) >> VdlGreenShift);
                         break;
                     case 0x20000000:
                         _clutB[index] = (byte)(clutEntry & VdlBlueMask);
