@@ -378,7 +378,7 @@ public sealed unsafe partial class VulkanOffscreenRenderer : ICpuFrameRenderer, 
         if (!_initialized)
         {
             // Lazy initialization with a default 320x240 output when Present is called first.
-            Initialize(320, 240);
+            Initialize(EmulatorConstants.VideoWidth, EmulatorConstants.VideoHeight);
         }
         _uploader.Update(frame);
         int width = _uploader.Width;

@@ -204,10 +204,10 @@ public sealed class OpenGlRenderer : IVideoRenderer, IRendererTiming
         _vbo = gl.GenBuffer();
         gl.BindBuffer(BufferTargetARB.ArrayBuffer, _vbo);
         gl.BufferData<float>(BufferTargetARB.ArrayBuffer, _vertices, BufferUsageARB.StaticDraw);
-        gl.EnableVertexAttribArray(0);
+        gl.EnableVertexAttribArray(PositionLocation);
         // The vertex buffer holds the unit quad as a 4-vertex triangle strip with two floats per
         // vertex. Each program places the quad through its rect and output uniforms.
-        gl.VertexAttribPointer(0, 2, VertexAttribPointerType.Float, false, 2 * sizeof(float), nint.Zero);
+        gl.VertexAttribPointer(PositionLocation, 2, VertexAttribPointerType.Float, false, 2 * sizeof(float), nint.Zero);
 
         _pixelTexture = CreateTexture(gl);
         _clutTexture = CreateTexture(gl);
@@ -333,7 +333,7 @@ public sealed class OpenGlRenderer : IVideoRenderer, IRendererTiming
         {
             // Present before Initialize sets up a 320 × 240 output, so a caller that skips
             // Initialize still gets a working renderer.
-            Initialize(320, 240);
+            Initialize(EmulatorConstants.VideoWidth, EmulatorConstants.VideoHeight);
         }
 
         ApplyVsync();
@@ -915,17 +915,17 @@ public sealed class OpenGlRenderer : IVideoRenderer, IRendererTiming
     {
         gl.ActiveTexture(TextureUnit.Texture0);
         gl.BindTexture(TextureTarget.Texture2D, _pixelTexture);
-        AllocateTexture(gl, SizedInternalFormat.R16ui, 1280, 576,
+        AllocateTexture(gl, SizedInternalFormat.R16ui, VdlFrameUploader.MaxWidth, VdlFrameUploader.MaxHeight,
             PixelFormat.RedInteger, PixelType.UnsignedShort);
 
         gl.ActiveTexture(TextureUnit.Texture1);
         gl.BindTexture(TextureTarget.Texture2D, _clutTexture);
-        AllocateTexture(gl, SizedInternalFormat.Rgb8, 32, 576,
+        AllocateTexture(gl, SizedInternalFormat.Rgb8, VdlFrameUploader.ClutEntries, VdlFrameUploader.MaxHeight,
             PixelFormat.Rgb, PixelType.UnsignedByte);
 
         gl.ActiveTexture(TextureUnit.Texture2);
         gl.BindTexture(TextureTarget.Texture2D, _paramTexture);
-        AllocateTexture(gl, SizedInternalFormat.RG32ui, 1, 576,
+        AllocateTexture(gl, SizedInternalFormat.RG32ui, 1, VdlFrameUploader.MaxHeight,
             PixelFormat.RGInteger, PixelType.UnsignedInt);
     }
 
@@ -943,7 +943,7 @@ public sealed class OpenGlRenderer : IVideoRenderer, IRendererTiming
         gl.ActiveTexture(TextureUnit.Texture1);
         gl.BindTexture(TextureTarget.Texture2D, _clutTexture);
         // Each CLUT row is 32 RGB texels, which is 96 bytes per row.
-        gl.TexSubImage2D<byte>(TextureTarget.Texture2D, 0, 0, 0, 32, (uint)height,
+        gl.TexSubImage2D<byte>(TextureTarget.Texture2D, 0, 0, 0, VdlFrameUploader.ClutEntries, (uint)height,
             PixelFormat.Rgb, PixelType.UnsignedByte, _uploader.Clut);
 
         gl.ActiveTexture(TextureUnit.Texture2);
