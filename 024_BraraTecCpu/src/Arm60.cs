@@ -312,7 +312,7 @@ public sealed class Arm60 : ICpuBackend, IStateSection
             case 3:
                 // In the 0..3 space, bit 25 clear with bits 7 and 4 set is multiply/swap space.
                 // Anything else there is data processing.
-                if ((instruction & 0x02000090u) != 0x00000090u)
+                if ((instruction & ArmDecoder.DataProcessingMask) != ArmDecoder.MultiplySignature)
                 {
                     ExecuteDataProcessing(instruction);
                     return;
@@ -321,7 +321,7 @@ public sealed class Arm60 : ICpuBackend, IStateSection
 
             case 6:
             case 7:
-                if ((instruction & 0x0E000010u) == 0x06000010u)
+                if ((instruction & ArmDecoder.UndefinedMask) == ArmDecoder.UndefinedSignature)
                 {
                     EnterUndefined();
                     return;
@@ -330,7 +330,7 @@ public sealed class Arm60 : ICpuBackend, IStateSection
 
             case 4:
             case 5:
-                if ((instruction & 0x02000090u) != 0x02000090u)
+                if ((instruction & ArmDecoder.SingleDataTransferMask) != ArmDecoder.SingleDataTransferMask)
                 {
                     ExecuteSingleDataTransfer(instruction);
                     return;
@@ -360,7 +360,7 @@ public sealed class Arm60 : ICpuBackend, IStateSection
 
     private bool TryMultiply(uint instruction)
     {
-        if ((instruction & 0x0FC000F0u) != 0x00000090u) return false;
+        if ((instruction & ArmDecoder.MultiplyMask) != ArmDecoder.MultiplySignature) return false;
 
         var state = _state;
         // Multiply time depends on the bit length of Rs. For example, Rs = 0x100 gives CalcBits 9,
@@ -402,7 +402,7 @@ public sealed class Arm60 : ICpuBackend, IStateSection
 
     private bool TrySwap(uint instruction)
     {
-        if ((instruction & 0x0FB00FF0u) != 0x01000090u) return false;
+        if ((instruction & ArmDecoder.SwapMask) != ArmDecoder.SwapSignature) return false;
 
         var state = _state;
         // Rn is read with PC raised by 4, and the transfer runs with PC 8 ahead. PC is restored
@@ -1357,11 +1357,11 @@ public sealed class Arm60 : ICpuBackend, IStateSection
         terminator = false;
         uint bitsHi = (instruction >> 24) & 0xFu;
 
-        if (bitsHi == 0 && (instruction & 0x0FC000F0u) == 0x00000090u) return false; // MUL/MLA
-        if (bitsHi is 0 or 1 && (instruction & 0x0FB00FF0u) == 0x01000090u) return false; // SWP
+        if (bitsHi == 0 && (instruction & ArmDecoder.MultiplyMask) == ArmDecoder.MultiplySignature) return false; // MUL/MLA
+        if (bitsHi is 0 or 1 && (instruction & ArmDecoder.SwapMask) == ArmDecoder.SwapSignature) return false; // SWP
         if (bitsHi is >= 0 and <= 3)
         {
-            if ((instruction & 0x02000090u) == 0x00000090u) return false; // multiply/swap space
+            if ((instruction & ArmDecoder.DataProcessingMask) == ArmDecoder.MultiplySignature) return false; // multiply/swap space
             uint op = (instruction >> 20) & 0x1Fu;
             if (op is 16 or 18 or 20 or 22) return false; // status register transfers
             // Writing R15 from data processing would end the block and may restore CPSR, so it is
@@ -1376,9 +1376,9 @@ public sealed class Arm60 : ICpuBackend, IStateSection
 
         if (bitsHi is >= 4 and <= 7)
         {
-            if ((bitsHi == 6 || bitsHi == 7) && (instruction & 0x0E000010u) == 0x06000010u)
+            if ((bitsHi == 6 || bitsHi == 7) && (instruction & ArmDecoder.UndefinedMask) == ArmDecoder.UndefinedSignature)
                 return false; // undefined instruction space
-            if ((instruction & 0x02000090u) == 0x02000090u)
+            if ((instruction & ArmDecoder.SingleDataTransferMask) == ArmDecoder.SingleDataTransferMask)
                 return false;
             // With bit 25 set the offset is a shifted register, which is only handled by the
             // interpreter.
