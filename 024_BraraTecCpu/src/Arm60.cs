@@ -187,7 +187,7 @@ public sealed class Arm60 : ICpuBackend, IStateSection
         // This redirect happens once: Cnbfix blocks it from repeating, and it only runs when
         // FixMode bit 0 is set.
         if (state.ProgramCounter == 0x94D60 && state.User[0] == 0x113000 && state.User[1] == 0x113000 &&
-            !_compatibility.Cnbfix && (((int)_compatibility.FixMode & 1) != 0))
+            !_compatibility.Cnbfix && ((_compatibility.FixMode & FixMode.BitTiming1) != 0))
         {
             state.ProgramCounter = 0x9E9CC;
             _compatibility.Cnbfix = true;
@@ -716,7 +716,7 @@ public sealed class Arm60 : ICpuBackend, IStateSection
 
             // This value adjustment is guarded like the redirect in Step: only when Cnbfix is not
             // set and FixMode bit 0 is set.
-            if (value == 0x000F1000u && bit == 1 && _state.User[2] != 0x000F0000u && !_compatibility.Cnbfix && (((int)_compatibility.FixMode & 1) != 0))
+            if (value == 0x000F1000u && bit == 1 && _state.User[2] != 0x000F0000u && !_compatibility.Cnbfix && ((_compatibility.FixMode & FixMode.BitTiming1) != 0))
                 value += 0x1000;
 
             // _ldm fields record the last STM word stored at an address with a non-zero low 21
@@ -724,7 +724,7 @@ public sealed class Arm60 : ICpuBackend, IStateSection
             if (_ldmInUse == 1 && (address & 0x1FFFFF) != 0)
             {
                 if ((int)address == _ldmAddress) _ldmInUse = 0;
-                if ((int)value != _ldmValue && value == 0x000EFE54u && bit == 4 && !_compatibility.Cnbfix && (((int)_compatibility.FixMode & 1) != 0))
+                if ((int)value != _ldmValue && value == 0x000EFE54u && bit == 4 && !_compatibility.Cnbfix && ((_compatibility.FixMode & FixMode.BitTiming1) != 0))
                     value -= 0x0F;
             }
 

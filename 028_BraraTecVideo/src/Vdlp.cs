@@ -422,9 +422,9 @@ public sealed class Vdlp : IVdlp, IStateSection
         // +12. Bit 16 loads the current bitmap, bit 15 the previous one; FixMode bit value 16
         // swaps which word feeds which.
         if ((vdlControl & 0x00010000) != 0)
-            _currentBitmap = ReadVram(_currentVdl + ((((int)_compatibility.FixMode & VdlRedShift) != 0) ? 8u : 4u));
+            _currentBitmap = ReadVram(_currentVdl + (((_compatibility.FixMode & FixMode.BitTiming5) != 0) ? 8u : 4u));
         if ((vdlControl & 0x00008000) != 0)
-            _previousBitmap = ReadVram(_currentVdl + ((((int)_compatibility.FixMode & VdlRedShift) != 0) ? 4u : 8u));
+            _previousBitmap = ReadVram(_currentVdl + (((_compatibility.FixMode & FixMode.BitTiming5) != 0) ? 4u : 8u));
 
         // Bit 18 makes the next pointer relative to the end of this header: an entry at 0x100 with
         // offset 0x40 gives 0x150.
