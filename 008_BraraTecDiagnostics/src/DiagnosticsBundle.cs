@@ -5,6 +5,7 @@ using System.Text;
 using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using BraraTec.Core;
 using BraraTec.Diagnostics.Logging;
 
 namespace BraraTec.Diagnostics;
@@ -54,8 +55,8 @@ public static class DiagnosticsBundle
                 {
                     ["schemaVersion"] = ManifestVersion,
                     ["createdAt"] = DateTimeOffset.UtcNow.ToString("O", CultureInfo.InvariantCulture),
-                    ["product"] = "5DO",
-                    ["version"] = "1.21.3",
+                    ["product"] = BraraTecVersion.ProductName,
+                    ["version"] = BraraTecVersion.Version,
                     ["platform"] = RuntimeInformation.OSDescription,
                     ["architecture"] = RuntimeInformation.ProcessArchitecture.ToString(),
                     ["processorCount"] = Environment.ProcessorCount,

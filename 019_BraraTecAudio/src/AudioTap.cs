@@ -25,7 +25,7 @@ internal sealed class AudioTap : IDisposable
     internal AudioTap(string prefix)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(prefix);
-        _wav = new Pcm16WavWriter(prefix + ".wav", 44100);
+        _wav = new Pcm16WavWriter(prefix + ".wav", OpenAlAudioOutput.OutputSampleRate);
         // AutoFlush keeps each record on disk right away at the cost of one write per line.
         _log = new StreamWriter(prefix + ".csv") { AutoFlush = true };
         _log.WriteLine("elapsedMs,buffer,frames,ringFrames,queuedBuffers,queuedFrames,underrun,peak,openAlError");

@@ -157,7 +157,7 @@ public sealed partial class OpenAlAudioOutput : IAudioSink, IDisposable
 
         // Capture is opt-in through this variable; a failure to open it is logged and playback
         // carries on without it.
-        string? tapPathValue = Environment.GetEnvironmentVariable("BRARATEC_AUDIO_TAP");
+        string? tapPathValue = Environment.GetEnvironmentVariable(AudioTap.EnvironmentVariable);
         if (!string.IsNullOrWhiteSpace(tapPathValue))
         {
             _tapPath = tapPathValue;

@@ -23,7 +23,7 @@ internal sealed class Pcm16WavWriter : IDisposable
     private long _dataBytes;
     private bool _disposed;
 
-    internal Pcm16WavWriter(string path, int sampleRate = 44100)
+    internal Pcm16WavWriter(string path, int sampleRate = OpenAlAudioOutput.OutputSampleRate)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(path);
         _sampleRate = sampleRate;

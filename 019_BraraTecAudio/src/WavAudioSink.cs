@@ -27,7 +27,7 @@ namespace BraraTec.Audio
         /// <exception cref="IOException">The file cannot be created.</exception>
         public WavAudioSink(string path, long maxSamples = 0)
         {
-            _writer = new Pcm16WavWriter(path, 44100);
+            _writer = new Pcm16WavWriter(path, OpenAlAudioOutput.OutputSampleRate);
             // Zero or a negative limit becomes long.MaxValue, so one comparison in PushSample
             // covers both cases.
             _maxSamples = maxSamples > 0 ? maxSamples : long.MaxValue;

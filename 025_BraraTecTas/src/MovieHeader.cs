@@ -1,3 +1,5 @@
+using BraraTec.Core;
+
 namespace BraraTec.Tas;
 
 /// <summary>
@@ -5,8 +7,8 @@ namespace BraraTec.Tas;
 /// </summary>
 public sealed record MovieHeader
 {
-	public int FormatVersion { get; init; } = 1;
-	public string EmulatorVersion { get; init; } = "1.21.3";
+	public int FormatVersion { get; init; } = MovieFormat.Version;
+	public string EmulatorVersion { get; init; } = BraraTecVersion.Version;
 	/// <summary>
 	/// Round-trip "O" format with invariant culture gives the same ISO 8601 text on every machine;
 	/// the default is taken when the record is built.

@@ -97,5 +97,5 @@ public sealed class MoviePbusSource : IPbusSource
     /// Packets are copied here without a length check; Movie refuses frames over
     /// MovieFormat.MaxPacketLength (256 bytes), so every copy fits.
     /// </summary>
-    private readonly byte[] _packet = new byte[256];
+    private readonly byte[] _packet = new byte[MovieFormat.MaxPacketLength];
 }

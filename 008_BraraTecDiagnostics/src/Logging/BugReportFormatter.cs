@@ -1,4 +1,5 @@
 using Serilog.Events;
+using BraraTec.Core;
 
 namespace BraraTec.Diagnostics.Logging;
 
@@ -38,8 +39,8 @@ public static class BugReportFormatter
 
         return new BugReportPayload(
             Truncate(messageBody, MaxMessageLength),
-            ApplicationName: Truncate("5DO", MaxApplicationNameLength),
-            Version: Truncate("1.21.3", MaxVersionLength),
+            ApplicationName: Truncate(BraraTecVersion.ProductName, MaxApplicationNameLength),
+            Version: Truncate(BraraTecVersion.Version, MaxVersionLength),
             UserInfo: null,
             Environment: environment,
             StackTrace: Truncate(FormatException(logEvent.Exception), MaxStackTraceLength));
