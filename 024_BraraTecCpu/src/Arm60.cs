@@ -237,7 +237,7 @@ public sealed class Arm60 : ICpuBackend, IStateSection
     {
         ArgumentNullException.ThrowIfNull(writer);
         for (int i = 0; i < 16; i++) writer.WriteUInt32(_state.User[i]);
-        for (int i = 0; i < _state.Cash.Length; i++) writer.WriteUInt32(_state.Cash[i]);
+        for (int i = 0; i < _state.UserBank.Length; i++) writer.WriteUInt32(_state.UserBank[i]);
         WriteRegisters(writer, _state.Svc);
         WriteRegisters(writer, _state.Abt);
         WriteRegisters(writer, _state.Fiq);
@@ -256,7 +256,7 @@ public sealed class Arm60 : ICpuBackend, IStateSection
     {
         ArgumentNullException.ThrowIfNull(reader);
         for (int i = 0; i < 16; i++) _state.User[i] = reader.ReadUInt32();
-        for (int i = 0; i < _state.Cash.Length; i++) _state.Cash[i] = reader.ReadUInt32();
+        for (int i = 0; i < _state.UserBank.Length; i++) _state.UserBank[i] = reader.ReadUInt32();
         ReadRegisters(reader, _state.Svc);
         ReadRegisters(reader, _state.Abt);
         ReadRegisters(reader, _state.Fiq);
@@ -1012,7 +1012,7 @@ public sealed class Arm60 : ICpuBackend, IStateSection
         uint state_pc = _state.ProgramCounter;
         uint state_cpsr = _state.Cpsr;
         int accumulated = 0;
-        int _insCount = 0;
+        int instructions = 0;
         _jitReturnToMachine = false;
 
         // Blocks keep running while they leave budget. Each block also checks the remaining batch
@@ -1020,16 +1020,16 @@ public sealed class Arm60 : ICpuBackend, IStateSection
         while (accumulated < cycleBudget)
         {
             int fastKey = FastIndex(state_pc);
-            JitBlock? stale = _jitFastCache[fastKey];
+            JitBlock? cached = _jitFastCache[fastKey];
             JitBlock? block;
             // The fast cache is direct-mapped by word address. Because an entry may belong to
             // another PC in the same slot, the stored Pc must match before it is used.
-            if (stale is not null && stale.Pc == state_pc) block = stale;
+            if (cached is not null && cached.Pc == state_pc) block = cached;
             else
             {
                 // A PC that failed to compile, threw, or made no progress is always interpreted
                 // until NotifyMemoryMapChanged or a reset clears the set.
-                if (_jitBadBlocks.Contains(state_pc)) { _jitBadBlockHits++; NoteFallback(); return FlushAndStep(ref state_pc, ref state_cpsr, ref accumulated, ref _insCount); }
+                if (_jitBadBlocks.Contains(state_pc)) { _jitBadBlockHits++; NoteFallback(); return FlushAndStep(ref state_pc, ref state_cpsr, ref accumulated, ref instructions); }
                 if (!_jitBlocks.TryGetValue(state_pc, out block))
                 {
                     int hitIndex = FastIndex(state_pc);
@@ -1043,14 +1043,14 @@ public sealed class Arm60 : ICpuBackend, IStateSection
                         _jitHitCounts[hitIndex] = 1;
                         _jitThresholdHits++;
                         NoteFallback();
-                        return FlushAndStep(ref state_pc, ref state_cpsr, ref accumulated, ref _insCount);
+                        return FlushAndStep(ref state_pc, ref state_cpsr, ref accumulated, ref instructions);
                     }
 
                     if (++_jitHitCounts[hitIndex] < JitCompileThreshold)
                     {
                         _jitThresholdHits++;
                         NoteFallback();
-                        return FlushAndStep(ref state_pc, ref state_cpsr, ref accumulated, ref _insCount);
+                        return FlushAndStep(ref state_pc, ref state_cpsr, ref accumulated, ref instructions);
                     }
 
                     // The count is reset before compiling so that a block which is later removed
@@ -1058,7 +1058,7 @@ public sealed class Arm60 : ICpuBackend, IStateSection
                     _jitHitCounts[hitIndex] = 0;
                     block = TryCompileBlock(state_pc);
                     // A null block is marked bad so it is not retried on every visit.
-                    if (block is null) { _jitBadBlocks.Add(state_pc); _jitCompileNullHits++; NoteFallback(); return FlushAndStep(ref state_pc, ref state_cpsr, ref accumulated, ref _insCount); }
+                    if (block is null) { _jitBadBlocks.Add(state_pc); _jitCompileNullHits++; NoteFallback(); return FlushAndStep(ref state_pc, ref state_cpsr, ref accumulated, ref instructions); }
                     // When the cache reaches 65536 blocks, everything is dropped rather than
                     // evicting selectively. The page index and fast cache are cleared with it.
                     if (_jitBlocks.Count >= JitMaxCachedBlocks) ClearBlockCache();
@@ -1078,13 +1078,13 @@ public sealed class Arm60 : ICpuBackend, IStateSection
                 // directly, so register writes are live, but PC and CPSR are only authoritative
                 // after the flush.
                 int traceEntries = block.Execute(this, _state, _state.User, ref state_pc,
-                    ref state_cpsr, ref accumulated, ref _insCount, cycleBudget);
+                    ref state_cpsr, ref accumulated, ref instructions, cycleBudget);
                 // Set by compiled code after a bus store that left RAM or after a FIQ entry.
                 // Control must go back to the machine before any further ARM instruction runs.
                 if (_jitReturnToMachine)
                 {
                     _jitReturnToMachine = false; FlushJitContext(ref state_pc, ref state_cpsr,
-                        ref accumulated, ref _insCount); return accumulated;
+                        ref accumulated, ref instructions); return accumulated;
                 }
                 // A block that consumed no cycles and left PC unchanged would spin forever. Its PC
                 // is marked bad and one instruction is interpreted instead.
@@ -1092,12 +1092,12 @@ public sealed class Arm60 : ICpuBackend, IStateSection
                 {
                     _jitLastFailure = $"No progress at 0x{state_pc:X8}.";
                     _jitBadBlocks.Add(state_pc);
-                    FlushJitContext(ref state_pc, ref state_cpsr, ref accumulated, ref _insCount);
+                    FlushJitContext(ref state_pc, ref state_cpsr, ref accumulated, ref instructions);
                     return accumulated + Step();
                 }
                 if (traceEntries <= 0 && accumulated == 0)
                 {
-                    FlushJitContext(ref state_pc, ref state_cpsr, ref accumulated, ref _insCount);
+                    FlushJitContext(ref state_pc, ref state_cpsr, ref accumulated, ref instructions);
                     return Step();
                 }
             }
@@ -1107,13 +1107,13 @@ public sealed class Arm60 : ICpuBackend, IStateSection
                 // accumulated but adds it to the totals. That keeps the returned count equal to
                 // the work done.
                 int accruedCycles = accumulated;
-                FlushJitContext(ref state_pc, ref state_cpsr, ref accumulated, ref _insCount);
+                FlushJitContext(ref state_pc, ref state_cpsr, ref accumulated, ref instructions);
                 return accruedCycles + FailJitBlock(state_pc, exception);
             }
         }
 
         int collected = accumulated;
-        FlushJitContext(ref state_pc, ref state_cpsr, ref accumulated, ref _insCount);
+        FlushJitContext(ref state_pc, ref state_cpsr, ref accumulated, ref instructions);
         return collected;
     }
 

@@ -4,7 +4,7 @@ namespace BraraTec.Cpu;
 /// ARM60 register file. <see cref="User"/> is the live view of the current mode's R0-R15 and is
 /// one stable array for the lifetime of the state, because compiled blocks hold it. A mode switch
 /// swaps the banked registers in and out of it: R8-R14 for FIQ, R13-R14 for the other modes, with
-/// the user copies parked in <see cref="Cash"/>.
+/// the user copies parked in <see cref="UserBank"/>.
 /// </summary>
 public sealed class Arm60State
 {
@@ -12,7 +12,7 @@ public sealed class Arm60State
     public uint[] User { get; } = new uint[16];
 
     /// <summary>User R8-R14 while they are banked out (index = register - 8).</summary>
-    public uint[] Cash { get; } = new uint[7];
+    public uint[] UserBank { get; } = new uint[7];
 
     public uint[] Svc { get; } = new uint[2];
     public uint[] Abt { get; } = new uint[2];
@@ -47,7 +47,7 @@ public sealed class Arm60State
     public void Reset()
     {
         Array.Clear(User);
-        Array.Clear(Cash);
+        Array.Clear(UserBank);
         Array.Clear(Svc);
         Array.Clear(Abt);
         Array.Clear(Fiq);
@@ -86,7 +86,7 @@ public sealed class Arm60State
     internal void LoadUser(int n, uint value)
     {
         int first = FirstBanked();
-        if (n >= first && n < 15) Cash[n - 8] = value;
+        if (n >= first && n < 15) UserBank[n - 8] = value;
         else User[n] = value;
     }
 
@@ -94,7 +94,7 @@ public sealed class Arm60State
     internal uint ReadUser(int n)
     {
         int first = FirstBanked();
-        return n >= first && n < 15 ? Cash[n - 8] : User[n];
+        return n >= first && n < 15 ? UserBank[n - 8] : User[n];
     }
 
     private int FirstBanked() => ArmModes.Table[(int)(Cpsr & 0x1F)] switch
@@ -106,7 +106,7 @@ public sealed class Arm60State
 
     /// <summary>
     /// Moves a mode's banked registers out of the live view (restoring the user copies from
-    /// Cash) or into it (parking the user copies in Cash).
+    /// UserBank) or into it (parking the user copies in UserBank).
     /// </summary>
     private void SwapBank(byte mode, bool enter)
     {
@@ -127,13 +127,13 @@ public sealed class Arm60State
             int r = first + i;
             if (enter)
             {
-                Cash[r - 8] = User[r];
+                UserBank[r - 8] = User[r];
                 User[r] = bank[i];
             }
             else
             {
                 bank[i] = User[r];
-                User[r] = Cash[r - 8];
+                User[r] = UserBank[r - 8];
             }
         }
     }
