@@ -285,9 +285,9 @@ public sealed class Clio : IClioBus, IInterruptSink, IClioFifo, IDspHost, IState
             _dspAddress = ((int)address - 0x3800) >> 1;
             _dspAddress &= 0xff;
             _dspAddress += 0x300;
-            int tmp = Dsp?.ReadInstructionMemory(_dspAddress) ?? 0;
-            ushort tmp2 = Dsp?.ReadInstructionMemory(_dspAddress + 1) ?? 0;
-            return (uint)((tmp << 16) | tmp2);
+            int high = Dsp?.ReadInstructionMemory(_dspAddress) ?? 0;
+            ushort low = Dsp?.ReadInstructionMemory(_dspAddress + 1) ?? 0;
+            return (uint)((high << 16) | low);
         }
         if (address >= 0x3c00 && address <= 0x3fff)
         {
@@ -649,17 +649,17 @@ public sealed class Clio : IClioBus, IInterruptSink, IClioFifo, IDspHost, IState
         if ((latch1 & DipirCurrent) == 0 && (latch2 & DipirCurrent) == 0) return false;
         // DIPIR ignores older power-on copies; only active latches defer a
         // device, and an older workstation copy must never override one.
-        var currentAddress = address >= 0x540 && address < 0x580;
+        var pollAccess = address >= 0x540 && address < 0x580;
         unit &= DipirDeviceMask;
         // With one active latch, polls are never aborted, and other accesses are aborted only for
         // the latched device.
         if ((latch1 & DipirCurrent) != 0 && (latch2 & DipirCurrent) == 0)
-            return !currentAddress && (latch1 & DipirDeviceMask) == unit;
+            return !pollAccess && (latch1 & DipirDeviceMask) == unit;
         if ((latch2 & DipirCurrent) != 0 && (latch1 & DipirCurrent) == 0)
-            return !currentAddress && (latch2 & DipirDeviceMask) == unit;
+            return !pollAccess && (latch2 & DipirDeviceMask) == unit;
         // With both latches active, every non-poll access aborts, and polls abort only for a
         // device held in neither latch.
-        if (!currentAddress) return true;
+        if (!pollAccess) return true;
         return (latch1 & DipirDeviceMask) != unit && (latch2 & DipirDeviceMask) != unit;
     }
 
@@ -703,12 +703,12 @@ public sealed class Clio : IClioBus, IInterruptSink, IClioFifo, IDspHost, IState
         bool carry = true;
         for (int i = 0; i < TimerCount; i++)
         {
-            uint v = _registers[i >= 8 ? 0x208 : 0x200] >> ((i * 4) & 31);
-            if ((v & Cascade) == 0)
+            uint flags = _registers[i >= 8 ? 0x208 : 0x200] >> ((i * 4) & 31);
+            if ((flags & Cascade) == 0)
                 carry = true;
 
-            if (carry && (v & Decrement) != 0)
-                carry = DecrementTimer(i, v);
+            if (carry && (flags & Decrement) != 0)
+                carry = DecrementTimer(i, flags);
             else
                 carry = false;
         }
@@ -842,23 +842,23 @@ public sealed class Clio : IClioBus, IInterruptSink, IClioFifo, IDspHost, IState
 
     public void SetFifo(uint address, uint value)
     {
-        int no = (int)(address >> 4) & 0xf;
+        int channel = (int)(address >> 4) & 0xf;
         uint index = address & 0xf;
 
         // Address bits 4..7 pick the channel and bits 0..3 the field. Addresses with bit 10 set
         // and bit 8 clear are input channels; all others are output channels.
         if ((address & 0x500) == 0x400)
         {
-            if (no >= InputFifoCount)
+            if (channel >= InputFifoCount)
                 return;
-            ref var input = ref _inputFifos[no];
+            ref var input = ref _inputFifos[channel];
             switch (index)
             {
                 // Writing the start address rewinds the pointer and drops any queued next buffer.
                 case 0:
                     input.StartAddress = value;
                     input.NextAddress = 0;
-                    _inputPointers[no] = 0;
+                    _inputPointers[channel] = 0;
                     break;
                 case 4:
                     // Lengths are stored with 4 added, so writing 0x1000 gives 0x1004 bytes.
@@ -877,9 +877,9 @@ public sealed class Clio : IClioBus, IInterruptSink, IClioFifo, IDspHost, IState
         }
         else
         {
-            if (no >= OutputFifoCount)
+            if (channel >= OutputFifoCount)
                 return;
-            ref var output = ref _outputFifos[no];
+            ref var output = ref _outputFifos[channel];
             switch (index)
             {
                 case 0:
@@ -901,35 +901,35 @@ public sealed class Clio : IClioBus, IInterruptSink, IClioFifo, IDspHost, IState
 
     public uint FifoStruct(uint address)
     {
-        int no = (int)(address >> 4) & 0xf;
+        int channel = (int)(address >> 4) & 0xf;
         uint index = address & 0xf;
 
         if ((address & 0x500) == 0x400)
         {
-            if (no >= InputFifoCount)
+            if (channel >= InputFifoCount)
                 return 0;
-            var input = _inputFifos[no];
+            var input = _inputFifos[channel];
 
             // Reads report the live position: the start field returns start + pointer, and the
             // length field returns the bytes remaining.
             return index switch
             {
-                0 => input.StartAddress + (uint)_inputPointers[no],
-                4 => (uint)(input.StartLength - _inputPointers[no]),
+                0 => input.StartAddress + (uint)_inputPointers[channel],
+                4 => (uint)(input.StartLength - _inputPointers[channel]),
                 8 => input.NextAddress,
                 12 => (uint)input.NextLength,
                 _ => 0u
             };
         }
 
-        if (no >= OutputFifoCount)
+        if (channel >= OutputFifoCount)
             return 0;
-        var output = _outputFifos[no];
+        var output = _outputFifos[channel];
 
         return index switch
         {
-            0 => output.StartAddress + (uint)_outputPointers[no],
-            4 => (uint)(output.StartLength - _outputPointers[no]),
+            0 => output.StartAddress + (uint)_outputPointers[channel],
+            4 => (uint)(output.StartLength - _outputPointers[channel]),
             8 => output.NextAddress,
             12 => (uint)output.NextLength,
             _ => 0u
@@ -955,13 +955,13 @@ public sealed class Clio : IClioBus, IInterruptSink, IClioFifo, IDspHost, IState
         // The + binds tighter than ^, so bit 1 of the final address flips and the two halfwords of
         // each 32-bit word come in swapped order. For example, start 0x1000 with pointer 0 reads
         // 0x1002.
-        ushort ret = Ram?.Read16(fifo.StartAddress + (uint)_inputPointers[channel] ^ 2) ?? 0;
+        ushort value = Ram?.Read16(fifo.StartAddress + (uint)_inputPointers[channel] ^ 2) ?? 0;
 
         _inputPointers[channel] += 2;
         if (_inputPointers[channel] >= fifo.StartLength)
             CompleteInputFifo(channel);
 
-        return ret;
+        return value;
     }
 
     private void CompleteInputFifo(ushort channel)
