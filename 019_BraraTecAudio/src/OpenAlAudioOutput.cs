@@ -102,8 +102,8 @@ public sealed partial class OpenAlAudioOutput : IAudioSink, IDisposable
         // Only Linux gets this probe: a libopenal.so beside the app is preferred, then the
         // versioned system library, then the unversioned name.
         if (!OperatingSystem.IsLinux()) { return; }
-        string loadedBinder = Path.Combine(AppContext.BaseDirectory, "libopenal.so");
-        if (File.Exists(loadedBinder) && NativeLibrary.TryLoad(loadedBinder, out _)) { return; }
+        string bundledLibrary = Path.Combine(AppContext.BaseDirectory, "libopenal.so");
+        if (File.Exists(bundledLibrary) && NativeLibrary.TryLoad(bundledLibrary, out _)) { return; }
         if (NativeLibrary.TryLoad("libopenal.so.1", out _)) { return; }
         NativeLibrary.TryLoad("libopenal.so", out _);
     }

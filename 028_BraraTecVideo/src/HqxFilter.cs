@@ -168,22 +168,22 @@ public sealed class HqxFilter
     // indices, then shift the weighted sum down by the rule's shift.
     private static uint ApplyRule(uint rule, uint[] w)
     {
-        int b1 = (int)(rule & 0xF);
-        int b2 = (int)((rule >> 4) & 0xF);
-        int w1 = (int)((rule >> 8) & 0xF);
-        int w2 = (int)((rule >> 12) & 0xF);
-        int w3 = (int)((rule >> 16) & 0xF);
-        int w4 = (int)((rule >> 20) & 0xF);
+        int weight1 = (int)(rule & 0xF);
+        int index1 = (int)((rule >> 4) & 0xF);
+        int weight2 = (int)((rule >> 8) & 0xF);
+        int index2 = (int)((rule >> 12) & 0xF);
+        int weight3 = (int)((rule >> 16) & 0xF);
+        int index3 = (int)((rule >> 20) & 0xF);
         int shift = (int)((rule >> 24) & 0x7);
 
         // Packed indices are zero-based, so one is added to address the 1-based window slots.
-        uint c1 = w[b2 + 1];
-        uint c2 = w[w2 + 1];
-        uint c3 = w[w4 + 1];
+        uint c1 = w[index1 + 1];
+        uint c2 = w[index2 + 1];
+        uint c3 = w[index3 + 1];
 
-        long red = (((c1 >> 16) & 0xFF) * b1 + ((c2 >> 16) & 0xFF) * w1 + ((c3 >> 16) & 0xFF) * w3) >> shift;
-        long green = (((c1 >> 8) & 0xFF) * b1 + ((c2 >> 8) & 0xFF) * w1 + ((c3 >> 8) & 0xFF) * w3) >> shift;
-        long blue = ((c1 & 0xFF) * b1 + (c2 & 0xFF) * w1 + (c3 & 0xFF) * w3) >> shift;
+        long red = (((c1 >> 16) & 0xFF) * weight1 + ((c2 >> 16) & 0xFF) * weight2 + ((c3 >> 16) & 0xFF) * weight3) >> shift;
+        long green = (((c1 >> 8) & 0xFF) * weight1 + ((c2 >> 8) & 0xFF) * weight2 + ((c3 >> 8) & 0xFF) * weight3) >> shift;
+        long blue = ((c1 & 0xFF) * weight1 + (c2 & 0xFF) * weight2 + (c3 & 0xFF) * weight3) >> shift;
 
         // Alpha is forced opaque; the rule's weights and shift are expected to keep each channel
         // within 0..255.

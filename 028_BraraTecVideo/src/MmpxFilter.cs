@@ -77,7 +77,7 @@ public sealed class MmpxFilter
                 // checks.
                 if (a != e || b != e || c != e || d != e || f != e || g != e || h != e || i != e)
                 {
-                    int luma = Luma(b);
+                    int luma2 = Luma(b);
                     int luma4 = Luma(d);
                     int luma5 = Luma(e);
                     int luma6 = Luma(f);
@@ -101,11 +101,11 @@ public sealed class MmpxFilter
 
                     if (b == f && b != d && b != h)
                     {
-                        if (luma5 >= luma || e == c)
+                        if (luma5 >= luma2 || e == c)
                         {
                             if (AnyEq3(e, a, c, i))
                             {
-                                if (luma5 < luma || c != b || e != bb || e != ff)
+                                if (luma5 < luma2 || c != b || e != bb || e != ff)
                                 {
                                     e1 = b;
                                 }
@@ -168,7 +168,7 @@ public sealed class MmpxFilter
                     }
 
                     // These four fill half the block with a darker neighbour.
-                    if (luma < luma5 && AllEq4(e, g, h, i, hh) && NoneEq4(e, a, d, c, f))
+                    if (luma2 < luma5 && AllEq4(e, g, h, i, hh) && NoneEq4(e, a, d, c, f))
                     {
                         e0 = b;
                         e1 = b;

@@ -132,8 +132,8 @@ public sealed class Vdlp : IVdlp, IStateSection
         ArgumentNullException.ThrowIfNull(frame);
         // Only the low 11 bits count as the scanline; line 0 starts a frame and clears the delay
         // and forced line.
-        int yByte = line2X & 2047;
-        if (yByte == 0)
+        int scanline = line2X & 2047;
+        if (scanline == 0)
         {
             _lineDelay = 0;
             _forceLine = 0;
@@ -142,7 +142,7 @@ public sealed class Vdlp : IVdlp, IStateSection
         if (ClutDmaEnabled?.Invoke() ?? true)
         {
             // _forceLine is 0 after every frame start, so each frame restarts from the head list.
-            if (yByte == _forceLine)
+            if (scanline == _forceLine)
             {
                 _nextVdl = _headVdl;
                 ExecuteVdl();
@@ -156,7 +156,7 @@ public sealed class Vdlp : IVdlp, IStateSection
 
         // Lines outside the region still run the display list and step the bitmap but draw
         // nothing.
-        int y = yByte - _region.StartScanline;
+        int y = scanline - _region.StartScanline;
         if (y >= 0 && y < _region.Height)
         {
             if (_compatibility.TrueHighResolution)

@@ -40,14 +40,14 @@ public static class ViewportCalculator
         // 1280x960. If even zoom 1 does not fit, the fitted size stays.
         if (settings.Aspect == AspectMode.Integer || (settings.IntegerScale && settings.Aspect == AspectMode.FourThree))
         {
-            double x = w/(double)sourceWidth,yScale=h/(double)presentedHeight;
-            int zoom=Math.Max(1,(int)Math.Floor(Math.Min(x,yScale)));
+            double xScale = w/(double)sourceWidth,yScale=h/(double)presentedHeight;
+            int zoom=Math.Max(1,(int)Math.Floor(Math.Min(xScale,yScale)));
             int integerWidth=sourceWidth*zoom,integerHeight=presentedHeight*zoom;
             if(integerWidth<=w&&integerHeight<=h){w=integerWidth;h=integerHeight;}
         }
 
         // Centred; an odd leftover pixel goes to the right or bottom.
-        int x2 = (outputWidth - w) / 2, y2 = (outputHeight - h) / 2;
-        return new ViewportRect(x2, y2, w, h);
+        int left = (outputWidth - w) / 2, top = (outputHeight - h) / 2;
+        return new ViewportRect(left, top, w, h);
     }
 }
