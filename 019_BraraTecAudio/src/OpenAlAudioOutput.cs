@@ -268,8 +268,7 @@ public sealed partial class OpenAlAudioOutput : IAudioSink, IDisposable
     {
         // Reading also resets the peak to zero, so each call reports only the levels since the one
         // before.
-        float value = BitConverter.Int32BitsToSingle(Interlocked.Exchange(ref _peakBits, 0));
-        return value;
+        return BitConverter.Int32BitsToSingle(Interlocked.Exchange(ref _peakBits, 0));
     }
 
     /// <summary>

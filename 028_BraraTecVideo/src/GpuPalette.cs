@@ -34,10 +34,9 @@ public static class GpuPalette
             return (Expand5((byte)((pixel >> 10) & 0x1F)), Expand5((byte)((pixel >> 5) & 0x1F)), Expand5((byte)(pixel & 0x1F)));
         }
 
-        var clutR = line.ClutR;
         // In CLUT mode each 5-bit field indexes its own channel table instead of one combined
         // palette.
-        return (clutR[(pixel >> 10) & 0x1F], line.ClutG[(pixel >> 5) & 0x1F], line.ClutB[pixel & 0x1F]);
+        return (line.ClutR[(pixel >> 10) & 0x1F], line.ClutG[(pixel >> 5) & 0x1F], line.ClutB[pixel & 0x1F]);
     }
 
     /// <summary>

@@ -301,8 +301,7 @@ public sealed class InterlaceProcessor
         // Widths are clamped to 1280, the composite's line capacity used throughout this class.
         int width = Math.Clamp(source.Width, 0, VdlLine.MaxPixels);
         destination.Width = width;
-        Span<ushort> pixels = source.PixelBuffer;
-        pixels.Slice(0, width).CopyTo(destination.PixelBuffer);
+        source.PixelBuffer.Slice(0, width).CopyTo(destination.PixelBuffer);
         source.ClutB.CopyTo(destination.ClutB);
         source.ClutG.CopyTo(destination.ClutG);
         source.ClutR.CopyTo(destination.ClutR);
