@@ -13,11 +13,11 @@ public sealed record EmulatorTuning
     /// </summary>
     public static EmulatorTuning Default { get; } = new();
 
-    /// <summary>Diagnostic ARM core clock in Hz. Production profiles keep the PDF's 12.5 MHz.</summary>
+    /// <summary>ARM core clock in Hz. The Compatible and Accuracy profiles keep the stock 12.5 MHz.</summary>
     public int ArmClock { get; init; } = EmulatorConstants.ArmClock;
 
     public VideoRegion Region { get; init; } = VideoRegion.Ntsc;
-    /// <summary>Deliberately disabled in every profile; state carries and validates the detection mask.</summary>
+    /// <summary>ARM60 N-cycle timing; only the Accuracy profile selects the datasheet timing.</summary>
     public ArmTimingMode ArmTiming { get; init; } = ArmTimingMode.FreeDoCompatible;
     public ClioTimerMode ClioTimers { get; init; } = ClioTimerMode.FreeDoCompatible;
     public CelTimingMode CelTiming { get; init; } = CelTimingMode.FreeDoCompatible;

@@ -98,7 +98,7 @@ public sealed record MemoryLayout
     }
 
     /// <summary>
-    /// Accepts either the two-digit hex code, such as "02", or a DRAM/VRAM pair in megabytes, such
+    /// Accepts either the two-digit hex code, such as "21", or a DRAM/VRAM pair in megabytes, such
     /// as "4 MB / 1 MB" or "4+1".
     /// </summary>
     public static bool TryParse(

@@ -41,7 +41,7 @@ public static class StateFormat
     public const ushort SectionFlagCompressed = 1 << 0;
     public const ushort SectionFlagUnchecked = 1 << 1;
 
-    // Raw frame length is four bytes and the decompressed payload is capped at 64 MiB.
+    // Payloads shorter than this are stored raw, without trying compression.
     public const int CompressionThreshold = 4_096;
     /// <summary>
     /// A compressed payload starts with a 4-byte raw length, and decompression refuses anything

@@ -555,7 +555,7 @@ public sealed class OpenGlRenderer : IVideoRenderer, IRendererTiming
             gl.Uniform2(_uScaleOutput, (float)_outputWidth, (float)_outputHeight);
             gl.Uniform1(_uScaleFilter, scaleMode);
             gl.Uniform1(_uScaleScanline, _settings.ScanlineStrength);
-            // Bloom strength reaches the shader only for the Bloom and CRT filters. Every other
+            // Bloom strength reaches the shader only for the two CRT filters. Every other
             // filter gets 0.
             gl.Uniform1(_uScaleBloom, _settings.Filter is VideoFilter.ArcadeCrt or VideoFilter.Crt ? _settings.Bloom : 0f);
             gl.Uniform1(_uScaleBloomThreshold, _settings.BloomThreshold);
@@ -563,7 +563,7 @@ public sealed class OpenGlRenderer : IVideoRenderer, IRendererTiming
             gl.Uniform3(_uVoidColor, voidR, voidG, voidB);
             gl.ActiveTexture(TextureUnit.Texture0);
             gl.BindTexture(TextureTarget.Texture2D, scaleSource);
-            // Prescaled images and the Interpolate, Bloom and CRT modes are sampled linearly. All
+            // Prescaled images and the sharp bilinear and CRT modes are sampled linearly. All
             // other modes stay nearest so that source pixels keep hard edges.
             var useInterpolation = (canUseXbr || canUseHqx || canUseMmpx)
                                    || _settings.Filter is VideoFilter.SharpBilinear or VideoFilter.ArcadeCrt or VideoFilter.Crt;

@@ -2,7 +2,7 @@ namespace BraraTec.Video.OpenGL;
 
 /// <summary>
 /// Static identity and requirements for the OpenGL renderer, for code paths
-/// (diagnostics, the Silk Video App shell) that need them without a device.
+/// (such as capability detection) that need them without a device.
 /// </summary>
 public static class OpenGlRendererInfo
 {

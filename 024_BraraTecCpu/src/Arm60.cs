@@ -1472,8 +1472,8 @@ public sealed class Arm60 : ICpuBackend, IStateSection
         int ramSize,
         bool isLast)
     {
-        // ExecuteCycle increments the instruction count before condition evaluation and applies the
-        // pre-step -1 one memory cycle earlier: a failed condition still consumes one cycle.
+        // As in Step, the instruction count and the fetch cycle are charged before the condition is
+        // evaluated: a failed condition still consumes one cycle.
         il.Emit(OpCodes.Ldloc, instructionsExecuted);
         // Compiled cycles count upwards, unlike the interpreter's negative _cycles. Each
         // instruction adds 1 before its condition and Cost - 1 after it passes.
@@ -1576,7 +1576,7 @@ public sealed class Arm60 : ICpuBackend, IStateSection
         il.MarkLabel(noFiq);
         // Dynamic blocks own time only until the external batch budget expires.  A data access may
         // exceed that budget while its current instruction is committing, but the next instruction
-        // must remain owned by PcnSystem so the MEMC lockout stays exact.
+        // must wait for the machine's next call, so device timing stays exact.
         var continueTrace = il.DefineLabel();
         // forceExit is set by branches, by stores into this block's own code, and by bus stores.
         // The block returns after the current instruction commits.
@@ -2249,7 +2249,7 @@ public sealed class Arm60 : ICpuBackend, IStateSection
             var slow = il.DefineLabel();
             var done = il.DefineLabel();
             EmitRamFastPathTest(il, address, ramSize, slow);
-            // Match RamController.Write32's word alignment without its runtime helper.
+            // Align to a word as the bus's Write32 does, without calling the bus.
             il.Emit(OpCodes.Ldloc, address);
             il.Emit(OpCodes.Ldc_I4, unchecked((int)0xFFFFFFFCu));
             il.Emit(OpCodes.And);
@@ -2289,8 +2289,8 @@ public sealed class Arm60 : ICpuBackend, IStateSection
     /// </summary>
     private static void EmitRamFastPathTest(ILGenerator il, LocalBuilder address, int ramSize, Label slowPath)
     {
-        // ARM60 RamController treats RAM below RamSize as ordinary memory; peripherals above the
-        // window remain on the existing bus implementation.
+        // Addresses below RamSize are plain RAM, reached through IRam; peripherals above that
+        // window remain on the bus methods.
         il.Emit(OpCodes.Ldloc, address);
         il.Emit(OpCodes.Ldc_I4, ramSize);
         il.Emit(OpCodes.Bge_Un, slowPath);

@@ -1,9 +1,9 @@
 namespace BraraTec.Video;
 
 /// <summary>
-/// Non-GUI settings for the D7VIDEO renderer. Keeping this separate from
-/// SDL object ownership makes the display policy testable and safe to share
-/// between the headless tests and the live SDL3 renderer.
+/// Non-GUI settings for the video renderers. Keeping this separate from
+/// renderer object ownership makes the display policy testable and safe to share
+/// between the headless tests and the live OpenGL, Vulkan and CPU renderers.
 /// </summary>
 public sealed record RendererSettings {
     /// <summary>Default Void Area colour: opaque dark grey.</summary>

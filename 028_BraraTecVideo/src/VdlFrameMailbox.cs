@@ -3,7 +3,7 @@ using BraraTec.Core;
 namespace BraraTec.Video;
 
 /// <summary>
-/// Hands complete VDL snapshots from the machine thread to the SDL thread.
+/// Hands complete VDL snapshots from the machine thread to the render thread.
 /// New snapshots overwrite any unread one; there is intentionally no queue.
 /// Both the source and destination frames are caller-owned, so a snapshot can
 /// be copied into a frame allocated outside the steady-state machine loop.

@@ -1,7 +1,7 @@
 namespace BraraTec.Video;
 
 /// <summary>
-/// Integer destination rectangle, compatible with the SDL GPU copy pass.
+/// Integer destination rectangle of the picture inside the output, in output pixels.
 /// A width or height of zero represents an empty destination.
 /// </summary>
 public readonly record struct ViewportRect(int X, int Y, int Width, int Height) {

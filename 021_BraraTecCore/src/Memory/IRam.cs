@@ -28,14 +28,14 @@ public interface IRam
     ReadOnlySpan<uint> Words => default;
 
     /// <summary>
-    /// True while ROM shadows at <see cref="ArmMemoryMap.RomBase"/>. A store that resolves
+    /// True while ROM shadows at <see cref="EmulatorConstants.RamBase"/>. A store that resolves
     /// to this instance then targets ROM; when false the address may belong to a different
     /// instance.
     /// </summary>
     bool RomOverlay => false;
 
     /// <summary>
-    /// DRAM's channel layout. Only <see cref="Memory.DramRam"/> implements anything but
+    /// DRAM's channel layout. Only <c>BraraTecMemory</c> implements anything but
     /// <see cref="MemoryLayout.Stock"/>; the bus resolver keys its branch on this property
     /// rather than on the concrete type, so a wrapping RAM keeps the fast paths by forwarding
     /// the inner instance's value.
