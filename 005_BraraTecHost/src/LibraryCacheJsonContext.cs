@@ -3,7 +3,7 @@ using System.Text.Json.Serialization;
 
 namespace BraraTec.Host;
 
-#if false // repeats of CachedLibraryEntry and LibraryCache in LibraryCache.2.cs, which are built
+#if false // repeats of CachedLibraryEntry and LibraryCache in LibraryCache.cs, which are built
 /// <summary>One cache row: the per-format metadata plus the two
 /// staleness signals (file size + last-write ticks). Public because
 /// it is part of the source-generated context's shape; nothing else
