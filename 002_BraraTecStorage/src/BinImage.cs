@@ -45,14 +45,14 @@ public sealed class BinImage : ITrackedDiscSource, IDisposable
         // A start offset past the end of the stream makes this negative, and that case is rejected
         // together with a partial trailing sector.
         var available = _stream.Length - startOffset;
-        if (available < 0 || available % 2352 != 0)
+        if (available < 0 || available % RawSectorBytes != 0)
         {
             // The constructor owns the stream from here on, so it is disposed before throwing to
             // avoid leaking the handle.
             _stream.Dispose();
             throw new DiscImageException($"BIN image '{sourceName}' does not contain whole 2352-byte sectors from offset {startOffset}.");
         }
-        var rawSectors = (int)(available / 2352);
+        var rawSectors = (int)(available / RawSectorBytes);
         // A requested sector count can shrink the track but never extend it past the sectors
         // actually present.
         SectorCount = sectorCount is null ? rawSectors : Math.Min(sectorCount.Value, rawSectors);
@@ -104,7 +104,7 @@ public sealed class BinImage : ITrackedDiscSource, IDisposable
 
         // The cast to long keeps the offset from overflowing int; sector 1,000,000 is at
         // 2,352,000,000 bytes past the start.
-        _stream.Position = _startOffset + (long)lba * 2352;
+        _stream.Position = _startOffset + (long)lba * RawSectorBytes;
         _stream.ReadExactly(_sector);
     }
 

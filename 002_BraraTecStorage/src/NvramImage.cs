@@ -130,9 +130,8 @@ public sealed class NvramImage
         WriteBigEndian(data, 88, 0); // Root directory block count.
         WriteBigEndian(data, 92, 1); // Root directory block size.
         WriteBigEndian(data, 96, 0); // Last root directory copy.
-        // The value 132 equals VolumeHeaderSize, the offset where the root directory record
-        // begins.
-        WriteBigEndian(data, 100, 132); // First root directory copy.
+        // VolumeHeaderSize is the offset where the root directory record begins.
+        WriteBigEndian(data, 100, VolumeHeaderSize); // First root directory copy.
         // This loop zeroes the seven words at offsets 104 through 128. With 4 bytes each, the last
         // one ends at 132, which is where the directory record begins.
         for (int copy = 1; copy < 8; copy++)

@@ -110,12 +110,12 @@ public sealed class FourDoSaveState
         // other size is rejected.
         int pointerSize = rawStructPayload switch
         {
-            183 + SportSize => SportSize,
-            183 + 24 => 24,
+            ArmRegisterSize + SportSize => SportSize,
+            ArmRegisterSize + 24 => 24,
             _ => throw new InvalidDataException(
                 $"The 4DO ARM record is {armRecordSize} bytes; its structure size {rawStructPayload} " +
-                $"is not a 32-bit ({183 + SportSize}) or 64-bit " +
-                $"({183 + 24}) layout.")
+                $"is not a 32-bit ({ArmRegisterSize + SportSize}) or 64-bit " +
+                $"({ArmRegisterSize + 24}) layout.")
         };
 
         // ToArray copies the input, so the spans returned later never depend on the caller's
