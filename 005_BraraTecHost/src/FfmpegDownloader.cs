@@ -8,7 +8,7 @@ public readonly record struct FfmpegInstallProgress(string Stage, long BytesRece
     /// Zero or unknown total gives 0 rather than dividing by zero; the clamp keeps an overshoot
     /// such as 110 of 100 bytes at 100.
     /// </summary>
-    public double Percent => TotalBytes > 0 ? Math.Clamp((double)BytesReceived * 100d / TotalBytes, 0, 100) : 0;
+    public double Percent => TotalBytes > 0 ? Math.Clamp(BytesReceived * 100d / TotalBytes, 0, 100) : 0;
 }
 
 public sealed record FfmpegInstallResult(string Path, string Version, string SourceUrl, string Sha256, long Bytes);

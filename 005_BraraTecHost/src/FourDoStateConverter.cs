@@ -453,7 +453,7 @@ public static class FourDoStateConverter {
         var rational = pulseCycle & 0x00FF_FFFFu;
         // The low 24 bits are the fraction, scaled to 12,500,000. For example 0x800000 (one half)
         // gives 6,250,000. The 64-bit product cannot overflow, and the shift truncates.
-        var fraction = (uint)((ulong)rational * 12_500_000UL >> 24);
+        var fraction = (uint)(rational * 12_500_000UL >> 24);
         var output = new StateWriter(48);
         output.WriteUInt32(sourceBitRate);
         output.WriteUInt32(fraction);

@@ -203,7 +203,7 @@ internal sealed class RcOperand
             // Clamped so that negating stays inside the signed 32-bit range; "-5" becomes
             // 0xFFFFFFFB, the two's complement.
             if (value > int.MaxValue) value = int.MaxValue;
-            SetConst(self, negative ? unchecked((uint)(-(long)value)) : value);
+            SetConst(self, negative ? unchecked((uint)(-value)) : value);
         }
     }
 
@@ -408,7 +408,7 @@ internal sealed class RcOperand
         }
         else
         {
-            value = negative ? -(long)integerValue : (long)integerValue;
+            value = negative ? -integerValue : integerValue;
         }
 
         self.Type = RcOperandType.Float;
