@@ -548,10 +548,9 @@ public static partial class ArchiveDiscImage
                 // success the wrapper owns it.
                 var opened = files.OpenDisc();
                 // Tracked sources get a wrapper that keeps the tracking interface visible.
-                IDiscSource source = opened is ITrackedDiscSource tracked
+                return opened is ITrackedDiscSource tracked
                     ? new ArchiveTrackedDiscSource(opened, tracked, files)
                     : new ArchiveDiscSource(opened, files);
-                return source;
             }
             catch { files.Dispose(); throw; }
         }

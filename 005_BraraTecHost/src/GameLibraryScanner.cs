@@ -259,12 +259,11 @@ public static class GameLibraryScanner
         var coverPath = coverIndex.Find(path);
         int sectors;
         string gameId;
-        DiscProbeInfo probe = default;
         try
         {
             // The fast probe is tried first; the disc is opened only when probing fails. A disc
             // with fewer than two sectors gets an empty game ID.
-            if (DiscImageFactory.TryProbe(path, out probe))
+            if (DiscImageFactory.TryProbe(path, out var probe))
             {
                 sectors = probe.SectorCount;
                 gameId = probe.GameId;

@@ -165,8 +165,7 @@ public static class StateDiff
         }
 
         var sections = new Dictionary<uint, ParsedSection>();
-        var section = default(StateSectionReader);
-        while (reader.TryReadSection(out section))
+        while (reader.TryReadSection(out var section))
         {
             var payload = new byte[section.PayloadLength];
             section.ReadBytes(payload);

@@ -297,10 +297,8 @@ internal sealed class RcCondition
                     // the whole accumulated value.
                     if (parse.AddSourceOper == RcOperator.AddAccumulator && !parse.AddSourceParent.IsMemRef)
                     {
-                        RcOperand zeroOperand = RcOperand.Const(0);
-
                         RcModifiedMemRef modifiedMemRef = parse.AllocModifiedMemRef(parse.AddSourceParent.Size,
-                            parse.AddSourceParent, RcOperator.AddAccumulator, zeroOperand);
+                            parse.AddSourceParent, RcOperator.AddAccumulator, RcOperand.Const(0));
 
                         parse.AddSourceParent.MemRef = modifiedMemRef;
                         parse.AddSourceParent.Type = RcOperandType.Address;

@@ -227,7 +227,6 @@ internal sealed class RcRichPresence
 			var hasUnconditional = false;
 
 			var line = parser.NextLine();
-			RcRichPresenceDisplay? unconditional = null;
 
 			while (true)
 			{
@@ -269,7 +268,7 @@ internal sealed class RcRichPresence
 			if (!hasUnconditional)
 				throw new RcParseException(RcError.MissingDisplayString);
 
-			unconditional = ParseDisplay(line.Text, parse, firstLookup);
+			var unconditional = ParseDisplay(line.Text, parse, firstLookup);
 			if (nextDisplay == null)
 				presence.FirstDisplay = unconditional;
 			else
