@@ -233,8 +233,8 @@ public static class FourDoStateConverter {
         // VRAM is the last 1 MB of the 3 MB image, starting at 2 MB. It is copied into each mirror
         // plane after the swap, so the planes hold swapped data too.
         var vram = backing.AsSpan(2_097_152, 1_048_576);
-        for (var supply = 0; supply < 16; supply++) {
-            vram.CopyTo(backing.AsSpan(3_145_728 + supply * 1_048_576));
+        for (var plane = 0; plane < 16; plane++) {
+            vram.CopyTo(backing.AsSpan(3_145_728 + plane * 1_048_576));
         }
         output.WriteBytes(backing);
 
@@ -486,19 +486,19 @@ public static class FourDoStateConverter {
             throw new InvalidStateException("The base 5DO XBUS section is truncated.");
         }
 
-        var htab = fourDo.Xbus;
+        var xbus = fourDo.Xbus;
         const int commandReadOffset = 4 + XbusStatusFifoSize;
         const int commandWriteOffset = commandReadOffset + 1 + XbusCommandFifoSize;
-        payload[0] = htab[0];
-        payload[1] = htab[1];
-        payload[2] = htab[2];
-        payload[3] = htab[3];
-        payload[4] = htab[commandReadOffset];
-        payload[5] = htab[commandWriteOffset];
-        htab.Slice(4, XbusStatusFifoSize).CopyTo(payload.AsSpan(6, Math.Min(XbusStatusFifoSize, payload.Length - 6)));
+        payload[0] = xbus[0];
+        payload[1] = xbus[1];
+        payload[2] = xbus[2];
+        payload[3] = xbus[3];
+        payload[4] = xbus[commandReadOffset];
+        payload[5] = xbus[commandWriteOffset];
+        xbus.Slice(4, XbusStatusFifoSize).CopyTo(payload.AsSpan(6, Math.Min(XbusStatusFifoSize, payload.Length - 6)));
         var copiedCommands = Math.Min(XbusCommandFifoSize, payload.Length - 6 - XbusStatusFifoSize);
         if (copiedCommands > 0) {
-            htab.Slice(commandReadOffset + 1, copiedCommands).CopyTo(payload.AsSpan(261, copiedCommands));
+            xbus.Slice(commandReadOffset + 1, copiedCommands).CopyTo(payload.AsSpan(261, copiedCommands));
         }
         document.Replace(StateSectionIds.Xbus, section.Version, payload);
     }
