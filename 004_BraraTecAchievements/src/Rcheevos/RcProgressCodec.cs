@@ -74,13 +74,13 @@ internal static class RcProgressCodec
             if (!string.Equals(reader.ReadString(), expectedGameHash, StringComparison.OrdinalIgnoreCase))
                 return false;
 
-            int ac = reader.ReadInt32();
+            int achievementCount = reader.ReadInt32();
             // The count must equal the runtime's current count exactly, so adding or removing a
             // definition invalidates every saved entry.
-            if (ac < 0 || ac != runtime.Achievements.Count)
+            if (achievementCount < 0 || achievementCount != runtime.Achievements.Count)
                 return false;
-            var achievements = new List<AchievementSnapshot>(ac);
-            for (int i = 0; i < ac; i++)
+            var achievements = new List<AchievementSnapshot>(achievementCount);
+            for (int i = 0; i < achievementCount; i++)
             {
                 uint id = reader.ReadUInt32();
                 uint hash = reader.ReadUInt32();
@@ -93,11 +93,11 @@ internal static class RcProgressCodec
                 achievements.Add(new(id, trigger));
             }
 
-            int lc = reader.ReadInt32();
-            if (lc < 0 || lc != runtime.Leaderboards.Count)
+            int leaderboardCount = reader.ReadInt32();
+            if (leaderboardCount < 0 || leaderboardCount != runtime.Leaderboards.Count)
                 return false;
-            var leaderboards = new List<LeaderboardSnapshot>(lc);
-            for (int i = 0; i < lc; i++)
+            var leaderboards = new List<LeaderboardSnapshot>(leaderboardCount);
+            for (int i = 0; i < leaderboardCount; i++)
             {
                 uint id = reader.ReadUInt32();
                 uint hash = reader.ReadUInt32();
