@@ -57,7 +57,7 @@ public static class LobbyDatagramCodec
         // Layout: magic 0..3, version 4, type 5, slot 6, mode 7, room 8..15, token 16..31, nonce
         // 32..39, IPv4 40..43, peer port 44..45, relay port 46..47.
         LobbyProtocol.DatagramMagic.CopyTo(destination);
-        destination[4] = 1;
+        destination[4] = LobbyProtocol.Version;
         destination[5] = type;
         destination[6] = datagram.Slot;
         destination[7] = (byte)datagram.Mode;
@@ -117,5 +117,5 @@ public static class LobbyDatagramCodec
     public static bool IsLobbyDatagram(ReadOnlySpan<byte> packet) =>
         packet.Length >= 6 &&
         packet[..4].SequenceEqual(LobbyProtocol.DatagramMagic) &&
-        packet[4] == 1;
+        packet[4] == LobbyProtocol.Version;
 }

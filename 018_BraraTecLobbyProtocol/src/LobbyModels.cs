@@ -18,7 +18,7 @@ public sealed record CreateRoomRequest
     /// <summary>
     /// Requests two player slots unless set otherwise.
     /// </summary>
-    public int MaxPlayers { get; init; } = 2;
+    public int MaxPlayers { get; init; } = LobbyProtocol.PlayerSlots;
 }
 
 public sealed record JoinRoomRequest

@@ -44,7 +44,7 @@ public static class LobbyRelayProtocol
     /// <summary>
     /// Byte 4 of this preamble must match Version, or IsPairedPreamble will reject it.
     /// </summary>
-    public static ReadOnlyMemory<byte> PairedPreamble { get; } = new byte[] { (byte)'5', (byte)'D', (byte)'L', (byte)'P', 1, 0, 0, 0 };
+    public static ReadOnlyMemory<byte> PairedPreamble { get; } = new byte[] { (byte)'5', (byte)'D', (byte)'L', (byte)'P', LobbyProtocol.Version, 0, 0, 0 };
     public static int EncodeConnect(Span<byte> destination, ulong roomId, Guid token, byte slot)
     {
         if (destination.Length < ConnectSize) throw new ArgumentException($"The destination needs at least {ConnectSize} bytes.", nameof(destination));
