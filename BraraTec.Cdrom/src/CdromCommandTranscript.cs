@@ -140,11 +140,11 @@ public sealed class CdromCommandTranscript
 	{
 		if (_device is null) return;
 		_issuedOpcodes.Add(opcode);
-		_issuedCycles.Add(_device?.Cycles ?? 0UL);
+		_issuedCycles.Add(_device.Cycles);
 		// Hosts without a program counter or instruction provider record 0, so the issued lists
 		// stay the same length as the opcode list.
-		_issuedProgramCounters.Add(_device?.ProgramCounterProvider?.Invoke() ?? 0U);
-		_issuedInstructions.Add(_device?.InstructionCountProvider?.Invoke() ?? 0L);
+		_issuedProgramCounters.Add(_device.ProgramCounterProvider?.Invoke() ?? 0U);
+		_issuedInstructions.Add(_device.InstructionCountProvider?.Invoke() ?? 0L);
 		_issuedCount++;
 		// 32-bit FNV-1a step; the multiply wraps modulo 2^32 because the default context is
 		// unchecked.
