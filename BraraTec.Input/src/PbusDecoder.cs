@@ -18,7 +18,7 @@ public static class PbusDecoder
             throw new ArgumentException($"The decoder needs {8} controller slots.", nameof(destination));
 
         // A packet starting 0x00 0x48 uses a fixed-slot layout; anything else is read as a chain.
-        if (packet.Length >= 2 && packet[0] == 0x00 && packet[1] == 0x48)
+        if (IsFixedLayout(packet))
         {
             for (var slot = 0; slot < 8; slot++)
                 destination[slot] = DecodeController(packet, slot);
@@ -27,6 +27,8 @@ public static class PbusDecoder
 
         DecodeChain(packet, destination);
     }
+
+    private static bool IsFixedLayout(ReadOnlySpan<byte> packet) => packet.Length >= 2 && packet[0] == 0x00 && packet[1] == 0x48;
 
     /// <summary>Reverses PbusChainEncoder for the daisy-chained PBUS input path.</summary>
     private static void DecodeChain(ReadOnlySpan<byte> packet, Span<ControllerState> destination)
@@ -85,7 +87,7 @@ public static class PbusDecoder
         ArgumentOutOfRangeException.ThrowIfNegative(slot);
         ArgumentOutOfRangeException.ThrowIfGreaterThanOrEqual(slot, 8);
 
-        if (packet.Length < 2 || packet[0] != 0x00 || packet[1] != 0x48)
+        if (!IsFixedLayout(packet))
             return DecodeChainController(packet, slot);
 
         // The fixed layout holds only six controllers, and slots 6 and 7 are always empty.
@@ -181,7 +183,7 @@ public static class PbusDecoder
     {
         ArgumentOutOfRangeException.ThrowIfNegative(slot);
         ArgumentOutOfRangeException.ThrowIfGreaterThanOrEqual(slot, 8);
-        if (packet.Length < 2 || packet[0] != 0x00 || packet[1] != 0x48)
+        if (!IsFixedLayout(packet))
             return ChainJoypadOffset(packet, slot) >= 0;
         if (slot >= 6)
             return false;
