@@ -98,11 +98,12 @@ internal sealed class RcValue : RcMemRefBase {
 			if (parse.MeasuredTarget is 0)
 				throw new RcParseException(RcError.MissingValueMeasured);
 
+			last = cond_set;
+
 			if (cursor.Current is not '$')
 				break;
 
 			cursor.Advance();
-			last = cond_set;
 		}
 
 		if (last is not null)

@@ -90,4 +90,16 @@ public class AchievementRuntimeTests
 
         Assert.Equal("In Castle", runtime.GetRichPresence((address, _, _) => Peek(memory, address), null));
     }
+
+    [Fact]
+    public void ConditionValueTakesTheLargestOfEverySet()
+    {
+        var runtime = new RcRuntime();
+        Assert.Equal(RcError.Ok, runtime.ActivateRichPresence("Display:\n@Number(M:0xH0001$M:0xH0002$M:0xH0003)"));
+        byte[] memory = [0, 4, 5, 9];
+
+        runtime.DoFrame((address, _, _) => Peek(memory, address), null, _ => { });
+
+        Assert.Equal("9", runtime.GetRichPresence((address, _, _) => Peek(memory, address), null));
+    }
 }
