@@ -184,21 +184,21 @@ public sealed class GameProfile
         if (Vrr.HasValue) settings.Vrr = Vrr.Value;
         if (AudioSyncMilliseconds.HasValue) settings.AudioSyncMilliseconds = AudioSyncMilliseconds.Value;
         if (Deinterlace.HasValue) settings.Deinterlace = Deinterlace.Value;
-        // Per-game overrides, and the resolution, overscan and NVRAM values, are written only when
-        // a game id is given; without one these members are not applied at all.
+        if (HighResolution.HasValue) settings.HighResolution = HighResolution.Value;
+        if (TrueHighResolution.HasValue) settings.TrueHighResolution = TrueHighResolution.Value;
+        if (Overscan.HasValue) settings.SetOverscan(Overscan.Value);
+        if (NvramStorageMode.HasValue) settings.NvramStorageMode = NvramStorageMode.Value;
+        if (NvramVersion.HasValue) settings.NvramVersion = NvramVersion.Value;
+        // Per-game overrides are written only when a game id is given; without one they are not
+        // applied at all.
         if (!string.IsNullOrWhiteSpace(gameId))
         {
             settings.SetBiosOverride(gameId, string.IsNullOrWhiteSpace(BiosMd5) ? null : BiosMd5);
             settings.SetFixModeOverride(gameId, FixMode);
             settings.SetFilterOverride(gameId, Filter);
-            if (HighResolution.HasValue) settings.HighResolution = HighResolution.Value;
-            if (TrueHighResolution.HasValue) settings.TrueHighResolution = TrueHighResolution.Value;
-            if (Overscan.HasValue) settings.SetOverscan(Overscan.Value);
             // An empty device list clears the game's override by passing null, and a non-empty one
             // is copied so later edits to this profile do not change the stored override.
             settings.SetInputDeviceOverride(gameId, InputDevices is { Count: > 0 } ? new List<string>(InputDevices) : null);
-            if (NvramStorageMode.HasValue) settings.NvramStorageMode = NvramStorageMode.Value;
-            if (NvramVersion.HasValue) settings.NvramVersion = NvramVersion.Value;
         }
     }
 }

@@ -41,4 +41,17 @@ public sealed class HostSettingsTests : IDisposable
         Assert.False(AppSettingsStore.Inspect(path).Valid);
         Assert.Equal(new AppSettings().Language, AppSettingsStore.Load(path).Language);
     }
+
+    [Fact]
+    public void ProfileWithoutAGameIdWritesItsGlobalValuesBack()
+    {
+        var settings = new AppSettings { HighResolution = false };
+        var profile = GameProfile.FromSettings(settings);
+        profile.HighResolution = true;
+        profile.NvramVersion = 2;
+
+        profile.ApplyTo(settings);
+
+        Assert.Equal((true, 2), (settings.HighResolution, settings.NvramVersion));
+    }
 }
