@@ -318,16 +318,18 @@ public sealed partial class BraraTecMachine
         _audioSamplesProduced = 0;
         FiqLatency.Reset();
         AudioSink?.Reset();
-        // The selected fix mode and the detected BIOS survive a reset.
+        // The selected fix mode, resolution and the detected BIOS survive a reset.
         var selectedFix = Compatibility.FixMode;
+        var highResolution = Compatibility.HighResolution;
+        var trueHighResolution = Compatibility.TrueHighResolution;
         // The first step after start-up turns 30 into 1, so any non-zero value is re-armed.
         var anvil = Compatibility.IsAnvil == 0 ? 0 : AnvilBios;
         Compatibility.Reset();
         Compatibility.FixMode = selectedFix;
         Compatibility.IsAnvil = anvil;
         Compatibility.BiosAnvil = anvil == AnvilBios;
-        Compatibility.HighResolution = Tuning.HighResolution;
-        Compatibility.TrueHighResolution = Tuning.TrueHighResolution;
+        Compatibility.HighResolution = highResolution | Tuning.HighResolution;
+        Compatibility.TrueHighResolution = trueHighResolution | Tuning.TrueHighResolution;
         if (Compatibility.TrueHighResolution) Compatibility.HighResolution = true;
     }
     public void SaveState(Stream destination, string? discHash = null, bool compress = true)

@@ -22,6 +22,14 @@ public sealed class MachineResetTests
     }
 
     [Fact]
+    public void CallersHighResolutionSurvivesTheStartingReset()
+    {
+        var machine = new BraraTec.Machine.BraraTecMachine(compatibility: new CompatibilityState { HighResolution = true });
+
+        Assert.True(machine.Compatibility.HighResolution);
+    }
+
+    [Fact]
     public void RenderFrameMultitaskDrawsEveryLine()
     {
         var machine = MachineFrameTests.Boot(TestRom.RedFrame);
