@@ -84,10 +84,10 @@ public static class GameDatabaseNameParser
     private static readonly Regex DateRegex = new("^(?<year>(?:19|20)\\d{2})-\\d{2}-\\d{2}$", RegexOptions.ExplicitCapture | RegexOptions.NonBacktracking | RegexOptions.CultureInvariant); // reading aid: ISO-ish "1993-03-18" release dates, which carry their own leading year.
     private static readonly Regex DiscRegex = new("^(?:Disc|Disk|CD|Side)\\s*(?<number>\\d+|[A-Za-z])(?:\\s*(?:of|/)\\s*(?<total>\\d+))?$", RegexOptions.IgnoreCase | RegexOptions.ExplicitCapture | RegexOptions.NonBacktracking | RegexOptions.CultureInvariant); // reading aid: "Disc 1", "Disk 2 of 2", "Side A".
     /// <summary>
-    /// Also matches short tokens like "v1" or "RE1"; it is tried after region and disc, so a token
-    /// claimed by those never reaches it.
+    /// Also matches short tokens like "v1" or "RE1", but not a word such as "Rental"; it is tried
+    /// after region and disc, so a token claimed by those never reaches it.
     /// </summary>
-    private static readonly Regex RevisionRegex = new("^(?:(?:Rev(?:ision)?|Ver(?:sion)?|RE|v)\\s*[0-9A-Za-z.]+|\\d+\\.\\d+)$", RegexOptions.IgnoreCase | RegexOptions.ExplicitCapture | RegexOptions.NonBacktracking | RegexOptions.CultureInvariant); // reading aid: a bare version number ("1.0") is treated as a revision too.
+    private static readonly Regex RevisionRegex = new("^(?:(?:Rev(?:ision)?|Ver(?:sion)?|RE|v)\\s*(?:[0-9.][0-9A-Za-z.]*|[A-Za-z])|\\d+\\.\\d+)$", RegexOptions.IgnoreCase | RegexOptions.ExplicitCapture | RegexOptions.NonBacktracking | RegexOptions.CultureInvariant); // reading aid: a bare version number ("1.0") is treated as a revision too.
     private static readonly Regex WhitespaceRegex = new("\\s+", RegexOptions.NonBacktracking | RegexOptions.CultureInvariant);
 
     /// <summary>Parses <paramref name="path"/>'s filename (extension stripped)

@@ -36,6 +36,8 @@ public sealed class LibraryTests : IDisposable
 
         Assert.Equal(["game.cue", "game.iso"], discs.Select(Path.GetFileName));
         Assert.Equal("Test Game", GameDatabaseNameParser.Describe("Test Game (USA) (!).iso", "0123456789ABCDEF0123456789ABCDEF").Name);
+        var rental = GameDatabaseNameParser.Describe("Test Game (1994)(Vectordean)(Rev 1)(Rental).iso", "0123456789ABCDEF");
+        Assert.Equal(("Vectordean", "Rev 1"), (rental.Publisher, rental.Revision));
         var result = GameDatabaseScanner.Scan(discs, GameDatabase.Default);
         Assert.Equal(2, result.Entries.Count);
     }
