@@ -106,8 +106,8 @@ internal sealed class RcValue : RcMemRefBase {
 			cursor.Advance();
 		}
 
-		if (last is not null)
-			last.Next = null;
+		// The loop runs at least once, so last is never null here.
+		last!.Next = null;
 	}
 
 	static void ParseLegacyValue(RcValue self, RcCursor cursor, RcParseState parse) {
